@@ -1,0 +1,63 @@
+namespace SydeRio.Broadcast;
+
+/// <summary>
+/// Pure transforms of a <see cref="PickLedger"/>: whether a pick may be assigned, how a
+/// vanilla assignment, a vent spawn and an interception change the ledger, and when the
+/// vent sync is suppressed or the interception applies.
+/// </summary>
+internal static class PickAccounting
+{
+    /// <summary>
+    /// Strictly below the maximum: a maxCount of zero or less never allows an assignment.
+    /// </summary>
+    internal static bool CanAssign(in PickLedger limit, int maxCount)
+        => limit.NumberSpawned < maxCount;
+
+    /// <summary>Books a vanilla assignment: power, diversity, count and vent state.</summary>
+    internal static PickLedger VanillaAssign(PickLedger limit,
+        float powerLevel, int diversityPowerLevel, bool catchingUp)
+    {
+        limit.Power += powerLevel;
+        limit.PowerNoDeaths += powerLevel;
+        limit.VentOccupied = true;
+        // An assignment made while catching up leaves the vent unsynced.
+        limit.VentSynced = !catchingUp;
+        // Diversity counts only this enemy's first spawn. This must run before
+        // HasSpawnedAtLeastOne is set below.
+        if (!limit.HasSpawnedAtLeastOne) limit.Diversity += diversityPowerLevel;
+        limit.NumberSpawned++;
+        limit.HasSpawnedAtLeastOne = true;
+
+        return limit;
+    }
+
+    /// <summary>A vanilla vent spawn frees the vent and changes nothing else.</summary>
+    internal static PickLedger VanillaVentSpawn(PickLedger limit)
+    {
+        limit.VentOccupied = false;
+        return limit;
+    }
+
+    /// <summary>An intercepted spawn frees the vent and clears its sync.</summary>
+    internal static PickLedger Intercept(PickLedger limit)
+    {
+        // Unlike VanillaVentSpawn, this also clears VentSynced.
+        limit.VentOccupied = false;
+        limit.VentSynced = false;
+        return limit;
+    }
+
+    /// <summary>
+    /// Whether the vent sync is suppressed: only on the server, and only for the Locust.
+    /// </summary>
+    internal static bool ShouldSuppressVentSync(bool isServer, bool enemyIsLocust)
+        => isServer && enemyIsLocust;
+
+    /// <summary>
+    /// Whether a finished vent animation is intercepted: the vent was free before, is
+    /// occupied after, and the assigned enemy is the Locust.
+    /// </summary>
+    internal static bool ShouldIntercept(bool ventOccupiedBefore, bool ventOccupiedAfter,
+        bool assignedIsLocust)
+        => !ventOccupiedBefore && ventOccupiedAfter && assignedIsLocust;
+}
