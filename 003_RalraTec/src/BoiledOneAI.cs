@@ -70,6 +70,8 @@ public sealed class BoiledOneAI : EnemyAI, IBoiledOneHaunt
     private Vector3 _placedPosition;
     private float _placedYaw;
     private float _eyeHeight;
+    private BoiledOnePhase _loggedPhase;
+    private int _loggedSlot = -1;
     private Collider? _scanCollider;
 
     // Presentation lag after a non-instant placement.
@@ -228,7 +230,7 @@ public sealed class BoiledOneAI : EnemyAI, IBoiledOneHaunt
         if (_logic.State.Phase != BoiledOnePhase.Haunting || _logic.State.TargetInShip) return false;
         if (!TryPlaceForStage2Sighting(round, target, _logic.State.TargetSlot)) return false;
         var now = NetworkManager.ServerTime.Time;
-        _logic.NoteManifested(now, dwellSeconds, instant: true, true);
+        _logic.NoteManifested(now, dwellSeconds, instantPlacement: true, true);
         Commit();
         return true;
     }
@@ -248,7 +250,7 @@ public sealed class BoiledOneAI : EnemyAI, IBoiledOneHaunt
     internal void CommitStage3Nightmare(double now, float dwellSeconds)
     {
         if (!IsServer || !IsSpawned || _logic == null) return;
-        _logic.NoteManifested(now, dwellSeconds, instant: true);
+        _logic.NoteManifested(now, dwellSeconds, instantPlacement: true);
         Commit();
     }
 
@@ -263,7 +265,7 @@ public sealed class BoiledOneAI : EnemyAI, IBoiledOneHaunt
         if (!TryPlaceForStage4Execution(round, target, _logic.State.TargetSlot, allowFallback)) return false;
         var now = NetworkManager.ServerTime.Time;
         // The Reckoning dwell is fixed here, not read from the config.
-        _logic.NoteManifested(now, 2.15, instant: true);
+        _logic.NoteManifested(now, 2.15, instantPlacement: true);
         Commit();
         return true;
     }
@@ -309,6 +311,14 @@ public sealed class BoiledOneAI : EnemyAI, IBoiledOneHaunt
 
         // The state machine advances every frame on the host, not on the DoAIInterval cadence.
         _logic.Tick(now, _players!, players, settings, _random);
+        // The host logs each change of phase or victim, so the round's log shows the haunt's course.
+        var ticked = _logic.State;
+        if (ticked.Phase != _loggedPhase || ticked.TargetSlot != _loggedSlot)
+        {
+            _loggedPhase = ticked.Phase;
+            _loggedSlot = ticked.TargetSlot;
+            Plugin.Log.LogInfo($"[BoiledOne] Haunt {ticked.Phase}, player {ticked.TargetSlot}.");
+        }
 
         var target = VictimRpc.FromSlot(_logic.State.TargetSlot);
         if (target != null)
@@ -550,7 +560,7 @@ public sealed class BoiledOneAI : EnemyAI, IBoiledOneHaunt
         if (!BoiledOneHauntPlacement.IsLookingDirectlyAt(
                 eyeForward.x, eyeForward.y, eyeForward.z,
                 toward.x, toward.y, toward.z,
-                includeHead: true))
+                lineClear: true))
         {
             return false;
         }
@@ -618,7 +628,7 @@ public sealed class BoiledOneAI : EnemyAI, IBoiledOneHaunt
                     BodyRoom = true
                 };
                 if ((useSightingRange ? BoiledOneHauntPlacement.CheckSighting(candidateCheck) : BoiledOneHauntPlacement.CheckNightmare(candidateCheck))
-                    != BoiledOneNightmareFailure.Passed)
+                    != BoiledOneNightmareVerdict.Accepted)
                     continue;
 
                 // Line of sight runs from the victim's eye to where this body's eye would stand at
@@ -634,7 +644,7 @@ public sealed class BoiledOneAI : EnemyAI, IBoiledOneHaunt
                     QueryTriggerInteraction.Ignore);
                 // The same check runs again, now with the physics results filled in.
                 if (((useSightingRange ? BoiledOneHauntPlacement.CheckSighting(candidateCheck) : BoiledOneHauntPlacement.CheckNightmare(candidateCheck))
-                    != BoiledOneNightmareFailure.Passed))
+                    != BoiledOneNightmareVerdict.Accepted))
                     continue;
 
                 point = candidate;
@@ -750,6 +760,14 @@ public sealed class BoiledOneAI : EnemyAI, IBoiledOneHaunt
         var bodyForward = target.transform.forward;
         viewX = bodyForward.x;
         viewZ = bodyForward.z;
+    }
+
+    // true when the point lies inside the current mineshaft elevator's bounds
+    private static bool IsInsideMineshaftElevator(Vector3 point)
+    {
+        var manager = RoundManager.Instance;
+        var elevator = manager != null ? manager.currentMineshaftElevator : null;
+        return elevator != null && elevator.elevatorBounds != null && elevator.elevatorBounds.bounds.Contains(point);
     }
 
     // yaw (degrees) that turns from 'from' towards 'to' on the XZ plane

@@ -710,7 +710,7 @@ public sealed class LocustAI : EnemyAI
         {
             creatureAnimator.speed = 1f;
             PlayAnimationOfCurrentState();
-            HuntClip clip = currentBehaviourStateIndex == 1 ? HuntClip.ChaseCrouch : HuntClip.IdleCrouch;
+            HuntClip clip = currentBehaviourStateIndex == 1 ? HuntClip.CrouchIdle : HuntClip.Idle;
             creatureAnimator.CrossFadeInFixedTime(HuntGait.StateName(clip), GaitCrossFade, 0, 0f);
         }
         if (creatureVoice != null) creatureVoice.Stop();
@@ -926,8 +926,8 @@ public sealed class LocustAI : EnemyAI
         for (int i = 0; i < tvCount; i++)
         {
             TvSlotSnapshot slot = snapshot.GetSlot(i);
-            // A view is created once per slot, and not while the slot is Hidden.
-            if (_tvs[i] == null && slot.CurrentPhase != TvPhase.Hidden)
+            // A view is created once per slot, and not while the slot has no phase (None).
+            if (_tvs[i] == null && slot.CurrentPhase != TvPhase.None)
                 _tvs[i] = LocustTvView.Create((byte)i, slot.Pose, RequestSwitchOff);
         }
     }
@@ -1094,7 +1094,7 @@ public sealed class LocustAI : EnemyAI
             else if (stage == ShipDoorStage.Emerging && emergenceStage == EmergenceStage.Out)
             {
                 ShipDoorSnapshot done = _shipDoor.Value;
-                done.Stage = (byte)ShipDoorStage.Complete;
+                done.Stage = (byte)ShipDoorStage.Done;
                 _shipDoor.Value = done;
                 // The holder is freed once the crawl-out is out, so another Locust can use the
                 // door.

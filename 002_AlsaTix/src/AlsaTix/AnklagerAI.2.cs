@@ -1094,10 +1094,10 @@ namespace AlsaTix
             }
 
             // Only the turning phases face someone.
-            float facedDegrees = _sequence.Phase == AnklagerWitnessPhase.Alert || _sequence.Phase == AnklagerWitnessPhase.Stare
+            float facedDegrees = _sequence.Phase == AnklagerWitnessPhase.Turn || _sequence.Phase == AnklagerWitnessPhase.Stare
                 ? _anklager.JudgementTurnTowards(
                     offender,
-                    _sequence.Phase == AnklagerWitnessPhase.Alert ? _sequence.TurnDegreesPerSecond : HurtTurnRate,
+                    _sequence.Phase == AnklagerWitnessPhase.Turn ? _sequence.TurnDegreesPerSecond : HurtTurnRate,
                     dt)
                 : 0f;
 

@@ -325,7 +325,7 @@ namespace AlsaTix
             var current = _snapshot.Value;
             // A shell that spawns mid-clip, such as on a late-joining client, shows the current
             // clip at once.
-            if (current.Clip != AnklagerClip.None)
+            if (current.Clip != AnklagerClip.Locomotion)
             {
                 ShowClip(current.Clip, current.ClipSpeed);
             }
@@ -1003,7 +1003,7 @@ namespace AlsaTix
             JudgementTurnTowards(points, FaceAtOnceDegrees, 1f);
             var head = HeadGlow != null ? HeadGlow.position : transform.position;
             HostPlaySound(AnklagerSound.Rebuke, 1f, 1f);
-            HostBurst(AnklagerBurst.JudgementRebuke, head, 1f);
+            HostBurst(AnklagerBurst.Rebuke, head, 1f);
             HostRaiseGlow(RebukeGlow);
             if (actor.IsPlayer)
             {
@@ -1742,7 +1742,7 @@ namespace AlsaTix
             _shown = snapshot;
 
             // Clip None is not crossfaded; WatcherGait then picks the walking clip itself.
-            if (snapshot.Clip != AnklagerClip.None && (snapshot.Clip != previous.Clip || snapshot.ClipSpeed != previous.ClipSpeed))
+            if (snapshot.Clip != AnklagerClip.Locomotion && (snapshot.Clip != previous.Clip || snapshot.ClipSpeed != previous.ClipSpeed))
             {
                 ShowClip(snapshot.Clip, snapshot.ClipSpeed);
             }
@@ -1825,7 +1825,7 @@ namespace AlsaTix
                 }
                 var offset = eyes - origin;
                 near.InGlanceView = AnklagerWatcherSight.InView(offset.x, offset.y, offset.z,
-                    forward.x, forward.z, range, flat: true) && WatcherLineClear(origin, eyes);
+                    forward.x, forward.z, range, wide: true) && WatcherLineClear(origin, eyes);
             }
             _watcherLook.Glance(now, _watcherNearby, _watcherNearbyCount, _watcherDice);
         }
@@ -1866,7 +1866,7 @@ namespace AlsaTix
             var forward = transform.forward;
             var offset = point - origin;
             return AnklagerWatcherSight.InView(offset.x, offset.y, offset.z, forward.x, forward.z,
-                       WatcherSightRange(), flat: false)
+                       WatcherSightRange(), wide: false)
                 && WatcherLineClear(origin, point);
         }
 
@@ -1880,7 +1880,7 @@ namespace AlsaTix
         {
             var offset = eyes - origin;
             return AnklagerWatcherSight.InView(offset.x, offset.y, offset.z, forward.x, forward.z,
-                       range, flat: false)
+                       range, wide: false)
                 // The eye line OR the body line.
                 && (WatcherLineClear(origin, eyes) || WatcherLineClear(origin, centre));
         }
@@ -1964,7 +1964,7 @@ namespace AlsaTix
 
             // The gait clip shows only while the snapshot names no clip, so a behaviour's clip
             // always wins.
-            if (Snapshot.Clip == AnklagerClip.None)
+            if (Snapshot.Clip == AnklagerClip.Locomotion)
             {
                 ShowClip(AnklagerWatcherGait.Clip(_watcherGaitSpeed, out float speed), speed);
             }
@@ -2377,7 +2377,7 @@ namespace AlsaTix
             {
                 _watcherLookingAround = false;
             }
-            if (step.Goal == AnklagerWatcherGoal.Stay || !WatcherGoal(in step, subject, point, out var goal))
+            if (step.Goal == AnklagerWatcherGoal.Hold || !WatcherGoal(in step, subject, point, out var goal))
             {
                 WatcherHold(in step, subject, dt);
                 return;

@@ -81,7 +81,7 @@ internal sealed class AnklagerBrain
     private readonly IAnklagerActorProbe _probe;
 
     private AnklagerDecision _current = new(
-        AnklagerState.Dormant, AnklagerActor.None, AnklagerDrive.Ground);
+        AnklagerState.Dormant, AnklagerActor.None, AnklagerDrive.Stage);
     private AnklagerState _root;
     private bool _running;
     private bool _heldWithoutSubject;
@@ -282,7 +282,7 @@ internal sealed class AnklagerBrain
 
         if (!_provoker.IsNone)
         {
-            return new AnklagerDecision(AnklagerState.Swarming, _provoker, AnklagerDrive.Judgement);
+            return new AnklagerDecision(AnklagerState.Judging, _provoker, AnklagerDrive.Judgement);
         }
 
         // A present target at any other stage, or an absent target, falls through to the roots.
@@ -292,15 +292,15 @@ internal sealed class AnklagerBrain
             {
                 case AnklagerStage.Suspicious:
                     return new AnklagerDecision(
-                        AnklagerState.Observing, inputs.Target, AnklagerDrive.Ground);
+                        AnklagerState.Observing, inputs.Target, AnklagerDrive.Stage);
 
                 case AnklagerStage.Angry:
                     return new AnklagerDecision(
-                        AnklagerState.Gazing, inputs.Target, AnklagerDrive.Ground);
+                        AnklagerState.Stalking, inputs.Target, AnklagerDrive.Stage);
 
                 case AnklagerStage.Furious:
                     return new AnklagerDecision(
-                        AnklagerState.Enraged, inputs.Target, AnklagerDrive.Ground);
+                        AnklagerState.Enraged, inputs.Target, AnklagerDrive.Stage);
 
                 case AnklagerStage.FinalJudgement:
                     // At final judgement without a ready blast it stays Enraged until BlastReady
@@ -308,7 +308,7 @@ internal sealed class AnklagerBrain
                     AnklagerState state = inputs.BlastReady
                         ? AnklagerState.Judging
                         : AnklagerState.Enraged;
-                    return new AnklagerDecision(state, inputs.Target, AnklagerDrive.Ground);
+                    return new AnklagerDecision(state, inputs.Target, AnklagerDrive.Stage);
             }
         }
 
@@ -316,7 +316,7 @@ internal sealed class AnklagerBrain
             ? AnklagerState.Observing
             : AnklagerState.Dormant;
 
-        return new AnklagerDecision(root, AnklagerActor.None, AnklagerDrive.Ground);
+        return new AnklagerDecision(root, AnklagerActor.None, AnklagerDrive.Stage);
     }
 
     private bool Outranks(in AnklagerDecision desired)
@@ -330,7 +330,7 @@ internal sealed class AnklagerBrain
 
         // Within a deed drive nothing interrupts: a second witness waits in the queue until this
         // one ends.
-        if (_current.Drive != AnklagerDrive.Ground || _heldWithoutSubject)
+        if (_current.Drive != AnklagerDrive.Stage || _heldWithoutSubject)
         {
             return false;
         }

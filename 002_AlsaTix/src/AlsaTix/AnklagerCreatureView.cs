@@ -322,7 +322,7 @@ namespace AlsaTix
                 // Each glance replaces the last one; while looking around, three times in ten an
                 // extra calm offset is added on top.
                 _saccade = RandomCube() * AnklagerPresentationAim.Saccade(mode);
-                if (mode == AnklagerEyeMode.LookingAround && UnityEngine.Random.value < 0.3f)
+                if (mode == AnklagerEyeMode.Suspicious && UnityEngine.Random.value < 0.3f)
                 {
                     _saccade += RandomCube() * AnklagerPresentationAim.CalmGlance;
                 }

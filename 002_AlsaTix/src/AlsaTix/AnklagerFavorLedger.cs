@@ -238,7 +238,7 @@ internal sealed class AnklagerFavorLedger
         where TSight : struct, IAnklagerFavorSight
     {
         // Cheap checks before the ledger lookup and the sight lookup.
-        if (ConductGain <= 0f || !alive || stage != AnklagerStage.Neutral
+        if (ConductGain <= 0f || !alive || stage != AnklagerStage.Peaceful
             || !ConductDue(player, now) || !sight.Perceives(player))
         {
             return default;

@@ -72,7 +72,7 @@ internal sealed class AnklagerJudgementAttacking(AnklagerAI anklager) : IAnklage
         _anklager.HostStop();
         // On a normal exit Recovering starts the cooldowns. Any other exit has to start them and
         // end the charge here.
-        if (reason == AnklagerExit.Normal)
+        if (reason == AnklagerExit.Completed)
             return;
 
         double now = Time.timeAsDouble;

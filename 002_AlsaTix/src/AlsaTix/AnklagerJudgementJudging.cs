@@ -100,7 +100,7 @@ internal sealed class AnklagerJudgementJudging(AnklagerAI anklager) : IAnklagerB
             {
                 AnklagerSeams.LocalEffects.HostSpikeGuilt(_accused, JudgementGuiltOnLockedSpike,
                     JudgementGuiltSeconds);
-                _anklager.HostFlash(AnklagerActors.Player(_accused), FlashSeconds);
+                _anklager.HostFlash(AnklagerActors.Player(_accused), FlashSeconds, ring: false);
             }
         }
 
@@ -140,7 +140,7 @@ internal sealed class AnklagerJudgementJudging(AnklagerAI anklager) : IAnklagerB
         _anklager.HostStop();
         // A normal finish leaves the freeze and judgement effect in place for Attacking to carry
         // on.
-        if (reason == AnklagerExit.Normal && _sequence.Phase == AnklagerJudgePhase.Finished)
+        if (reason == AnklagerExit.Completed && _sequence.Phase == AnklagerJudgePhase.Finished)
             return; // handed to the blast; Attacking sets its own clip
 
         _anklager.HostPlayClip(AnklagerClip.Locomotion);

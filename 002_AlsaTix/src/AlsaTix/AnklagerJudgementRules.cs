@@ -63,7 +63,7 @@ internal static class AnklagerJudgementRules
         bool favoredRange = victimFavored || kind == AnklagerCrimeKind.SeriousInjury;
         // Protecting also needs the victim present. Without one, a qualifying crime falls through
         // to the light notice.
-        if ((favoredRange || repeat || offenderStage >= AnklagerStage.Elevated) && victimPresent)
+        if ((favoredRange || repeat || offenderStage >= AnklagerStage.Suspicious) && victimPresent)
         {
             return AnklagerReactionChoice.Protect;
         }

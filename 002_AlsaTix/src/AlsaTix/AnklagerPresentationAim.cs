@@ -28,7 +28,7 @@ internal static class AnklagerPresentationAim
     /// With random01 in 0..1, dormant waits 0.6..2.4 s and other modes 0.35..1.3 s.
     /// </summary>
     internal static float SaccadeDelay(AnklagerEyeMode mode, float random01) =>
-        mode == AnklagerEyeMode.Dormant ? 0.6f + random01 * 1.8f : 0.35f + random01 * 0.95f;
+        mode == AnklagerEyeMode.Calm ? 0.6f + random01 * 1.8f : 0.35f + random01 * 0.95f;
 
     internal static float Jitter(AnklagerEyeMode mode) => mode switch
     {
@@ -38,9 +38,9 @@ internal static class AnklagerPresentationAim
     };
 
     /// <summary>
-    /// Relies on mode order: ReadyToJudge and every mode after it.
+    /// Relies on mode order: Stare and every mode after it.
     /// </summary>
-    internal static bool FollowsAccused(AnklagerEyeMode mode) => mode >= AnklagerEyeMode.ReadyToJudge;
+    internal static bool FollowsAccused(AnklagerEyeMode mode) => mode >= AnklagerEyeMode.Stare;
 
     /// The point the eyes drift at, in the eyes' own frame; a point behind the rig is not
     /// looked at.
@@ -87,7 +87,7 @@ internal static class AnklagerPresentationAssets
         logNow = false;
         // An absent asset turns off silently. One present without the property turns off and logs,
         // on that first call only.
-        if (use == AnklagerAssetUse.Unknown)
+        if (use == AnklagerAssetUse.Unchecked)
         {
             use = present && hasProperty ? AnklagerAssetUse.Ready : AnklagerAssetUse.Off;
             logNow = present && !hasProperty;

@@ -55,5 +55,5 @@ internal sealed class AnklagerWatcherHeardScene
     // detector has evidence that matters: a real drive or a state stronger
     // than suspicious.
     internal static bool InvestigationYieldsTo(in AnklagerDecision by)
-        => by.Drive != AnklagerDrive.NoChange || by.State > AnklagerState.Suspicious;
+        => by.Drive != AnklagerDrive.Stage || by.State > AnklagerState.Suspicious;
 }

@@ -175,9 +175,9 @@ internal sealed class AnklagerWitnessLedger<TWatcher> where TWatcher : class
     {
         Watcher watcher = Find(owner)
             ; if (watcher is null || !watcher.Known.TryGetValue(actor, out AnklagerWitnessRecord record)) return false;
-        // Guilty means Caution or worse, or reaching the provocation threshold while
+        // Guilty means Angry or worse, or reaching the provocation threshold while
         // JudgementOnProvoke is on.
-        AnklagerWitnessSettings s = _world.Settings; return Stage(owner, actor) >= AnklagerStage.Caution || s.JudgementOnProvoke && record.ProvokeCount >= s.ProvokeHitPoints;
+        AnklagerWitnessSettings s = _world.Settings; return Stage(owner, actor) >= AnklagerStage.Angry || s.JudgementOnProvoke && record.ProvokeCount >= s.ProvokeHitPoints;
     }
     internal AnklagerStage GlobalStage(AnklagerActor actor)
     {
@@ -307,9 +307,9 @@ internal sealed class AnklagerWitnessLedger<TWatcher> where TWatcher : class
         // sensed gives (20 + 10) × 0.6 = 18.
         if (watcher.RebukedAt.TryGetValue(crime.Offender, out double rebuked) && now - rebuked < 12d) points += 10f;
         record.AddCrime(crime.Kind, points * weight, now, AnklagerWitnessRules.SoftCap(in s));
-        // Wrath fires only on the step into Wanted. AnnounceWrath then limits it to once per 90
+        // Wrath fires only on the step into Furious. AnnounceWrath then limits it to once per 90
         // seconds per offender across all watchers.
-        if (before < AnklagerStage.Wanted && AnklagerWitnessRules.StageFor(record.Score, in s) >= AnklagerStage.Wanted) AnnounceWrath(crime.Offender, now);
+        if (before < AnklagerStage.Furious && AnklagerWitnessRules.StageFor(record.Score, in s) >= AnklagerStage.Furious) AnnounceWrath(crime.Offender, now);
         CrimePerceived?.Invoke(watcher.Owner, crime, weight, perception);
     }
 
@@ -337,8 +337,8 @@ internal sealed class AnklagerWitnessLedger<TWatcher> where TWatcher : class
         // still take precedence.
         if (_innocence.TryGetValue(pair, out Innocence cached) && (now - cached.Since < 45d || _wronged.Contains(pair)))
             return cached.Value ? AnklagerHarmVerdict.Crime : AnklagerHarmVerdict.VictimGuilty;
-        // A victim counts as innocent only while its global stage is below Caution.
-        bool value = !offender.IsNone && victim != offender && GlobalStage(victim) < AnklagerStage.Caution;
+        // A victim counts as innocent only while its global stage is below Angry.
+        bool value = !offender.IsNone && victim != offender && GlobalStage(victim) < AnklagerStage.Angry;
         _innocence[pair] = new Innocence(value, now); return value ? AnklagerHarmVerdict.Crime : AnklagerHarmVerdict.VictimGuilty;
     }
     private void NoteAggression(AnklagerActor victim, AnklagerActor attacker, double now)

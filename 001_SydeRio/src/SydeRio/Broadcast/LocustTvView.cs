@@ -244,14 +244,14 @@ internal sealed class LocustTvView : System.IDisposable
 
     private void ApplyScreenSample(in TvFlipbookSample sample, double phaseStart, double now)
     {
-        // When a stage's atlas is missing, Partial falls back to a procedural static frame and
+        // When a stage's atlas is missing, Static falls back to a procedural static frame and
         // every other stage shows the picture.
         Texture2D texture = TvScreenAtlases.Get(sample.Stage);
         if (texture != null)
         {
             ApplyMaterialTexture(texture, sample.ScaleX, sample.ScaleY, sample.OffsetX, sample.OffsetY);
         }
-        else if (sample.Stage == TvFlipbookStage.Partial)
+        else if (sample.Stage == TvScreenStage.Static)
         {
             int frame = BroadcastRules.StaticFrame(phaseStart, now);
             ApplyMaterialTexture(StaticNoise.Frames[frame], 1f, 1f, 0f, 0f);

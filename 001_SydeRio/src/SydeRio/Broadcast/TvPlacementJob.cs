@@ -194,7 +194,7 @@ internal sealed class TvPlacementJob : IDisposable
     internal TvPlacementStatus Tick(double now)
     {
         // A settled job returns its verdict without doing any work.
-        if (_status != TvPlacementStatus.Searching)
+        if (_status != TvPlacementStatus.Pending)
         {
             return _status;
         }
@@ -230,7 +230,7 @@ internal sealed class TvPlacementJob : IDisposable
         }
         _reservations.Clear();
         // Reservations are released first; a job that has already settled keeps its verdict.
-        if (_status == TvPlacementStatus.Searching)
+        if (_status == TvPlacementStatus.Pending)
         {
             // Abandoned while still searching: record it as a give-up.
             GiveUp(false, "disposed before a spot was found");
@@ -697,7 +697,7 @@ internal sealed class TvPlacementJob : IDisposable
         bool overlaps = Physics.OverlapBoxNonAlloc(
             centre, half, Hits, rotation, AllLayers, QueryTriggerInteraction.Ignore) > 0
             || Physics.OverlapBoxNonAlloc(
-                centre, half, Hits, rotation, layerMask: MapHazardsMask,
+                centre, half, Hits, rotation, mask: MapHazardsMask,
                 queryTriggerInteraction: QueryTriggerInteraction.Collide) > 0;
         blocker = overlaps ? Hits[0] : null;
         // Clearing the shared slot keeps the static buffer from holding a collider past this call.

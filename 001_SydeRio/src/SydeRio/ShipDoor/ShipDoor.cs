@@ -90,67 +90,6 @@ internal readonly struct ShipDoorSettings
     }
 }
 
-// What one tick knows about the tape and the moment.
-internal readonly struct ShipDoorInputs
-{
-    internal ShipDoorInputs(bool available, bool landed, int living, int livingInside, int livingInShip,
-        bool near, BroadcastPhase phase, double now, bool monitorOff = false, float deltaSeconds = 0f)
-    {
-        Available = available;
-        Landed = landed;
-        Living = living;
-        LivingInside = livingInside;
-        LivingInShip = livingInShip;
-        Near = near;
-        Phase = phase;
-        Now = now;
-        MonitorOff = monitorOff;
-        DeltaSeconds = deltaSeconds;
-    }
-
-    internal bool Available { get; }
-    internal bool Landed { get; }
-    internal int Living { get; }
-    internal int LivingInside { get; }
-    internal int LivingInShip { get; }
-    internal bool Near { get; }
-    internal BroadcastPhase Phase { get; }
-    internal double Now { get; }
-    internal bool MonitorOff { get; }
-    internal float DeltaSeconds { get; }
-}
-
-internal readonly struct ShipFlashInputs
-{
-    internal ShipFlashInputs(bool landed, int living, int livingInShip, bool monitorOff, bool dead,
-        double now, float deltaSeconds)
-    {
-        Landed = landed;
-        Living = living;
-        LivingInShip = livingInShip;
-        MonitorOff = monitorOff;
-        Dead = dead;
-        Now = now;
-        DeltaSeconds = deltaSeconds;
-    }
-
-    internal bool Landed { get; }
-    internal int Living { get; }
-    internal int LivingInShip { get; }
-    internal bool MonitorOff { get; }
-    internal bool Dead { get; }
-    internal double Now { get; }
-    internal float DeltaSeconds { get; }
-}
-
-internal enum ShipFlashOutcome : byte
-{
-    Continue,
-    CommitSequence,
-    ClearedByPowerOff,
-    Cancelled
-}
-
 // The rules of the ship door, without Unity:
 // which of the tape's conditions the clocks presently satisfy, and where a visit has stood.
 internal static class ShipDoorRules
@@ -510,16 +449,4 @@ internal static class ShipDoorTimeline
 
     internal static TvFlipbookSample SideFlipbook(double elapsedSeconds) =>
         TvScreenFlipbook.SampleLoop(TvScreenStage.Static, elapsedSeconds);
-}
-
-// What the ship screens show.
-internal enum MonitorStage : byte
-{
-    None,
-    FlashStatic,
-    FlashFace,
-    FlashIdle,
-    Static,
-    Picture,
-    CrawlOut
 }

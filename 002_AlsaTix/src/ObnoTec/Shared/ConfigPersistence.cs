@@ -30,6 +30,9 @@ namespace ObnoTec.Shared
             // Autosave is off for the whole transaction, so binding entries does not write the
             // file each time. Dispose saves once.
             config.SaveOnConfigSet = false;
+            // Numbered section headers of an older file are renamed before any entry is bound,
+            // so the entries find their saved values.
+            ConfigSectionNameMigration.TryMigrate(config, log, _creatureName);
         }
 
         internal static ConfigPersistence BeginBinding(

@@ -1,0 +1,118 @@
+// Stand-in for the game's DoorLock (Assembly-CSharp): an interior door that can be locked, opened by players and by enemies.
+using System.Runtime.CompilerServices;
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+
+public class DoorLock : NetworkBehaviour
+{
+    public InteractTrigger doorTrigger;
+    public InteractTrigger doorTriggerB;
+    public DoorLock twinDoor;
+    public bool canBeLocked = true;
+    public bool isLocked;
+    public bool isPickingLock;
+    public bool isDoorOpened;
+    public float maxTimeLeft = 60f;
+    public float lockPickTimeLeft = 60f;
+    public float enemyDoorMeter;
+
+    private void Awake()
+    {
+        if (doorTrigger == null)
+        {
+            doorTrigger = gameObject.GetComponent<InteractTrigger>();
+        }
+    }
+
+    public void SetDoorAsOpen(bool isOpen)
+    {
+        isDoorOpened = isOpen;
+    }
+
+    public void OpenOrCloseDoor(PlayerControllerB playerWhoTriggered)
+    {
+        AnimatedObjectTrigger picture = gameObject.GetComponent<AnimatedObjectTrigger>();
+        if (picture != null)
+        {
+            picture.TriggerAnimation(playerWhoTriggered);
+            SetDoorAsOpen(picture.boolValue);
+        }
+        else
+        {
+            SetDoorAsOpen(!isDoorOpened);
+        }
+    }
+
+    public void LockDoor(float timeToLockPick = 30f)
+    {
+        if (!canBeLocked)
+        {
+            return;
+        }
+        isLocked = true;
+        lockPickTimeLeft = timeToLockPick;
+        if (doorTrigger != null)
+        {
+            doorTrigger.interactable = false;
+            doorTrigger.disabledHoverTip = "Locked";
+        }
+    }
+
+    public void UnlockDoor()
+    {
+        isLocked = false;
+        if (doorTrigger != null)
+        {
+            doorTrigger.interactable = true;
+        }
+    }
+
+    // An enemy standing in the door's trigger pushes it open over time (faster with the enemy's door speed).
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnTriggerStay(Collider other)
+    {
+        if (isLocked || isDoorOpened || other == null)
+        {
+            return;
+        }
+        EnemyAICollisionDetect detect = other.gameObject.GetComponent<EnemyAICollisionDetect>();
+        if (detect == null || detect.mainScript == null || detect.mainScript.isEnemyDead)
+        {
+            return;
+        }
+        enemyDoorMeter += Time.deltaTime * detect.mainScript.openDoorSpeedMultiplier;
+        if (enemyDoorMeter > 1f)
+        {
+            enemyDoorMeter = 0f;
+            OpenDoorAsEnemyServerRpc();
+        }
+    }
+
+    [ServerRpc(RequireOwnership = false)]
+    public void OpenDoorAsEnemyServerRpc()
+    {
+        AnimatedObjectTrigger picture = gameObject.GetComponent<AnimatedObjectTrigger>();
+        if (picture != null)
+        {
+            picture.SetBoolOnClientOnly(true);
+        }
+        SetDoorAsOpen(true);
+    }
+
+    // A haunting flips the door's picture without anyone touching it.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void TryDoorHaunt()
+    {
+        if (isLocked)
+        {
+            return;
+        }
+        AnimatedObjectTrigger picture = gameObject.GetComponent<AnimatedObjectTrigger>();
+        if (picture != null)
+        {
+            picture.SetBoolOnClientOnly(!picture.boolValue);
+            SetDoorAsOpen(picture.boolValue);
+        }
+    }
+}

@@ -1,0 +1,27 @@
+// Stand-in for the game's GameNetworkManager (Assembly-CSharp): the session singleton that knows the local player.
+using GameNetcodeStuff;
+using UnityEngine;
+
+public class GameNetworkManager : MonoBehaviour
+{
+    public static GameNetworkManager Instance { get; private set; }
+
+    public PlayerControllerB localPlayerController;
+    public bool gameHasStarted;
+    public bool isHostingGame = true;
+    public string username = "Host";
+    public int gameVersionNum = 73;
+
+    private void Awake()
+    {
+        Instance = this;
+    }
+
+    private void OnDestroy()
+    {
+        if (Instance == this)
+        {
+            Instance = null;
+        }
+    }
+}

@@ -1,0 +1,40 @@
+// Stand-in for Unity.Netcode.NetworkSpawnManager (Netcode for GameObjects): the table of spawned network objects.
+using System.Collections.Generic;
+
+namespace Unity.Netcode
+{
+    public class NetworkSpawnManager
+    {
+        private ulong m_NextObjectId = 1;
+
+        internal NetworkSpawnManager(NetworkManager manager)
+        {
+            NetworkManager = manager;
+        }
+
+        public NetworkManager NetworkManager { get; }
+
+        public readonly Dictionary<ulong, NetworkObject> SpawnedObjects = new Dictionary<ulong, NetworkObject>();
+        public readonly HashSet<NetworkObject> SpawnedObjectsList = new HashSet<NetworkObject>();
+
+        internal ulong NextObjectId() => m_NextObjectId++;
+
+        public NetworkObject GetPlayerNetworkObject(ulong clientId)
+        {
+            return NetworkManager.ConnectedClients.TryGetValue(clientId, out NetworkClient client) ? client.PlayerObject : null;
+        }
+
+        internal void DespawnAll(bool destroy)
+        {
+            foreach (NetworkObject obj in new List<NetworkObject>(SpawnedObjectsList))
+            {
+                if (obj != null && obj.IsSpawned)
+                {
+                    obj.Despawn(destroy);
+                }
+            }
+            SpawnedObjects.Clear();
+            SpawnedObjectsList.Clear();
+        }
+    }
+}

@@ -1,0 +1,95 @@
+// Stand-in for the Input System's action extension methods (Input System package): setup, binding display strings and overrides.
+using System;
+
+namespace UnityEngine.InputSystem
+{
+    /// <summary>Stand-in for InputActionSetupExtensions: building assets, maps, actions and bindings.</summary>
+    public static class InputActionSetupExtensions
+    {
+        public static InputActionMap AddActionMap(this InputActionAsset asset, string name)
+        {
+            var map = new InputActionMap(name) { asset = asset };
+            asset.StandInMaps.Add(map);
+            return map;
+        }
+
+        public static InputAction AddAction(this InputActionMap map, string name, InputActionType type = InputActionType.Value, string binding = null, string interactions = null, string processors = null, string groups = null, string expectedControlLayout = null)
+        {
+            var action = new InputAction(name, type, binding, interactions, processors) { actionMap = map };
+            map.StandInActions.Add(action);
+            return action;
+        }
+
+        /// <summary>Adds one binding to the action (Unity returns a syntax object; the stand-in returns the binding's index).</summary>
+        public static int AddBinding(this InputAction action, string path, string interactions = null, string processors = null, string groups = null)
+        {
+            action.StandInBindings.Add(new InputBinding(path, action.name, groups, processors, interactions));
+            return action.StandInBindings.Count - 1;
+        }
+
+        /// <summary>Adds a composite and its parts (parts are (name, path) pairs); answers the composite's index.</summary>
+        public static int AddCompositeBinding(this InputAction action, string composite, params (string name, string path)[] parts)
+        {
+            action.StandInBindings.Add(new InputBinding(composite, action.name) { isComposite = true, name = composite });
+            int index = action.StandInBindings.Count - 1;
+            foreach ((string name, string path) part in parts)
+            {
+                action.StandInBindings.Add(new InputBinding(part.path, action.name) { isPartOfComposite = true, name = part.name });
+            }
+            return index;
+        }
+    }
+
+    /// <summary>Stand-in for InputActionRebindingExtensions: display strings and binding overrides.</summary>
+    public static class InputActionRebindingExtensions
+    {
+        /// <summary>The display text of one binding: the last part of its effective path, single letters upper-cased ("&lt;Keyboard&gt;/e" gives "E").</summary>
+        public static string GetBindingDisplayString(this InputAction action, int bindingIndex, InputBinding.DisplayStringOptions options = default)
+        {
+            if (action == null || bindingIndex < 0 || bindingIndex >= action.StandInBindings.Count) return string.Empty;
+            InputBinding binding = action.StandInBindings[bindingIndex];
+            if (binding.isComposite) return string.Empty;
+            string path = binding.effectivePath;
+            if (string.IsNullOrEmpty(path)) return string.Empty;
+            int slash = path.LastIndexOf('/');
+            string control = slash >= 0 ? path.Substring(slash + 1) : path;
+            // Unity's short names for the mouse buttons.
+            if (path.StartsWith("<Mouse>", StringComparison.OrdinalIgnoreCase))
+            {
+                if (control == "leftButton") return "LMB";
+                if (control == "rightButton") return "RMB";
+                if (control == "middleButton") return "MMB";
+            }
+            // Otherwise the control name in words: "e" gives "E", "leftShift" gives "Left Shift".
+            var words = new System.Text.StringBuilder();
+            for (int i = 0; i < control.Length; i++)
+            {
+                char c = control[i];
+                if (i == 0) words.Append(char.ToUpperInvariant(c));
+                else if (char.IsUpper(c) && !char.IsUpper(control[i - 1])) words.Append(' ').Append(c);
+                else words.Append(c);
+            }
+            return words.ToString();
+        }
+
+        /// <summary>Sets a binding's override path and raises BoundControlsChanged, as a rebind does.</summary>
+        public static void ApplyBindingOverride(this InputAction action, int bindingIndex, string path)
+        {
+            InputBinding binding = action.StandInBindings[bindingIndex];
+            binding.overridePath = path;
+            action.StandInBindings[bindingIndex] = binding;
+            InputSystem.NotifyActionChange(action, InputActionChange.BoundControlsChanged);
+        }
+
+        public static void RemoveAllBindingOverrides(this InputAction action)
+        {
+            for (int i = 0; i < action.StandInBindings.Count; i++)
+            {
+                InputBinding binding = action.StandInBindings[i];
+                binding.overridePath = null;
+                action.StandInBindings[i] = binding;
+            }
+            InputSystem.NotifyActionChange(action, InputActionChange.BoundControlsChanged);
+        }
+    }
+}
