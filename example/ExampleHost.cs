@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
+using Dawn;
 using DunGen;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -72,10 +73,9 @@ namespace ObnoTec.Example
         public const float InteriorDepth = -200f;
         public const float RoomHeight = 5f;
         public const float DoorWidth = 2f;
+        public const float WallInset = 0.25f;
 
         public const string MoonPlanetName = "41 Experimentation";
-        public const string MoonKey = "experimentation";
-        public const string DungeonKey = "facility";
 
         private readonly ExampleHostOptions _options;
         private bool _sessionEnded;
@@ -105,6 +105,8 @@ namespace ObnoTec.Example
         public PlayerControllerB[] Players { get; private set; } = new PlayerControllerB[0];
         public PlayerControllerB LocalPlayer => Players.Length > 0 ? Players[0] : null;
         public List<InsideEnemyWeight> InsideWeights { get; } = new List<InsideEnemyWeight>();
+        /// <summary>Where the spawn is weighed, as Dawn sees it: moon Experimentation, interior facility.</summary>
+        public SpawnWeightContext SpawnContext { get; private set; }
         public List<EnemyAI> SpawnedEnemies { get; } = new List<EnemyAI>();
         public float GameSecondsRun { get; private set; }
 
@@ -222,6 +224,7 @@ namespace ObnoTec.Example
             door.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
             door.AddComponent<NetworkObject>();
             InteractTrigger trigger = door.AddComponent<InteractTrigger>();
+            trigger.hoverIcon = HandIcon();
             trigger.hoverTip = "Enter: [LMB]";
             MainEntranceOutside = door.AddComponent<EntranceTeleport>();
             MainEntranceOutside.isEntranceToBuilding = true;
@@ -235,6 +238,19 @@ namespace ObnoTec.Example
         }
 
         private GameObject[] _outsideNodes = new GameObject[0];
+
+        // The game's hand icon shown over anything usable.
+        private Sprite _handIcon;
+
+        private Sprite HandIcon()
+        {
+            if (_handIcon == null)
+            {
+                var texture = new Texture2D(64, 64) { name = "HandIcon" };
+                _handIcon = Sprite.Create(texture, new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f));
+            }
+            return _handIcon;
+        }
 
         private void BuildShip(Transform environment)
         {
@@ -401,13 +417,16 @@ namespace ObnoTec.Example
             Session.localPlayerController = players[0];
         }
 
-        /// <summary>Where each slot stands at the start (position, inside the facility, in the ship room): slots 0-2 inside, slot 3 in the ship.</summary>
+        /// <summary>
+        /// Where each slot stands at the start (position, inside the facility, in the ship room): slots 0 and 1 inside,
+        /// in the start room beside the main entrance (out of sight of the rooms further in), slots 2 and 3 in the ship.
+        /// </summary>
         public static readonly (Vector3 Position, bool Inside, bool InShip)[] PlayerStarts =
         {
-            (new Vector3(2f, InteriorDepth, -2f), true, false),
-            (new Vector3(0f, InteriorDepth, 14f), true, false),
-            (new Vector3(22f, InteriorDepth, 38f), true, false),
-            (new Vector3(-3f, 0f, 0f), false, true),
+            (new Vector3(-4f, InteriorDepth, -4f), true, false),
+            (new Vector3(4f, InteriorDepth, -4f), true, false),
+            (new Vector3(-4f, 0f, 1f), false, true),
+            (new Vector3(-2f, 0f, -1f), false, true),
         };
 
         /// <summary>Puts every player back where it stood at the start, with its inside/ship flags.</summary>
@@ -487,7 +506,9 @@ namespace ObnoTec.Example
                 tileObject.transform.SetParent(dungeonObject.transform, false);
                 tileObject.transform.position = new Vector3(room.X, InteriorDepth, room.Z);
                 room.Tile = tileObject.AddComponent<Tile>();
-                room.Tile.LocalBounds = new Bounds(new Vector3(0f, RoomHeight * 0.5f, 0f), new Vector3(room.Width, RoomHeight, room.Depth));
+                // The tile's box is the free room inside its walls (walls stand on the room's edge, 0.2 m thick).
+                room.Tile.LocalBounds = new Bounds(new Vector3(0f, RoomHeight * 0.5f, 0f),
+                    new Vector3(room.Width - 2f * WallInset, RoomHeight, room.Depth - 2f * WallInset));
                 Box("Floor", tileObject.transform, new Vector3(0f, -0.1f, 0f), new Vector3(room.Width, 0.2f, room.Depth), RoomLayer);
                 Box("Ceiling", tileObject.transform, new Vector3(0f, RoomHeight + 0.1f, 0f), new Vector3(room.Width, 0.2f, room.Depth), RoomLayer);
                 BuildWalls(room, links.Where(l => rooms[l.Item1] == room || rooms[l.Item2] == room).Select(l => l.Item3).ToList());
@@ -533,6 +554,7 @@ namespace ObnoTec.Example
             inside.transform.localPosition = new Vector3(0f, 0f, -5.5f);
             inside.AddComponent<NetworkObject>();
             InteractTrigger exitTrigger = inside.AddComponent<InteractTrigger>();
+            exitTrigger.hoverIcon = HandIcon();
             exitTrigger.hoverTip = "Exit: [LMB]";
             MainEntranceInside = inside.AddComponent<EntranceTeleport>();
             MainEntranceInside.isEntranceToBuilding = false;
@@ -564,6 +586,7 @@ namespace ObnoTec.Example
             doorObject.transform.position = new Vector3(0f, InteriorDepth, 24f);
             doorObject.AddComponent<NetworkObject>();
             InteractTrigger doorTrigger = doorObject.AddComponent<InteractTrigger>();
+            doorTrigger.hoverIcon = HandIcon();
             doorTrigger.hoverTip = "Use door : [LMB]";
             AnimatedObjectTrigger picture = doorObject.AddComponent<AnimatedObjectTrigger>();
             picture.triggerAnimator = doorObject.AddComponent<Animator>();
@@ -698,7 +721,8 @@ namespace ObnoTec.Example
         public IReadOnlyList<InsideEnemyWeight> QueryInsideWeights()
         {
             InsideWeights.Clear();
-            foreach (InsideEnemyWeight entry in DawnQuery.InsideWeights(Moon, MoonKey, DungeonKey))
+            SpawnContext = new SpawnWeightContext(DawnQuery.Moon(Moon), DawnQuery.Dungeon());
+            foreach (InsideEnemyWeight entry in DawnQuery.InsideWeights(SpawnContext))
             {
                 InsideWeights.Add(entry);
                 Say($"inside weight on {Moon.PlanetName}: {entry}");

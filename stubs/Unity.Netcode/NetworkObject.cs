@@ -20,6 +20,9 @@ namespace Unity.Netcode
         public ulong NetworkObjectId { get; internal set; }
         public ulong OwnerClientId { get; internal set; }
         public bool DestroyWithScene { get; set; }
+
+        /// <summary>True for an object placed in the scene (kept, only despawned, at shutdown); null or false for one spawned from a prefab.</summary>
+        public bool? IsSceneObject { get; internal set; }
         public bool IsPlayerObject { get; internal set; }
         public bool DontDestroyWithOwner;
         public bool AutoObjectParentSync = true;

@@ -30,7 +30,8 @@ namespace Unity.Netcode
             {
                 if (obj != null && obj.IsSpawned)
                 {
-                    obj.Despawn(destroy);
+                    // Objects placed in the scene stay; objects spawned from prefabs go, as at a Netcode shutdown.
+                    obj.Despawn(destroy && obj.IsSceneObject != true);
                 }
             }
             SpawnedObjects.Clear();

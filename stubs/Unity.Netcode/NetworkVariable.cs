@@ -29,8 +29,9 @@ namespace Unity.Netcode
             WritePerm = writePerm;
         }
 
-        public readonly NetworkVariableReadPermission ReadPerm;
-        public readonly NetworkVariableWritePermission WritePerm;
+        // Plain fields (not readonly) so that a clone made by Instantiate keeps them.
+        public NetworkVariableReadPermission ReadPerm;
+        public NetworkVariableWritePermission WritePerm;
 
         private bool m_IsDirty;
 
@@ -54,6 +55,11 @@ namespace Unity.Netcode
         public OnValueChangedDelegate OnValueChanged;
 
         private T m_InternalValue;
+
+        /// <summary>A variable holding default(T) (also what Instantiate uses to give a clone its own variable).</summary>
+        public NetworkVariable() : this(default(T))
+        {
+        }
 
         public NetworkVariable(T value = default,
             NetworkVariableReadPermission readPerm = DefaultReadPerm,

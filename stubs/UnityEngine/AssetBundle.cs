@@ -14,12 +14,15 @@ namespace UnityEngine
     //   Assets/X/Materials/Glow.mat: _UnlitColor
     // Components are found by simple type name in the loaded assemblies; Name(member=value) sets fields or
     // properties by name; a value naming an asset (Mesh, Material...) gives that asset of this bundle or a blank
-    // one of that name. Audio, texture and material paths load as blank assets named after the file.
+    // one of that name; a value naming a Transform/GameObject/component is looked up by object name in the same
+    // prefab; arrays are written [a, b]; Matrix4x4 "identity"; Bounds ((cx,cy,cz),(sx,sy,sz)).
+    // Audio, texture, material and .mesh paths load as blank assets named after the file.
     public sealed class AssetBundle : Object
     {
         private static readonly Dictionary<string, AssetBundle> s_Loaded = new Dictionary<string, AssetBundle>(StringComparer.OrdinalIgnoreCase);
 
         private readonly List<KeyValuePair<string, Object>> m_Assets = new List<KeyValuePair<string, Object>>();
+        private readonly Dictionary<string, Object> m_Implicit = new Dictionary<string, Object>();
         private string m_Path;
 
         private AssetBundle() { }
@@ -143,6 +146,7 @@ namespace UnityEngine
             }
             // Asset references are resolved once every asset of the bundle exists.
             foreach ((Component target, string member, string value) in pending) SetMember(target, member, value);
+            m_Root = null;
         }
 
         private Object CreateAsset(string path, string rest, List<GameObject> stack, List<(Component, string, string)> pending)
@@ -179,6 +183,12 @@ namespace UnityEngine
                     var texture = new Texture2D(4, 4) { name = name };
                     ApplyAssetSettings(texture, rest);
                     return texture;
+                }
+                case ".mesh":
+                {
+                    Mesh mesh = Blank<Mesh>(name);
+                    ApplyAssetSettings(mesh, rest);
+                    return mesh;
                 }
                 case ".mat":
                 {
@@ -232,7 +242,7 @@ namespace UnityEngine
                     string member = assignment.Substring(0, eq).Trim();
                     string value = assignment.Substring(eq + 1).Trim();
                     Type memberType = MemberType(c.GetType(), member);
-                    if (memberType != null && typeof(Object).IsAssignableFrom(memberType)) pending.Add((c, member, value));
+                    if (memberType != null && (typeof(Object).IsAssignableFrom(memberType) || memberType.IsArray)) pending.Add((c, member, value));
                     else SetMember(c, member, value);
                 }
             }
@@ -246,8 +256,8 @@ namespace UnityEngine
             for (int i = 0; i < text.Length; i++)
             {
                 char ch = text[i];
-                if (ch == '(') depth++;
-                else if (ch == ')') depth--;
+                if (ch == '(' || ch == '[') depth++;
+                else if (ch == ')' || ch == ']') depth--;
                 else if (ch == ',' && depth == 0)
                 {
                     parts.Add(text.Substring(start, i - start));
@@ -306,8 +316,12 @@ namespace UnityEngine
             return null;
         }
 
+        // The prefab whose deferred members are being set (for references by object name).
+        private GameObject m_Root;
+
         private void SetMember(object target, string member, string text)
         {
+            if (target is Component owner) m_Root = owner.transform.root.gameObject;
             for (Type t = target.GetType(); t != null; t = t.BaseType)
             {
                 PropertyInfo p = t.GetProperty(member, MemberFlags | BindingFlags.DeclaredOnly);
@@ -346,16 +360,63 @@ namespace UnityEngine
                 float[] v = Floats(text, 4, float.NaN);
                 return float.IsNaN(v[3]) ? Quaternion.Euler(v[0], v[1], v[2]) : new Quaternion(v[0], v[1], v[2], v[3]);
             }
+            if (type.IsArray)
+            {
+                Type element = type.GetElementType();
+                List<string> items = SplitTop(text.Trim().TrimStart('[').TrimEnd(']'));
+                var array = Array.CreateInstance(element, items.Count);
+                for (int i = 0; i < items.Count; i++) array.SetValue(ParseValue(element, items[i]), i);
+                return array;
+            }
+            if (type == typeof(Matrix4x4))
+            {
+                if (string.Equals(text, "identity", StringComparison.OrdinalIgnoreCase)) return Matrix4x4.identity;
+                float[] v = Floats(text, 16);
+                var m = new Matrix4x4();
+                for (int i = 0; i < 16; i++) m[i / 4, i % 4] = v[i];
+                return m;
+            }
+            if (type == typeof(Bounds))
+            {
+                List<string> pair = SplitTop(text.Trim().Substring(1, text.Trim().Length - 2));
+                return new Bounds((Vector3)ParseValue(typeof(Vector3), pair[0]), (Vector3)ParseValue(typeof(Vector3), pair[1]));
+            }
             if (typeof(Object).IsAssignableFrom(type))
             {
                 if (text.Length == 0 || string.Equals(text, "null", StringComparison.OrdinalIgnoreCase)) return null;
+                if (typeof(Component).IsAssignableFrom(type) || type == typeof(GameObject))
+                {
+                    Transform named = (object)m_Root == null ? null : FindByName(m_Root.transform, text);
+                    if ((object)named == null)
+                    {
+                        Debug.LogWarning("Bundle " + m_Path + ": no object named " + text + " in " + (m_Root?.name ?? "this asset"));
+                        return null;
+                    }
+                    return type == typeof(GameObject) ? named.gameObject : named.GetComponent(type);
+                }
                 Object found = LoadAsset(text, type);
                 if ((object)found != null) return found;
-                Object blank = BlankOf(type, text);
-                if ((object)blank != null) m_Assets.Add(new KeyValuePair<string, Object>(text, blank));
+                // A referenced asset the bundle does not list: one blank per name and type, not listed as an asset.
+                string key = type.FullName + "/" + text.ToLowerInvariant();
+                if (!m_Implicit.TryGetValue(key, out Object blank))
+                {
+                    blank = BlankOf(type, text);
+                    m_Implicit[key] = blank;
+                }
                 return blank;
             }
             throw new FormatException("Bundle " + m_Path + ": cannot read a " + type.Name + " from '" + text + "'");
+        }
+
+        private static Transform FindByName(Transform root, string name)
+        {
+            if (root.name == name) return root;
+            foreach (Transform child in root.m_Children)
+            {
+                Transform found = FindByName(child, name);
+                if ((object)found != null) return found;
+            }
+            return null;
         }
 
         private static float[] Floats(string text, int count, float fill = 0f)

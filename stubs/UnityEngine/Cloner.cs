@@ -1,4 +1,5 @@
 // Stand-in for Unity's Instantiate machinery (Unity engine): deep clone of a GameObject hierarchy with references inside it remapped.
+#pragma warning disable SYSLIB0050 // Unity's own rules read the [Serializable]/[NonSerialized] marks.
 using System;
 using System.Collections;
 using System.Collections.Generic;

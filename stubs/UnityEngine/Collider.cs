@@ -22,7 +22,7 @@ namespace UnityEngine
         /// <summary>World-space axis-aligned bounds (empty when disabled or inactive, as Unity's).</summary>
         public Bounds bounds => InScene ? WorldBounds() : default;
 
-        internal bool InScene => !m_Destroyed && (object)m_GameObject != null && m_GameObject.activeInHierarchy;
+        internal bool InScene => enabled && !m_Destroyed && (object)m_GameObject != null && m_GameObject.activeInHierarchy;
 
         internal virtual Bounds WorldBounds() => new Bounds(transform.position, Vector3.zero);
 

@@ -45,12 +45,13 @@ namespace UnityEngine
 
         internal override void DestroyNow()
         {
-            if (m_Destroyed) return;
+            if (m_Destroyed || m_Destroying) return;
             if (this is Transform && (object)m_GameObject != null && !m_GameObject.m_Destroyed)
             {
                 Debug.LogError("Destroying the transform component is not allowed.");
                 return;
             }
+            m_Destroying = true;
             Lifecycle.TearDown(this);
             m_GameObject?.m_Components.Remove(this);
             base.DestroyNow();

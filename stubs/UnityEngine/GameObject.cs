@@ -241,7 +241,7 @@ namespace UnityEngine
 
         internal override void DestroyNow()
         {
-            if (m_Destroyed) return;
+            if (m_Destroyed || m_Destroying) return;
             Lifecycle.DestroyGameObject(this);
         }
 

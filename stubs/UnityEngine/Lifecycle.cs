@@ -111,6 +111,11 @@ namespace UnityEngine
             List<GameObject> all = Hierarchy(root, true);
             foreach (GameObject go in all)
             {
+                go.m_Destroying = true;
+                foreach (Component c in go.m_Components) c.m_Destroying = true;
+            }
+            foreach (GameObject go in all)
+            {
                 foreach (Component c in go.m_Components.ToArray())
                 {
                     if (c is Behaviour b && b.m_Live && !b.m_Destroyed)

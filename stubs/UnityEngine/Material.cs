@@ -60,9 +60,9 @@ namespace UnityEngine
             set => SetTexture(MainTexId, value);
         }
 
-        // The stand-in's shaders have every property, so the code's "does the shader take this" checks pass.
-        public bool HasProperty(int nameID) => true;
-        public bool HasProperty(string name) => true;
+        // The stand-in's shader has the properties given a value (a bundle's .mat line names them; set ones count too).
+        public bool HasProperty(int nameID) => Properties.Values.ContainsKey(nameID) || _scales.ContainsKey(nameID) || _offsets.ContainsKey(nameID);
+        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
 
         public void SetFloat(int nameID, float value) => Properties.Values[nameID] = value;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);

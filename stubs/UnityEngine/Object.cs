@@ -41,6 +41,7 @@ namespace UnityEngine
         private string m_Name = "";
         internal bool m_Destroyed;
         internal bool m_DestroyQueued;
+        internal bool m_Destroying; // teardown running (guards re-entry from OnDestroy)
 
         public Object()
         {
@@ -90,7 +91,7 @@ namespace UnityEngine
 
         public override int GetHashCode() => m_InstanceID;
 
-        public override string ToString() => name + " (" + GetType().FullName + ")";
+        public override string ToString() => m_Destroyed ? "null" : name + " (" + GetType().FullName + ")";
 
         // ---- registry --------------------------------------------------------------------
 
@@ -135,7 +136,7 @@ namespace UnityEngine
 
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false)
         {
-            if ((object)obj == null || obj.m_Destroyed) return;
+            if ((object)obj == null || obj.m_Destroyed || obj.m_Destroying) return;
             obj.DestroyNow();
         }
 

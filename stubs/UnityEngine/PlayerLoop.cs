@@ -71,7 +71,7 @@ namespace UnityEngine
                 }
                 if (due == null) return;
                 Object target = due.Value.Target;
-                if (!target.m_Destroyed) target.DestroyNow();
+                if (!target.m_Destroyed && !target.m_Destroying) target.DestroyNow();
             }
         }
 

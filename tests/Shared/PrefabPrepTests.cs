@@ -6,6 +6,7 @@ using Xunit;
 namespace ObnoTec.Tests.Shared
 {
     // The prefab steps every plug-in's preparation takes.
+    [Collection(SharedStaticsCollection.Name)]
     public class PrefabPrepTests
     {
         private static Transform Child(Transform parent, string name)

@@ -50,12 +50,4 @@ namespace ObnoTec.Tests.Shared
             Assert.Equal(1, runs);
         }
     }
-
-    // Tests of process-wide shared state (round resets, the input lock) run alone, after the
-    // parallel ones, so a host run cannot interleave with them.
-    [CollectionDefinition(Name, DisableParallelization = true)]
-    public class SharedStaticsCollection
-    {
-        public const string Name = "Shared statics";
-    }
 }

@@ -40,6 +40,9 @@ namespace GameNetcodeStuff
         public float maxInsanityLevel = 50f;
         public EnemyAI inAnimationWithEnemy;
         public bool inSpecialInteractAnimation;
+        public bool disableMoveInput;
+        public bool disableLookInput;
+        public bool disableInteract;
 
         public Camera gameplayCamera;
         public Transform cameraContainerTransform;

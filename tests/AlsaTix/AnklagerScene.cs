@@ -1,0 +1,106 @@
+// What the Anklager's host tests share: the spawned shell, the crew standing in front of it, and a player's blows.
+using System;
+using AlsaTix;
+using GameNetcodeStuff;
+using UnityEngine;
+
+namespace ObnoTec.Tests.AlsaTix
+{
+    internal sealed class AnklagerScene
+    {
+        /// <summary>Player 1 (a client's) strikes player 0 (the host's own), so the victim's machine is this one.</summary>
+        internal const int OffenderSlot = 1;
+        internal const int VictimSlot = 0;
+
+        internal static readonly Vector3 Hall = new Vector3(0f, ExampleHostDepth, 36f);
+        private const float ExampleHostDepth = ObnoTec.Example.ExampleHost.InteriorDepth;
+
+        private readonly HostFixture _fixture;
+
+        internal AnklagerScene(HostFixture fixture)
+        {
+            _fixture = fixture;
+        }
+
+        internal HostFixture Fixture => _fixture;
+        internal AnklagerAI Anklager => _fixture.Enemy<AnklagerAI>();
+        internal PlayerControllerB Offender => _fixture.Players[OffenderSlot];
+        internal PlayerControllerB Victim => _fixture.Players[VictimSlot];
+        internal static AnklagerActor OffenderActor => AnklagerActor.Player(OffenderSlot);
+        internal static AnklagerActor VictimActor => AnklagerActor.Player(VictimSlot);
+
+        /// <summary>
+        /// A new round (players revived, guilt and favour cleared), the Anklager back in the large hall
+        /// and the offender and victim a few metres in front of it.
+        /// </summary>
+        internal AnklagerScene Fresh()
+        {
+            _fixture.ReviveAndReturnPlayers();
+            AnklagerAI anklager = Anklager;
+            anklager.agent.Warp(Hall);
+            anklager.serverPosition = Hall;
+            anklager.transform.rotation = Quaternion.LookRotation(Vector3.back);
+            Stand(Victim, Hall + new Vector3(2.5f, 0f, -5f));
+            Stand(Offender, Hall + new Vector3(-2.5f, 0f, -5f));
+            _fixture.Run(1f);
+            return this;
+        }
+
+        internal static void Stand(PlayerControllerB player, Vector3 at)
+        {
+            player.transform.position = at;
+            player.isInsideFactory = true;
+            player.isInHangarShipRoom = false;
+            player.isInElevator = false;
+        }
+
+        /// <summary>The offender's shovel blow as the victim's machine receives it.</summary>
+        internal void Strike(int damage)
+        {
+            PlayerControllerB victim = Victim;
+            victim.DamagePlayerFromOtherClientClientRpc(damage, Vector3.forward, OffenderSlot, Math.Max(0, victim.health - damage));
+        }
+
+        internal float OffenderScore => AnklagerSeams.Ledger.Score(Anklager, OffenderActor);
+        internal AnklagerStage OffenderStage => AnklagerSeams.Ledger.Stage(Anklager, OffenderActor);
+        internal AnklagerState State => Anklager.Snapshot.State;
+
+        internal bool RunUntil(Func<bool> condition, float seconds) => _fixture.RunUntil(condition, seconds);
+
+        /// <summary>Blows until the offender's guilt, as the Anklager knows it, reaches the stage.</summary>
+        internal bool StrikeUntil(AnklagerStage stage, int damage = 10)
+        {
+            for (int blow = 0; blow < 12 && OffenderStage < stage; blow++)
+            {
+                if (Victim.isPlayerDead || Victim.health <= damage)
+                {
+                    Victim.health = 100;
+                }
+                Strike(damage);
+                _fixture.Run(0.7f);
+            }
+            return OffenderStage >= stage;
+        }
+
+        /// <summary>A player's weapon hitting the Anklager, through the game's hit call.</summary>
+        internal void HitAnklager(PlayerControllerB player, int force = 1)
+        {
+            Anklager.HitEnemyOnLocalClient(force, Vector3.forward, player, true, -1);
+        }
+
+        /// <summary>Sets a config entry for the length of a using block.</summary>
+        internal static IDisposable Setting<T>(BepInEx.Configuration.ConfigEntry<T> entry, T value)
+        {
+            T before = entry.Value;
+            entry.Value = value;
+            return new Restore(() => entry.Value = before);
+        }
+
+        private sealed class Restore : IDisposable
+        {
+            private readonly Action _undo;
+            internal Restore(Action undo) => _undo = undo;
+            public void Dispose() => _undo();
+        }
+    }
+}
