@@ -55,13 +55,6 @@ namespace UnityEngine
 
         public Keyframe this[int index] => _keys[index];
 
-        public int AddKey(float time, float value)
-        {
-            var list = new System.Collections.Generic.List<Keyframe>(_keys) { new Keyframe(time, value) };
-            keys = list.ToArray();
-            return Array.FindIndex(_keys, k => k.time == time);
-        }
-
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
         {
             return new AnimationCurve(new Keyframe(timeStart, value, 0f, 0f), new Keyframe(timeEnd, value, 0f, 0f));

@@ -18,7 +18,6 @@ namespace UnityEngine
             public float anchorNormalizedTime;
             public float anchorTime;
             public float anchorSpeed;
-            public float weight;
         }
 
         private readonly Dictionary<int, object> _parameters = new Dictionary<int, object>();
@@ -27,10 +26,6 @@ namespace UnityEngine
 
         // Stand-in only: the layer names, separated by ';' or ',' (a bundle line can set it as Animator(layerNames=Base Layer;Speak)).
         public string layerNames { get; set; } = "Base Layer";
-
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        public bool applyRootMotion { get; set; }
-        public bool keepAnimatorStateOnDisable { get; set; }
 
         public float speed
         {
@@ -49,8 +44,6 @@ namespace UnityEngine
             return (layerNames ?? string.Empty).Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
-        public int layerCount => Math.Max(1, LayerNameList().Length);
-
         public int GetLayerIndex(string layerName)
         {
             string[] names = LayerNameList();
@@ -61,15 +54,11 @@ namespace UnityEngine
             return -1;
         }
 
-        public string GetLayerName(int layerIndex)
+        private string GetLayerName(int layerIndex)
         {
             string[] names = LayerNameList();
             return layerIndex >= 0 && layerIndex < names.Length ? names[layerIndex].Trim() : null;
         }
-
-        public float GetLayerWeight(int layerIndex) => Layer(layerIndex).weight;
-
-        public void SetLayerWeight(int layerIndex, float weight) => Layer(layerIndex).weight = weight;
 
         private ref LayerState Layer(int layer)
         {
@@ -78,7 +67,7 @@ namespace UnityEngine
             {
                 int old = _layers.Length;
                 Array.Resize(ref _layers, layer + 1);
-                for (int i = old; i < _layers.Length; i++) _layers[i] = new LayerState { anchorTime = Time.time, anchorSpeed = _speed, weight = 1f };
+                for (int i = old; i < _layers.Length; i++) _layers[i] = new LayerState { anchorTime = Time.time, anchorSpeed = _speed };
             }
             return ref _layers[layer];
         }
@@ -121,20 +110,8 @@ namespace UnityEngine
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
             => Enter(layer, stateNameHash, null, normalizedTime);
 
-        public void PlayInFixedTime(string stateName, int layer = -1, float fixedTime = float.NegativeInfinity)
-            => Enter(layer, StringToHash(stateName), stateName, float.IsNegativeInfinity(fixedTime) ? fixedTime : fixedTime / StandInStateLength);
-
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity, float normalizedTransitionTime = 0f)
-            => Enter(layer, StringToHash(stateName), stateName, float.IsNegativeInfinity(normalizedTimeOffset) ? 0f : normalizedTimeOffset);
-
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity, float normalizedTransitionTime = 0f)
-            => Enter(layer, stateHashName, null, float.IsNegativeInfinity(normalizedTimeOffset) ? 0f : normalizedTimeOffset);
-
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f, float normalizedTransitionTime = 0f)
             => Enter(layer, StringToHash(stateName), stateName, fixedTimeOffset / StandInStateLength);
-
-        public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f, float normalizedTransitionTime = 0f)
-            => Enter(layer, stateHashName, null, fixedTimeOffset / StandInStateLength);
 
         /// <summary>Advances every layer by deltaTime at the current speed (Unity's manual evaluation).</summary>
         public void Update(float deltaTime)
@@ -145,22 +122,11 @@ namespace UnityEngine
             }
         }
 
-        public void Rebind()
-        {
-            _layers = new LayerState[0];
-        }
-
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
         {
             LayerState state = Layer(layerIndex);
-            return new AnimatorStateInfo(state.shortNameHash, state.fullPathHash, state.stateName, CurrentNormalizedTime(state), StandInStateLength, _speed);
+            return new AnimatorStateInfo(state.shortNameHash, state.fullPathHash, CurrentNormalizedTime(state), StandInStateLength);
         }
-
-        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
-
-        public bool IsInTransition(int layerIndex) => false;
-
-        public bool HasState(int layerIndex, int stateID) => true;
 
         /// <summary>Unity's hash of a name: CRC-32 of its UTF-8 bytes.</summary>
         public static int StringToHash(string name)
@@ -207,39 +173,23 @@ namespace UnityEngine
     /// <summary>Stand-in for UnityEngine.AnimatorStateInfo.</summary>
     public struct AnimatorStateInfo
     {
-        private readonly string _name;
-
-        internal AnimatorStateInfo(int shortNameHash, int fullPathHash, string name, float normalizedTime, float length, float speed)
+        internal AnimatorStateInfo(int shortNameHash, int fullPathHash, float normalizedTime, float length)
         {
             this.shortNameHash = shortNameHash;
             this.fullPathHash = fullPathHash;
-            _name = name;
             this.normalizedTime = normalizedTime;
             this.length = length;
-            this.speed = speed;
         }
 
         public int shortNameHash { get; }
         public int fullPathHash { get; }
-        public int nameHash => fullPathHash;
         public float normalizedTime { get; }
         public float length { get; }
-        public float speed { get; }
-        public float speedMultiplier => 1f;
-        public int tagHash => 0;
-        public bool loop => false;
 
         public bool IsName(string name)
         {
             int hash = Animator.StringToHash(name);
             return hash == shortNameHash || hash == fullPathHash;
         }
-
-        public bool IsTag(string tag) => false;
-    }
-
-    /// <summary>Stand-in for UnityEngine.RuntimeAnimatorController.</summary>
-    public class RuntimeAnimatorController : Object
-    {
     }
 }

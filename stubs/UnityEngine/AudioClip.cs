@@ -13,7 +13,6 @@ namespace UnityEngine
         public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
-        public bool preloadAudioData => true;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -38,17 +37,5 @@ namespace UnityEngine
             return true;
         }
 
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || _data == null) return false;
-            int start = offsetSamples * System.Math.Max(1, channels);
-            for (int i = 0; i < data.Length; i++)
-            {
-                data[i] = start + i < _data.Length ? _data[start + i] : 0f;
-            }
-            return true;
-        }
-
-        public bool LoadAudioData() => true;
     }
 }

@@ -37,13 +37,7 @@ namespace UnityEngine
         public float dopplerLevel { get; set; } = 1f;
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
-        public int priority { get; set; } = 128;
-        public float panStereo { get; set; }
-        public float reverbZoneMix { get; set; } = 1f;
-        public bool bypassEffects { get; set; }
-        public bool bypassListenerEffects { get; set; }
         public bool bypassReverbZones { get; set; }
-        public bool ignoreListenerPause { get; set; }
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
 
@@ -108,26 +102,10 @@ namespace UnityEngine
             _playing = clip != null;
         }
 
-        public void Play(ulong delay) => Play();
-
-        public void PlayDelayed(float delay) => Play();
-
         public void Stop()
         {
             _playing = false;
             _time = 0f;
-        }
-
-        public void Pause()
-        {
-            Advance();
-            _playing = false;
-        }
-
-        public void UnPause()
-        {
-            _lastAdvance = Time.time;
-            _playing = clip != null;
         }
 
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
@@ -142,9 +120,5 @@ namespace UnityEngine
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => _curves[type] = curve;
 
         public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => _curves.TryGetValue(type, out AnimationCurve curve) ? curve : null;
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1f)
-        {
-        }
     }
 }

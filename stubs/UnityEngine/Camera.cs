@@ -1,19 +1,8 @@
-// Stand-in for UnityEngine.Camera (Unity engine): keeps its settings, renders nothing; Camera.main finds the enabled MainCamera.
+// Stand-in for UnityEngine.Camera (Unity engine): renders nothing; Camera.main finds the enabled camera tagged MainCamera.
 namespace UnityEngine
 {
     public class Camera : Behaviour
     {
-        public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public int cullingMask { get; set; } = -1;
-        public float depth { get; set; }
-        public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
-        public float aspect { get; set; } = 16f / 9f;
-        public Color backgroundColor { get; set; }
-        public RenderTexture targetTexture { get; set; }
-
         /// <summary>The first enabled camera on an active object tagged "MainCamera", as Unity answers.</summary>
         public static Camera main
         {
@@ -25,10 +14,6 @@ namespace UnityEngine
                 }
                 return null;
             }
-        }
-
-        public void Render()
-        {
         }
     }
 }

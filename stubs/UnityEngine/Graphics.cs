@@ -5,9 +5,6 @@ namespace UnityEngine
 {
     public static class Graphics
     {
-        /// <summary>Stand-in only: how many DrawMesh calls have been made.</summary>
-        public static int drawMeshCount { get; private set; }
-
         /// <summary>Copies source's pixels into dest (nearest pixel when the sizes differ); the material is not run.</summary>
         public static void Blit(Texture source, RenderTexture dest)
         {
@@ -31,9 +28,9 @@ namespace UnityEngine
             Blit(source, dest);
         }
 
+        /// <summary>Draws nothing (there is no screen).</summary>
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera = null, int submeshIndex = 0, MaterialPropertyBlock properties = null, ShadowCastingMode castShadows = ShadowCastingMode.On, bool receiveShadows = true, Transform probeAnchor = null, bool useLightProbes = true)
         {
-            drawMeshCount++;
         }
     }
 }

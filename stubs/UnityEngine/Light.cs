@@ -24,13 +24,6 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public float innerSpotAngle { get; set; } = 21.8f;
         public LightShadows shadows { get; set; } = LightShadows.None;
-        public float shadowStrength { get; set; } = 1f;
-        public int cullingMask { get; set; } = -1;
-        public float bounceIntensity { get; set; } = 1f;
-        public bool useColorTemperature { get; set; }
-        public float colorTemperature { get; set; } = 6570f;
     }
 }

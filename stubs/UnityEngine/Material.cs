@@ -20,12 +20,10 @@ namespace UnityEngine
     public class Material : Object
     {
         private static readonly int ColorId = Shader.PropertyToID("_Color");
-        private static readonly int MainTexId = Shader.PropertyToID("_MainTex");
 
         internal readonly StandInProperties Properties = new StandInProperties();
         private readonly Dictionary<int, Vector2> _scales = new Dictionary<int, Vector2>();
         private readonly Dictionary<int, Vector2> _offsets = new Dictionary<int, Vector2>();
-        private readonly HashSet<string> _keywords = new HashSet<string>();
 
         public Material(Shader shader)
         {
@@ -38,26 +36,17 @@ namespace UnityEngine
             if (source == null) throw new System.ArgumentNullException(nameof(source));
             shader = source.shader;
             name = source.name;
-            renderQueue = source.renderQueue;
             Properties.CopyFrom(source.Properties);
             foreach (KeyValuePair<int, Vector2> pair in source._scales) _scales[pair.Key] = pair.Value;
             foreach (KeyValuePair<int, Vector2> pair in source._offsets) _offsets[pair.Key] = pair.Value;
-            _keywords.UnionWith(source._keywords);
         }
 
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = -1;
 
         public Color color
         {
-            get => GetColor(ColorId);
+            get => Properties.Get(ColorId, Color.white);
             set => SetColor(ColorId, value);
-        }
-
-        public Texture mainTexture
-        {
-            get => GetTexture(MainTexId);
-            set => SetTexture(MainTexId, value);
         }
 
         // The stand-in's shader has the properties given a value (a bundle's .mat line names them; set ones count too).
@@ -66,22 +55,12 @@ namespace UnityEngine
 
         public void SetFloat(int nameID, float value) => Properties.Values[nameID] = value;
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public float GetFloat(int nameID) => Properties.Get(nameID, 0f);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(string name) => (int)GetFloat(name);
 
         public void SetColor(int nameID, Color value) => Properties.Values[nameID] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public Color GetColor(int nameID) => Properties.Get(nameID, Color.white);
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
 
         public void SetVector(int nameID, Vector4 value) => Properties.Values[nameID] = value;
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public Vector4 GetVector(int nameID) => Properties.Get(nameID, Vector4.zero);
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
 
         public void SetTexture(int nameID, Texture value) => Properties.Values[nameID] = value;
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
@@ -90,48 +69,24 @@ namespace UnityEngine
 
         public void SetTextureScale(int nameID, Vector2 value) => _scales[nameID] = value;
         public void SetTextureScale(string name, Vector2 value) => SetTextureScale(Shader.PropertyToID(name), value);
-        public Vector2 GetTextureScale(int nameID) => _scales.TryGetValue(nameID, out Vector2 value) ? value : Vector2.one;
-        public Vector2 GetTextureScale(string name) => GetTextureScale(Shader.PropertyToID(name));
 
         public void SetTextureOffset(int nameID, Vector2 value) => _offsets[nameID] = value;
         public void SetTextureOffset(string name, Vector2 value) => SetTextureOffset(Shader.PropertyToID(name), value);
-        public Vector2 GetTextureOffset(int nameID) => _offsets.TryGetValue(nameID, out Vector2 value) ? value : Vector2.zero;
-        public Vector2 GetTextureOffset(string name) => GetTextureOffset(Shader.PropertyToID(name));
-
-        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock
     {
         internal readonly StandInProperties Properties = new StandInProperties();
 
-        public bool isEmpty => Properties.Values.Count == 0;
-
         public void Clear() => Properties.Values.Clear();
 
         internal void CopyFrom(MaterialPropertyBlock other) => Properties.CopyFrom(other.Properties);
 
-        public void SetFloat(int nameID, float value) => Properties.Values[nameID] = value;
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public float GetFloat(int nameID) => Properties.Get(nameID, 0f);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-
         public void SetColor(int nameID, Color value) => Properties.Values[nameID] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public Color GetColor(int nameID) => Properties.Get(nameID, default(Color));
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
 
         public void SetVector(int nameID, Vector4 value) => Properties.Values[nameID] = value;
         public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public Vector4 GetVector(int nameID) => Properties.Get(nameID, Vector4.zero);
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-
-        public void SetTexture(int nameID, Texture value) => Properties.Values[nameID] = value;
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public Texture GetTexture(int nameID) => Properties.Get<Texture>(nameID, null);
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
     }
 
     public sealed class Shader : Object
@@ -171,7 +126,5 @@ namespace UnityEngine
                 return shader;
             }
         }
-
-        public bool isSupported => true;
     }
 }

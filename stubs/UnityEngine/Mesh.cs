@@ -23,8 +23,6 @@ namespace UnityEngine
 
         public int vertexCount => _vertices.Length;
         public Vector2[] uv { get; set; } = new Vector2[0];
-        public Vector3[] normals { get; set; } = new Vector3[0];
-        public Color[] colors { get; set; } = new Color[0];
         public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
         public Bounds bounds { get; set; }
 
@@ -79,8 +77,6 @@ namespace UnityEngine
             _subMeshes[submesh] = Describe(copy, new SubMeshDescriptor(0, copy.Length));
         }
 
-        public int[] GetTriangles(int submesh) => (int[])_subMeshIndices[submesh].Clone();
-
         private static SubMeshDescriptor Describe(int[] indices, SubMeshDescriptor desc)
         {
             if (indices.Length == 0) return desc;
@@ -115,20 +111,9 @@ namespace UnityEngine
         {
         }
 
-        /// <summary>Nothing is uploaded; markNoLongerReadable is kept as isReadable.</summary>
+        /// <summary>Nothing is uploaded (there is no GPU); the data stays readable here.</summary>
         public void UploadMeshData(bool markNoLongerReadable)
         {
-            if (markNoLongerReadable) isReadable = false;
-        }
-
-        public bool isReadable { get; private set; } = true;
-
-        public void Clear()
-        {
-            _vertices = new Vector3[0];
-            uv = new Vector2[0];
-            subMeshCount = 1;
-            SetTriangles(new int[0], 0);
         }
     }
 }

@@ -12,8 +12,9 @@ namespace UnityEngine
         public bool forceRenderingOff { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
-        public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
+
+        /// <summary>Seen by a camera: here, drawn at all (enabled, not forced off, on an active object).</summary>
+        public bool isVisible => enabled && !forceRenderingOff && gameObject != null && gameObject.activeInHierarchy;
 
         public Material sharedMaterial
         {
@@ -30,30 +31,6 @@ namespace UnityEngine
             get => (Material[])_sharedMaterials.Clone();
             set => _sharedMaterials = value != null ? (Material[])value.Clone() : new Material[0];
         }
-
-        /// <summary>Unity copies the shared material for this renderer on first use.</summary>
-        public Material material
-        {
-            get
-            {
-                Material shared = sharedMaterial;
-                if (shared != null && !_ownsFirst)
-                {
-                    sharedMaterial = new Material(shared) { name = shared.name + " (Instance)" };
-                    _ownsFirst = true;
-                }
-                return sharedMaterial;
-            }
-            set
-            {
-                sharedMaterial = value;
-                _ownsFirst = true;
-            }
-        }
-
-        private bool _ownsFirst;
-
-        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
         public void GetPropertyBlock(MaterialPropertyBlock properties) => GetPropertyBlock(properties, -1);
 
@@ -77,8 +54,6 @@ namespace UnityEngine
             copy.CopyFrom(properties);
             _blocks[materialIndex] = copy;
         }
-
-        public bool HasPropertyBlock() => _blocks.Count > 0;
     }
 
     public class MeshRenderer : Renderer
@@ -88,9 +63,7 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         public Transform[] bones { get; set; } = new Transform[0];
-        public Transform rootBone { get; set; }
         public Mesh sharedMesh { get; set; }
-        public bool updateWhenOffscreen { get; set; }
     }
 
     public class MeshFilter : Component
@@ -138,22 +111,11 @@ namespace UnityEngine
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
         public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
         public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
         public LineAlignment alignment { get; set; } = LineAlignment.View;
         public LineTextureMode textureMode { get; set; } = LineTextureMode.Stretch;
 
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
-
-        public Vector3 GetPosition(int index) => _positions[index];
-
-        public void SetPositions(Vector3[] positions)
-        {
-            for (int i = 0; i < positions.Length && i < _positions.Length; i++) _positions[i] = positions[i];
-        }
     }
 }

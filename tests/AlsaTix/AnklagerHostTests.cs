@@ -101,7 +101,7 @@ namespace ObnoTec.Tests.AlsaTix
             Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Stalking, 10f));
             AnklagerSnapshot snapshot = scene.Anklager.Snapshot;
             Assert.Equal(scene.Anklager.Brain.State, snapshot.State);
-            Assert.Equal(AnklagerScene.OffenderActor, snapshot.Accused);
+            Assert.Equal(scene.OffenderActor, snapshot.Accused);
             Assert.Equal(AnklagerStage.Angry, snapshot.Stage);
         }
 
@@ -112,10 +112,10 @@ namespace ObnoTec.Tests.AlsaTix
             AnklagerScene scene = _scene.Fresh();
             AnklagerAI anklager = scene.Anklager;
             Assert.True(AnklagerSeams.Watcher.SomeoneNearby(anklager));
-            Assert.True(AnklagerSeams.Watcher.CanSee(anklager, AnklagerScene.VictimActor));
+            Assert.True(AnklagerSeams.Watcher.CanSee(anklager, scene.VictimActor));
             Assert.True(scene.RunUntil(() => anklager.Snapshot.LookAt.IsPlayer, 10f));
             scene.StrikeUntil(AnklagerStage.Suspicious);
-            Assert.True(scene.RunUntil(() => AnklagerSeams.Watcher.Target(anklager) == AnklagerScene.OffenderActor, 2f));
+            Assert.True(scene.RunUntil(() => AnklagerSeams.Watcher.Target(anklager) == scene.OffenderActor, 2f));
         }
 
         // A7
@@ -142,8 +142,9 @@ namespace ObnoTec.Tests.AlsaTix
         public void Observing_BacksAwayFromSomeoneTooClose()
         {
             AnklagerScene scene = _scene.Fresh();
+            AnklagerScene.Stand(scene.Offender, new Vector3(0f, AnklagerScene.Hall.y, 60f));
             AnklagerScene.Stand(scene.Victim, scene.Anklager.transform.position + new Vector3(0f, 0f, -3f));
-            Assert.True(scene.RunUntil(() => Vector3.Distance(scene.Victim.transform.position, scene.Anklager.transform.position) > 6f, 15f));
+            Assert.True(scene.RunUntil(() => Vector3.Distance(scene.Victim.transform.position, scene.Anklager.transform.position) > 7.5f, 15f));
             Assert.Equal(AnklagerState.Observing, scene.State);
         }
 
@@ -160,7 +161,7 @@ namespace ObnoTec.Tests.AlsaTix
             AnklagerScene.Stand(scene.Victim, new Vector3(2f, hall.y, 12f));
             AnklagerScene.Stand(scene.Offender, new Vector3(-2f, hall.y, 14f));
             scene.Fixture.Step();
-            Assert.False(AnklagerSeams.Watcher.CanSee(anklager, AnklagerScene.OffenderActor));
+            Assert.False(AnklagerSeams.Watcher.CanSee(anklager, scene.OffenderActor));
             scene.Strike(40);
             Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Suspicious, 3f));
             Assert.Equal(0f, scene.OffenderScore);
@@ -188,7 +189,7 @@ namespace ObnoTec.Tests.AlsaTix
             AnklagerScene scene = _scene.Fresh();
             Assert.True(scene.StrikeUntil(AnklagerStage.Furious));
             Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Attacking, 10f));
-            Assert.True(scene.RunUntil(() => AnklagerSeams.Judgement.StruckRecently(AnklagerScene.OffenderActor), 10f));
+            Assert.True(scene.RunUntil(() => AnklagerSeams.Judgement.StruckRecently(scene.OffenderActor), 10f));
         }
 
         // A12
@@ -230,12 +231,12 @@ namespace ObnoTec.Tests.AlsaTix
             AnklagerScene scene = _scene.Fresh();
             scene.Victim.DamagePlayer(15, true, true, CauseOfDeath.Gravity, 0, true, Vector3.zero);
             scene.Fixture.Run(1f);
-            Assert.Equal(AnklagerStage.Peaceful, AnklagerSeams.Ledger.GlobalStage(AnklagerScene.VictimActor));
+            Assert.Equal(AnklagerStage.Peaceful, AnklagerSeams.Ledger.GlobalStage(scene.VictimActor));
             Assert.Equal(0f, scene.OffenderScore);
             scene.Strike(15);
             scene.Fixture.Run(1f);
             Assert.Equal(6f, scene.OffenderScore, 0);
-            Assert.Equal(AnklagerStage.Suspicious, AnklagerSeams.Ledger.GlobalStage(AnklagerScene.OffenderActor));
+            Assert.Equal(AnklagerStage.Suspicious, AnklagerSeams.Ledger.GlobalStage(scene.OffenderActor));
         }
 
         // A15
@@ -248,8 +249,8 @@ namespace ObnoTec.Tests.AlsaTix
             scene.Strike(100);
             scene.Fixture.Run(0.5f);
             Assert.True(scene.Victim.isPlayerDead);
-            Assert.Equal(AnklagerStage.Angry, AnklagerSeams.Ledger.GlobalStage(AnklagerScene.OffenderActor));
-            Assert.True(AnklagerSeams.Ledger.IsKnownGuilty(scene.Anklager, AnklagerScene.OffenderActor));
+            Assert.Equal(AnklagerStage.Angry, AnklagerSeams.Ledger.GlobalStage(scene.OffenderActor));
+            Assert.True(AnklagerSeams.Ledger.IsKnownGuilty(scene.Anklager, scene.OffenderActor));
             float score = scene.OffenderScore;
             scene.Fixture.Run(30f);
             Assert.True(scene.OffenderScore < score);

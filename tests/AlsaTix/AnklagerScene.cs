@@ -2,15 +2,19 @@
 using System;
 using AlsaTix;
 using GameNetcodeStuff;
+using Unity.Netcode;
 using UnityEngine;
 
 namespace ObnoTec.Tests.AlsaTix
 {
     internal sealed class AnklagerScene
     {
-        /// <summary>Player 1 (a client's) strikes player 0 (the host's own), so the victim's machine is this one.</summary>
-        internal const int OffenderSlot = 1;
-        internal const int VictimSlot = 0;
+        /// <summary>
+        /// By default player 1 (a client's) strikes player 0 (the host's own), so the victim's machine is this one.
+        /// With a local offender the host's own player strikes player 2, whose seat the host owns.
+        /// </summary>
+        internal int OffenderSlot = 1;
+        internal int VictimSlot = 0;
 
         internal static readonly Vector3 Hall = new Vector3(0f, ExampleHostDepth, 36f);
         private const float ExampleHostDepth = ObnoTec.Example.ExampleHost.InteriorDepth;
@@ -26,8 +30,24 @@ namespace ObnoTec.Tests.AlsaTix
         internal AnklagerAI Anklager => _fixture.Enemy<AnklagerAI>();
         internal PlayerControllerB Offender => _fixture.Players[OffenderSlot];
         internal PlayerControllerB Victim => _fixture.Players[VictimSlot];
-        internal static AnklagerActor OffenderActor => AnklagerActor.Player(OffenderSlot);
-        internal static AnklagerActor VictimActor => AnklagerActor.Player(VictimSlot);
+        internal AnklagerActor OffenderActor => AnklagerActor.Player(OffenderSlot);
+        internal AnklagerActor VictimActor => AnklagerActor.Player(VictimSlot);
+
+        /// <summary>The host's own player becomes the offender; player 2's seat is the host's until disposed.</summary>
+        internal IDisposable LocalOffender()
+        {
+            NetworkObject seat = _fixture.Players[2].NetworkObject;
+            ulong owner = seat.OwnerClientId;
+            seat.ChangeOwnership(NetworkManager.ServerClientId);
+            OffenderSlot = 0;
+            VictimSlot = 2;
+            return new Restore(() =>
+            {
+                seat.ChangeOwnership(owner);
+                OffenderSlot = 1;
+                VictimSlot = 0;
+            });
+        }
 
         /// <summary>
         /// A new round (players revived, guilt and favour cleared), the Anklager back in the large hall
@@ -36,6 +56,9 @@ namespace ObnoTec.Tests.AlsaTix
         internal AnklagerScene Fresh()
         {
             _fixture.ReviveAndReturnPlayers();
+            // Whatever it was doing ends, and its cooldowns (rebuke, blast, protect, teleport) run out.
+            _fixture.RunUntil(() => State <= AnklagerState.Suspicious, 30f);
+            _fixture.Run(16f);
             AnklagerAI anklager = Anklager;
             anklager.agent.Warp(Hall);
             anklager.serverPosition = Hall;

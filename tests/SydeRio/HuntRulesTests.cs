@@ -129,6 +129,23 @@ namespace ObnoTec.Tests.SydeRio
         }
 
         [Fact]
+        public void TheHuntStateCrossesTheWireWhole()
+        {
+            var sent = new HuntSnapshot
+            {
+                State = 4, Crouched = true, Moving = true, VictimSlot = 2, AttackKind = 3, CatchSeq = 250,
+                ImpaledSlot = 1, ImpaleState = HuntSnapshot.ImpaleStateReleased, ImpaleSeq = 9, SpeechLine = 7, SpeechSeq = 200, MoveSpeedCm = 1035,
+            };
+            var writer = new Unity.Netcode.FastBufferWriter(64, Unity.Collections.Allocator.Temp);
+            writer.WriteNetworkSerializable(sent);
+            var reader = new Unity.Netcode.FastBufferReader(writer, Unity.Collections.Allocator.Temp);
+            reader.ReadNetworkSerializable(out HuntSnapshot received);
+            Assert.True(received.Equals(sent));
+            Assert.Equal(1035, received.MoveSpeedCm);
+            Assert.Equal(2, received.VictimSlot);
+        }
+
+        [Fact]
         public void HeadroomBelowTheStandingClearanceCrouches()
         {
             var body = new HuntBody(1f);

@@ -20,10 +20,7 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public int mask { get; set; }
-        public bool hit { get; set; }
     }
 
     public struct NavMeshQueryFilter
@@ -44,19 +41,6 @@ namespace UnityEngine.AI
 
         public Vector3[] corners => (Vector3[])StandInCorners.Clone();
 
-        public int GetCornersNonAlloc(Vector3[] results)
-        {
-            int count = System.Math.Min(results.Length, StandInCorners.Length);
-            System.Array.Copy(StandInCorners, results, count);
-            return count;
-        }
-
-        public void ClearCorners()
-        {
-            StandInCorners = new Vector3[0];
-            status = NavMeshPathStatus.PathInvalid;
-        }
-
         internal void SetStraight(Vector3 from, Vector3 to)
         {
             StandInCorners = new[] { from, to };
@@ -68,7 +52,7 @@ namespace UnityEngine.AI
     {
         public const int AllAreas = -1;
 
-        private static NavMeshHit At(Vector3 point) => new NavMeshHit { position = point, normal = Vector3.up, distance = 0f, mask = 1, hit = true };
+        private static NavMeshHit At(Vector3 point) => new NavMeshHit { position = point, distance = 0f };
 
         /// <summary>Every point is on the stand-in's mesh, so the sample is the point itself.</summary>
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
@@ -90,22 +74,10 @@ namespace UnityEngine.AI
             return true;
         }
 
-        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, NavMeshQueryFilter filter, NavMeshPath path)
-        {
-            path.SetStraight(sourcePosition, targetPosition);
-            return true;
-        }
-
         /// <summary>The mesh has no edges, so a ray never hits one: false, with the hit at the target.</summary>
         public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, int areaMask)
         {
-            hit = new NavMeshHit { position = targetPosition, normal = Vector3.zero, distance = Vector3.Distance(sourcePosition, targetPosition), mask = 1, hit = false };
-            return false;
-        }
-
-        public static bool FindClosestEdge(Vector3 sourcePosition, out NavMeshHit hit, int areaMask)
-        {
-            hit = new NavMeshHit { position = sourcePosition, distance = float.PositiveInfinity };
+            hit = new NavMeshHit { position = targetPosition, distance = Vector3.Distance(sourcePosition, targetPosition) };
             return false;
         }
     }

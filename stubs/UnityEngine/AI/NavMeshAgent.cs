@@ -14,27 +14,25 @@ namespace UnityEngine.AI
         public float angularSpeed { get; set; } = 120f;
         public float stoppingDistance { get; set; }
         public bool autoBraking { get; set; } = true;
-        public bool autoRepath { get; set; } = true;
-        public bool autoTraverseOffMeshLink { get; set; } = true;
-        public bool updatePosition { get; set; } = true;
         public bool updateRotation { get; set; } = true;
-        public bool updateUpAxis { get; set; } = true;
         public int avoidancePriority { get; set; } = 50;
         public int areaMask { get; set; } = NavMesh.AllAreas;
         public int agentTypeID { get; set; }
         public ObstacleAvoidanceType obstacleAvoidanceType { get; set; } = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
         public bool isStopped { get; set; }
 
-        /// <summary>The velocity of the last frame's move (zero while stopped or arrived).</summary>
+        /// <summary>The velocity of the last frame's move (zero while stopped or arrived); setting it lasts until the next frame.</summary>
         public Vector3 velocity { get; set; }
-        public Vector3 desiredVelocity => velocity;
 
         /// <summary>Every point is on the mesh, so an enabled agent on an active object is on it.</summary>
         public bool isOnNavMesh => isActiveAndEnabled;
-        public bool isOnOffMeshLink => false;
+
+        /// <summary>Paths are made at once.</summary>
         public bool pathPending => false;
+
         public bool hasPath => _hasPath;
-        public bool isPathStale => false;
+
+        /// <summary>Every path is complete.</summary>
         public NavMeshPathStatus pathStatus => NavMeshPathStatus.PathComplete;
 
         public Vector3 destination
@@ -43,43 +41,15 @@ namespace UnityEngine.AI
             set => SetDestination(value);
         }
 
-        public Vector3 nextPosition
-        {
-            get => transform.position;
-            set => transform.position = value;
-        }
-
+        /// <summary>The path is straight, so the next corner is the destination.</summary>
         public Vector3 steeringTarget => _hasPath ? _destination : transform.position;
 
         public float remainingDistance => _hasPath ? Vector3.Distance(transform.position, _destination) : 0f;
-
-        public NavMeshPath path
-        {
-            get
-            {
-                var current = new NavMeshPath();
-                if (_hasPath) current.SetStraight(transform.position, _destination);
-                return current;
-            }
-            set => SetPath(value);
-        }
 
         public bool SetDestination(Vector3 target)
         {
             _destination = target;
             _hasPath = true;
-            return true;
-        }
-
-        public bool SetPath(NavMeshPath path)
-        {
-            if (path == null || path.status == NavMeshPathStatus.PathInvalid || path.StandInCorners.Length == 0) return false;
-            return SetDestination(path.StandInCorners[path.StandInCorners.Length - 1]);
-        }
-
-        public bool CalculatePath(Vector3 targetPosition, NavMeshPath path)
-        {
-            path.SetStraight(transform.position, targetPosition);
             return true;
         }
 
@@ -98,12 +68,8 @@ namespace UnityEngine.AI
             return true;
         }
 
-        public void Move(Vector3 offset)
-        {
-            transform.position = transform.position + offset;
-        }
-
-        // Called by the stand-in's player loop once a frame, like any behaviour's Update.
+        // Called by the stand-in's player loop once a frame, like any behaviour's Update: straight toward the
+        // destination at speed, stopping stoppingDistance short of it; turns toward the move at angularSpeed.
         private void Update()
         {
             float dt = Time.deltaTime;
@@ -125,7 +91,7 @@ namespace UnityEngine.AI
             if (step > travel) step = travel;
             Vector3 direction = toTarget / distance;
             Vector3 move = direction * step;
-            if (updatePosition) transform.position = position + move;
+            transform.position = position + move;
             velocity = move / dt;
             if (updateRotation && (direction.x != 0f || direction.z != 0f))
             {

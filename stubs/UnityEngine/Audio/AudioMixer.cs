@@ -44,14 +44,6 @@ namespace UnityEngine.Audio
             }
             return found.ToArray();
         }
-
-        public bool SetFloat(string name, float value) => false;
-
-        public bool GetFloat(string name, out float value)
-        {
-            value = 0f;
-            return false;
-        }
     }
 
     public class AudioMixerGroup : Object

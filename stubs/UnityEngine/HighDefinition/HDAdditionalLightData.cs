@@ -12,53 +12,37 @@ namespace UnityEngine.Rendering.HighDefinition
 
     public class HDAdditionalLightData : MonoBehaviour
     {
-        public float intensity { get; private set; }
-        public LightUnit lightUnit { get; set; } = LightUnit.Lumen;
-        public float range { get; private set; } = 10f;
-        public Color color { get; private set; } = Color.white;
-        public bool shadowsEnabled { get; private set; }
+        private LightUnit _unit = LightUnit.Lumen;
+        private bool _shadows;
+
         public float volumetricDimmer { get; set; } = 1f;
         public bool affectsVolumetric { get; set; } = true;
-        public bool affectDiffuse { get; set; } = true;
         public bool affectSpecular { get; set; } = true;
 
-        private Light LegacyLight => GetComponent<Light>();
-
+        // The intensity goes onto the Light as given; the unit is kept but no conversion is made.
         public void SetIntensity(float intensity, LightUnit unit)
         {
-            lightUnit = unit;
-            SetIntensity(intensity);
-        }
-
-        public void SetIntensity(float intensity)
-        {
-            this.intensity = intensity;
-            Light light = LegacyLight;
+            _unit = unit;
+            Light light = GetComponent<Light>();
             if (light != null) light.intensity = intensity;
         }
 
         public void SetRange(float range)
         {
-            this.range = range;
-            Light light = LegacyLight;
+            Light light = GetComponent<Light>();
             if (light != null) light.range = range;
         }
 
         public void SetColor(Color color, float colorTemperature = -1f)
         {
-            this.color = color;
-            Light light = LegacyLight;
-            if (light != null)
-            {
-                light.color = color;
-                if (colorTemperature >= 0f) light.colorTemperature = colorTemperature;
-            }
+            Light light = GetComponent<Light>();
+            if (light != null) light.color = color;
         }
 
         public void EnableShadows(bool enabled)
         {
-            shadowsEnabled = enabled;
-            Light light = LegacyLight;
+            _shadows = enabled;
+            Light light = GetComponent<Light>();
             if (light != null) light.shadows = enabled ? LightShadows.Soft : LightShadows.None;
         }
     }

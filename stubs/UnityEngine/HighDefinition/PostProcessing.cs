@@ -5,8 +5,6 @@ namespace UnityEngine.Rendering.HighDefinition
     {
         public FloatParameter postExposure = new FloatParameter(0f);
         public ClampedFloatParameter contrast = new ClampedFloatParameter(0f, -100f, 100f);
-        public ColorParameter colorFilter = new ColorParameter(Color.white, true, false, true);
-        public ClampedFloatParameter hueShift = new ClampedFloatParameter(0f, -180f, 180f);
         public ClampedFloatParameter saturation = new ClampedFloatParameter(0f, -100f, 100f);
     }
 
@@ -21,8 +19,6 @@ namespace UnityEngine.Rendering.HighDefinition
     {
         public MinFloatParameter threshold = new MinFloatParameter(0f, 0f);
         public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
-        public ClampedFloatParameter scatter = new ClampedFloatParameter(0.7f, 0f, 1f);
-        public ColorParameter tint = new ColorParameter(Color.white, false, false, true);
     }
 
     public sealed class MotionBlur : VolumeComponent
@@ -45,14 +41,7 @@ namespace UnityEngine.Rendering.HighDefinition
 
     public sealed class ColorCurves : VolumeComponent
     {
-        public TextureCurveParameter master = new TextureCurveParameter(new TextureCurve(new[] { new Keyframe(0f, 0f, 1f, 1f), new Keyframe(1f, 1f, 1f, 1f) }, 0f, false, new Vector2(0f, 1f)));
-        public TextureCurveParameter red = new TextureCurveParameter(new TextureCurve(new[] { new Keyframe(0f, 0f, 1f, 1f), new Keyframe(1f, 1f, 1f, 1f) }, 0f, false, new Vector2(0f, 1f)));
-        public TextureCurveParameter green = new TextureCurveParameter(new TextureCurve(new[] { new Keyframe(0f, 0f, 1f, 1f), new Keyframe(1f, 1f, 1f, 1f) }, 0f, false, new Vector2(0f, 1f)));
-        public TextureCurveParameter blue = new TextureCurveParameter(new TextureCurve(new[] { new Keyframe(0f, 0f, 1f, 1f), new Keyframe(1f, 1f, 1f, 1f) }, 0f, false, new Vector2(0f, 1f)));
-        public TextureCurveParameter hueVsHue = new TextureCurveParameter(new TextureCurve(new Keyframe[0], 0.5f, true, new Vector2(0f, 1f)));
         public TextureCurveParameter hueVsSat = new TextureCurveParameter(new TextureCurve(new Keyframe[0], 0.5f, true, new Vector2(0f, 1f)));
-        public TextureCurveParameter satVsSat = new TextureCurveParameter(new TextureCurve(new Keyframe[0], 0.5f, false, new Vector2(0f, 1f)));
-        public TextureCurveParameter lumVsSat = new TextureCurveParameter(new TextureCurve(new Keyframe[0], 0.5f, false, new Vector2(0f, 1f)));
     }
 
     public enum VignetteMode
@@ -72,18 +61,13 @@ namespace UnityEngine.Rendering.HighDefinition
     {
         public VignetteModeParameter mode = new VignetteModeParameter(VignetteMode.Procedural);
         public ColorParameter color = new ColorParameter(new Color(0f, 0f, 0f, 1f), false, false, true);
-        public Vector2Parameter center = new Vector2Parameter(new Vector2(0.5f, 0.5f));
         public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
         public ClampedFloatParameter smoothness = new ClampedFloatParameter(0.2f, 0.01f, 1f);
         public ClampedFloatParameter roundness = new ClampedFloatParameter(1f, 0f, 1f);
-        public BoolParameter rounded = new BoolParameter(false);
-        public TextureParameter mask = new TextureParameter(null);
-        public ClampedFloatParameter opacity = new ClampedFloatParameter(1f, 0f, 1f);
     }
 
     public sealed class ChromaticAberration : VolumeComponent
     {
-        public TextureParameter spectralLut = new TextureParameter(null);
         public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
     }
 
@@ -114,6 +98,5 @@ namespace UnityEngine.Rendering.HighDefinition
         public FilmGrainLookupParameter type = new FilmGrainLookupParameter(FilmGrainLookup.Thin1);
         public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
         public ClampedFloatParameter response = new ClampedFloatParameter(0.8f, 0f, 1f);
-        public TextureParameter texture = new TextureParameter(null);
     }
 }

@@ -17,10 +17,6 @@ namespace UnityEngine.InputSystem
         public InputBinding(string path, string action = null, string groups = null, string processors = null, string interactions = null, string name = null)
         {
             this.path = path;
-            this.action = action;
-            this.groups = groups;
-            this.processors = processors;
-            this.interactions = interactions;
             this.name = name;
             overridePath = null;
             isComposite = false;
@@ -30,54 +26,31 @@ namespace UnityEngine.InputSystem
         public string name { get; set; }
         public string path { get; set; }
         public string overridePath { get; set; }
-        public string action { get; set; }
-        public string groups { get; set; }
-        public string processors { get; set; }
-        public string interactions { get; set; }
         public bool isComposite { get; set; }
         public bool isPartOfComposite { get; set; }
 
         /// <summary>The override path when one is set, else the path.</summary>
         public string effectivePath => overridePath ?? path;
-
-        [Flags]
-        public enum DisplayStringOptions
-        {
-            DontUseShortDisplayNames = 1 << 0,
-            DontOmitDevice = 1 << 1,
-            DontIncludeInteractions = 1 << 2,
-            IgnoreBindingOverrides = 1 << 3
-        }
     }
 
     public sealed class InputAction
     {
         internal readonly List<InputBinding> StandInBindings = new List<InputBinding>();
 
-        /// <summary>What a performed/started/canceled callback receives (added for the game's input handlers).</summary>
-        public struct CallbackContext
-        {
-            public InputAction action { get; internal set; }
-        }
-
         public InputAction(string name = null, InputActionType type = InputActionType.Value, string binding = null, string interactions = null, string processors = null, string expectedControlType = null)
         {
             this.name = name;
-            this.type = type;
             if (!string.IsNullOrEmpty(binding)) StandInBindings.Add(new InputBinding(binding, name));
         }
 
         public string name { get; }
-        public InputActionType type { get; }
-        public InputActionMap actionMap { get; internal set; }
-        public bool enabled { get; private set; }
 
         public ReadOnlyArray<InputBinding> bindings => new ReadOnlyArray<InputBinding>(StandInBindings.ToArray());
 
-        public void Enable() => enabled = true;
-        public void Disable() => enabled = false;
-
-        public override string ToString() => actionMap != null ? actionMap.name + "/" + name : name;
+        /// <summary>What an action callback receives (the game's input handlers take one).</summary>
+        public struct CallbackContext
+        {
+        }
     }
 
     public sealed class InputActionMap
@@ -90,9 +63,6 @@ namespace UnityEngine.InputSystem
         }
 
         public string name { get; }
-        public InputActionAsset asset { get; internal set; }
-
-        public ReadOnlyArray<InputAction> actions => new ReadOnlyArray<InputAction>(StandInActions.ToArray());
 
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
         {
@@ -108,8 +78,6 @@ namespace UnityEngine.InputSystem
     public class InputActionAsset : ScriptableObject
     {
         internal readonly List<InputActionMap> StandInMaps = new List<InputActionMap>();
-
-        public ReadOnlyArray<InputActionMap> actionMaps => new ReadOnlyArray<InputActionMap>(StandInMaps.ToArray());
 
         /// <summary>Finds "Map/Action" or a bare action name in any map, ignoring letter case as Unity does.</summary>
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
@@ -133,16 +101,6 @@ namespace UnityEngine.InputSystem
                 }
             }
             if (throwIfNotFound) throw new ArgumentException($"No action '{actionNameOrId}' in '{name}'", nameof(actionNameOrId));
-            return null;
-        }
-
-        public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false)
-        {
-            foreach (InputActionMap map in StandInMaps)
-            {
-                if (string.Equals(map.name, nameOrId, StringComparison.OrdinalIgnoreCase)) return map;
-            }
-            if (throwIfNotFound) throw new ArgumentException($"No action map '{nameOrId}' in '{name}'", nameof(nameOrId));
             return null;
         }
     }

@@ -3,48 +3,62 @@ using System;
 
 namespace UnityEngine.InputSystem
 {
-    /// <summary>Stand-in for InputActionSetupExtensions: building assets, maps, actions and bindings.</summary>
+    /// <summary>Stand-in for InputActionSetupExtensions: how a host builds an asset, its maps, actions and bindings.</summary>
     public static class InputActionSetupExtensions
     {
         public static InputActionMap AddActionMap(this InputActionAsset asset, string name)
         {
-            var map = new InputActionMap(name) { asset = asset };
+            var map = new InputActionMap(name);
             asset.StandInMaps.Add(map);
             return map;
         }
 
         public static InputAction AddAction(this InputActionMap map, string name, InputActionType type = InputActionType.Value, string binding = null, string interactions = null, string processors = null, string groups = null, string expectedControlLayout = null)
         {
-            var action = new InputAction(name, type, binding, interactions, processors) { actionMap = map };
+            var action = new InputAction(name, type, binding, interactions, processors);
             map.StandInActions.Add(action);
             return action;
         }
 
-        /// <summary>Adds one binding to the action (Unity returns a syntax object; the stand-in returns the binding's index).</summary>
-        public static int AddBinding(this InputAction action, string path, string interactions = null, string processors = null, string groups = null)
+        public static BindingSyntax AddBinding(this InputAction action, string path, string interactions = null, string processors = null, string groups = null)
         {
-            action.StandInBindings.Add(new InputBinding(path, action.name, groups, processors, interactions));
-            return action.StandInBindings.Count - 1;
+            action.StandInBindings.Add(new InputBinding(path, action.name));
+            return new BindingSyntax();
         }
 
-        /// <summary>Adds a composite and its parts (parts are (name, path) pairs); answers the composite's index.</summary>
-        public static int AddCompositeBinding(this InputAction action, string composite, params (string name, string path)[] parts)
+        /// <summary>Adds the composite's own binding; its parts follow through With.</summary>
+        public static CompositeSyntax AddCompositeBinding(this InputAction action, string composite, string interactions = null, string processors = null)
         {
             action.StandInBindings.Add(new InputBinding(composite, action.name) { isComposite = true, name = composite });
-            int index = action.StandInBindings.Count - 1;
-            foreach ((string name, string path) part in parts)
+            return new CompositeSyntax(action);
+        }
+
+        public struct BindingSyntax
+        {
+        }
+
+        public struct CompositeSyntax
+        {
+            private readonly InputAction _action;
+
+            internal CompositeSyntax(InputAction action)
             {
-                action.StandInBindings.Add(new InputBinding(part.path, action.name) { isPartOfComposite = true, name = part.name });
+                _action = action;
             }
-            return index;
+
+            public CompositeSyntax With(string name, string binding, string groups = null, string processors = null)
+            {
+                _action.StandInBindings.Add(new InputBinding(binding, _action.name) { isPartOfComposite = true, name = name });
+                return this;
+            }
         }
     }
 
     /// <summary>Stand-in for InputActionRebindingExtensions: display strings and binding overrides.</summary>
     public static class InputActionRebindingExtensions
     {
-        /// <summary>The display text of one binding: the last part of its effective path, single letters upper-cased ("&lt;Keyboard&gt;/e" gives "E").</summary>
-        public static string GetBindingDisplayString(this InputAction action, int bindingIndex, InputBinding.DisplayStringOptions options = default)
+        /// <summary>The display text of one binding from its effective path ("&lt;Keyboard&gt;/e" gives "E", "&lt;Mouse&gt;/leftButton" gives "LMB").</summary>
+        public static string GetBindingDisplayString(this InputAction action, int bindingIndex)
         {
             if (action == null || bindingIndex < 0 || bindingIndex >= action.StandInBindings.Count) return string.Empty;
             InputBinding binding = action.StandInBindings[bindingIndex];
@@ -78,17 +92,6 @@ namespace UnityEngine.InputSystem
             InputBinding binding = action.StandInBindings[bindingIndex];
             binding.overridePath = path;
             action.StandInBindings[bindingIndex] = binding;
-            InputSystem.NotifyActionChange(action, InputActionChange.BoundControlsChanged);
-        }
-
-        public static void RemoveAllBindingOverrides(this InputAction action)
-        {
-            for (int i = 0; i < action.StandInBindings.Count; i++)
-            {
-                InputBinding binding = action.StandInBindings[i];
-                binding.overridePath = null;
-                action.StandInBindings[i] = binding;
-            }
             InputSystem.NotifyActionChange(action, InputActionChange.BoundControlsChanged);
         }
     }

@@ -10,11 +10,6 @@ namespace UnityEngine.Rendering
         private readonly bool _loop;
         private readonly Vector2 _range;
 
-        public TextureCurve(AnimationCurve baseCurve, float zeroValue, bool loop, in Vector2 bounds)
-            : this(baseCurve != null ? baseCurve.keys : new Keyframe[0], zeroValue, loop, bounds)
-        {
-        }
-
         public TextureCurve(Keyframe[] keys, float zeroValue, bool loop, in Vector2 bounds)
         {
             _curve = new AnimationCurve(keys);
@@ -22,18 +17,6 @@ namespace UnityEngine.Rendering
             _loop = loop;
             _range = bounds;
         }
-
-        public int length => _curve.length;
-
-        public Keyframe this[int index] => _curve[index];
-
-        /// <summary>Stand-in only: true once Release (or Dispose) has been called.</summary>
-        public bool released { get; private set; }
-
-        /// <summary>The curve's value at time; the zero value when there are no keys.</summary>
-        public float Evaluate(float time) => _curve.length == 0 ? _zeroValue : _curve.Evaluate(time);
-
-        public int AddKey(float time, float value) => _curve.AddKey(time, value);
 
         /// <summary>Replaces the key at index and answers its (sorted) index.</summary>
         public int MoveKey(int index, in Keyframe key)
@@ -45,18 +28,10 @@ namespace UnityEngine.Rendering
             return Array.FindIndex(_curve.keys, k => k.time == moved.time && k.value == moved.value);
         }
 
-        public void RemoveKey(int index)
-        {
-            var keys = new System.Collections.Generic.List<Keyframe>(_curve.keys);
-            keys.RemoveAt(index);
-            _curve.keys = keys.ToArray();
-        }
-
-        public void SetDirty()
+        /// <summary>Frees the curve's texture (none here).</summary>
+        public void Release()
         {
         }
-
-        public void Release() => released = true;
 
         public void Dispose() => Release();
     }

@@ -34,24 +34,6 @@ namespace UnityEngine.Rendering
             overrideState = true;
             value = x;
         }
-
-        public static explicit operator T(VolumeParameter<T> prop) => prop.m_Value;
-
-        public override string ToString() => $"{value} ({overrideState})";
-    }
-
-    public class BoolParameter : VolumeParameter<bool>
-    {
-        public BoolParameter(bool value, bool overrideState = false) : base(value, overrideState)
-        {
-        }
-    }
-
-    public class IntParameter : VolumeParameter<int>
-    {
-        public IntParameter(int value, bool overrideState = false) : base(value, overrideState)
-        {
-        }
     }
 
     public class FloatParameter : VolumeParameter<float>
@@ -113,23 +95,9 @@ namespace UnityEngine.Rendering
         }
     }
 
-    public class Vector2Parameter : VolumeParameter<Vector2>
-    {
-        public Vector2Parameter(Vector2 value, bool overrideState = false) : base(value, overrideState)
-        {
-        }
-    }
-
     public class Vector4Parameter : VolumeParameter<Vector4>
     {
         public Vector4Parameter(Vector4 value, bool overrideState = false) : base(value, overrideState)
-        {
-        }
-    }
-
-    public class TextureParameter : VolumeParameter<Texture>
-    {
-        public TextureParameter(Texture value, bool overrideState = false) : base(value, overrideState)
         {
         }
     }

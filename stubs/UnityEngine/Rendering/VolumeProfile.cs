@@ -10,8 +10,6 @@ namespace UnityEngine.Rendering
     {
         public List<VolumeComponent> components = new List<VolumeComponent>();
 
-        public bool isDirty { get; set; } = true;
-
         public T Add<T>(bool overrides = false) where T : VolumeComponent
         {
             if (Has(typeof(T)))
@@ -21,21 +19,10 @@ namespace UnityEngine.Rendering
             T component = ScriptableObject.CreateInstance<T>();
             component.SetAllOverridesTo(overrides);
             components.Add(component);
-            isDirty = true;
             return component;
         }
 
-        public void Remove<T>() where T : VolumeComponent => Remove(typeof(T));
-
-        public void Remove(Type type)
-        {
-            components.RemoveAll(component => component != null && component.GetType() == type);
-            isDirty = true;
-        }
-
-        public bool Has<T>() where T : VolumeComponent => Has(typeof(T));
-
-        public bool Has(Type type)
+        private bool Has(Type type)
         {
             foreach (VolumeComponent component in components)
             {
@@ -63,8 +50,6 @@ namespace UnityEngine.Rendering
     {
         public bool active = true;
 
-        public string displayName { get; protected set; } = string.Empty;
-
         /// <summary>The VolumeParameter fields of this component, in declaration order.</summary>
         public ReadOnlyCollection<VolumeParameter> parameters
         {
@@ -85,15 +70,6 @@ namespace UnityEngine.Rendering
         public void SetAllOverridesTo(bool state)
         {
             foreach (VolumeParameter parameter in parameters) parameter.overrideState = state;
-        }
-
-        public bool AnyPropertiesIsOverridden()
-        {
-            foreach (VolumeParameter parameter in parameters)
-            {
-                if (parameter.overrideState) return true;
-            }
-            return false;
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI.Graphic and VertexHelper (Unity UI): keeps colour and target flags; a dirty mesh is rebuilt at once into a VertexHelper.
+// Stand-in for UnityEngine.UI.Graphic, Image, RawImage and VertexHelper (Unity UI): keep colour and flags; a dirty mesh is rebuilt at once into a VertexHelper.
 using System.Collections.Generic;
 
 namespace UnityEngine.UI
@@ -19,16 +19,12 @@ namespace UnityEngine.UI
 
         public virtual bool raycastTarget { get; set; } = true;
 
-        public virtual Material material { get; set; }
-
-        public virtual Texture mainTexture => null;
-
         public RectTransform rectTransform => transform as RectTransform;
 
         /// <summary>The nearest Canvas on this object or a parent.</summary>
         public Canvas canvas => GetComponentInParent<Canvas>();
 
-        /// <summary>Stand-in only: the mesh data of the last rebuild.</summary>
+        /// <summary>Stand-in only: the mesh of the last rebuild.</summary>
         public VertexHelper lastBuiltMesh { get; private set; }
 
         public Rect GetPixelAdjustedRect()
@@ -46,16 +42,6 @@ namespace UnityEngine.UI
             lastBuiltMesh = vh;
         }
 
-        public virtual void SetMaterialDirty()
-        {
-        }
-
-        public virtual void SetAllDirty()
-        {
-            SetVerticesDirty();
-            SetMaterialDirty();
-        }
-
         /// <summary>The default mesh: one quad over the pixel-adjusted rect in this graphic's colour.</summary>
         protected virtual void OnPopulateMesh(VertexHelper vh)
         {
@@ -71,35 +57,15 @@ namespace UnityEngine.UI
         }
     }
 
-    public abstract class MaskableGraphic : Graphic
+    public class Image : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
-    public class Image : MaskableGraphic
+    public class RawImage : Graphic
     {
-        public Sprite sprite { get; set; }
-        public float fillAmount { get; set; } = 1f;
-        public bool preserveAspect { get; set; }
-
-        public override Texture mainTexture => sprite != null ? sprite.texture : null;
-    }
-
-    public class RawImage : MaskableGraphic
-    {
-        private Texture _texture;
         private Rect _uvRect = new Rect(0f, 0f, 1f, 1f);
 
-        public Texture texture
-        {
-            get => _texture;
-            set
-            {
-                if (_texture == value) return;
-                _texture = value;
-                SetMaterialDirty();
-            }
-        }
+        public Texture texture { get; set; }
 
         public Rect uvRect
         {
@@ -110,8 +76,6 @@ namespace UnityEngine.UI
                 SetVerticesDirty();
             }
         }
-
-        public override Texture mainTexture => _texture;
     }
 
     /// <summary>Stand-in for UnityEngine.UI.VertexHelper: the vertices and triangles a Graphic builds.</summary>
@@ -123,7 +87,6 @@ namespace UnityEngine.UI
         private readonly List<int> _indices = new List<int>();
 
         public int currentVertCount => _positions.Count;
-        public int currentIndexCount => _indices.Count;
 
         public void Clear()
         {
@@ -146,11 +109,5 @@ namespace UnityEngine.UI
             _indices.Add(idx1);
             _indices.Add(idx2);
         }
-
-        /// <summary>Stand-in only: the position of vertex i.</summary>
-        public Vector3 GetPosition(int i) => _positions[i];
-
-        /// <summary>Stand-in only: the first texture coordinate of vertex i.</summary>
-        public Vector4 GetUV0(int i) => _uv0[i];
     }
 }

@@ -20,7 +20,5 @@ namespace UnityEngine.InputSystem.Utilities
         public IEnumerator<TValue> GetEnumerator() => ((IEnumerable<TValue>)(_array ?? new TValue[0])).GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-
-        public TValue[] ToArray() => _array != null ? (TValue[])_array.Clone() : new TValue[0];
     }
 }

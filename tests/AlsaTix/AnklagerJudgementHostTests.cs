@@ -1,0 +1,255 @@
+// The Anklager's reactions, judgement, presentation and favour through the plug-in as the example host loads it.
+using System.Collections.Generic;
+using System.Linq;
+using AlsaTix;
+using GameNetcodeStuff;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace ObnoTec.Tests.AlsaTix
+{
+    [Collection("Host")]
+    public sealed class AnklagerJudgementHostTests
+    {
+        private readonly AnklagerScene _scene;
+
+        public AnklagerJudgementHostTests(HostFixture fixture)
+        {
+            _scene = new AnklagerScene(fixture);
+        }
+
+        private HUDManager Hud => _scene.Fixture.Host.Hud;
+
+        // A16
+        [Fact]
+        public void Reaction_AnInjuryIsAnsweredByProtectingAndAMurderByWitnessing()
+        {
+            AnklagerScene scene = _scene.Fresh();
+            scene.Strike(20);
+            Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Protecting, 3f));
+            Assert.Equal(scene.OffenderActor, scene.Anklager.Snapshot.Accused);
+            scene.Fresh();
+            scene.Strike(100);
+            Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Witnessing, 3f));
+            Assert.Equal(AnklagerEyeMode.Stare, scene.Anklager.Snapshot.EyeMode);
+        }
+
+        // A17
+        [Fact]
+        public void Judgement_TheGuiltyAreJudgedChargedAndBurnedDown()
+        {
+            AnklagerScene scene = _scene.Fresh();
+            using (scene.LocalOffender())
+            {
+                scene.Fresh();
+                Assert.True(scene.StrikeUntil(AnklagerStage.FinalJudgement, 15));
+                var seen = new HashSet<AnklagerState>();
+                Assert.True(scene.RunUntil(() =>
+                {
+                    seen.Add(scene.State);
+                    return scene.Offender.isPlayerDead;
+                }, 60f));
+                Assert.Contains(AnklagerState.Attacking, seen);
+                Assert.Equal(CauseOfDeath.Burning, scene.Offender.causeOfDeath);
+                Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Recovering, 3f));
+            }
+        }
+
+        // A18
+        [Fact]
+        public void Provocation_StrikingItSixTimesCallsJudgementDownOnTheStriker()
+        {
+            AnklagerScene scene = _scene.Fresh();
+            PlayerControllerB striker = scene.Fixture.LocalPlayer;
+            var actor = AnklagerActor.Player(0);
+            for (int hit = 0; hit < 5; hit++)
+            {
+                scene.HitAnklager(striker);
+            }
+            scene.Fixture.Step();
+            Assert.False(AnklagerSeams.Ledger.IsKnownGuilty(scene.Anklager, actor));
+            scene.HitAnklager(striker);
+            Assert.True(AnklagerSeams.Ledger.IsKnownGuilty(scene.Anklager, actor));
+            Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Judging, 1f));
+            Assert.Equal(actor, scene.Anklager.Snapshot.Accused);
+            Assert.False(scene.Anklager.isEnemyDead);
+        }
+
+        // A19
+        [Fact]
+        public void Rebuke_TheStalkedOffenderCloseByIsWarnedAndHeld()
+        {
+            AnklagerScene scene = _scene.Fresh();
+            using (scene.LocalOffender())
+            {
+                scene.Fresh();
+                scene.Fixture.Run(8f);
+                Assert.True(scene.StrikeUntil(AnklagerStage.Angry));
+                AnklagerScene.Stand(scene.Victim, AnklagerScene.Hall + new Vector3(-8f, 0f, 10f));
+                Assert.True(scene.RunUntil(() => AnklagerJudgementPlayerHold.IsFrozen(scene.Offender), 20f));
+                Assert.Equal(AnklagerState.Stalking, scene.State);
+                Assert.True(scene.Offender.disableMoveInput);
+            }
+        }
+
+        // A20
+        [Fact]
+        public void Hold_FreezesThenSlowsThenGivesTheSpeedBack()
+        {
+            AnklagerScene scene = _scene.Fresh();
+            PlayerControllerB player = scene.Fixture.LocalPlayer;
+            float speed = player.movementSpeed;
+            scene.Fixture.Run(8f);
+            Assert.True(AnklagerSeams.Judgement.TryRebuke(scene.Anklager, AnklagerActor.Player(0)));
+            Assert.True(AnklagerJudgementPlayerHold.IsFrozen(player));
+            scene.Fixture.Run(1f);
+            Assert.False(AnklagerJudgementPlayerHold.IsFrozen(player));
+            Assert.False(player.disableMoveInput);
+            Assert.True(player.movementSpeed < speed);
+            Assert.True(scene.RunUntil(() => player.movementSpeed == speed, 6f));
+        }
+
+        // A21
+        [Fact]
+        public void GuiltPresentation_TheOffendersOwnScreenDarkens()
+        {
+            AnklagerScene scene = _scene.Fresh();
+            using (scene.LocalOffender())
+            {
+                scene.Fresh();
+                Assert.True(scene.StrikeUntil(AnklagerStage.Angry));
+                Assert.True(scene.RunUntil(() => AnklagerEffectsRunner.LocalIntensity > 0.2f, 5f));
+                Assert.Contains(Object.FindObjectsByType<UnityEngine.Rendering.Volume>(FindObjectsSortMode.None),
+                    v => v.name == "AnklagerGuiltVolume" && v.weight > 0f);
+            }
+        }
+
+        // A22
+        [Fact]
+        public void Chat_ItAnnouncesItselfAndItsWrath()
+        {
+            AnklagerScene scene = _scene.Fresh();
+            Assert.Contains(Hud.ChatMessages, line => line.StartsWith("The Anklager awakens and watches"));
+            Assert.True(scene.StrikeUntil(AnklagerStage.Furious));
+            Assert.Contains("The Anklager turns its wrath on Player #1.", Hud.ChatMessages);
+        }
+
+        // A23
+        [Fact]
+        public void WarpImage_DistortsTheGuiltyPlayersView()
+        {
+            AnklagerScene scene = _scene.Fresh();
+            using (scene.LocalOffender())
+            {
+                scene.Fresh();
+                Assert.True(scene.StrikeUntil(AnklagerStage.Furious));
+                Assert.True(scene.RunUntil(() => Object.FindObjectsByType<AnklagerWarpImage>(FindObjectsSortMode.None)
+                    .Any(w => w.isActiveAndEnabled && w.texture == Hud.playerScreenTexture.texture), 5f));
+            }
+        }
+
+        // A24
+        [Fact]
+        public void CreatureView_TheBodyPlaysTheSnapshotsClip()
+        {
+            AnklagerScene scene = _scene.Fresh();
+            Animator animator = scene.Anklager.GetComponentInChildren<Animator>(true);
+            scene.Strike(100);
+            Assert.True(scene.RunUntil(() => scene.Anklager.Snapshot.Clip == AnklagerClip.Stare, 3f));
+            scene.Fixture.Step();
+            Assert.True(animator.GetCurrentAnimatorStateInfo(0).IsName("stare"));
+            Assert.True(scene.Anklager.transform.Find("VisualRoot/Body").GetComponent<Renderer>().enabled);
+        }
+
+        // A25
+        [Fact]
+        public void Bursts_ARebukeLightsUpAroundItsHead()
+        {
+            AnklagerScene scene = _scene.Fresh();
+            scene.Fixture.Run(8f);
+            Assert.True(AnklagerSeams.Judgement.TryRebuke(scene.Anklager, AnklagerActor.Player(0)));
+            scene.Fixture.Step();
+            Assert.Contains(Object.FindObjectsByType<Light>(FindObjectsSortMode.None),
+                light => light.name == "AnklagerBurstLight" && light.enabled);
+        }
+
+        // A26
+        [Fact]
+        public void Flash_TheBlastWhitesOutTheScreenAndRings()
+        {
+            AnklagerScene scene = _scene.Fresh();
+            using (scene.LocalOffender())
+            {
+                scene.Fresh();
+                int shakes = Hud.shakeCount;
+                Assert.True(scene.StrikeUntil(AnklagerStage.FinalJudgement, 15));
+                Assert.True(scene.RunUntil(() => scene.Offender.isPlayerDead, 60f));
+                Assert.True(Hud.shakeCount > shakes);
+            }
+        }
+
+        // A27
+        [Fact]
+        public void Audio_DronesFollowItsMoodAndOneShotsPlay()
+        {
+            AnklagerScene scene = _scene.Fresh();
+            Transform audio = scene.Anklager.creatureVoice.transform.Find("AnklagerAudio");
+            Assert.NotNull(audio);
+            AudioSource calm = audio.Find("drone_calm").GetComponent<AudioSource>();
+            Assert.True(calm.isPlaying && calm.loop);
+            Assert.True(scene.StrikeUntil(AnklagerStage.Furious));
+            AudioSource furious = audio.Find("drone_furious").GetComponent<AudioSource>();
+            Assert.True(scene.RunUntil(() => furious.volume > calm.volume, 5f));
+        }
+
+        // A28
+        [Fact]
+        public void Favor_AGuiltlessPlayerInItsSightIsLiked()
+        {
+            AnklagerScene scene = _scene.Fresh();
+            using (AnklagerScene.Setting(Plugin.ModConfig.Preset, AnklagerPreset.Custom))
+            using (AnklagerScene.Setting(Plugin.ModConfig.FavorThreshold.Entry, 10f))
+            using (AnklagerScene.Setting(Plugin.ModConfig.FavorPassivePerMinute, 60f))
+            {
+                Assert.Equal(AnklagerFavorTier.Neutral, AnklagerSeams.Favor.Tier(scene.VictimActor));
+                Assert.True(scene.RunUntil(() => AnklagerSeams.Favor.Tier(scene.VictimActor) == AnklagerFavorTier.Liked, 25f));
+                Assert.Contains("The Anklager likes Host. It will watch over them.", Hud.ChatMessages);
+                scene.Strike(10);
+                scene.Fixture.Run(1f);
+                Assert.Equal(AnklagerFavorTier.Neutral, AnklagerSeams.Favor.Tier(scene.OffenderActor));
+            }
+        }
+
+        // A29
+        [Fact]
+        public void Heal_ALikedPlayerIsMendedAndBlessed()
+        {
+            AnklagerScene scene = _scene.Fresh();
+            using (AnklagerScene.Setting(Plugin.ModConfig.Preset, AnklagerPreset.Custom))
+            using (AnklagerScene.Setting(Plugin.ModConfig.FavorThreshold.Entry, 10f))
+            using (AnklagerScene.Setting(Plugin.ModConfig.FavorPassivePerMinute, 60f))
+            {
+                Assert.True(scene.RunUntil(() => AnklagerSeams.Favor.Tier(scene.VictimActor) != AnklagerFavorTier.Neutral, 25f));
+                scene.Victim.DamagePlayer(50, true, true, CauseOfDeath.Gravity, 0, true, Vector3.zero);
+                Assert.True(scene.RunUntil(() => scene.Victim.health == 70, 60f));
+                Assert.Contains("The Anklager mends the wounds of Host.", Hud.ChatMessages);
+                Assert.NotNull(scene.Anklager.transform.Find("FavorBless"));
+            }
+        }
+
+        // A30
+        [Fact]
+        public void RoundReset_ANewRoundClearsGuiltAndHolds()
+        {
+            AnklagerScene scene = _scene.Fresh();
+            Assert.True(scene.StrikeUntil(AnklagerStage.Angry));
+            scene.Fixture.Run(8f);
+            Assert.True(AnklagerSeams.Judgement.TryRebuke(scene.Anklager, AnklagerActor.Player(0)));
+            scene.Fixture.ReviveAndReturnPlayers();
+            Assert.Equal(AnklagerStage.Peaceful, AnklagerSeams.Ledger.GlobalStage(scene.OffenderActor));
+            Assert.Equal(0f, scene.OffenderScore);
+            Assert.False(AnklagerJudgementPlayerHold.IsFrozen(scene.Fixture.LocalPlayer));
+        }
+    }
+}
