@@ -36,6 +36,5 @@ namespace UnityEngine
             }
             return true;
         }
-
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Graphics (Unity engine): blits copy pixels, draw calls are counted and show nothing.
+// Stand-in for UnityEngine.Graphics (Unity engine): blits copy pixels; draw calls show nothing.
 using UnityEngine.Rendering;
 
 namespace UnityEngine

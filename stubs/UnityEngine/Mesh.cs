@@ -21,7 +21,6 @@ namespace UnityEngine
             set => _vertices = value != null ? (Vector3[])value.Clone() : new Vector3[0];
         }
 
-        public int vertexCount => _vertices.Length;
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
         public Bounds bounds { get; set; }
@@ -62,13 +61,6 @@ namespace UnityEngine
         }
 
         public SubMeshDescriptor GetSubMesh(int index) => _subMeshes[index];
-
-        /// <summary>Keeps the descriptor; a zero vertexCount is worked out from the submesh's indices when known.</summary>
-        public void SetSubMesh(int index, SubMeshDescriptor desc)
-        {
-            if (desc.vertexCount == 0) desc = Describe(_subMeshIndices[index], desc);
-            _subMeshes[index] = desc;
-        }
 
         public void SetTriangles(int[] triangles, int submesh)
         {

@@ -32,13 +32,11 @@ namespace UnityEngine
             set => _sharedMaterials = value != null ? (Material[])value.Clone() : new Material[0];
         }
 
-        public void GetPropertyBlock(MaterialPropertyBlock properties) => GetPropertyBlock(properties, -1);
-
-        public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
+        public void GetPropertyBlock(MaterialPropertyBlock properties)
         {
             if (properties == null) return;
             properties.Clear();
-            if (_blocks.TryGetValue(materialIndex, out MaterialPropertyBlock kept)) properties.CopyFrom(kept);
+            if (_blocks.TryGetValue(-1, out MaterialPropertyBlock kept)) properties.CopyFrom(kept);
         }
 
         public void SetPropertyBlock(MaterialPropertyBlock properties) => SetPropertyBlock(properties, -1);
@@ -69,12 +67,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-
-        public Mesh mesh
-        {
-            get => sharedMesh;
-            set => sharedMesh = value;
-        }
     }
 
     public enum LineAlignment

@@ -142,8 +142,8 @@ namespace ObnoTec.Tests.AlsaTix
         public void Observing_BacksAwayFromSomeoneTooClose()
         {
             AnklagerScene scene = _scene.Fresh();
-            AnklagerScene.Stand(scene.Offender, new Vector3(0f, AnklagerScene.Hall.y, 60f));
-            AnklagerScene.Stand(scene.Victim, scene.Anklager.transform.position + new Vector3(0f, 0f, -3f));
+            AnklagerScene.Stand(scene.Offender, scene.Anklager.transform.position + new Vector3(-1f, 0f, -3f));
+            AnklagerScene.Stand(scene.Victim, scene.Anklager.transform.position + new Vector3(1f, 0f, -3f));
             Assert.True(scene.RunUntil(() => Vector3.Distance(scene.Victim.transform.position, scene.Anklager.transform.position) > 7.5f, 15f));
             Assert.Equal(AnklagerState.Observing, scene.State);
         }

@@ -1,5 +1,6 @@
 // What the Anklager's host tests share: the spawned shell, the crew standing in front of it, and a player's blows.
 using System;
+using System.Linq;
 using AlsaTix;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -27,7 +28,7 @@ namespace ObnoTec.Tests.AlsaTix
         }
 
         internal HostFixture Fixture => _fixture;
-        internal AnklagerAI Anklager => _fixture.Enemy<AnklagerAI>();
+        internal AnklagerAI Anklager => _anklager;
         internal PlayerControllerB Offender => _fixture.Players[OffenderSlot];
         internal PlayerControllerB Victim => _fixture.Players[VictimSlot];
         internal AnklagerActor OffenderActor => AnklagerActor.Player(OffenderSlot);
@@ -56,18 +57,28 @@ namespace ObnoTec.Tests.AlsaTix
         internal AnklagerScene Fresh()
         {
             _fixture.ReviveAndReturnPlayers();
-            // Whatever it was doing ends, and its cooldowns (rebuke, blast, protect, teleport) run out.
-            _fixture.RunUntil(() => State <= AnklagerState.Suspicious, 30f);
-            _fixture.Run(16f);
-            AnklagerAI anklager = Anklager;
-            anklager.agent.Warp(Hall);
-            anklager.serverPosition = Hall;
-            anklager.transform.rotation = Quaternion.LookRotation(Vector3.back);
+            // A new shell for every test, as the game spawns one: no brain, memory or cooldown carries over.
+            foreach (AnklagerAI old in AnklagerAI.Live.ToArray())
+            {
+                if (old != null && old.IsSpawned)
+                {
+                    old.NetworkObject.Despawn(true);
+                }
+            }
+            _fixture.Step();
+            NetworkObjectReference spawned = _fixture.Manager.SpawnEnemyGameObject(Hall, 180f, -1, Plugin.AnklagerEnemyType);
+            _anklager = spawned.TryGet(out NetworkObject networkObject) ? networkObject.GetComponent<AnklagerAI>() : null;
             Stand(Victim, Hall + new Vector3(2.5f, 0f, -5f));
             Stand(Offender, Hall + new Vector3(-2.5f, 0f, -5f));
-            _fixture.Run(1f);
+            // Past the survey and the blast's spawn cooldown.
+            _fixture.Run(6f);
+            Stand(Victim, Hall + new Vector3(2.5f, 0f, -5f));
+            Stand(Offender, Hall + new Vector3(-2.5f, 0f, -5f));
+            _fixture.Step();
             return this;
         }
+
+        private AnklagerAI _anklager;
 
         internal static void Stand(PlayerControllerB player, Vector3 at)
         {

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Rendering.Volume (SRP core): keeps its settings and profile; no post-processing is run.
+// Stand-in for UnityEngine.Rendering.Volume (SRP core): keeps its settings and shared profile; no post-processing is run.
 namespace UnityEngine.Rendering
 {
     public class Volume : MonoBehaviour
