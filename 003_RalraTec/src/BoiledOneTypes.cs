@@ -7,7 +7,7 @@ namespace RalraTec
     /// The haunt as the other parts of the body see it: BoiledOneAI implements it, and the
     /// escalation, kill, doors, screen and victim hold read it through GetComponent.
     /// </summary>
-    internal interface IBoiledOneHaunt
+    public interface IBoiledOneHaunt
     {
         BoiledOnePhase Phase { get; }
         PlayerControllerB Target { get; }

@@ -37,23 +37,24 @@ namespace ObnoTec.Tests.AlsaTix
 
         // A17
         [Fact]
-        public void Judgement_TheGuiltyAreJudgedChargedAndBurnedDown()
+        public void Judgement_TheJudgedIsChargedAndBurnedDown()
         {
             AnklagerScene scene = _scene.Fresh();
-            using (scene.LocalOffender())
+            PlayerControllerB striker = scene.Fixture.LocalPlayer;
+            for (int hit = 0; hit < 6; hit++)
             {
-                scene.Fresh();
-                Assert.True(scene.StrikeUntil(AnklagerStage.FinalJudgement, 15));
-                var seen = new HashSet<AnklagerState>();
-                Assert.True(scene.RunUntil(() =>
-                {
-                    seen.Add(scene.State);
-                    return scene.Offender.isPlayerDead;
-                }, 60f));
-                Assert.Contains(AnklagerState.Attacking, seen);
-                Assert.Equal(CauseOfDeath.Burning, scene.Offender.causeOfDeath);
-                Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Recovering, 3f));
+                scene.HitAnklager(striker);
             }
+            var seen = new HashSet<AnklagerState>();
+            Assert.True(scene.RunUntil(() =>
+            {
+                seen.Add(scene.State);
+                return striker.isPlayerDead;
+            }, 40f));
+            Assert.Contains(AnklagerState.Judging, seen);
+            Assert.Contains(AnklagerState.Attacking, seen);
+            Assert.Equal(CauseOfDeath.Burning, striker.causeOfDeath);
+            Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Recovering, 3f));
         }
 
         // A18
@@ -176,17 +177,18 @@ namespace ObnoTec.Tests.AlsaTix
 
         // A26
         [Fact]
-        public void Flash_TheBlastWhitesOutTheScreenAndRings()
+        public void Flash_TheBlastWhitesOutTheScreenAndShakesIt()
         {
             AnklagerScene scene = _scene.Fresh();
+            int shakes = Hud.shakeCount;
             using (scene.LocalOffender())
             {
                 scene.Fresh();
-                int shakes = Hud.shakeCount;
-                Assert.True(scene.StrikeUntil(AnklagerStage.FinalJudgement, 15));
-                Assert.True(scene.RunUntil(() => scene.Offender.isPlayerDead, 60f));
-                Assert.True(Hud.shakeCount > shakes);
+                scene.StrikeUntil(AnklagerStage.Furious);
+                Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Attacking, 5f));
+                Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Recovering, 10f));
             }
+            Assert.True(Hud.shakeCount > shakes);
         }
 
         // A27

@@ -216,7 +216,7 @@ namespace ObnoTec.Tests.RalraTec
         public void LocksTheVictimsRoomDoorForTheHoldAndThenLetsGo()
         {
             // At the default 25 s interval the execution comes 22.5 s after the nightmare, after the 12 s hold.
-            using var scene = new BoiledOneScene(_host, victimSlot: 2, stageInterval: 25f);
+            using var scene = new BoiledOneScene(_host, stageInterval: 25f);
             DoorLock door = _host.Host.Door;
             AnimatedObjectTrigger picture = door.GetComponent<AnimatedObjectTrigger>();
             Assert.True(scene.RunUntil(() => BoiledOneDoorHold.IsHeld(door), 80f));

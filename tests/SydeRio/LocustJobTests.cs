@@ -226,7 +226,12 @@ namespace ObnoTec.Tests.SydeRio
             Assert.True(scene.Logged("Locust ship door: NobodyNearTv for"));
             Assert.True(scene.RunUntil(() => scene.ShipDoor.CurrentStage == ShipDoorStage.Sequence, 20f), scene.LogText);
             Assert.Equal((byte)BroadcastPhase.Gone, scene.Broadcast.Phase);
+            // The takeover sequence holds the monitor wall.
+            scene.Run(0.1f);
+            Assert.True(ZENRIRIXCore.Modules.ShipSystems.ShipSystemsServices.IsExternalMonitorTakeoverActive);
+            Assert.NotNull(ZENRIRIXCore.Modules.Monitor.MonitorArbiter.GetActive("monitor.wall"));
             Assert.True(scene.RunUntil(() => scene.ShipDoor.CurrentStage == ShipDoorStage.Done, 15f), scene.LogText);
+            Assert.False(ZENRIRIXCore.Modules.ShipSystems.ShipSystemsServices.IsExternalMonitorTakeoverActive);
             Assert.True(scene.Logged("Locust ship door: crawl-out at"));
             Assert.True(scene.Locust.isOutside);
             Assert.True(LocustStates.IsHunt(scene.State));
