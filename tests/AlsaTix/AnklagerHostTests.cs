@@ -12,7 +12,7 @@ using Xunit;
 namespace ObnoTec.Tests.AlsaTix
 {
     [Collection("Host")]
-    public sealed class AnklagerHostTests
+    public sealed class AnklagerHostTests : System.IDisposable
     {
         private readonly AnklagerScene _scene;
 
@@ -20,6 +20,8 @@ namespace ObnoTec.Tests.AlsaTix
         {
             _scene = new AnklagerScene(fixture);
         }
+
+        public void Dispose() => _scene.Dispose();
 
         // A1
         [Fact]
@@ -97,8 +99,8 @@ namespace ObnoTec.Tests.AlsaTix
         {
             AnklagerScene scene = _scene.Fresh();
             Assert.Equal(AnklagerState.Observing, scene.State);
-            Assert.True(scene.StrikeUntil(AnklagerStage.Angry));
-            Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Stalking, 10f));
+            Assert.True(scene.StrikeUntil(AnklagerStage.Angry), scene.Describe());
+            Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Stalking, 10f), scene.Describe());
             AnklagerSnapshot snapshot = scene.Anklager.Snapshot;
             Assert.Equal(scene.Anklager.Brain.State, snapshot.State);
             Assert.Equal(scene.OffenderActor, snapshot.Accused);
@@ -112,10 +114,10 @@ namespace ObnoTec.Tests.AlsaTix
             AnklagerScene scene = _scene.Fresh();
             AnklagerAI anklager = scene.Anklager;
             Assert.True(AnklagerSeams.Watcher.SomeoneNearby(anklager));
-            Assert.True(AnklagerSeams.Watcher.CanSee(anklager, scene.VictimActor));
-            Assert.True(scene.RunUntil(() => anklager.Snapshot.LookAt.IsPlayer, 10f));
+            Assert.True(AnklagerSeams.Watcher.CanSee(anklager, scene.VictimActor), scene.Describe());
+            Assert.True(scene.RunUntil(() => anklager.Snapshot.LookAt.IsPlayer, 10f), scene.Describe());
             scene.StrikeUntil(AnklagerStage.Suspicious);
-            Assert.True(scene.RunUntil(() => AnklagerSeams.Watcher.Target(anklager) == scene.OffenderActor, 2f));
+            Assert.True(scene.RunUntil(() => AnklagerSeams.Watcher.Target(anklager) == scene.OffenderActor, 2f), scene.Describe());
         }
 
         // A7
@@ -130,9 +132,9 @@ namespace ObnoTec.Tests.AlsaTix
                     AnklagerScene.Stand(player, new Vector3(0f, 0f, 120f));
                     player.isInsideFactory = false;
                 }
-                Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Dormant, 10f));
+                Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Dormant, 10f), scene.Describe());
                 Vector3 start = scene.Anklager.transform.position;
-                Assert.True(scene.RunUntil(() => Vector3.Distance(start, scene.Anklager.transform.position) > 1f, 60f));
+                Assert.True(scene.RunUntil(() => Vector3.Distance(start, scene.Anklager.transform.position) > 1f, 60f), scene.Describe());
                 Assert.Equal(AnklagerState.Dormant, scene.State);
             }
         }
@@ -144,7 +146,7 @@ namespace ObnoTec.Tests.AlsaTix
             AnklagerScene scene = _scene.Fresh();
             AnklagerScene.Stand(scene.Offender, scene.Anklager.transform.position + new Vector3(-1f, 0f, -3f));
             AnklagerScene.Stand(scene.Victim, scene.Anklager.transform.position + new Vector3(1f, 0f, -3f));
-            Assert.True(scene.RunUntil(() => Vector3.Distance(scene.Victim.transform.position, scene.Anklager.transform.position) > 7.5f, 15f));
+            Assert.True(scene.RunUntil(() => Vector3.Distance(scene.Victim.transform.position, scene.Anklager.transform.position) > 7.5f, 15f), scene.Describe());
             Assert.Equal(AnklagerState.Observing, scene.State);
         }
 
@@ -163,9 +165,9 @@ namespace ObnoTec.Tests.AlsaTix
             scene.Fixture.Step();
             Assert.False(AnklagerSeams.Watcher.CanSee(anklager, scene.OffenderActor));
             scene.Strike(40);
-            Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Suspicious, 3f));
+            Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Suspicious, 3f), scene.Describe());
             Assert.Equal(0f, scene.OffenderScore);
-            Assert.True(scene.RunUntil(() => Vector3.Distance(anklager.transform.position, hall) > 3f, 15f));
+            Assert.True(scene.RunUntil(() => Vector3.Distance(anklager.transform.position, hall) > 3f, 15f), scene.Describe());
         }
 
         // A10
@@ -173,12 +175,12 @@ namespace ObnoTec.Tests.AlsaTix
         public void Stalking_FollowsTheAngryOffender()
         {
             AnklagerScene scene = _scene.Fresh();
-            Assert.True(scene.StrikeUntil(AnklagerStage.Angry));
-            Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Stalking, 10f));
+            Assert.True(scene.StrikeUntil(AnklagerStage.Angry), scene.Describe());
+            Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Stalking, 10f), scene.Describe());
             AnklagerScene.Stand(scene.Offender, new Vector3(8f, AnklagerScene.Hall.y, 28f));
             AnklagerScene.Stand(scene.Victim, new Vector3(-8f, AnklagerScene.Hall.y, 44f));
             float before = Vector3.Distance(scene.Anklager.transform.position, scene.Offender.transform.position);
-            Assert.True(scene.RunUntil(() => Vector3.Distance(scene.Anklager.transform.position, scene.Offender.transform.position) < before - 2f, 20f));
+            Assert.True(scene.RunUntil(() => Vector3.Distance(scene.Anklager.transform.position, scene.Offender.transform.position) < before - 2f, 20f), scene.Describe());
             Assert.Equal(AnklagerState.Stalking, scene.State);
         }
 
@@ -187,9 +189,9 @@ namespace ObnoTec.Tests.AlsaTix
         public void Enraged_AFuriousOffenderInReachIsBlastedAtOnce()
         {
             AnklagerScene scene = _scene.Fresh();
-            Assert.True(scene.StrikeUntil(AnklagerStage.Furious));
-            Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Attacking, 10f));
-            Assert.True(scene.RunUntil(() => AnklagerSeams.Judgement.StruckRecently(scene.OffenderActor), 10f));
+            Assert.True(scene.StrikeUntil(AnklagerStage.Furious), scene.Describe());
+            Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Attacking, 10f), scene.Describe());
+            Assert.True(scene.RunUntil(() => AnklagerSeams.Judgement.StruckRecently(scene.OffenderActor), 10f), scene.Describe());
         }
 
         // A12
@@ -197,7 +199,7 @@ namespace ObnoTec.Tests.AlsaTix
         public void Teleport_ItAppearsNearAnOffenderWhoFled()
         {
             AnklagerScene scene = _scene.Fresh();
-            Assert.True(scene.StrikeUntil(AnklagerStage.Furious));
+            Assert.True(scene.StrikeUntil(AnklagerStage.Furious), scene.Describe());
             AnklagerScene.Stand(scene.Offender, new Vector3(22f, AnklagerScene.Hall.y, 64f));
             AnklagerScene.Stand(scene.Victim, new Vector3(-3f, AnklagerScene.Hall.y, 8f));
             Vector3 from = scene.Anklager.transform.position;
@@ -248,12 +250,12 @@ namespace ObnoTec.Tests.AlsaTix
             scene.Fixture.Run(1f);
             scene.Strike(100);
             scene.Fixture.Run(0.5f);
-            Assert.True(scene.Victim.isPlayerDead);
+            Assert.True(scene.Victim.isPlayerDead, scene.Describe());
             Assert.Equal(AnklagerStage.Angry, AnklagerSeams.Ledger.GlobalStage(scene.OffenderActor));
-            Assert.True(AnklagerSeams.Ledger.IsKnownGuilty(scene.Anklager, scene.OffenderActor));
+            Assert.True(AnklagerSeams.Ledger.IsKnownGuilty(scene.Anklager, scene.OffenderActor), scene.Describe());
             float score = scene.OffenderScore;
             scene.Fixture.Run(30f);
-            Assert.True(scene.OffenderScore < score);
+            Assert.True(scene.OffenderScore < score, scene.Describe());
         }
     }
 }

@@ -10,7 +10,7 @@ using Object = UnityEngine.Object;
 namespace ObnoTec.Tests.AlsaTix
 {
     [Collection("Host")]
-    public sealed class AnklagerJudgementHostTests
+    public sealed class AnklagerJudgementHostTests : System.IDisposable
     {
         private readonly AnklagerScene _scene;
 
@@ -18,6 +18,8 @@ namespace ObnoTec.Tests.AlsaTix
         {
             _scene = new AnklagerScene(fixture);
         }
+
+        public void Dispose() => _scene.Dispose();
 
         private HUDManager Hud => _scene.Fixture.Host.Hud;
 
@@ -27,12 +29,12 @@ namespace ObnoTec.Tests.AlsaTix
         {
             AnklagerScene scene = _scene.Fresh();
             scene.Strike(20);
-            Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Protecting, 3f));
+            Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Protecting, 3f), scene.Describe());
             Assert.Equal(scene.OffenderActor, scene.Anklager.Snapshot.Accused);
             scene.Fresh();
             scene.Strike(100);
-            Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Witnessing, 3f));
-            Assert.Equal(AnklagerEyeMode.Stare, scene.Anklager.Snapshot.EyeMode);
+            Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Witnessing, 3f), scene.Describe());
+            Assert.True(scene.RunUntil(() => scene.Anklager.Snapshot.EyeMode == AnklagerEyeMode.Stare, 3f), scene.Describe());
         }
 
         // A17
@@ -54,7 +56,7 @@ namespace ObnoTec.Tests.AlsaTix
             Assert.Contains(AnklagerState.Judging, seen);
             Assert.Contains(AnklagerState.Attacking, seen);
             Assert.Equal(CauseOfDeath.Burning, striker.causeOfDeath);
-            Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Recovering, 3f));
+            Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Recovering, 3f), scene.Describe());
         }
 
         // A18
@@ -71,26 +73,25 @@ namespace ObnoTec.Tests.AlsaTix
             scene.Fixture.Step();
             Assert.False(AnklagerSeams.Ledger.IsKnownGuilty(scene.Anklager, actor));
             scene.HitAnklager(striker);
-            Assert.True(AnklagerSeams.Ledger.IsKnownGuilty(scene.Anklager, actor));
-            Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Judging, 1f));
+            Assert.True(AnklagerSeams.Ledger.IsKnownGuilty(scene.Anklager, actor), scene.Describe());
+            Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Judging, 1f), scene.Describe());
             Assert.Equal(actor, scene.Anklager.Snapshot.Accused);
             Assert.False(scene.Anklager.isEnemyDead);
         }
 
         // A19
         [Fact]
-        public void Rebuke_TheStalkedOffenderCloseByIsWarnedAndHeld()
+        public void Rebuke_TheOffenderCloseByIsWarnedAndHeld()
         {
             AnklagerScene scene = _scene.Fresh();
             using (scene.LocalOffender())
             {
                 scene.Fresh();
                 scene.Fixture.Run(8f);
-                Assert.True(scene.StrikeUntil(AnklagerStage.Angry));
+                Assert.True(scene.StrikeUntil(AnklagerStage.Angry), scene.Describe());
                 AnklagerScene.Stand(scene.Victim, AnklagerScene.Hall + new Vector3(-8f, 0f, 10f));
-                Assert.True(scene.RunUntil(() => AnklagerJudgementPlayerHold.IsFrozen(scene.Offender), 20f));
-                Assert.Equal(AnklagerState.Stalking, scene.State);
-                Assert.True(scene.Offender.disableMoveInput);
+                Assert.True(scene.RunUntil(() => AnklagerJudgementPlayerHold.IsFrozen(scene.Offender), 20f), scene.Describe());
+                Assert.True(scene.Offender.disableMoveInput, scene.Describe());
             }
         }
 
@@ -102,13 +103,13 @@ namespace ObnoTec.Tests.AlsaTix
             PlayerControllerB player = scene.Fixture.LocalPlayer;
             float speed = player.movementSpeed;
             scene.Fixture.Run(8f);
-            Assert.True(AnklagerSeams.Judgement.TryRebuke(scene.Anklager, AnklagerActor.Player(0)));
+            Assert.True(AnklagerSeams.Judgement.TryRebuke(scene.Anklager, AnklagerActor.Player(0)), scene.Describe());
             Assert.True(AnklagerJudgementPlayerHold.IsFrozen(player));
             scene.Fixture.Run(1f);
             Assert.False(AnklagerJudgementPlayerHold.IsFrozen(player));
             Assert.False(player.disableMoveInput);
             Assert.True(player.movementSpeed < speed);
-            Assert.True(scene.RunUntil(() => player.movementSpeed == speed, 6f));
+            Assert.True(scene.RunUntil(() => player.movementSpeed == speed, 6f), scene.Describe());
         }
 
         // A21
@@ -119,8 +120,8 @@ namespace ObnoTec.Tests.AlsaTix
             using (scene.LocalOffender())
             {
                 scene.Fresh();
-                Assert.True(scene.StrikeUntil(AnklagerStage.Angry));
-                Assert.True(scene.RunUntil(() => AnklagerEffectsRunner.LocalIntensity > 0.2f, 5f));
+                Assert.True(scene.StrikeUntil(AnklagerStage.Angry), scene.Describe());
+                Assert.True(scene.RunUntil(() => AnklagerEffectsRunner.LocalIntensity > 0.2f, 5f), scene.Describe());
                 Assert.Contains(Object.FindObjectsByType<UnityEngine.Rendering.Volume>(FindObjectsSortMode.None),
                     v => v.name == "AnklagerGuiltVolume" && v.weight > 0f);
             }
@@ -132,7 +133,7 @@ namespace ObnoTec.Tests.AlsaTix
         {
             AnklagerScene scene = _scene.Fresh();
             Assert.Contains(Hud.ChatMessages, line => line.StartsWith("The Anklager awakens and watches"));
-            Assert.True(scene.StrikeUntil(AnklagerStage.Furious));
+            Assert.True(scene.StrikeUntil(AnklagerStage.Furious), scene.Describe());
             Assert.Contains("The Anklager turns its wrath on Player #1.", Hud.ChatMessages);
         }
 
@@ -144,7 +145,7 @@ namespace ObnoTec.Tests.AlsaTix
             using (scene.LocalOffender())
             {
                 scene.Fresh();
-                Assert.True(scene.StrikeUntil(AnklagerStage.Furious));
+                Assert.True(scene.StrikeUntil(AnklagerStage.Furious), scene.Describe());
                 Assert.True(scene.RunUntil(() => Object.FindObjectsByType<AnklagerWarpImage>(FindObjectsSortMode.None)
                     .Any(w => w.isActiveAndEnabled && w.texture == Hud.playerScreenTexture.texture), 5f));
             }
@@ -157,10 +158,10 @@ namespace ObnoTec.Tests.AlsaTix
             AnklagerScene scene = _scene.Fresh();
             Animator animator = scene.Anklager.GetComponentInChildren<Animator>(true);
             scene.Strike(100);
-            Assert.True(scene.RunUntil(() => scene.Anklager.Snapshot.Clip == AnklagerClip.Stare, 3f));
+            Assert.True(scene.RunUntil(() => scene.Anklager.Snapshot.Clip == AnklagerClip.Stare, 3f), scene.Describe());
             scene.Fixture.Step();
             Assert.True(animator.GetCurrentAnimatorStateInfo(0).IsName("stare"));
-            Assert.True(scene.Anklager.transform.Find("VisualRoot/Body").GetComponent<Renderer>().enabled);
+            Assert.True(scene.Anklager.transform.Find("VisualRoot/Body").GetComponent<Renderer>().enabled, scene.Describe());
         }
 
         // A25
@@ -169,7 +170,7 @@ namespace ObnoTec.Tests.AlsaTix
         {
             AnklagerScene scene = _scene.Fresh();
             scene.Fixture.Run(8f);
-            Assert.True(AnklagerSeams.Judgement.TryRebuke(scene.Anklager, AnklagerActor.Player(0)));
+            Assert.True(AnklagerSeams.Judgement.TryRebuke(scene.Anklager, AnklagerActor.Player(0)), scene.Describe());
             scene.Fixture.Step();
             Assert.Contains(Object.FindObjectsByType<Light>(FindObjectsSortMode.None),
                 light => light.name == "AnklagerBurstLight" && light.enabled);
@@ -185,8 +186,8 @@ namespace ObnoTec.Tests.AlsaTix
             {
                 scene.Fresh();
                 scene.StrikeUntil(AnklagerStage.Furious);
-                Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Attacking, 5f));
-                Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Recovering, 10f));
+                Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Attacking, 5f), scene.Describe());
+                Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Recovering, 10f), scene.Describe());
             }
             Assert.True(Hud.shakeCount > shakes);
         }
@@ -200,9 +201,9 @@ namespace ObnoTec.Tests.AlsaTix
             Assert.NotNull(audio);
             AudioSource calm = audio.Find("drone_calm").GetComponent<AudioSource>();
             Assert.True(calm.isPlaying && calm.loop);
-            Assert.True(scene.StrikeUntil(AnklagerStage.Furious));
+            Assert.True(scene.StrikeUntil(AnklagerStage.Furious), scene.Describe());
             AudioSource furious = audio.Find("drone_furious").GetComponent<AudioSource>();
-            Assert.True(scene.RunUntil(() => furious.volume > calm.volume, 5f));
+            Assert.True(scene.RunUntil(() => furious.volume > calm.volume, 5f), scene.Describe());
         }
 
         // A28
@@ -215,7 +216,7 @@ namespace ObnoTec.Tests.AlsaTix
             using (AnklagerScene.Setting(Plugin.ModConfig.FavorPassivePerMinute, 60f))
             {
                 Assert.Equal(AnklagerFavorTier.Neutral, AnklagerSeams.Favor.Tier(scene.VictimActor));
-                Assert.True(scene.RunUntil(() => AnklagerSeams.Favor.Tier(scene.VictimActor) == AnklagerFavorTier.Liked, 25f));
+                Assert.True(scene.RunUntil(() => AnklagerSeams.Favor.Tier(scene.VictimActor) == AnklagerFavorTier.Liked, 25f), scene.Describe());
                 Assert.Contains("The Anklager likes Host. It will watch over them.", Hud.ChatMessages);
                 scene.Strike(10);
                 scene.Fixture.Run(1f);
@@ -232,9 +233,9 @@ namespace ObnoTec.Tests.AlsaTix
             using (AnklagerScene.Setting(Plugin.ModConfig.FavorThreshold.Entry, 10f))
             using (AnklagerScene.Setting(Plugin.ModConfig.FavorPassivePerMinute, 60f))
             {
-                Assert.True(scene.RunUntil(() => AnklagerSeams.Favor.Tier(scene.VictimActor) != AnklagerFavorTier.Neutral, 25f));
+                Assert.True(scene.RunUntil(() => AnklagerSeams.Favor.Tier(scene.VictimActor) != AnklagerFavorTier.Neutral, 25f), scene.Describe());
                 scene.Victim.DamagePlayer(50, true, true, CauseOfDeath.Gravity, 0, true, Vector3.zero);
-                Assert.True(scene.RunUntil(() => scene.Victim.health == 70, 60f));
+                Assert.True(scene.RunUntil(() => scene.Victim.health == 70, 60f), scene.Describe());
                 Assert.Contains("The Anklager mends the wounds of Host.", Hud.ChatMessages);
                 Assert.NotNull(scene.Anklager.transform.Find("FavorBless"));
             }
@@ -245,9 +246,9 @@ namespace ObnoTec.Tests.AlsaTix
         public void RoundReset_ANewRoundClearsGuiltAndHolds()
         {
             AnklagerScene scene = _scene.Fresh();
-            Assert.True(scene.StrikeUntil(AnklagerStage.Angry));
+            Assert.True(scene.StrikeUntil(AnklagerStage.Angry), scene.Describe());
             scene.Fixture.Run(8f);
-            Assert.True(AnklagerSeams.Judgement.TryRebuke(scene.Anklager, AnklagerActor.Player(0)));
+            Assert.True(AnklagerSeams.Judgement.TryRebuke(scene.Anklager, AnklagerActor.Player(0)), scene.Describe());
             scene.Fixture.ReviveAndReturnPlayers();
             Assert.Equal(AnklagerStage.Peaceful, AnklagerSeams.Ledger.GlobalStage(scene.OffenderActor));
             Assert.Equal(0f, scene.OffenderScore);

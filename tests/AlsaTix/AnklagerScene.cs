@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace ObnoTec.Tests.AlsaTix
 {
-    internal sealed class AnklagerScene
+    internal sealed class AnklagerScene : IDisposable
     {
         /// <summary>
         /// By default player 1 (a client's) strikes player 0 (the host's own), so the victim's machine is this one.
@@ -57,6 +57,15 @@ namespace ObnoTec.Tests.AlsaTix
         internal AnklagerScene Fresh()
         {
             _fixture.ReviveAndReturnPlayers();
+            // The other parts' creatures would hunt the crew in the middle of the Anklager's tests: they wait.
+            foreach (EnemyAI other in _fixture.Manager.SpawnedEnemies.ToArray())
+            {
+                if (other != null && !(other is AnklagerAI) && other.enabled)
+                {
+                    other.enabled = false;
+                    _paused.Add(other);
+                }
+            }
             // A new shell for every test, as the game spawns one: no brain, memory or cooldown carries over.
             foreach (AnklagerAI old in AnklagerAI.Live.ToArray())
             {
@@ -79,6 +88,20 @@ namespace ObnoTec.Tests.AlsaTix
         }
 
         private AnklagerAI _anklager;
+        private readonly System.Collections.Generic.List<EnemyAI> _paused = new System.Collections.Generic.List<EnemyAI>();
+
+        /// <summary>The other creatures carry on.</summary>
+        public void Dispose()
+        {
+            foreach (EnemyAI other in _paused)
+            {
+                if (other != null)
+                {
+                    other.enabled = true;
+                }
+            }
+            _paused.Clear();
+        }
 
         internal static void Stand(PlayerControllerB player, Vector3 at)
         {
@@ -100,6 +123,18 @@ namespace ObnoTec.Tests.AlsaTix
         internal AnklagerState State => Anklager.Snapshot.State;
 
         internal bool RunUntil(Func<bool> condition, float seconds) => _fixture.RunUntil(condition, seconds);
+
+        /// <summary>Where things stand, for a failing assertion's message.</summary>
+        internal string Describe()
+        {
+            AnklagerAI a = Anklager;
+            string players = string.Join("; ", _fixture.Players.Select(p =>
+                $"{p.playerClientId}: {(p.isPlayerDead ? "dead (" + p.causeOfDeath + ")" : p.health + "hp")} at {p.transform.position} owner {p.OwnerClientId}"));
+            return a == null ? "no Anklager; " + players
+                : $"Anklager {a.Snapshot.State} at {a.transform.position}, accused {a.Snapshot.Accused}, offender {OffenderScore} ({OffenderStage}), "
+                    + $"live {AnklagerAI.Live.Count}, spawned {a.IsSpawned}, t={Time.time:0.0}; {players}; enemies "
+                    + string.Join(", ", _fixture.Manager.SpawnedEnemies.Where(e => e != null).Select(e => e.GetType().Name + " at " + e.transform.position));
+        }
 
         /// <summary>Blows until the offender's guilt, as the Anklager knows it, reaches the stage.</summary>
         internal bool StrikeUntil(AnklagerStage stage, int damage = 10)

@@ -217,6 +217,39 @@ namespace ObnoTec.Tests.SydeRio
             Assert.True(scene.Broadcast.Manifested);
         }
 
+        // A9 (entrance doors)
+        [Fact]
+        public void AnUnplacedLocustShowsNoActivityAtTheEntranceDoor()
+        {
+            LocustScene.RemoveAll(_fixture);
+            RoundManager manager = _fixture.Manager;
+            var enemies = manager.SpawnedEnemies;
+            EntranceTeleport door = _fixture.Host.MainEntranceOutside;
+            using (LocustScene scene = LocustScene.ForLog(_fixture))
+            {
+                try
+                {
+                    // Its Update never runs, so it stays unplaced beside the entrance's inside door.
+                    LocustAI locust = scene.Spawn(_fixture.Host.MainEntranceInside.entrancePoint.position);
+                    locust.enabled = false;
+                    Assert.True(locust.BroadcastUnplaced);
+                    manager.SpawnedEnemies = new System.Collections.Generic.List<EnemyAI> { locust };
+                    door.enemyNearLastCheck = false;
+                    scene.Run(2.5f);
+                    Assert.False(door.enemyNearLastCheck);
+                    // Once it has a place it counts as activity like any enemy.
+                    scene.Variable<BroadcastSnapshot>("_broadcast").Value = new BroadcastSnapshot { Phase = (byte)BroadcastPhase.On };
+                    Assert.False(locust.BroadcastUnplaced);
+                    scene.Run(1.5f);
+                    Assert.True(door.enemyNearLastCheck);
+                }
+                finally
+                {
+                    manager.SpawnedEnemies = enemies;
+                }
+            }
+        }
+
         // A10
         [Fact]
         public void IgnoredTvsLetTheLocustFlashTheShipMonitorsAndCrawlOutAtTheShip()
