@@ -178,17 +178,14 @@ namespace ObnoTec.Tests.AlsaTix
 
         // A26
         [Fact]
-        public void Flash_TheBlastWhitesOutTheScreenAndShakesIt()
+        public void Flash_ABlastNearbyWhitesOutAWitnessesScreenAndShakesIt()
         {
             AnklagerScene scene = _scene.Fresh();
             int shakes = Hud.shakeCount;
-            using (scene.LocalOffender())
-            {
-                scene.Fresh();
-                scene.StrikeUntil(AnklagerStage.Furious);
-                Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Attacking, 5f), scene.Describe());
-                Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Recovering, 10f), scene.Describe());
-            }
+            Assert.True(scene.StrikeUntil(AnklagerStage.Furious), scene.Describe());
+            Assert.True(scene.RunUntil(() => Object.FindObjectsByType<UnityEngine.UI.Image>(FindObjectsSortMode.None)
+                .Any(image => image.name == "White" && image.enabled && image.color.a > 0.05f), 10f), scene.Describe());
+            Assert.False(scene.Victim.isPlayerDead);
             Assert.True(Hud.shakeCount > shakes);
         }
 
