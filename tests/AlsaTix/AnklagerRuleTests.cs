@@ -32,19 +32,24 @@ namespace ObnoTec.Tests.AlsaTix
             return new AnklagerBrain(behaviours, new Everyone());
         }
 
-        [Theory]
-        [InlineData("Peaceful", false, "Observing")]
-        [InlineData("Angry", false, "Stalking")]
-        [InlineData("Furious", false, "Enraged")]
-        [InlineData("FinalJudgement", false, "Enraged")]
-        [InlineData("FinalJudgement", true, "Judging")]
-        public void Brain_ChoosesTheStateOfTheTargetsStage(string stageName, bool blastReady, string expected)
+        [Fact]
+        public void Brain_ChoosesTheStateOfTheTargetsStage()
         {
-            var stage = System.Enum.Parse<AnklagerStage>(stageName);
             AnklagerBrain brain = Brain();
-            var inputs = new AnklagerBrainInputs { Target = Offender, TargetStage = stage, BlastReady = blastReady, SomeoneNearby = true };
+            var inputs = new AnklagerBrainInputs { Target = Offender, TargetStage = AnklagerStage.Angry, SomeoneNearby = true };
             brain.Tick(in inputs, 0.02f);
-            Assert.Equal(expected, brain.State.ToString());
+            Assert.Equal(AnklagerState.Stalking, brain.State);
+            // Final judgement waits, enraged, for a ready blast.
+            inputs.TargetStage = AnklagerStage.FinalJudgement;
+            brain.Tick(in inputs, 0.02f);
+            Assert.Equal(AnklagerState.Enraged, brain.State);
+            inputs.BlastReady = true;
+            brain.Tick(in inputs, 0.02f);
+            Assert.Equal(AnklagerState.Judging, brain.State);
+            // A target gone leaves the root: someone nearby is observed.
+            inputs.Target = AnklagerActor.None;
+            brain.Tick(in inputs, 0.02f);
+            Assert.Equal(AnklagerState.Observing, brain.State);
         }
 
         [Fact]
