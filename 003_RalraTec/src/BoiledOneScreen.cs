@@ -1494,7 +1494,7 @@ namespace RalraTec
             }
         }
 
-        private static T AddLayer<T>(RectTransform parent, string name) where T : UnityEngine.UI.Graphic
+        internal static T AddLayer<T>(RectTransform parent, string name) where T : UnityEngine.UI.Graphic
         {
             GameObject host = new GameObject(name, typeof(RectTransform));
             RectTransform rect = (RectTransform)host.transform;
@@ -1507,7 +1507,7 @@ namespace RalraTec
             return graphic;
         }
 
-        private static void Stretch(RectTransform rect)
+        internal static void Stretch(RectTransform rect)
         {
             rect.anchorMin = Vector2.zero;
             rect.anchorMax = Vector2.one;

@@ -223,13 +223,16 @@ namespace RalraTec
                 _overlayRoot = new GameObject("BoiledOneVictimOverlay", typeof(RectTransform));
                 RectTransform root = (RectTransform)_overlayRoot.transform;
                 root.SetParent(canvas.transform, false);
-                Stretch(root);
+                BoiledOneScreen.Stretch(root);
                 root.SetAsLastSibling();
                 // Bottom to top: the blood backdrop, the lunging face, then the black fade.
-                _backdropImage = AddLayer<UnityEngine.UI.Image>(root, "LungeBackdrop");
-                _faceImage = AddLayer<UnityEngine.UI.RawImage>(root, "LungeFace");
+                _backdropImage = BoiledOneScreen.AddLayer<UnityEngine.UI.Image>(root, "LungeBackdrop");
+                _faceImage = BoiledOneScreen.AddLayer<UnityEngine.UI.RawImage>(root, "LungeFace");
                 _faceImage.uvRect = new Rect(0f, 0f, BoiledOneKillTimeline.ProximityLungeUvWidth, 1f);
-                _fadeImage = AddLayer<UnityEngine.UI.Image>(root, "Fade");
+                _fadeImage = BoiledOneScreen.AddLayer<UnityEngine.UI.Image>(root, "Fade");
+                SetLayer(_backdropImage, false, Color.clear);
+                SetLayer(_faceImage, false, Color.clear);
+                SetLayer(_fadeImage, false, Color.clear);
                 _overlayRoot.SetActive(false);
             }
             catch (Exception error)
@@ -244,28 +247,6 @@ namespace RalraTec
                 _backdropImage = null;
                 _faceImage = null;
             }
-        }
-
-        private static T AddLayer<T>(RectTransform parent, string name) where T : UnityEngine.UI.Graphic
-        {
-            GameObject host = new GameObject(name, typeof(RectTransform));
-            RectTransform rect = (RectTransform)host.transform;
-            rect.SetParent(parent, false);
-            Stretch(rect);
-            T graphic = host.AddComponent<T>();
-            graphic.raycastTarget = false;
-            graphic.color = Color.clear;
-            host.SetActive(false);
-            return graphic;
-        }
-
-        private static void Stretch(RectTransform rect)
-        {
-            rect.anchorMin = Vector2.zero;
-            rect.anchorMax = Vector2.one;
-            rect.offsetMin = Vector2.zero;
-            rect.offsetMax = Vector2.zero;
-            rect.localScale = Vector3.one;
         }
 
         private static void SetLayer(UnityEngine.UI.Graphic graphic, bool show, Color color)
