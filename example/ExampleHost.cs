@@ -418,13 +418,15 @@ namespace ObnoTec.Example
         }
 
         /// <summary>
-        /// Where each slot stands at the start (position, inside the facility, in the ship room): slots 0 and 1 inside,
-        /// in the start room beside the main entrance (out of sight of the rooms further in), slots 2 and 3 in the ship.
+        /// Where each slot stands at the start (position, inside the facility, in the ship room): slot 0 alone inside, at
+        /// the start-room end of the hallway (the room with the lockable door), off the doorways' line so the rooms
+        /// further in stay out of its sight; slots 1, 2 and 3 in the ship. Alone in a lockable room, the Boiled One's
+        /// victim goes through the whole escalation to a kill attempt within the 100 s countdown.
         /// </summary>
         public static readonly (Vector3 Position, bool Inside, bool InShip)[] PlayerStarts =
         {
-            (new Vector3(-4f, InteriorDepth, -4f), true, false),
-            (new Vector3(4f, InteriorDepth, -4f), true, false),
+            (new Vector3(2f, InteriorDepth, 7f), true, false),
+            (new Vector3(-6f, 0f, -1f), false, true),
             (new Vector3(-4f, 0f, 1f), false, true),
             (new Vector3(-2f, 0f, -1f), false, true),
         };

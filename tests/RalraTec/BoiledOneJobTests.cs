@@ -339,6 +339,7 @@ namespace ObnoTec.Tests.RalraTec
             Assert.False(BoiledOneRoomMap.HasDungeon);
         }
 
-        private static Vector3 ExampleStart() => ObnoTec.Example.ExampleHost.PlayerStarts[0].Position;
+        // A point in the start room beside the main entrance (where slot 0 stood before the example host moved it to the hallway).
+        private static Vector3 ExampleStart() => new Vector3(-4f, ObnoTec.Example.ExampleHost.InteriorDepth, -4f);
     }
 }

@@ -35,8 +35,8 @@ namespace ObnoTec.Tests.SydeRio
         }
 
         /// <summary>
-        /// Every Locust gone, the players revived and back where the host stood them (slots 0 and 1 in the
-        /// start room, 2 and 3 in the ship), and one new Locust spawned in the side room. Settings the Locust
+        /// Every Locust gone, the players revived and back where the host stood them (slot 0 in the
+        /// hallway, 1, 2 and 3 in the ship), and one new Locust spawned in the side room. Settings the Locust
         /// reads at its spawn are set first.
         /// </summary>
         internal static LocustScene Fresh(HostFixture fixture, float emergeSeconds = 10f, float nobodyNearTvSeconds = 0f, bool waitForTvs = true)
