@@ -216,25 +216,34 @@ namespace ObnoTec.Example
             _outsideNodes = nodes.ToArray();
 
             // The main entrance on the surface, 50 m in front of the ship.
-            var door = new GameObject("EntranceTeleportA");
+            MainEntranceOutside = Entrance("EntranceTeleportA", environment, new Vector3(0f, 0f, 50f),
+                Quaternion.Euler(0f, 180f, 0f), true, "Enter: [LMB]");
+        }
+
+        /// <summary>One door of the main entrance (id 0), with its trigger and the point it puts players at.</summary>
+        private EntranceTeleport Entrance(string name, Transform parent, Vector3 localPosition, Quaternion localRotation,
+            bool toBuilding, string hoverTip)
+        {
+            var door = new GameObject(name);
             door.layer = InteractableObjectLayer;
             door.tag = "InteractTrigger";
-            door.transform.SetParent(environment, false);
-            door.transform.position = new Vector3(0f, 0f, 50f);
-            door.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+            door.transform.SetParent(parent, false);
+            door.transform.localPosition = localPosition;
+            door.transform.localRotation = localRotation;
             door.AddComponent<NetworkObject>();
             InteractTrigger trigger = door.AddComponent<InteractTrigger>();
             trigger.hoverIcon = HandIcon();
-            trigger.hoverTip = "Enter: [LMB]";
-            MainEntranceOutside = door.AddComponent<EntranceTeleport>();
-            MainEntranceOutside.isEntranceToBuilding = true;
-            MainEntranceOutside.entranceId = 0;
-            MainEntranceOutside.triggerScript = trigger;
+            trigger.hoverTip = hoverTip;
+            EntranceTeleport entrance = door.AddComponent<EntranceTeleport>();
+            entrance.isEntranceToBuilding = toBuilding;
+            entrance.entranceId = 0;
+            entrance.triggerScript = trigger;
             var point = new GameObject("EntrancePoint");
             point.transform.SetParent(door.transform, false);
             point.transform.localPosition = new Vector3(0f, 0f, 1.5f);
-            MainEntranceOutside.entrancePoint = point.transform;
+            entrance.entrancePoint = point.transform;
             door.GetComponent<NetworkObject>().Spawn(false);
+            return entrance;
         }
 
         private GameObject[] _outsideNodes = new GameObject[0];
@@ -549,24 +558,8 @@ namespace ObnoTec.Example
                 new Vector3(rooms[0].Width, RoomHeight, rooms[0].Depth), TriggersLayer, true).GetComponent<BoxCollider>();
 
             // The main entrance's inside door, at the back wall of the start room, facing into it.
-            var inside = new GameObject("EntranceTeleportA(Inside)");
-            inside.layer = InteractableObjectLayer;
-            inside.tag = "InteractTrigger";
-            inside.transform.SetParent(rooms[0].Tile.transform, false);
-            inside.transform.localPosition = new Vector3(0f, 0f, -5.5f);
-            inside.AddComponent<NetworkObject>();
-            InteractTrigger exitTrigger = inside.AddComponent<InteractTrigger>();
-            exitTrigger.hoverIcon = HandIcon();
-            exitTrigger.hoverTip = "Exit: [LMB]";
-            MainEntranceInside = inside.AddComponent<EntranceTeleport>();
-            MainEntranceInside.isEntranceToBuilding = false;
-            MainEntranceInside.entranceId = 0;
-            MainEntranceInside.triggerScript = exitTrigger;
-            var exitPoint = new GameObject("EntrancePoint");
-            exitPoint.transform.SetParent(inside.transform, false);
-            exitPoint.transform.localPosition = new Vector3(0f, 0f, 1.5f);
-            MainEntranceInside.entrancePoint = exitPoint.transform;
-            inside.GetComponent<NetworkObject>().Spawn(false);
+            MainEntranceInside = Entrance("EntranceTeleportA(Inside)", rooms[0].Tile.transform, new Vector3(0f, 0f, -5.5f),
+                Quaternion.identity, false, "Exit: [LMB]");
 
             // A vent in the back room.
             var ventObject = new GameObject("VentEntrance");
