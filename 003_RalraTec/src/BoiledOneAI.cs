@@ -70,8 +70,6 @@ public sealed class BoiledOneAI : EnemyAI, IBoiledOneHaunt
     private Vector3 _placedPosition;
     private float _placedYaw;
     private float _eyeHeight;
-    private BoiledOnePhase _loggedPhase;
-    private int _loggedSlot = -1;
     private Collider? _scanCollider;
 
     // Presentation lag after a non-instant placement.
@@ -311,14 +309,6 @@ public sealed class BoiledOneAI : EnemyAI, IBoiledOneHaunt
 
         // The state machine advances every frame on the host, not on the DoAIInterval cadence.
         _logic.Tick(now, _players!, players, settings, _random);
-        // The host logs each change of phase or victim, so the round's log shows the haunt's course.
-        var ticked = _logic.State;
-        if (ticked.Phase != _loggedPhase || ticked.TargetSlot != _loggedSlot)
-        {
-            _loggedPhase = ticked.Phase;
-            _loggedSlot = ticked.TargetSlot;
-            Plugin.Log.LogInfo($"[BoiledOne] Haunt {ticked.Phase}, player {ticked.TargetSlot}.");
-        }
 
         var target = VictimRpc.FromSlot(_logic.State.TargetSlot);
         if (target != null)

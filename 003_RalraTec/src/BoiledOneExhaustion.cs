@@ -133,19 +133,12 @@ namespace RalraTec
             // the configured multiplier.
             BoiledOneExhaustionSettings settings = Plugin.ModConfig.ReadExhaustionSettings();
             // Settings are read on every tick, so config changes take effect mid-haunt.
-            BoiledOneEscalationStage stageBefore = _model.Stage;
             BoiledOneExhaustionEvents events = _model.Advance(
                 Time.deltaTime,
                 _haunt,
                 in settings,
                 TeammatePaceMultiplier(target),
                 inLockableRoom);
-            // The host logs each beat of the arc, so the round's log shows the escalation.
-            if (_model.Stage != stageBefore && _haunt.Target != null && StartOfRound.Instance != null)
-            {
-                Plugin.Log.LogInfo("[BoiledOne] Escalation " + stageBefore + " -> " + _model.Stage + " for player "
-                    + System.Array.IndexOf(StartOfRound.Instance.allPlayerScripts, _haunt.Target) + ".");
-            }
 
             if (events == BoiledOneExhaustionEvents.None)
             {

@@ -16,6 +16,7 @@ namespace UnityEngine
     // properties by name; a value naming an asset (Mesh, Material...) gives that asset of this bundle or a blank
     // one of that name; a value naming a Transform/GameObject/component is looked up by object name in the same
     // prefab; arrays are written [a, b]; Matrix4x4 "identity"; Bounds ((cx,cy,cz),(sx,sy,sz)).
+    // A bare member=value among a prefab object's components sets the object's own member: layer=19.
     // Audio, texture, material and .mesh paths load as blank assets named after the file.
     public sealed class AssetBundle : Object
     {
@@ -224,6 +225,12 @@ namespace UnityEngine
             foreach (string part in SplitTop(rest))
             {
                 int open = part.IndexOf('(');
+                int set = part.IndexOf('=');
+                if (set > 0 && open < 0)
+                {
+                    SetMember(go, part.Substring(0, set).Trim(), part.Substring(set + 1).Trim());
+                    continue;
+                }
                 string typeName = (open < 0 ? part : part.Substring(0, open)).Trim();
                 Type type = FindComponentType(typeName);
                 if (type == null)

@@ -333,6 +333,8 @@ namespace ObnoTec.Tests.SydeRio
             scene.HostInFront(7f);
             Assert.True(scene.RunUntil(() => animator.GetCurrentAnimatorStateInfo(0).IsName("Run"), 3f), scene.LogText);
             Assert.True(scene.Hunt.MoveSpeedCm == (ushort)Mathf.RoundToInt(Plugin.ModConfig.ChaseSpeed.Value * 100f));
+            // Facing the chasing Locust frightens the player past Roam's half cap.
+            Assert.True(scene.RunUntil(() => StartOfRound.Instance.fearLevel > 0.5f, 2f), scene.LogText);
         }
 
         // A15

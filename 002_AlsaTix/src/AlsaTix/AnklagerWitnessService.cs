@@ -97,8 +97,8 @@ internal sealed class AnklagerWitnessService : IAnklagerLedger, IAnklagerWitness
         AnklagerHarmVerdict verdict = _ledger.Report(
             attacker, victim, harmless, damage, killed, fullHealth, Point(scene), Now,
             out AnklagerActor judged);
-        // Only harms the ledger did not judge are logged.
-        if (verdict != AnklagerHarmVerdict.Judged) LogNoCrime(judged, victim, killed, verdict);
+        // Only harms the ledger did not count as crimes are logged.
+        if (verdict != AnklagerHarmVerdict.Crime) LogNoCrime(judged, victim, killed, verdict);
     }
 
     // Logged so the decision is visible when a harm is not counted as a crime.
