@@ -10,8 +10,6 @@ namespace Dawn
         private readonly EnemyType _enemyType;
         private readonly List<NamespacedKey> _tags = new List<NamespacedKey>();
         private DawnEnemyLocationInfo _inside;
-        private DawnEnemyLocationInfo _outside;
-        private DawnEnemyLocationInfo _daytime;
         private string _bestiaryText;
         private string _nameKeyword;
 
@@ -24,18 +22,6 @@ namespace Dawn
         public EnemyInfoBuilder DefineInside(Action<EnemyLocationBuilder> callback)
         {
             _inside = BuildLocation(callback);
-            return this;
-        }
-
-        public EnemyInfoBuilder DefineOutside(Action<EnemyLocationBuilder> callback)
-        {
-            _outside = BuildLocation(callback);
-            return this;
-        }
-
-        public EnemyInfoBuilder DefineDaytime(Action<EnemyLocationBuilder> callback)
-        {
-            _daytime = BuildLocation(callback);
             return this;
         }
 
@@ -81,7 +67,7 @@ namespace Dawn
 
         internal DawnEnemyInfo Build()
         {
-            return new DawnEnemyInfo(_key, _enemyType, _tags, _inside, _outside, _daytime, _bestiaryText, _nameKeyword);
+            return new DawnEnemyInfo(_key, _enemyType, _tags, _inside, _bestiaryText, _nameKeyword);
         }
     }
 

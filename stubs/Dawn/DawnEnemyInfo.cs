@@ -7,15 +7,12 @@ namespace Dawn
     public sealed class DawnEnemyInfo : DawnTaggedInfo, INamespaced<DawnEnemyInfo>
     {
         internal DawnEnemyInfo(NamespacedKey<DawnEnemyInfo> key, EnemyType enemyType, IEnumerable<NamespacedKey> tags,
-            DawnEnemyLocationInfo inside, DawnEnemyLocationInfo outside, DawnEnemyLocationInfo daytime,
-            string bestiaryText, string nameKeyword)
+            DawnEnemyLocationInfo inside, string bestiaryText, string nameKeyword)
             : base(tags)
         {
             TypedKey = key;
             EnemyType = enemyType;
             Inside = inside;
-            Outside = outside;
-            Daytime = daytime;
             BestiaryText = bestiaryText;
             NameKeyword = nameKeyword;
         }
@@ -29,8 +26,6 @@ namespace Dawn
 
         /// <summary>Inside (dungeon) spawning, or null when the enemy was not defined inside.</summary>
         public DawnEnemyLocationInfo Inside { get; }
-        public DawnEnemyLocationInfo Outside { get; }
-        public DawnEnemyLocationInfo Daytime { get; }
 
         /// <summary>The terminal bestiary text, or null.</summary>
         public string BestiaryText { get; }

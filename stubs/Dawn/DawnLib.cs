@@ -105,15 +105,6 @@ namespace Dawn
             }
         }
 
-        /// <summary>The enemy registered with this EnemyType, or null.</summary>
-        public static DawnEnemyInfo FindEnemy(EnemyType enemyType)
-        {
-            lock (s_Lock)
-            {
-                return s_Enemies.FirstOrDefault(e => ReferenceEquals(e.EnemyType, enemyType));
-            }
-        }
-
         /// <summary>The inside weight of every enemy defined inside, for this moon and dungeon.</summary>
         public static IReadOnlyList<KeyValuePair<DawnEnemyInfo, int>> GetInsideWeights(SpawnWeightContext context)
         {
@@ -136,16 +127,6 @@ namespace Dawn
                 {
                     manager.AddNetworkPrefab(prefab);
                 }
-            }
-        }
-
-        /// <summary>Forgets every registration (for hosts that start over in one process).</summary>
-        public static void ClearRegistrations()
-        {
-            lock (s_Lock)
-            {
-                s_NetworkPrefabs.Clear();
-                s_Enemies.Clear();
             }
         }
     }

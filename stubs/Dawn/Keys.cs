@@ -10,9 +10,7 @@ namespace Dawn
         // Creatures
         public static readonly NamespacedKey Hostile = Tag("hostile");
         public static readonly NamespacedKey Neutral = Tag("neutral");
-        public static readonly NamespacedKey Passive = Tag("passive");
         public static readonly NamespacedKey Biped = Tag("biped");
-        public static readonly NamespacedKey Quadruped = Tag("quadruped");
         public static readonly NamespacedKey Small = Tag("small");
         public static readonly NamespacedKey Medium = Tag("medium");
         public static readonly NamespacedKey Large = Tag("large");

@@ -9,7 +9,6 @@ public class AISearchRoutine
     public List<GameObject> unsearchedNodes = new List<GameObject>();
     public GameObject currentTargetNode;
     public GameObject nextTargetNode;
-    public bool waitingForTargetNode;
     public bool choseTargetNode;
     public Vector3 currentSearchStartPosition;
     public bool loopSearch = true;
@@ -17,8 +16,6 @@ public class AISearchRoutine
     public int nodesEliminatedInCurrentSearch;
     public bool inProgress;
     public bool calculatingNodeInSearch;
-    public bool startedSearchAtSelf;
     public float searchWidth = 200f;
     public float searchPrecision = 5f;
-    public bool randomized;
 }

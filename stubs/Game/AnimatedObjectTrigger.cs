@@ -9,8 +9,6 @@ public class AnimatedObjectTrigger : NetworkBehaviour
     public Animator triggerAnimator;
     public string animationString = "open";
     public bool boolValue;
-    public bool isBool = true;
-    public AudioSource thisAudioSource;
 
     public void TriggerAnimation(PlayerControllerB playerWhoTriggered)
     {

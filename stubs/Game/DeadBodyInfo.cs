@@ -17,9 +17,7 @@ public class DeadBodyInfo : MonoBehaviour
     public bool bodyBleedingHeavily;
     public bool canBeGrabbedBackByPlayers;
     public bool overrideSpawnPosition;
-    public bool isInShip;
     public GrabbableObject grabBodyObject;
-    public SkinnedMeshRenderer bodyMesh;
 
     // The body follows whatever it is attached to: one limb pinned to the anchor, the rest of the ragdoll carried along.
     private void LateUpdate()
@@ -46,11 +44,5 @@ public class DeadBodyInfo : MonoBehaviour
         {
             limb.rotation = attachedTo.rotation;
         }
-    }
-
-    public void DeactivateBody(bool setActive)
-    {
-        gameObject.SetActive(setActive);
-        deactivated = !setActive;
     }
 }

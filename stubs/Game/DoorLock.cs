@@ -13,8 +13,6 @@ public class DoorLock : NetworkBehaviour
     public bool isLocked;
     public bool isPickingLock;
     public bool isDoorOpened;
-    public float maxTimeLeft = 60f;
-    public float lockPickTimeLeft = 60f;
     public float enemyDoorMeter;
 
     private void Awake()
@@ -41,30 +39,6 @@ public class DoorLock : NetworkBehaviour
         else
         {
             SetDoorAsOpen(!isDoorOpened);
-        }
-    }
-
-    public void LockDoor(float timeToLockPick = 30f)
-    {
-        if (!canBeLocked)
-        {
-            return;
-        }
-        isLocked = true;
-        lockPickTimeLeft = timeToLockPick;
-        if (doorTrigger != null)
-        {
-            doorTrigger.interactable = false;
-            doorTrigger.disabledHoverTip = "Locked";
-        }
-    }
-
-    public void UnlockDoor()
-    {
-        isLocked = false;
-        if (doorTrigger != null)
-        {
-            doorTrigger.interactable = true;
         }
     }
 

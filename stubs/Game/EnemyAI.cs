@@ -25,16 +25,13 @@ public class EnemyAI : NetworkBehaviour
 
     public bool isInsidePlayerShip;
     public bool inSpecialAnimation;
-    public PlayerControllerB inSpecialAnimationWithPlayer;
     public float AIIntervalTime = 0.2f;
     public float updatePositionThreshold = 1f;
     public Vector3 serverPosition;
-    public Vector3 serverRotation;
 
     public NavMeshAgent agent;
     public NavMeshPath path1;
     public GameObject[] allAINodes;
-    public Transform targetNode;
     public NetworkObject thisNetworkObject;
     public int thisEnemyIndex;
     public bool isClientCalculatingAI;
@@ -53,9 +50,7 @@ public class EnemyAI : NetworkBehaviour
     public PlayerControllerB stunnedByPlayer;
     public bool isEnemyDead;
     public int enemyHP = 3;
-    public bool daytimeEnemyLeaving;
     public bool isOutside;
-    public bool ventAnimationFinished = true;
 
     private float previousYRotation;
     private float targetYRotation;

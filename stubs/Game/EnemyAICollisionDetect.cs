@@ -6,7 +6,6 @@ public class EnemyAICollisionDetect : MonoBehaviour
 {
     public EnemyAI mainScript;
     public bool canCollideWithEnemies;
-    public bool onlyCollideWhenGrounded;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnTriggerStay(Collider other)

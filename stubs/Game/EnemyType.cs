@@ -29,11 +29,8 @@ public class EnemyType : ScriptableObject
     public EnemySize EnemySize;
     public NavSizeLimit SizeLimit;
     public bool disableAnimatorWhenFar;
-    public float loudnessMultiplier = 1f;
-    public AudioClip overrideVentSFX;
     public AudioClip stunSFX;
     public AudioClip hitBodySFX;
     public AudioClip hitEnemyVoiceSFX;
     public AudioClip deathSFX;
-    public AudioClip[] audioClips;
 }

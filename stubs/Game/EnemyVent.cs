@@ -11,7 +11,6 @@ public class EnemyVent : NetworkBehaviour
     public float spawnTime;
     public Transform floorNode;
     public bool ventIsOpen;
-    public AudioSource ventAudio;
 
     [ClientRpc]
     [MethodImpl(MethodImplOptions.NoInlining)]

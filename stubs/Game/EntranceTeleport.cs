@@ -1,6 +1,5 @@
 // Stand-in for the game's EntranceTeleport (Assembly-CSharp): a facility entrance/exit door pair; warns of enemies near the other side.
 using System.Runtime.CompilerServices;
-using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -10,12 +9,10 @@ public class EntranceTeleport : NetworkBehaviour
     public Transform entrancePoint;
     public Transform exitPoint;
     public int entranceId;
-    public int audioReverbPreset = -1;
     public bool gotExitPoint;
     public bool enemyNearLastCheck;
     public float checkForEnemiesInterval;
     public InteractTrigger triggerScript;
-    public bool isActive = true;
 
     private void Awake()
     {
@@ -90,16 +87,5 @@ public class EntranceTeleport : NetworkBehaviour
             enemyNearLastCheck = false;
             triggerScript.hoverTip = "Enter: [LMB]";
         }
-    }
-
-    public void TeleportPlayer()
-    {
-        PlayerControllerB player = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
-        if (player == null || (exitPoint == null && !FindExitPoint()))
-        {
-            return;
-        }
-        player.transform.position = exitPoint.position;
-        player.isInsideFactory = isEntranceToBuilding;
     }
 }

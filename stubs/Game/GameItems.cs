@@ -13,7 +13,6 @@ public class ShotgunItem : GrabbableObject
 {
     public EnemyAI heldByEnemy;
     public int shellsLoaded = 2;
-    public bool safetyOn;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShootGun(Vector3 shotgunPosition, Vector3 shotgunForward)
@@ -28,20 +27,16 @@ public class ShotgunItem : GrabbableObject
 
 public class Shovel : GrabbableObject
 {
-    public int shovelHitForce = 1;
 }
 
 public class StunGrenadeItem : GrabbableObject
 {
-    public bool pinPulled;
-    public bool hasExploded;
 }
 
 public class FlashlightItem : GrabbableObject
 {
     public bool usingPlayerHelmetLight;
     public Light flashlightBulb;
-    public int flashlightTypeID;
 
     public override void ItemActivate(bool used, bool buttonDown = true)
     {

@@ -8,9 +8,6 @@ public class GameNetworkManager : MonoBehaviour
 
     public PlayerControllerB localPlayerController;
     public bool gameHasStarted;
-    public bool isHostingGame = true;
-    public string username = "Host";
-    public int gameVersionNum = 73;
 
     private void Awake()
     {

@@ -10,11 +10,8 @@ public class GrabbableObject : NetworkBehaviour
     public bool deactivated;
     public bool isHeld;
     public bool isHeldByEnemy;
-    public bool isPocketed;
     public bool isBeingUsed;
     public bool heldByPlayerOnServer;
-    public bool isInFactory = true;
-    public bool isInShipRoom;
     public PlayerControllerB playerHeldBy;
     public Item itemProperties;
     public int scrapValue;
@@ -43,24 +40,11 @@ public class GrabbableObject : NetworkBehaviour
             isBeingUsed = !isBeingUsed;
         }
     }
-
-    public virtual void DiscardItem()
-    {
-        isHeld = false;
-        isPocketed = false;
-        heldByPlayerOnServer = false;
-        playerHeldBy = null;
-    }
 }
 
 public class Item : ScriptableObject
 {
-    public string itemName;
-    public int itemId;
-    public bool isScrap;
     public bool twoHanded;
     public bool holdButtonUse;
-    public bool canBeGrabbedBeforeGameStart;
     public float weight = 1f;
-    public GameObject spawnPrefab;
 }

@@ -18,14 +18,11 @@ public class InteractTrigger : MonoBehaviour
 {
     public Sprite hoverIcon;
     public string hoverTip = "Interact";
-    public Sprite disabledHoverIcon;
     public string disabledHoverTip;
-    public string holdTip;
     public bool interactable = true;
     public bool oneHandedItemAllowed = true;
     public bool twoHandedItemAllowed;
     public bool holdInteraction;
-    public float timeToHold = 0.5f;
     public bool interactCooldown = true;
     public float cooldownTime = 1f;
     public float currentCooldownValue;

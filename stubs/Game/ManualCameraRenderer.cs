@@ -8,6 +8,4 @@ public class ManualCameraRenderer : NetworkBehaviour
     public MeshRenderer mesh;
     public int materialIndex = 1;
     public bool currentCameraDisabled;
-    public bool overrideCameraForOtherUse;
-    public Transform targetedPlayer;
 }

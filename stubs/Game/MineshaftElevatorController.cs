@@ -5,6 +5,4 @@ using UnityEngine;
 public class MineshaftElevatorController : NetworkBehaviour
 {
     public Collider elevatorBounds;
-    public bool elevatorIsAtBottom;
-    public bool elevatorFinishedMoving = true;
 }

@@ -5,5 +5,4 @@ public class OccludeAudio : MonoBehaviour
 {
     public bool useReverb;
     public bool overridingLowPass;
-    public int lowPassOverride = 20000;
 }

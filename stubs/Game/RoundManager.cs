@@ -37,7 +37,6 @@ public class RoundManager : NetworkBehaviour
     public NavMeshHit navHit;
     public bool GotNavMeshPositionResult;
     public System.Random EnemySpawnRandom = new System.Random(0);
-    public System.Random AnomalyRandom = new System.Random(0);
 
     private void Awake()
     {

@@ -9,15 +9,8 @@ public class SelectableLevel : ScriptableObject
     public string sceneName;
     public int levelID;
     public string riskLevel;
-    public bool spawnEnemiesAndScrap = true;
-    public float factorySizeMultiplier = 1f;
     public int maxEnemyPowerCount = 4;
-    public int maxOutsideEnemyPowerCount = 8;
-    public int maxDaytimeEnemyPowerCount = 4;
-    public AnimationCurve enemySpawnChanceThroughoutDay;
     public List<SpawnableEnemyWithRarity> Enemies = new List<SpawnableEnemyWithRarity>();
-    public List<SpawnableEnemyWithRarity> OutsideEnemies = new List<SpawnableEnemyWithRarity>();
-    public List<SpawnableEnemyWithRarity> DaytimeEnemies = new List<SpawnableEnemyWithRarity>();
 }
 
 [Serializable]

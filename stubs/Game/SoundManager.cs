@@ -1,6 +1,5 @@
 // Stand-in for the game's SoundManager (Assembly-CSharp): the diegetic audio mixer and its snapshots.
 using Unity.Netcode;
-using UnityEngine;
 using UnityEngine.Audio;
 
 public class SoundManager : NetworkBehaviour
@@ -9,8 +8,6 @@ public class SoundManager : NetworkBehaviour
 
     public AudioMixer diageticMixer;
     public int currentMixerSnapshotID;
-    public AudioSource highAction1;
-    public AudioSource tempAudio1;
 
     private void Awake()
     {

@@ -29,7 +29,6 @@ public class StartOfRound : NetworkBehaviour
     public SelectableLevel[] levels = new SelectableLevel[0];
 
     public Camera activeCamera;
-    public Camera spectateCamera;
     public ManualCameraRenderer mapScreen;
     public Transform elevatorTransform;
     public Collider shipBounds;
@@ -42,8 +41,6 @@ public class StartOfRound : NetworkBehaviour
     // Layer masks as the game has them: 8 = Room, 11 = Colliders, 0 = Default.
     public int collidersAndRoomMask = (1 << 8) | (1 << 11);
     public int collidersAndRoomMaskAndDefault = (1 << 0) | (1 << 8) | (1 << 11);
-    public int collidersRoomDefaultAndFoliage = (1 << 0) | (1 << 8) | (1 << 10) | (1 << 11);
-    public int allPlayersCollideWithMask = -1;
 
     // How many times each patched life-cycle method ran (for whoever checks the session flow).
     public int sessionsStarted;

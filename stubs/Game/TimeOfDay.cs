@@ -16,8 +16,6 @@ public class TimeOfDay : NetworkBehaviour
     public float normalizedTimeOfDay;
     public int hour;
     public float globalTimeSpeedMultiplier = 1f;
-    public int daysUntilDeadline = 3;
-    public float timeUntilDeadline;
 
     private void Awake()
     {

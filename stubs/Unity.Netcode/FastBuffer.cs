@@ -25,8 +25,6 @@ namespace Unity.Netcode
         public bool IsInitialized => m_Buffer != null;
         public int Length => m_Buffer.Bytes.Count;
         public int Position => m_Buffer.Bytes.Count;
-        public int Capacity => Math.Max(m_Buffer.MaxSize, m_Buffer.Bytes.Count);
-        public int MaxCapacity => m_Buffer.MaxSize;
 
         public byte[] ToArray() => m_Buffer.Bytes.ToArray();
 
@@ -41,7 +39,6 @@ namespace Unity.Netcode
             m_Buffer.Bytes.AddRange(bytes);
         }
 
-        public void WriteByteSafe(byte value) => Put(new[] { value });
         public void WriteValueSafe(byte value) => Put(new[] { value });
         public void WriteValueSafe(sbyte value) => Put(new[] { unchecked((byte)value) });
         public void WriteValueSafe(bool value) => Put(new[] { value ? (byte)1 : (byte)0 });
@@ -167,7 +164,6 @@ namespace Unity.Netcode
             return start;
         }
 
-        public void ReadByteSafe(out byte value) => value = m_Buffer.Bytes[Take(1)];
         public void ReadValueSafe(out byte value) => value = m_Buffer.Bytes[Take(1)];
         public void ReadValueSafe(out sbyte value) => value = unchecked((sbyte)m_Buffer.Bytes[Take(1)]);
         public void ReadValueSafe(out bool value) => value = m_Buffer.Bytes[Take(1)] != 0;

@@ -44,8 +44,6 @@ namespace Unity.Netcode
             return false;
         }
 
-        public bool HasNetworkObject => NetworkObject != null;
-
         public NetworkManager NetworkManager
         {
             get
@@ -87,17 +85,6 @@ namespace Unity.Netcode
                 int index = obj.ChildNetworkBehaviours.IndexOf(this);
                 return index < 0 ? (ushort)0 : (ushort)index;
             }
-        }
-
-        public NetworkBehaviour GetNetworkBehaviour(ushort behaviourId)
-        {
-            NetworkObject obj = NetworkObject;
-            if (obj == null)
-            {
-                return null;
-            }
-            var list = obj.ChildNetworkBehaviours;
-            return behaviourId < list.Count ? list[behaviourId] : null;
         }
 
         internal void InternalOnNetworkSpawn()

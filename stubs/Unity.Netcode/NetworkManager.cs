@@ -13,7 +13,6 @@ namespace Unity.Netcode
 
         private readonly List<ulong> m_ConnectedClientIds = new List<ulong>();
         private readonly Dictionary<ulong, NetworkClient> m_ConnectedClients = new Dictionary<ulong, NetworkClient>();
-        private readonly List<NetworkClient> m_ConnectedClientsList = new List<NetworkClient>();
         private NetworkSpawnManager m_SpawnManager;
         private NetworkConfig m_NetworkConfig;
         private bool m_IsServer;
@@ -28,19 +27,13 @@ namespace Unity.Netcode
         public bool IsClient => m_IsListening && m_IsClient;
         public bool IsHost => IsServer && IsClient;
         public bool IsListening => m_IsListening;
-        public bool IsConnectedClient => IsClient;
         public bool ShutdownInProgress => m_ShutdownInProgress;
         public ulong LocalClientId { get; internal set; }
 
         /// <summary>Server time; follows UnityEngine.Time on this one machine.</summary>
         public NetworkTime ServerTime => new NetworkTime(NetworkTime.DefaultTickRate, Time.timeAsDouble);
 
-        /// <summary>Local time; equal to server time on the host.</summary>
-        public NetworkTime LocalTime => ServerTime;
-
-        public IReadOnlyList<ulong> ConnectedClientsIds => m_ConnectedClientIds;
         public IReadOnlyDictionary<ulong, NetworkClient> ConnectedClients => m_ConnectedClients;
-        public IReadOnlyList<NetworkClient> ConnectedClientsList => m_ConnectedClientsList;
 
         public NetworkSpawnManager SpawnManager => m_SpawnManager ??= new NetworkSpawnManager(this);
         public NetworkConfig NetworkConfig
@@ -48,8 +41,6 @@ namespace Unity.Netcode
             get => m_NetworkConfig ??= new NetworkConfig();
             set => m_NetworkConfig = value;
         }
-
-        public NetworkClient LocalClient => m_ConnectedClients.TryGetValue(LocalClientId, out NetworkClient c) ? c : null;
 
         public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
@@ -91,11 +82,6 @@ namespace Unity.Netcode
             NetworkConfig.Prefabs.Add(new NetworkPrefab { Prefab = prefab });
         }
 
-        public void RemoveNetworkPrefab(GameObject prefab)
-        {
-            NetworkConfig.Prefabs.Remove(prefab);
-        }
-
         /// <summary>Starts this machine as host: server and client 0 at once.</summary>
         public bool StartHost()
         {
@@ -117,23 +103,6 @@ namespace Unity.Netcode
             return true;
         }
 
-        /// <summary>Starts this machine as a server only (no local client).</summary>
-        public bool StartServer()
-        {
-            if (m_IsListening)
-            {
-                return false;
-            }
-            SetSingleton();
-            m_IsServer = true;
-            m_IsClient = false;
-            m_IsListening = true;
-            m_ShutdownInProgress = false;
-            LocalClientId = ServerClientId;
-            OnServerStarted?.Invoke();
-            return true;
-        }
-
         /// <summary>Stops the session: despawns every spawned object (destroying the dynamically spawned ones) and stops listening.</summary>
         public void Shutdown(bool discardMessageQueue = false)
         {
@@ -149,7 +118,6 @@ namespace Unity.Netcode
             }
             m_ConnectedClientIds.Clear();
             m_ConnectedClients.Clear();
-            m_ConnectedClientsList.Clear();
             m_IsListening = false;
             m_IsServer = false;
             m_IsClient = false;
@@ -162,38 +130,15 @@ namespace Unity.Netcode
             {
                 return;
             }
-            var client = new NetworkClient { ClientId = clientId };
+            var client = new NetworkClient();
             m_ConnectedClientIds.Add(clientId);
             m_ConnectedClients.Add(clientId, client);
-            m_ConnectedClientsList.Add(client);
         }
     }
 
     /// <summary>A connected client (only client 0, the host, exists here).</summary>
     public class NetworkClient
     {
-        public ulong ClientId;
-        public NetworkObject PlayerObject;
-        public List<NetworkObject> OwnedObjects
-        {
-            get
-            {
-                var owned = new List<NetworkObject>();
-                NetworkManager manager = NetworkManager.Singleton;
-                if (manager == null)
-                {
-                    return owned;
-                }
-                foreach (NetworkObject obj in manager.SpawnManager.SpawnedObjectsList)
-                {
-                    if (obj != null && obj.OwnerClientId == ClientId)
-                    {
-                        owned.Add(obj);
-                    }
-                }
-                return owned;
-            }
-        }
     }
 
     /// <summary>Network settings; only the prefab list is kept.</summary>

@@ -24,8 +24,6 @@ namespace Unity.Netcode
         /// <summary>True for an object placed in the scene (kept, only despawned, at shutdown); null or false for one spawned from a prefab.</summary>
         public bool? IsSceneObject { get; internal set; }
         public bool IsPlayerObject { get; internal set; }
-        public bool DontDestroyWithOwner;
-        public bool AutoObjectParentSync = true;
 
         public uint PrefabIdHash => GlobalObjectIdHash;
 
@@ -90,11 +88,6 @@ namespace Unity.Netcode
             SpawnInternal(clientId, destroyWithScene, playerObject: false);
         }
 
-        public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false)
-        {
-            SpawnInternal(clientId, destroyWithScene, playerObject: true);
-        }
-
         private void SpawnInternal(ulong ownerClientId, bool destroyWithScene, bool playerObject)
         {
             NetworkManager manager = NetworkManager.Singleton;
@@ -119,11 +112,6 @@ namespace Unity.Netcode
             manager.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
             manager.SpawnManager.SpawnedObjectsList.Add(this);
             m_Spawned = true;
-            if (playerObject && manager.ConnectedClients.TryGetValue(ownerClientId, out NetworkClient client))
-            {
-                client.PlayerObject = this;
-            }
-
             foreach (NetworkBehaviour behaviour in ChildNetworkBehaviours)
             {
                 if (behaviour.gameObject.activeInHierarchy)
@@ -213,11 +201,6 @@ namespace Unity.Netcode
             {
                 behaviour.InvokeOwnershipChanged(previous, newOwnerClientId);
             }
-        }
-
-        public void RemoveOwnership()
-        {
-            ChangeOwnership(NetworkManager.ServerClientId);
         }
 
         private void OnDestroy()

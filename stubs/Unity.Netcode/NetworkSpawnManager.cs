@@ -19,11 +19,6 @@ namespace Unity.Netcode
 
         internal ulong NextObjectId() => m_NextObjectId++;
 
-        public NetworkObject GetPlayerNetworkObject(ulong clientId)
-        {
-            return NetworkManager.ConnectedClients.TryGetValue(clientId, out NetworkClient client) ? client.PlayerObject : null;
-        }
-
         internal void DespawnAll(bool destroy)
         {
             foreach (NetworkObject obj in new List<NetworkObject>(SpawnedObjectsList))

@@ -15,10 +15,7 @@ namespace Unity.Netcode
         }
 
         public double Time => m_Time;
-        public float TimeAsFloat => (float)m_Time;
         public uint TickRate => m_TickRate == 0 ? DefaultTickRate : m_TickRate;
-        public double FixedDeltaTime => 1.0 / TickRate;
         public int Tick => (int)System.Math.Floor(m_Time * TickRate);
-        public double FixedTime => Tick * FixedDeltaTime;
     }
 }

@@ -33,15 +33,10 @@ namespace Unity.Netcode
         public NetworkVariableReadPermission ReadPerm;
         public NetworkVariableWritePermission WritePerm;
 
-        private bool m_IsDirty;
 
         public string Name { get; internal set; }
 
-        public virtual void SetDirty(bool isDirty) => m_IsDirty = isDirty;
-
-        public virtual bool IsDirty() => m_IsDirty;
-
-        public virtual void ResetDirty() => m_IsDirty = false;
+        public virtual void SetDirty(bool isDirty) { }
 
         public virtual void Dispose() { }
     }

@@ -71,13 +71,6 @@ namespace UnityEngine
             return false;
         }
 
-        public string[] GetAllAssetNames()
-        {
-            var names = new string[m_Assets.Count];
-            for (int i = 0; i < names.Length; i++) names[i] = m_Assets[i].Key.ToLowerInvariant();
-            return names;
-        }
-
         public Object[] LoadAllAssets() => LoadAllAssets<Object>();
 
         public T[] LoadAllAssets<T>() where T : Object
@@ -88,17 +81,6 @@ namespace UnityEngine
                 if (pair.Value is T t && t) list.Add(t);
             }
             return list.ToArray();
-        }
-
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects)
-            {
-                foreach (KeyValuePair<string, Object> pair in m_Assets) DestroyImmediate(pair.Value, true);
-            }
-            m_Assets.Clear();
-            if (m_Path != null) s_Loaded.Remove(m_Path);
-            DestroyImmediate(this);
         }
 
         // Full path, file name, or file name without extension; letter case ignored.

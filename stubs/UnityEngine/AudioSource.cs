@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine.AudioSource (Unity engine): keeps the values set on it and plays nothing audible.
-using System.Collections.Generic;
 using UnityEngine.Audio;
 
 namespace UnityEngine
@@ -21,7 +20,6 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour
     {
-        private readonly Dictionary<AudioSourceCurveType, AnimationCurve> _curves = new Dictionary<AudioSourceCurveType, AnimationCurve>();
         private bool _playing;
         private float _time;
         private float _lastAdvance = -1f;
@@ -117,8 +115,6 @@ namespace UnityEngine
             lastOneShotClip = clip;
         }
 
-        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => _curves[type] = curve;
-
-        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => _curves.TryGetValue(type, out AnimationCurve curve) ? curve : null;
+        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) { }
     }
 }

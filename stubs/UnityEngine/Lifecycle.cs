@@ -30,8 +30,6 @@ namespace UnityEngine
             }
         }
 
-        internal static bool HasMessage(Object target, string name) => FindMessage(target.GetType(), name) != null;
-
         internal static void CallMessage(Object target, string name)
         {
             MethodInfo m = FindMessage(target.GetType(), name);
@@ -176,8 +174,6 @@ namespace UnityEngine
             }
             return s_Ticked.ToArray();
         }
-
-        internal static void MarkTickedDirty() => s_TickedDirty = true;
 
         private static readonly Dictionary<Type, int> s_Order = new Dictionary<Type, int>();
 

@@ -65,9 +65,6 @@ namespace UnityEngine
 
         public int GetInstanceID() => m_InstanceID;
 
-        // The object counts as alive until it is destroyed (Unity's "native object" test).
-        internal bool IsAlive => !m_Destroyed;
-
         private static bool CompareBaseObjects(Object lhs, Object rhs)
         {
             bool lhsNull = (object)lhs == null || lhs.m_Destroyed;

@@ -13,7 +13,6 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
 
@@ -115,14 +114,6 @@ namespace UnityEngine
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            CastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction, NoInflate, 0f, false).ToArray();
-
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Fill(CastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction, NoInflate, 0f, false), results);
-
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Linecast(start, end, out _, layerMask, queryTriggerInteraction);
@@ -140,10 +131,6 @@ namespace UnityEngine
             float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Nearest(CastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction, Round(radius), radius, false), out hitInfo);
-
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            CastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction, Round(radius), radius, true).ToArray();
 
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results,
             float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
@@ -221,10 +208,6 @@ namespace UnityEngine
             return found;
         }
 
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Overlapping(layerMask, queryTriggerInteraction, c => SphereTouches(c, position, radius)).ToArray();
-
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Fill(Overlapping(layerMask, queryTriggerInteraction, c => SphereTouches(c, position, radius)), results);
@@ -242,23 +225,8 @@ namespace UnityEngine
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results) =>
             OverlapBoxNonAlloc(center, halfExtents, results, Quaternion.identity);
 
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Overlapping(layerMask, queryTriggerInteraction, c => CapsuleTouches(c, point0, point1, radius)).ToArray();
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Overlapping(layerMask, queryTriggerInteraction, c => SphereTouches(c, position, radius)).Count > 0;
-
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Overlapping(layerMask, queryTriggerInteraction, c => CapsuleTouches(c, start, end, radius)).Count > 0;
-
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default,
-            int layermask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            Quaternion rot = orientation.w == 0f && orientation.x == 0f && orientation.y == 0f && orientation.z == 0f ? Quaternion.identity : orientation;
-            return Overlapping(layermask, queryTriggerInteraction, c => BoxTouches(c, center, halfExtents, rot)).Count > 0;
-        }
     }
 }

@@ -5,8 +5,6 @@ namespace UnityEngine
     {
         private static System.Random s_Random = new System.Random(0);
 
-        public static void InitState(int seed) => s_Random = new System.Random(seed);
-
         /// <summary>Float in [minInclusive, maxInclusive].</summary>
         public static float Range(float minInclusive, float maxInclusive) =>
             minInclusive + (maxInclusive - minInclusive) * value;

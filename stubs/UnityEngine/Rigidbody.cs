@@ -1,14 +1,6 @@
 // Stand-in for UnityEngine.Rigidbody (Unity engine): keeps the values set; no simulation. Position/rotation map to the transform.
 namespace UnityEngine
 {
-    public enum ForceMode
-    {
-        Force = 0,
-        Acceleration = 5,
-        Impulse = 1,
-        VelocityChange = 2,
-    }
-
     public class Rigidbody : Component
     {
         public Vector3 position { get => transform.position; set => transform.position = value; }
@@ -19,19 +11,11 @@ namespace UnityEngine
         public bool useGravity { get; set; } = true;
         public bool detectCollisions { get; set; } = true;
         public bool freezeRotation { get; set; }
-        public float mass { get; set; } = 1f;
         public float maxAngularVelocity { get; set; } = 7f;
         public float maxDepenetrationVelocity { get; set; } = 1E+32f;
 
         public void ResetCenterOfMass() { }
         public void ResetInertiaTensor() { }
         public void WakeUp() { }
-
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            if (mode == ForceMode.Impulse) velocity += force / (mass > 0f ? mass : 1f);
-            else if (mode == ForceMode.VelocityChange) velocity += force;
-        }
     }
 }

@@ -148,16 +148,6 @@ namespace ZENRIRIXCore.Modules.Monitor
             return Top(surface, except: null);
         }
 
-        /// <summary>Every held lease.</summary>
-        public static IReadOnlyList<MonitorLease> HeldLeases
-        {
-            get
-            {
-                Prune();
-                return s_leases.ToArray();
-            }
-        }
-
         internal static bool IsHeld(MonitorLease lease)
         {
             Prune();

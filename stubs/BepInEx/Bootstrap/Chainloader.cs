@@ -22,9 +22,6 @@ namespace BepInEx.Bootstrap
         /// <summary>The object the plug-ins live on.</summary>
         public static GameObject ManagerObject { get; private set; }
 
-        public static List<BaseUnityPlugin> Plugins =>
-            PluginInfos.Values.Select(p => p.Instance).Where(p => p != null).ToList();
-
         /// <summary>
         /// Loads the plug-ins of every *.dll under <paramref name="pluginsDirectory"/>, plus the
         /// stand-in's own replacement plug-ins (Dawn, the core mod), ordered so that each plug-in

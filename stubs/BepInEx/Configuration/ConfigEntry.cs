@@ -1,6 +1,5 @@
 // Stand-in for BepInEx.Configuration.ConfigEntryBase / ConfigEntry<T> (BepInEx): one bound setting, clamped to its acceptable values.
 using System;
-using System.IO;
 using System.Linq;
 using BepInEx.Logging;
 
@@ -57,11 +56,6 @@ namespace BepInEx.Configuration
         protected void OnSettingChanged(object sender)
         {
             ConfigFile.OnSettingChanged(sender, this);
-        }
-
-        public void WriteDescription(StreamWriter writer)
-        {
-            writer.Write(DescriptionText());
         }
 
         internal string DescriptionText()

@@ -15,20 +15,4 @@ namespace BepInEx.Logging
         Debug = 32,
         All = Fatal | Error | Warning | Message | Info | Debug,
     }
-
-    public static class LogLevelExtensions
-    {
-        /// <summary>The most severe single level in the flags.</summary>
-        public static LogLevel GetHighestLevel(this LogLevel levels)
-        {
-            foreach (LogLevel level in new[] { LogLevel.Fatal, LogLevel.Error, LogLevel.Warning, LogLevel.Message, LogLevel.Info, LogLevel.Debug })
-            {
-                if ((levels & level) != LogLevel.None)
-                {
-                    return level;
-                }
-            }
-            return LogLevel.None;
-        }
-    }
 }

@@ -24,8 +24,6 @@ namespace BepInEx.Logging
 
         /// <summary>The console form: <c>[Level: Source] message</c>.</summary>
         public override string ToString() => $"[{Level}: {Source?.SourceName}] {Data}";
-
-        public string ToStringLine() => ToString() + Environment.NewLine;
     }
 
     public class ManualLogSource : ILogSource
@@ -46,7 +44,6 @@ namespace BepInEx.Logging
             Logger.Dispatch(this, args);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);

@@ -6,7 +6,6 @@ namespace DunGen
     public class Doorway : MonoBehaviour
     {
         public Doorway ConnectedDoorway;
-        public GameObject UsedDoorPrefabInstance;
         public Vector2 Size = new Vector2(2f, 3f);
 
         private Tile _tile;

@@ -12,8 +12,6 @@ namespace DunGen
 
         public ReadOnlyCollection<Tile> AllTiles => _allTiles.AsReadOnly();
 
-        public ReadOnlyCollection<Doorway> ConnectedDoorways => _doors.AsReadOnly();
-
         public void AddTile(Tile tile)
         {
             if (tile != null && !_allTiles.Contains(tile))

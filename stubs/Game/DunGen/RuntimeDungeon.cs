@@ -12,7 +12,6 @@ namespace DunGen
         Branching,
         PostProcessing,
         Complete,
-        Failed,
     }
 
     public class DungeonGenerator
@@ -20,16 +19,12 @@ namespace DunGen
         public Dungeon CurrentDungeon;
         public GameObject Root;
         public int Seed;
-        public bool ShouldRandomizeSeed = true;
         public GenerationStatus Status = GenerationStatus.NotStarted;
-        public bool IsGenerating => Status != GenerationStatus.NotStarted
-            && Status != GenerationStatus.Complete && Status != GenerationStatus.Failed;
     }
 
     public class RuntimeDungeon : MonoBehaviour
     {
         public DungeonGenerator Generator = new DungeonGenerator();
-        public bool GenerateOnStart;
         public GameObject Root;
     }
 }

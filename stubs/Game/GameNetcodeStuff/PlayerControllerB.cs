@@ -32,9 +32,6 @@ namespace GameNetcodeStuff
         public Transform overridePhysicsParent;
         public float sinkingValue;
         public float movementSpeed = 4.6f;
-        public bool isCrouching;
-        public bool isJumping;
-        public bool isFallingFromJump;
 
         public float insanityLevel;
         public float maxInsanityLevel = 50f;
@@ -60,9 +57,7 @@ namespace GameNetcodeStuff
         public bool performingEmote;
         public float timeSinceStartingEmote;
         public GrabbableObject currentlyHeldObjectServer;
-        public GrabbableObject currentlyHeldObject;
         public GrabbableObject pocketedFlashlight;
-        public GrabbableObject[] ItemSlots = new GrabbableObject[4];
         public bool isHoldingObject;
         public bool twoHanded;
         public bool isHoldingInteract;
@@ -106,12 +101,6 @@ namespace GameNetcodeStuff
             {
                 MakeCriticallyInjured(true);
             }
-        }
-
-        [ServerRpc(RequireOwnership = false)]
-        public void DamagePlayerFromOtherClientServerRpc(int damageAmount, Vector3 hitDirection, int playerWhoHit)
-        {
-            DamagePlayerFromOtherClientClientRpc(damageAmount, hitDirection, playerWhoHit, Mathf.Clamp(health - damageAmount, 0, 100));
         }
 
         [ClientRpc]

@@ -44,19 +44,11 @@ namespace UnityEngine.AI
         /// <summary>The path is straight, so the next corner is the destination.</summary>
         public Vector3 steeringTarget => _hasPath ? _destination : transform.position;
 
-        public float remainingDistance => _hasPath ? Vector3.Distance(transform.position, _destination) : 0f;
-
         public bool SetDestination(Vector3 target)
         {
             _destination = target;
             _hasPath = true;
             return true;
-        }
-
-        public void ResetPath()
-        {
-            _hasPath = false;
-            velocity = Vector3.zero;
         }
 
         /// <summary>Moves the agent at once and drops its path, as Unity does.</summary>

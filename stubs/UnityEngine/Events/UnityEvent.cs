@@ -40,8 +40,6 @@ namespace UnityEngine.Events
 
         public void RemoveAllListeners() => _listeners.Clear();
 
-        public int GetPersistentEventCount() => 0;
-
         public void Invoke(T0 arg0)
         {
             foreach (UnityAction<T0> listener in _listeners.ToArray())

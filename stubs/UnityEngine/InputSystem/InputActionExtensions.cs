@@ -19,39 +19,6 @@ namespace UnityEngine.InputSystem
             map.StandInActions.Add(action);
             return action;
         }
-
-        public static BindingSyntax AddBinding(this InputAction action, string path, string interactions = null, string processors = null, string groups = null)
-        {
-            action.StandInBindings.Add(new InputBinding(path, action.name));
-            return new BindingSyntax();
-        }
-
-        /// <summary>Adds the composite's own binding; its parts follow through With.</summary>
-        public static CompositeSyntax AddCompositeBinding(this InputAction action, string composite, string interactions = null, string processors = null)
-        {
-            action.StandInBindings.Add(new InputBinding(composite, action.name) { isComposite = true, name = composite });
-            return new CompositeSyntax(action);
-        }
-
-        public struct BindingSyntax
-        {
-        }
-
-        public struct CompositeSyntax
-        {
-            private readonly InputAction _action;
-
-            internal CompositeSyntax(InputAction action)
-            {
-                _action = action;
-            }
-
-            public CompositeSyntax With(string name, string binding, string groups = null, string processors = null)
-            {
-                _action.StandInBindings.Add(new InputBinding(binding, _action.name) { isPartOfComposite = true, name = name });
-                return this;
-            }
-        }
     }
 
     /// <summary>Stand-in for InputActionRebindingExtensions: display strings and binding overrides.</summary>

@@ -13,8 +13,6 @@ namespace UnityEngine.SceneManagement
 
         public string name => m_Handle == 1 ? "SampleScene" : m_Handle == 2 ? "DontDestroyOnLoad" : null;
 
-        public bool isLoaded => m_Handle != 0;
-
         public bool IsValid() => m_Handle != 0;
 
         public static bool operator ==(Scene lhs, Scene rhs) => lhs.m_Handle == rhs.m_Handle;
