@@ -148,7 +148,7 @@ internal static class ScanNodeRepair
     }
 
     // Never leave a duplicate able to answer a scan. A duplicate on the root or on the
-    // preferred node's object loses only its component; any other duplicate object is
+    // preferred node's object or one of its ancestors loses only its component; any other duplicate object is
     // deactivated, its colliders disabled, and destroyed.
     private static void Retire(ScanNodeProperties extra, ScanNodeProperties preferred, GameObject root)
     {
@@ -156,9 +156,9 @@ internal static class ScanNodeRepair
         {
             return;
         }
-        // Destroying either of these objects would remove the root or the kept node, so only the
+        // Destroying any of these objects would remove the root or the kept node, so only the
         // component goes.
-        if (extra.gameObject == root || preferred != null && extra.gameObject == preferred.gameObject)
+        if (extra.gameObject == root || preferred != null && preferred.transform.IsChildOf(extra.transform))
         {
             Remove(extra, root);
             return;
