@@ -23,7 +23,6 @@ namespace ObnoTec.Tests.AlsaTix
 
         public void Dispose() => _scene.Dispose();
 
-        // A1
         [Fact]
         public void Boot_PreparesThePrefabAndRegistersWithDawn()
         {
@@ -38,7 +37,6 @@ namespace ObnoTec.Tests.AlsaTix
             Assert.Contains(_scene.Fixture.Host.InsideWeights, w => w.Key == "zenririx_monsters:anklager" && w.Type == Plugin.AnklagerEnemyType);
         }
 
-        // A2
         [Fact]
         public void Config_IsWrittenWithEveryEntryAndPresetsOverrideTheEntries()
         {
@@ -59,7 +57,6 @@ namespace ObnoTec.Tests.AlsaTix
             }
         }
 
-        // A3
         [Fact]
         public void SpawnWeights_FollowTheMoonTheInteriorAndTheConfig()
         {
@@ -77,7 +74,6 @@ namespace ObnoTec.Tests.AlsaTix
             }
         }
 
-        // A4
         [Fact]
         public void Shell_CannotBeKilledAndKeepsServerOwnership()
         {
@@ -93,7 +89,6 @@ namespace ObnoTec.Tests.AlsaTix
             Assert.Equal(NetworkManager.ServerClientId, anklager.OwnerClientId);
         }
 
-        // A5
         [Fact]
         public void Brain_WritesItsDecisionIntoTheNetworkedSnapshot()
         {
@@ -107,7 +102,6 @@ namespace ObnoTec.Tests.AlsaTix
             Assert.Equal(AnklagerStage.Angry, snapshot.Stage);
         }
 
-        // A6
         [Fact]
         public void Watching_SeesTheCrewAndTurnsItsEyeOnTheGuilty()
         {
@@ -120,7 +114,6 @@ namespace ObnoTec.Tests.AlsaTix
             Assert.True(scene.RunUntil(() => AnklagerSeams.Watcher.Target(anklager) == scene.OffenderActor, 2f), scene.Describe());
         }
 
-        // A7
         [Fact]
         public void Dormant_WhenNoOneIsNearItRestsOrWanders()
         {
@@ -139,7 +132,6 @@ namespace ObnoTec.Tests.AlsaTix
             }
         }
 
-        // A8
         [Fact]
         public void Observing_BacksAwayFromSomeoneTooClose()
         {
@@ -150,7 +142,6 @@ namespace ObnoTec.Tests.AlsaTix
             Assert.Equal(AnklagerState.Observing, scene.State);
         }
 
-        // A9
         [Fact]
         public void Suspicious_GoesToLookAtACrimeItOnlyHeard()
         {
@@ -170,7 +161,6 @@ namespace ObnoTec.Tests.AlsaTix
             Assert.True(scene.RunUntil(() => Vector3.Distance(anklager.transform.position, hall) > 3f, 15f), scene.Describe());
         }
 
-        // A10
         [Fact]
         public void Stalking_FollowsTheAngryOffender()
         {
@@ -184,7 +174,6 @@ namespace ObnoTec.Tests.AlsaTix
             Assert.Equal(AnklagerState.Stalking, scene.State);
         }
 
-        // A11
         [Fact]
         public void Enraged_AFuriousOffenderInReachIsBlastedAtOnce()
         {
@@ -194,7 +183,6 @@ namespace ObnoTec.Tests.AlsaTix
             Assert.True(scene.RunUntil(() => AnklagerSeams.Judgement.StruckRecently(scene.OffenderActor), 10f), scene.Describe());
         }
 
-        // A12
         [Fact]
         public void Teleport_ItAppearsNearAnOffenderWhoFled()
         {
@@ -214,7 +202,6 @@ namespace ObnoTec.Tests.AlsaTix
             Assert.True(jumped);
         }
 
-        // A13
         [Fact]
         public void Movement_NeverGoesIntoTheShip()
         {
@@ -226,7 +213,6 @@ namespace ObnoTec.Tests.AlsaTix
             Assert.Equal(open, AnklagerSeams.Watcher.OutsideShip(anklager, open));
         }
 
-        // A14
         [Fact]
         public void WitnessCapture_NamesTheHandBehindTheBlow()
         {
@@ -241,7 +227,6 @@ namespace ObnoTec.Tests.AlsaTix
             Assert.Equal(AnklagerStage.Suspicious, AnklagerSeams.Ledger.GlobalStage(scene.OffenderActor));
         }
 
-        // A15
         [Fact]
         public void Ledger_AMurderMakesTheKillerAngryAndForgivesTheDead()
         {

@@ -23,7 +23,6 @@ namespace ObnoTec.Tests.AlsaTix
 
         private HUDManager Hud => _scene.Fixture.Host.Hud;
 
-        // A16
         [Fact]
         public void Reaction_AnInjuryIsAnsweredByProtectingAndAMurderByWitnessing()
         {
@@ -37,7 +36,6 @@ namespace ObnoTec.Tests.AlsaTix
             Assert.True(scene.RunUntil(() => scene.Anklager.Snapshot.EyeMode == AnklagerEyeMode.Stare, 3f), scene.Describe());
         }
 
-        // A17
         [Fact]
         public void Judgement_TheJudgedIsChargedAndBurnedDown()
         {
@@ -59,7 +57,6 @@ namespace ObnoTec.Tests.AlsaTix
             Assert.True(scene.RunUntil(() => scene.State == AnklagerState.Recovering, 3f), scene.Describe());
         }
 
-        // A18
         [Fact]
         public void Provocation_StrikingItSixTimesCallsJudgementDownOnTheStriker()
         {
@@ -79,7 +76,6 @@ namespace ObnoTec.Tests.AlsaTix
             Assert.False(scene.Anklager.isEnemyDead);
         }
 
-        // A19
         [Fact]
         public void Rebuke_TheOffenderCloseByIsWarnedAndHeld()
         {
@@ -95,7 +91,6 @@ namespace ObnoTec.Tests.AlsaTix
             }
         }
 
-        // A20
         [Fact]
         public void Hold_FreezesThenSlowsThenGivesTheSpeedBack()
         {
@@ -112,7 +107,6 @@ namespace ObnoTec.Tests.AlsaTix
             Assert.True(scene.RunUntil(() => player.movementSpeed == speed, 6f), scene.Describe());
         }
 
-        // A21
         [Fact]
         public void GuiltPresentation_TheOffendersOwnScreenDarkens()
         {
@@ -127,7 +121,6 @@ namespace ObnoTec.Tests.AlsaTix
             }
         }
 
-        // A22
         [Fact]
         public void Chat_ItAnnouncesItselfAndItsWrath()
         {
@@ -137,7 +130,6 @@ namespace ObnoTec.Tests.AlsaTix
             Assert.Contains("The Anklager turns its wrath on Player #1.", Hud.ChatMessages);
         }
 
-        // A23
         [Fact]
         public void WarpImage_DistortsTheGuiltyPlayersView()
         {
@@ -151,7 +143,6 @@ namespace ObnoTec.Tests.AlsaTix
             }
         }
 
-        // A24
         [Fact]
         public void CreatureView_TheBodyPlaysTheSnapshotsClip()
         {
@@ -164,7 +155,6 @@ namespace ObnoTec.Tests.AlsaTix
             Assert.True(scene.Anklager.transform.Find("VisualRoot/Body").GetComponent<Renderer>().enabled, scene.Describe());
         }
 
-        // A25
         [Fact]
         public void Bursts_ARebukeLightsUpAroundItsHead()
         {
@@ -176,7 +166,6 @@ namespace ObnoTec.Tests.AlsaTix
                 light => light.name == "AnklagerBurstLight" && light.enabled);
         }
 
-        // A26
         [Fact]
         public void Flash_ABlastNearbyWhitesOutAWitnessesScreenAndShakesIt()
         {
@@ -189,7 +178,6 @@ namespace ObnoTec.Tests.AlsaTix
             Assert.True(Hud.shakeCount > shakes);
         }
 
-        // A27
         [Fact]
         public void Audio_DronesFollowItsMoodAndOneShotsPlay()
         {
@@ -203,7 +191,6 @@ namespace ObnoTec.Tests.AlsaTix
             Assert.True(scene.RunUntil(() => furious.volume > calm.volume, 5f), scene.Describe());
         }
 
-        // A28
         [Fact]
         public void Favor_AGuiltlessPlayerInItsSightIsLiked()
         {
@@ -221,7 +208,6 @@ namespace ObnoTec.Tests.AlsaTix
             }
         }
 
-        // A29
         [Fact]
         public void Heal_ALikedPlayerIsMendedAndBlessed()
         {
@@ -238,7 +224,6 @@ namespace ObnoTec.Tests.AlsaTix
             }
         }
 
-        // A30
         [Fact]
         public void RoundReset_ANewRoundClearsGuiltAndHolds()
         {

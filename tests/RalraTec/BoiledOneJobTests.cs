@@ -14,7 +14,7 @@ using Object = UnityEngine.Object;
 namespace ObnoTec.Tests.RalraTec
 {
     /// <summary>
-    /// One test a job of the Boiled One (shared/gaps/003.md A1-A18), through the plug-in as the example host loaded
+    /// One test a job of the Boiled One, through the plug-in as the example host loaded
     /// it. The haunt tests use a fresh Boiled One with a 10 s stage interval: pick 2 s after spawn, omen at +10 s,
     /// sighting at +20 s, nightmare at +30 s (the victim stands in the hallway, a room with a lockable door),
     /// execution at +39 s and the kill attempt 0.65 s later (about +39.65 s).
@@ -29,7 +29,6 @@ namespace ObnoTec.Tests.RalraTec
             _host = host;
         }
 
-        // A1
         [Fact]
         public void LoadsRegistersWithDawnAndPatchesTheDoors()
         {
@@ -43,7 +42,6 @@ namespace ObnoTec.Tests.RalraTec
             Assert.Contains(patches.Prefixes, p => p.owner == "zenririx.lethalcompany.boiledone");
         }
 
-        // A2
         [Fact]
         public void WritesItsConfigFileWithItsSections()
         {
@@ -58,7 +56,6 @@ namespace ObnoTec.Tests.RalraTec
             Assert.DoesNotContain("[Movement]", text);
         }
 
-        // A3
         [Fact]
         public void WeighsItsSpawnByMoonOverrideAndEnabledFlag()
         {
@@ -79,7 +76,6 @@ namespace ObnoTec.Tests.RalraTec
             }
         }
 
-        // A4
         [Fact]
         public void PreparesThePrefab()
         {
@@ -98,7 +94,6 @@ namespace ObnoTec.Tests.RalraTec
             Assert.Equal(15, prefab.GetComponentInChildren<ScanNodeProperties>(true).maxRange);
         }
 
-        // A5
         [Fact]
         public void CannotBeHurtStunnedKilledOrTakenFromTheServer()
         {
@@ -118,7 +113,6 @@ namespace ObnoTec.Tests.RalraTec
             Assert.Equal(NetworkManager.ServerClientId, scene.Ai.NetworkObject.OwnerClientId);
         }
 
-        // A6
         [Fact]
         public void PicksTheOnlyEligiblePlayerTwoSecondsAfterSpawning()
         {
@@ -132,7 +126,6 @@ namespace ObnoTec.Tests.RalraTec
             Assert.False(scene.Ai.IsLocalTarget);
         }
 
-        // A7
         [Fact]
         public void EscalatesThroughTheArcToAnExhaustionKill()
         {
@@ -144,7 +137,6 @@ namespace ObnoTec.Tests.RalraTec
             Assert.InRange(Time.time - start, 39f, 40.5f);
         }
 
-        // A8
         [Fact]
         public void PlacesTheSightingAheadAndTheNightmareInTheVictimsRoom()
         {
@@ -161,7 +153,6 @@ namespace ObnoTec.Tests.RalraTec
             Assert.InRange(scene.Distance, 2.3f, 11.43f);
         }
 
-        // A9
         [Fact]
         public void ALookCutsTheDwellShortAndTheBodyBlinksAway()
         {
@@ -175,7 +166,6 @@ namespace ObnoTec.Tests.RalraTec
             Assert.True(scene.Ai.GetComponent<BoiledOneScreen>().VanishHidesMeshFor(scene.Ai.CurrentPlacement));
         }
 
-        // A10
         [Fact]
         public void TurnsToFaceTheVictim()
         {
@@ -189,7 +179,6 @@ namespace ObnoTec.Tests.RalraTec
             Assert.InRange(Mathf.Abs(Mathf.DeltaAngle(scene.Ai.transform.eulerAngles.y, desired)), 0f, 1f);
         }
 
-        // A11
         [Fact]
         public void ShowsTheBodyAndItsScanNodeOnlyWhilePresentForTheTarget()
         {
@@ -211,7 +200,6 @@ namespace ObnoTec.Tests.RalraTec
             Assert.False(scan.enabled);
         }
 
-        // A12
         [Fact]
         public void LocksTheVictimsRoomDoorForTheHoldAndThenLetsGo()
         {
@@ -231,7 +219,6 @@ namespace ObnoTec.Tests.RalraTec
             Assert.True(door.doorTrigger.interactable);
         }
 
-        // A13
         [Fact]
         public void MapsTheDungeonsRoomsAndTheirLockableDoors()
         {
@@ -245,7 +232,6 @@ namespace ObnoTec.Tests.RalraTec
             Assert.Equal("StartRoomTile", BoiledOneRoomMap.TileName(start));
         }
 
-        // A14
         [Fact]
         public void WalkingIntoTheBodyStartsAProximityKillThatTheHostEndsAfterFiveSeconds()
         {
@@ -265,7 +251,6 @@ namespace ObnoTec.Tests.RalraTec
             Assert.NotEqual(BoiledOnePhase.Killing, scene.Ai.Phase);
         }
 
-        // A15
         [Fact]
         public void TheLocalVictimIsHeldThenKilledAndGivenBackTheirInput()
         {
@@ -288,7 +273,6 @@ namespace ObnoTec.Tests.RalraTec
             Assert.Equal("dead", cues.lastOneShotClip.name);
         }
 
-        // A16
         [Fact]
         public void TheWhisperSlowsTheVictimAndThePresenceDrainsTheColour()
         {
@@ -306,7 +290,6 @@ namespace ObnoTec.Tests.RalraTec
             Assert.Equal(speed, scene.Victim.movementSpeed, 3);
         }
 
-        // A17
         [Fact]
         public void TheHornSoundsForTheVictimAtTheOmenAndOnlyTheVictimHearsTheBody()
         {
@@ -322,7 +305,6 @@ namespace ObnoTec.Tests.RalraTec
             Assert.Equal("horn", horn.lastOneShotClip.name);
         }
 
-        // A18
         [Fact]
         public void TheRoundResetReleasesTheVictimAndForgetsTheRoomMap()
         {

@@ -1,4 +1,4 @@
-// The Locust's jobs (shared/gaps/001.md A) through the plug-in as the example host loads it: one test a job.
+// The Locust's jobs through the plug-in as the example host loads it: one test a job.
 using System;
 using System.IO;
 using System.Linq;
@@ -28,7 +28,6 @@ namespace ObnoTec.Tests.SydeRio
             _fixture = fixture;
         }
 
-        // A1
         [Fact]
         public void ThePluginLoadsPreparesThePrefabAndRegistersTheLocustWithDawn()
         {
@@ -47,7 +46,6 @@ namespace ObnoTec.Tests.SydeRio
             Assert.All(HuntAudio.Speech, clip => Assert.NotNull(clip));
         }
 
-        // A2
         [Fact]
         public void TheConfigFileHoldsEveryEntryUnderItsSection()
         {
@@ -62,7 +60,6 @@ namespace ObnoTec.Tests.SydeRio
             Assert.DoesNotContain("SwitchOffSeconds", text);
         }
 
-        // A3
         [Fact]
         public void TheSpawnWeightFollowsTheMoonTheInteriorAndTheSettings()
         {
@@ -82,7 +79,6 @@ namespace ObnoTec.Tests.SydeRio
             }
         }
 
-        // A4
         [Fact]
         public void AVentPickOfTheLocustSpawnsItAtOnceAndLeavesTheVentClosed()
         {
@@ -117,7 +113,6 @@ namespace ObnoTec.Tests.SydeRio
             }
         }
 
-        // A5
         [Fact]
         public void TheLocustPlacesItsTvsInSeparateRoomsAwayFromTheEntranceAndPlayers()
         {
@@ -138,7 +133,6 @@ namespace ObnoTec.Tests.SydeRio
             Assert.Equal(TvPhase.Off, broadcast.GetSlot(1).CurrentPhase);
         }
 
-        // A6
         [Fact]
         public void TheBroadcastChargesFasterWhileAPlayerWatchesAnOnTv()
         {
@@ -157,7 +151,6 @@ namespace ObnoTec.Tests.SydeRio
             Assert.True(watched > unwatched * 2.5f, $"watched {watched}, unwatched {unwatched}");
         }
 
-        // A7
         [Fact]
         public void APlayerSwitchesATvOffThroughItsInteractTrigger()
         {
@@ -181,7 +174,6 @@ namespace ObnoTec.Tests.SydeRio
             Assert.True(scene.Logged("by Host (TV #1)"));
         }
 
-        // A8
         [Fact]
         public void WithNobodySwitchingTheTvsOffTheLocustClimbsOutOfOneAndHunts()
         {
@@ -201,7 +193,6 @@ namespace ObnoTec.Tests.SydeRio
             Assert.True(Vector3.Distance(stand, scene.Locust.transform.position) < 0.6f);
         }
 
-        // A9
         [Fact]
         public void TheBodyStaysHiddenAndIntangibleUntilItHasClimbedOut()
         {
@@ -217,7 +208,6 @@ namespace ObnoTec.Tests.SydeRio
             Assert.True(scene.Broadcast.Manifested);
         }
 
-        // A9 (entrance doors)
         [Fact]
         public void AnUnplacedLocustShowsNoActivityAtTheEntranceDoor()
         {
@@ -250,7 +240,6 @@ namespace ObnoTec.Tests.SydeRio
             }
         }
 
-        // A10
         [Fact]
         public void IgnoredTvsLetTheLocustFlashTheShipMonitorsAndCrawlOutAtTheShip()
         {
@@ -271,7 +260,6 @@ namespace ObnoTec.Tests.SydeRio
             Assert.True(scene.Locust.transform.position.y > -80f);
         }
 
-        // A11
         [Fact]
         public void AHuntingLocustNoticesAPlayerInFrontAndChasesThem()
         {
@@ -288,7 +276,6 @@ namespace ObnoTec.Tests.SydeRio
             Assert.True(scene.RunUntil(() => scene.State == LocustState.Roam, Plugin.ModConfig.LoseTargetSeconds.Value + 2f), scene.LogText);
         }
 
-        // A12
         [Fact]
         public void AnAttackImpalesAndKillsThePlayerInReach()
         {
@@ -303,7 +290,6 @@ namespace ObnoTec.Tests.SydeRio
             Assert.Equal(0, scene.Hunt.ImpaledSlot);
         }
 
-        // A13
         [Fact]
         public void TheKilledPlayersBodyIsPinnedOnTheNeedleThenFlung()
         {
@@ -320,7 +306,6 @@ namespace ObnoTec.Tests.SydeRio
             Assert.True(scene.RunUntil(() => scene.Logged("[Locust] attack finished (kill)"), 3f), scene.LogText);
         }
 
-        // A14
         [Fact]
         public void EveryMachineAnimatesTheGaitAndVoicesTheHunt()
         {
@@ -337,7 +322,6 @@ namespace ObnoTec.Tests.SydeRio
             Assert.True(scene.RunUntil(() => StartOfRound.Instance.fearLevel > 0.5f, 2f), scene.LogText);
         }
 
-        // A15
         [Fact]
         public void OwnershipMovedToAClientGoesBackToTheServer()
         {
@@ -348,7 +332,6 @@ namespace ObnoTec.Tests.SydeRio
             Assert.Equal(0ul, scene.Locust.OwnerClientId);
         }
 
-        // A16
         [Fact]
         public void AStunHoldsTheLocustAndAbortsItsAttack()
         {
@@ -365,7 +348,6 @@ namespace ObnoTec.Tests.SydeRio
             Assert.Equal(HuntClip.Idle, HuntGait.Choose(scene.State, scene.Hunt.Crouched, scene.Hunt.Moving, true));
         }
 
-        // A17
         [Fact]
         public void RevivingThePlayersCancelsTheLocustsAttack()
         {
@@ -380,7 +362,6 @@ namespace ObnoTec.Tests.SydeRio
             Assert.Equal(LocustState.Roam, scene.State);
         }
 
-        // A18
         [Fact]
         public void DespawningTheLocustRemovesItsTvsAndFreesTheirPlaces()
         {
@@ -396,7 +377,6 @@ namespace ObnoTec.Tests.SydeRio
             Assert.DoesNotContain(scene.Locust, Object.FindObjectsByType<LocustAI>(FindObjectsSortMode.None));
         }
 
-        // A19
         [Fact]
         public void WithoutBloodFxTheBridgeStaysSilent()
         {
