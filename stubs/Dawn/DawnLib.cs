@@ -56,11 +56,11 @@ namespace Dawn
             DawnEnemyInfo info = builder.Build();
             lock (s_Lock)
             {
-                int existing = s_Enemies.FindIndex(e => e.TypedKey.Equals(key));
-                if (existing >= 0)
+                int existingIndex = s_Enemies.FindIndex(e => e.TypedKey.Equals(key));
+                if (existingIndex >= 0)
                 {
                     DawnLibPlugin.Log?.LogWarning($"Enemy {key} was defined again; the new definition replaces the old one.");
-                    s_Enemies[existing] = info;
+                    s_Enemies[existingIndex] = info;
                 }
                 else
                 {

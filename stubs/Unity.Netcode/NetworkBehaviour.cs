@@ -48,8 +48,8 @@ namespace Unity.Netcode
         {
             get
             {
-                NetworkObject obj = NetworkObject;
-                return obj != null ? obj.NetworkManager : NetworkManager.Singleton;
+                NetworkObject networkObject = NetworkObject;
+                return networkObject != null ? networkObject.NetworkManager : NetworkManager.Singleton;
             }
         }
 
@@ -77,12 +77,12 @@ namespace Unity.Netcode
         {
             get
             {
-                NetworkObject obj = NetworkObject;
-                if (obj == null)
+                NetworkObject networkObject = NetworkObject;
+                if (networkObject == null)
                 {
                     return 0;
                 }
-                int index = obj.ChildNetworkBehaviours.IndexOf(this);
+                int index = networkObject.ChildNetworkBehaviours.IndexOf(this);
                 return index < 0 ? (ushort)0 : (ushort)index;
             }
         }

@@ -45,8 +45,8 @@ namespace Unity.Netcode
             {
                 return null;
             }
-            return networkManager.SpawnManager.SpawnedObjects.TryGetValue(reference.m_NetworkObjectId, out NetworkObject obj) && obj != null
-                ? obj
+            return networkManager.SpawnManager.SpawnedObjects.TryGetValue(reference.m_NetworkObjectId, out NetworkObject networkObject) && networkObject != null
+                ? networkObject
                 : null;
         }
 
@@ -67,8 +67,8 @@ namespace Unity.Netcode
 
         public static implicit operator GameObject(NetworkObjectReference networkObjectRef)
         {
-            NetworkObject obj = Resolve(networkObjectRef);
-            return obj != null ? obj.gameObject : null;
+            NetworkObject networkObject = Resolve(networkObjectRef);
+            return networkObject != null ? networkObject.gameObject : null;
         }
 
         public static implicit operator NetworkObjectReference(GameObject gameObject) => new NetworkObjectReference(gameObject);
@@ -107,12 +107,12 @@ namespace Unity.Netcode
 
         private static NetworkBehaviour GetInternal(NetworkBehaviourReference reference, NetworkManager networkManager = null)
         {
-            NetworkObject obj = NetworkObjectReference.Resolve(reference.m_NetworkObjectReference, networkManager);
-            if (obj == null)
+            NetworkObject networkObject = NetworkObjectReference.Resolve(reference.m_NetworkObjectReference, networkManager);
+            if (networkObject == null)
             {
                 return null;
             }
-            var behaviours = obj.ChildNetworkBehaviours;
+            var behaviours = networkObject.ChildNetworkBehaviours;
             NetworkBehaviour found = reference.m_NetworkBehaviourId < behaviours.Count ? behaviours[reference.m_NetworkBehaviourId] : null;
             return found != null ? found : null;
         }

@@ -21,12 +21,12 @@ namespace Unity.Netcode
 
         internal void DespawnAll(bool destroy)
         {
-            foreach (NetworkObject obj in new List<NetworkObject>(SpawnedObjectsList))
+            foreach (NetworkObject networkObject in new List<NetworkObject>(SpawnedObjectsList))
             {
-                if (obj != null && obj.IsSpawned)
+                if (networkObject != null && networkObject.IsSpawned)
                 {
                     // Objects placed in the scene stay; objects spawned from prefabs go, as at a Netcode shutdown.
-                    obj.Despawn(destroy && obj.IsSceneObject != true);
+                    networkObject.Despawn(destroy && networkObject.IsSceneObject != true);
                 }
             }
             SpawnedObjects.Clear();

@@ -220,7 +220,7 @@ namespace UnityEngine
                     Debug.LogWarning("Bundle " + m_Path + ": no component type named " + typeName + " (on " + go.name + ")");
                     continue;
                 }
-                Component c = typeof(Transform).IsAssignableFrom(type) ? go.transform : go.AddComponent(type);
+                Component component = typeof(Transform).IsAssignableFrom(type) ? go.transform : go.AddComponent(type);
                 if (open < 0) continue;
                 int close = part.LastIndexOf(')');
                 string args = part.Substring(open + 1, (close > open ? close : part.Length) - open - 1);
@@ -230,9 +230,9 @@ namespace UnityEngine
                     if (eq <= 0) continue;
                     string member = assignment.Substring(0, eq).Trim();
                     string value = assignment.Substring(eq + 1).Trim();
-                    Type memberType = MemberType(c.GetType(), member);
-                    if (memberType != null && (typeof(Object).IsAssignableFrom(memberType) || memberType.IsArray)) pending.Add((c, member, value));
-                    else SetMember(c, member, value);
+                    Type memberType = MemberType(component.GetType(), member);
+                    if (memberType != null && (typeof(Object).IsAssignableFrom(memberType) || memberType.IsArray)) pending.Add((component, member, value));
+                    else SetMember(component, member, value);
                 }
             }
         }

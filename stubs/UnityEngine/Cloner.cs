@@ -33,21 +33,21 @@ namespace UnityEngine
             }
             root.name = source.name + "(Clone)";
 
-            Transform st = source.transform, rt = root.transform;
+            Transform sourceTransform = source.transform, rootTransform = root.transform;
             if ((object)parent != null)
             {
-                rt.m_Parent = parent;
-                parent.m_Children.Add(rt);
+                rootTransform.m_Parent = parent;
+                parent.m_Children.Add(rootTransform);
             }
             if (position.HasValue)
             {
-                rt.position = position.Value;
-                rt.rotation = rotation ?? Quaternion.identity;
+                rootTransform.position = position.Value;
+                rootTransform.rotation = rotation ?? Quaternion.identity;
             }
             else if ((object)parent == null || worldPositionStays)
             {
-                rt.position = st.position;
-                rt.rotation = st.rotation;
+                rootTransform.position = sourceTransform.position;
+                rootTransform.rotation = sourceTransform.rotation;
             }
             Lifecycle.RefreshHierarchy(root);
             return original is GameObject ? root : map[original];
@@ -89,9 +89,9 @@ namespace UnityEngine
             }
             catch (MissingMethodException)
             {
-                object o = RuntimeHelpers.GetUninitializedObject(type);
-                if (o is Object uo) uo.Reregister();
-                return o;
+                object instance = RuntimeHelpers.GetUninitializedObject(type);
+                if (instance is Object unityObject) unityObject.Reregister();
+                return instance;
             }
         }
 
@@ -107,13 +107,13 @@ namespace UnityEngine
         private static void CopyComponent(Component src, Component dst, Dictionary<Object, Object> map)
         {
             dst.hideFlags = src.hideFlags;
-            if (src is Behaviour sb) ((Behaviour)dst).m_Enabled = sb.m_Enabled;
-            if (src is Transform st)
+            if (src is Behaviour srcBehaviour) ((Behaviour)dst).m_Enabled = srcBehaviour.m_Enabled;
+            if (src is Transform srcTransform)
             {
-                var dt = (Transform)dst;
-                dt.m_LocalPosition = st.m_LocalPosition;
-                dt.m_LocalRotation = st.m_LocalRotation;
-                dt.m_LocalScale = st.m_LocalScale;
+                var dstTransform = (Transform)dst;
+                dstTransform.m_LocalPosition = srcTransform.m_LocalPosition;
+                dstTransform.m_LocalRotation = srcTransform.m_LocalRotation;
+                dstTransform.m_LocalScale = srcTransform.m_LocalScale;
             }
             CopyFields(src, dst, src.GetType(), map, 0);
         }
@@ -137,10 +137,10 @@ namespace UnityEngine
                     if (f.IsInitOnly)
                     {
                         // A readonly collection keeps its own instance; its contents are copied in.
-                        if (fresh is IList fl && !(fresh is Array) && value is IList vl && !ReferenceEquals(fl, vl))
+                        if (fresh is IList freshList && !(fresh is Array) && value is IList valueList && !ReferenceEquals(freshList, valueList))
                         {
-                            fl.Clear();
-                            foreach (object item in vl) fl.Add(Remap(item, map));
+                            freshList.Clear();
+                            foreach (object item in valueList) freshList.Add(Remap(item, map));
                         }
                         continue;
                     }
@@ -175,17 +175,17 @@ namespace UnityEngine
         {
             if (value == null) return native ? fresh == null ? null : value : null;
             if (value is Object) return Remap(value, map);
-            Type vt = value.GetType();
-            if (vt.IsValueType || value is string) return value;
+            Type valueType = value.GetType();
+            if (valueType.IsValueType || value is string) return value;
             if (value is Array array)
             {
-                var copy = Array.CreateInstance(vt.GetElementType(), array.Length);
+                var copy = Array.CreateInstance(valueType.GetElementType(), array.Length);
                 for (int i = 0; i < array.Length; i++) copy.SetValue(CopyElement(array.GetValue(i), native, map, depth), i);
                 return copy;
             }
-            if (vt.IsGenericType && vt.GetGenericTypeDefinition() == typeof(List<>))
+            if (valueType.IsGenericType && valueType.GetGenericTypeDefinition() == typeof(List<>))
             {
-                var list = (IList)Activator.CreateInstance(vt);
+                var list = (IList)Activator.CreateInstance(valueType);
                 foreach (object item in (IList)value) list.Add(CopyElement(item, native, map, depth));
                 return list;
             }
@@ -195,9 +195,9 @@ namespace UnityEngine
                 return fresh ?? value;
             }
             if (depth >= 8) return null;
-            object nested = NewInstanceOrNull(vt);
+            object nested = NewInstanceOrNull(valueType);
             if (nested == null) return value;
-            CopyFields(value, nested, vt, map, depth + 1);
+            CopyFields(value, nested, valueType, map, depth + 1);
             return nested;
         }
 

@@ -163,10 +163,10 @@ namespace UnityEngine
                 var ordered = new List<Behaviour>(s_Ticked);
                 var index = new Dictionary<Behaviour, int>();
                 for (int i = 0; i < ordered.Count; i++) index[ordered[i]] = i;
-                ordered.Sort((a, c) =>
+                ordered.Sort((x, y) =>
                 {
-                    int oa = ExecutionOrder(a.GetType()), oc = ExecutionOrder(c.GetType());
-                    return oa != oc ? oa.CompareTo(oc) : index[a].CompareTo(index[c]);
+                    int orderX = ExecutionOrder(x.GetType()), orderY = ExecutionOrder(y.GetType());
+                    return orderX != orderY ? orderX.CompareTo(orderY) : index[x].CompareTo(index[y]);
                 });
                 s_Ticked.Clear();
                 s_Ticked.AddRange(ordered);

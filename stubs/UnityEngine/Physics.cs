@@ -45,12 +45,12 @@ namespace UnityEngine
 
         // All hits along a cast; allowInside adds colliders the shape starts in (distance 0), as the *All casts do.
         private static List<RaycastHit> CastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask,
-            QueryTriggerInteraction qti, Func<Collider, Vector3> inflate, float contactBack, bool allowInside)
+            QueryTriggerInteraction queryTriggerInteraction, Func<Collider, Vector3> inflate, float contactBack, bool allowInside)
         {
             var hits = new List<RaycastHit>();
             if (direction.sqrMagnitude < 1E-12f) return hits;
             Vector3 dir = direction.normalized;
-            foreach (Collider c in Candidates(layerMask, qti))
+            foreach (Collider c in Candidates(layerMask, queryTriggerInteraction))
             {
                 if (!c.Cast(origin, dir, inflate(c), out float distance, out Vector3 normal, out bool inside)) continue;
                 if (inside)
@@ -198,10 +198,10 @@ namespace UnityEngine
             return Shapes.BoxesOverlap(center, halfExtents, orientation, cc, ch, cr);
         }
 
-        private static List<Collider> Overlapping(int layerMask, QueryTriggerInteraction qti, Func<Collider, bool> touches)
+        private static List<Collider> Overlapping(int layerMask, QueryTriggerInteraction queryTriggerInteraction, Func<Collider, bool> touches)
         {
             var found = new List<Collider>();
-            foreach (Collider c in Candidates(layerMask, qti))
+            foreach (Collider c in Candidates(layerMask, queryTriggerInteraction))
             {
                 if (touches(c)) found.Add(c);
             }

@@ -272,7 +272,7 @@ namespace ZENRIRIXCompany.Facility.Interior.Placement
         private static Doorway NearestDoorway(Tile tile, Vector3 centre)
         {
             Doorway best = null;
-            float bestDistance = float.PositiveInfinity;
+            float bestSquaredDistance = float.PositiveInfinity;
             foreach (Doorway door in tile.UsedDoorways)
             {
                 if (door == null)
@@ -282,11 +282,11 @@ namespace ZENRIRIXCompany.Facility.Interior.Placement
                 Vector3 toward = door.transform.position - centre;
                 toward.y = 0f;
                 float squared = toward.sqrMagnitude;
-                if (squared < 0.0001f || squared >= bestDistance)
+                if (squared < 0.0001f || squared >= bestSquaredDistance)
                 {
                     continue;
                 }
-                bestDistance = squared;
+                bestSquaredDistance = squared;
                 best = door;
             }
             return best;

@@ -104,17 +104,17 @@ namespace BepInEx.Configuration
             var sb = new StringBuilder(txt.Length);
             for (int i = 0; i < txt.Length;)
             {
-                int num = txt.IndexOf('\\', i);
-                if (num < 0 || num == txt.Length - 1)
+                int backslashIndex = txt.IndexOf('\\', i);
+                if (backslashIndex < 0 || backslashIndex == txt.Length - 1)
                 {
-                    num = txt.Length;
+                    backslashIndex = txt.Length;
                 }
-                sb.Append(txt, i, num - i);
-                if (num >= txt.Length)
+                sb.Append(txt, i, backslashIndex - i);
+                if (backslashIndex >= txt.Length)
                 {
                     break;
                 }
-                char c = txt[num + 1];
+                char c = txt[backslashIndex + 1];
                 switch (c)
                 {
                     case '0': sb.Append('\0'); break;
@@ -130,7 +130,7 @@ namespace BepInEx.Configuration
                     case '\\': sb.Append('\\'); break;
                     default: sb.Append('\\').Append(c); break;
                 }
-                i = num + 2;
+                i = backslashIndex + 2;
             }
             return sb.ToString();
         }
