@@ -27,8 +27,7 @@ namespace UnityEngine
             {
                 if (t != null && typeof(Transform).IsAssignableFrom(t)) transformType = t;
             }
-            var tr = (Transform)Activator.CreateInstance(transformType, nonPublic: true);
-            Attach(tr);
+            Attach((Transform)Activator.CreateInstance(transformType, nonPublic: true));
             foreach (Type t in components)
             {
                 if (t != null && !typeof(Transform).IsAssignableFrom(t)) AddComponent(t);

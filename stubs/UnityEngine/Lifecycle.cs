@@ -181,8 +181,7 @@ namespace UnityEngine
         {
             if (!s_Order.TryGetValue(t, out int order))
             {
-                var attr = t.GetCustomAttribute<DefaultExecutionOrder>(true);
-                order = attr?.order ?? 0;
+                order = t.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
                 s_Order[t] = order;
             }
             return order;

@@ -98,8 +98,7 @@ namespace BepInEx.Bootstrap
                 {
                     Log.LogInfo($"Loading [{plugin}]");
                     PluginInfos[guid] = plugin;
-                    BaseUnityPlugin instance = (BaseUnityPlugin)ManagerObject.AddComponent(plugin.Type);
-                    plugin.Instance = instance;
+                    plugin.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(plugin.Type);
                 }
                 catch (Exception ex)
                 {
