@@ -43,7 +43,7 @@ public class RoundManager : NetworkBehaviour
         Instance = this;
     }
 
-    public Vector3 GetNavMeshPosition(Vector3 pos, NavMeshHit navMeshHit = default(NavMeshHit), float sampleRadius = 5f, int areaMask = -1)
+    public Vector3 GetNavMeshPosition(Vector3 pos, NavMeshHit navMeshHit = default(NavMeshHit), float sampleRadius = 5f, int areaMask = NavMesh.AllAreas)
     {
         if (NavMesh.SamplePosition(pos, out navMeshHit, sampleRadius, areaMask))
         {

@@ -48,7 +48,7 @@ namespace UnityEngine
                 (xz - wy) * point.x + (yz + wx) * point.y + (1f - (xx + yy)) * point.z);
         }
 
-        public static bool operator ==(Quaternion lhs, Quaternion rhs) => Dot(lhs, rhs) > 0.999999f;
+        public static bool operator ==(Quaternion lhs, Quaternion rhs) => Dot(lhs, rhs) > 1f - kEpsilon;
         public static bool operator !=(Quaternion lhs, Quaternion rhs) => !(lhs == rhs);
 
         public static Quaternion Inverse(Quaternion rotation)
@@ -169,8 +169,8 @@ namespace UnityEngine
             Vector3 a = fromDirection.normalized, b = toDirection.normalized;
             if (a == Vector3.zero || b == Vector3.zero) return identity;
             float dot = Mathf.Clamp(Vector3.Dot(a, b), -1f, 1f);
-            if (dot > 0.999999f) return identity;
-            if (dot < -0.999999f)
+            if (dot > 1f - kEpsilon) return identity;
+            if (dot < -(1f - kEpsilon))
             {
                 Vector3 axis = Vector3.Cross(a, Vector3.right);
                 if (axis.sqrMagnitude < 1E-6f) axis = Vector3.Cross(a, Vector3.up);
@@ -182,7 +182,7 @@ namespace UnityEngine
         public static float Angle(Quaternion a, Quaternion b)
         {
             float dot = Math.Min(Math.Abs(Dot(a, b)), 1f);
-            return dot > 0.999999f ? 0f : (float)Math.Acos(dot) * 2f * Mathf.Rad2Deg;
+            return dot > 1f - kEpsilon ? 0f : (float)Math.Acos(dot) * 2f * Mathf.Rad2Deg;
         }
 
         public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));

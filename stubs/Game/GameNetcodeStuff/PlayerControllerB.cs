@@ -247,7 +247,7 @@ namespace GameNetcodeStuff
                 return false;
             }
             int mask = overrideLayerMask != -1 ? overrideLayerMask
-                : (StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -1);
+                : (StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : Physics.AllLayers);
             return !Physics.Linecast(eye.position, pos, mask, QueryTriggerInteraction.Ignore);
         }
 
