@@ -431,9 +431,9 @@ namespace AlsaTix
             StartOfRound round = StartOfRound.Instance;
             Camera camera = round != null ? round.activeCamera : null;
 
-            for (int offset = 0; offset < _blesses.Count; offset++)
+            for (int i = 0; i < _blesses.Count; i++)
             {
-                Bless bless = _blesses[offset];
+                Bless bless = _blesses[i];
                 if (!bless.Active)
                 {
                     continue;
@@ -743,11 +743,11 @@ namespace AlsaTix
 
             // A kill on an enemy that is not a harmless creature is passed to the credit as the
             // fourth flag.
-            bool thought = harm.Victim.IsEnemy && !harmless;
+            bool monster = harm.Victim.IsEnemy && !harmless;
 
             AnklagerFavorService.SightAt where = new AnklagerFavorService.SightAt(harm.Position);
             float earned = _deeds.Credit<SightAt>(
-                harm.Attacker, harm.Victim, harm.Innocent, Angered(harm.Victim), thought,
+                harm.Attacker, harm.Victim, harm.Innocent, Angered(harm.Victim), monster,
                 now, _ledger.Settings.Deed, ref where);
 
             if (earned <= 0f)
@@ -950,7 +950,7 @@ namespace AlsaTix
         static AnklagerAI Nearest(Vector3 position)
         {
             AnklagerAI nearest = null;
-            float nearestDistance = float.MaxValue;
+            float nearestSqrDistance = float.MaxValue;
             IReadOnlyList<AnklagerAI> live = AnklagerAI.Live;
             for (int i = 0; i < live.Count; i++)
             {
@@ -960,10 +960,10 @@ namespace AlsaTix
                     continue;
                 }
 
-                float distance = (candidate.transform.position - position).sqrMagnitude;
-                if (distance < nearestDistance)
+                float sqrDistance = (candidate.transform.position - position).sqrMagnitude;
+                if (sqrDistance < nearestSqrDistance)
                 {
-                    nearestDistance = distance;
+                    nearestSqrDistance = sqrDistance;
                     nearest = candidate;
                 }
             }
@@ -1061,7 +1061,6 @@ namespace AlsaTix
     sealed class AnklagerJudgementWitnessing : IAnklagerBehaviour
     {
         const float HurtTurnRate = 160f;
-        const float GuiltSpikePeakValue = 3f;
         const float JudgementStopRange = 3.81f;
 
         readonly AnklagerAI _anklager;
@@ -1088,7 +1087,7 @@ namespace AlsaTix
             // While the offender cannot be located the sequence is not advanced, so it pauses
             // where it is instead of finishing.
             if (!AnklagerActors.TryGetPoints(
-                    _offender, out _, out _, out Vector3 offender))
+                    _offender, out _, out _, out Vector3 offenderFeet))
             {
                 return AnklagerStep.Running;
             }
@@ -1096,7 +1095,7 @@ namespace AlsaTix
             // Only the turning phases face someone.
             float facedDegrees = _sequence.Phase == AnklagerWitnessPhase.Turn || _sequence.Phase == AnklagerWitnessPhase.Stare
                 ? _anklager.JudgementTurnTowards(
-                    offender,
+                    offenderFeet,
                     _sequence.Phase == AnklagerWitnessPhase.Turn ? _sequence.TurnDegreesPerSecond : HurtTurnRate,
                     dt)
                 : 0f;
@@ -1117,7 +1116,7 @@ namespace AlsaTix
                 if (_offender.IsPlayer)
                 {
                     AnklagerSeams.LocalEffects.HostSpikeGuilt(
-                        _offender, _sequence.GuiltSpike(_stage), GuiltSpikePeakValue);
+                        _offender, _sequence.GuiltSpike(_stage), AnklagerWitnessSequence.GuiltSpikeSeconds);
                 }
             }
 
@@ -1134,7 +1133,7 @@ namespace AlsaTix
                     _anklager.HostSetGlow(_sequence.StareGlow(_stage) * _sequence.StareProgress);
                     break;
                 case AnklagerWitnessPhase.Approach:
-                    _anklager.JudgementMoveTowards(offender, _anklager.JudgementSpeed(false), JudgementStopRange);
+                    _anklager.JudgementMoveTowards(offenderFeet, _anklager.JudgementSpeed(false), JudgementStopRange);
                     break;
             }
 

@@ -992,7 +992,7 @@ namespace AlsaTix
             // points does not spend it.
             if (!IsServer || _judgementClock == null
                 || !AnklagerActors.IsPresent(actor)
-                || !AnklagerActors.TryGetPoints(actor, out _, out _, out var points)
+                || !AnklagerActors.TryGetPoints(actor, out _, out _, out var feet)
                 || !_judgementClock.TryStartRebuke(Time.timeAsDouble))
             {
                 return false;
@@ -1000,7 +1000,7 @@ namespace AlsaTix
             AnklagerSeams.Ledger.NoteRebuke(this, actor);
             // 180 degrees over a dt of 1 covers any yaw difference, so the creature faces the
             // target at once.
-            JudgementTurnTowards(points, FaceAtOnceDegrees, 1f);
+            JudgementTurnTowards(feet, FaceAtOnceDegrees, 1f);
             var head = HeadGlow != null ? HeadGlow.position : transform.position;
             HostPlaySound(AnklagerSound.Rebuke, 1f, 1f);
             HostBurst(AnklagerBurst.Rebuke, head, 1f);
@@ -1075,11 +1075,11 @@ namespace AlsaTix
                 var player = players[index];
                 var actor = AnklagerActors.From(player);
                 if (!AnklagerActors.IsPresent(actor)
-                    || !AnklagerActors.TryGetPoints(actor, out var feet, out var body, out _))
+                    || !AnklagerActors.TryGetPoints(actor, out var eyes, out var body, out _))
                 {
                     continue;
                 }
-                float distance = Vector3.Distance(centre, feet);
+                float distance = Vector3.Distance(centre, eyes);
                 // Players are considered up to 1.15 times the blast range for the flash. With a 10
                 // m range, that is 11.5 m. Creatures use the plain range.
                 if (distance > range * 1.15f)
@@ -1092,9 +1092,9 @@ namespace AlsaTix
                 {
                     continue;
                 }
-                var eye = player.gameplayCamera != null ? player.gameplayCamera.transform.forward : player.transform.forward;
-                var toHead = centre - feet;
-                float directness = Vector3.Dot(eye, toHead.normalized);
+                var gaze = player.gameplayCamera != null ? player.gameplayCamera.transform.forward : player.transform.forward;
+                var toHead = centre - eyes;
+                float directness = Vector3.Dot(gaze, toHead.normalized);
                 HostFlash(player, AnklagerJudgementRules.FlashStrength(directness, distance, range, exposure, times.FlashFactor),
                     ring: actor == target);
                 if (!AnklagerJudgementRules.IsHit(actor == target, AnklagerSeams.Ledger.IsKnownGuilty(this, actor), distance, range, exposure))
@@ -1118,7 +1118,7 @@ namespace AlsaTix
                     strikes.Record(actor, striker, now);
                     ulong slot = player.playerClientId;
                     int send = amount;
-                    var push = (feet - centre).normalized * BodyPushSpeed;
+                    var push = (eyes - centre).normalized * BodyPushSpeed;
                     JudgementStrikePlayerClientRpc(slot, send, push,
                         ObnoTec.Shared.VictimRpc.TargetOwner(player));
                 }
@@ -1149,11 +1149,11 @@ namespace AlsaTix
                     }
                     var hits = actor == target || AnklagerSeams.Ledger.IsKnownGuilty(this, actor);
                     if (!hits
-                        || !AnklagerActors.TryGetPoints(actor, out var enemyFeet, out var centreHeight, out _))
+                        || !AnklagerActors.TryGetPoints(actor, out var enemyEyes, out var enemyCentre, out _))
                     {
                         continue;
                     }
-                    float distance = Vector3.Distance(centre, enemyFeet);
+                    float distance = Vector3.Distance(centre, enemyEyes);
                     if (distance > range)
                     {
                         continue;
@@ -1163,7 +1163,7 @@ namespace AlsaTix
                     {
                         continue;
                     }
-                    JudgementEnemyHits.Add(new JudgementEnemyHit(monster, actor, distance, exposure, centreHeight));
+                    JudgementEnemyHits.Add(new JudgementEnemyHit(monster, actor, distance, exposure, enemyCentre));
                 }
 
                 bool removeUnkillable = cfg.RemoveUnkillableEnemies.Value;
@@ -1955,10 +1955,10 @@ namespace AlsaTix
 
         private void WatcherGait(float dt)
         {
-            var now = transform.position;
-            float dx = now.x - _watcherGaitLast.x;
-            float dz = now.z - _watcherGaitLast.z;
-            _watcherGaitLast = now;
+            var position = transform.position;
+            float dx = position.x - _watcherGaitLast.x;
+            float dz = position.z - _watcherGaitLast.z;
+            _watcherGaitLast = position;
             // Only horizontal movement feeds the gait speed.
             _watcherGaitSpeed = AnklagerWatcherGait.Measure(_watcherGaitSpeed, Mathf.Sqrt(dx * dx + dz * dz), dt);
 
