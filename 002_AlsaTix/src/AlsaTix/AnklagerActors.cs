@@ -31,14 +31,14 @@ internal static class AnklagerActors
     internal static EnemyAI? Enemy(AnklagerActor actor)
     {
         NetworkManager? network = NetworkManager.Singleton;
-        NetworkObject obj;
+        NetworkObject networkObject;
         if (!actor.IsEnemy || network == null || network.SpawnManager is null ||
-            !network.SpawnManager.SpawnedObjects.TryGetValue(actor.Id, out obj) ||
-            obj == null)
+            !network.SpawnManager.SpawnedObjects.TryGetValue(actor.Id, out networkObject) ||
+            networkObject == null)
             return null;
-        EnemyAI enemy = obj.GetComponent<EnemyAI>();
+        EnemyAI enemy = networkObject.GetComponent<EnemyAI>();
         // The EnemyAI component may sit on a child of the network object.
-        return enemy != null ? enemy : obj.GetComponentInChildren<EnemyAI>();
+        return enemy != null ? enemy : networkObject.GetComponentInChildren<EnemyAI>();
     }
 
     internal static readonly IAnklagerActorProbe Probe = new PresenceProbe();

@@ -101,8 +101,8 @@ namespace AlsaTix
                 ref _headEmission,
                 headMaterial != null,
                 headMaterial != null && headMaterial.HasProperty(EmissiveColorId),
-                out bool material);
-            if (material)
+                out bool logNow);
+            if (logNow)
             {
                 Missing("head-emission", "AnklagerHead has no _EmissiveColor; the head does not glow");
             }
@@ -272,12 +272,12 @@ namespace AlsaTix
                 }
             }
 
-            var eye = _ai.HeadGlow;
+            var headGlow = _ai.HeadGlow;
 
             if (AnklagerPresentationGlow.HaloOn(_render))
             {
                 AnklagerGlowSprite.Draw(
-                    AnklagerGlowSprite.Glow, eye.position,
+                    AnklagerGlowSprite.Glow, headGlow.position,
                     AnklagerPresentationGlow.HaloSide(_render, lights, bodyScale),
                     AnklagerPresentationGlow.HaloColour, AnklagerPresentationGlow.HaloAlpha(_render, lights));
             }
@@ -288,7 +288,7 @@ namespace AlsaTix
                 Vector3 forward = _ai.transform.forward;
                 AnklagerGlowSprite.Draw(
                     AnklagerGlowSprite.GlowNoDepth,
-                    eye.position + forward * AnklagerPresentationGlow.CoreForward(bodyScale),
+                    headGlow.position + forward * AnklagerPresentationGlow.CoreForward(bodyScale),
                     AnklagerPresentationGlow.CoreSide(charge, bodyScale),
                     AnklagerPresentationGlow.CoreColour, AnklagerPresentationGlow.CoreAlpha(charge));
             }

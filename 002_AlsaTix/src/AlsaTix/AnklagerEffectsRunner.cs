@@ -178,7 +178,7 @@ namespace AlsaTix
                 return;
             }
 
-            float camera = AnklagerCreatureView.BodyScale;
+            float bodyScale = AnklagerCreatureView.BodyScale;
             for (int index = 0; index < _burstCount; index++)
             {
                 Burst burst = _bursts[index];
@@ -191,7 +191,7 @@ namespace AlsaTix
                 }
 
                 AnklagerGlowSprite.Draw(material, burst.Position,
-                    AnklagerPresentationBursts.SpriteSide(burst.Kind, burst.Scale, progress, camera),
+                    AnklagerPresentationBursts.SpriteSide(burst.Kind, burst.Scale, progress, bodyScale),
                     AnklagerPresentationBursts.SpriteColour,
                     AnklagerPresentationBursts.SpriteAlpha(progress));
             }
@@ -450,19 +450,19 @@ namespace AlsaTix
             float strength = config.GuiltEffectStrength.Value;
             // Effects use intensity scaled by the configured strength. The unscaled _intensity
             // still decides when the tension loop may stop and when the runner is idle.
-            float i = _intensity * strength;
-            float j = _judgement * strength;
+            float intensity = _intensity * strength;
+            float judgement = _judgement * strength;
 
-            if (AnklagerPresentationGuilt.HeartbeatOn(i, config.HeartbeatEnabled.Value))
+            if (AnklagerPresentationGuilt.HeartbeatOn(intensity, config.HeartbeatEnabled.Value))
             {
                 if (now >= _nextBeat)
                 {
-                    _nextBeat = now + AnklagerPresentationGuilt.HeartbeatInterval(i);
+                    _nextBeat = now + AnklagerPresentationGuilt.HeartbeatInterval(intensity);
                     _beat = 1f;
                     EnsureAudio();
                     PlayPrivate(_heartbeatSource, AnklagerSound.Heartbeat,
-                        AnklagerPresentationGuilt.HeartbeatVolume(i),
-                        AnklagerPresentationGuilt.HeartbeatPitch(i));
+                        AnklagerPresentationGuilt.HeartbeatVolume(intensity),
+                        AnklagerPresentationGuilt.HeartbeatPitch(intensity));
                 }
             }
             else
@@ -472,12 +472,12 @@ namespace AlsaTix
                 _nextBeat = now + 0.5f;
             }
 
-            UpdateTension(i, dt);
+            UpdateTension(intensity, dt);
 
-            if (AnklagerPresentationGuilt.WhisperOn(i, config.WhispersEnabled.Value)
+            if (AnklagerPresentationGuilt.WhisperOn(intensity, config.WhispersEnabled.Value)
                 && now >= _nextWhisper)
             {
-                _nextWhisper = now + AnklagerPresentationGuilt.WhisperDelay(Random.value, i);
+                _nextWhisper = now + AnklagerPresentationGuilt.WhisperDelay(Random.value, intensity);
                 EnsureAudio();
                 // This picks one of three whisper sounds, which must sit at consecutive
                 // AnklagerSound values starting at 17. The integer Random.Range excludes its
@@ -485,22 +485,22 @@ namespace AlsaTix
                 // 0.80 to 0.96.
                 AnklagerSound whisper = (AnklagerSound)(byte)(17 + Random.Range(0, 3));
                 PlayPrivate(_whisperSource, whisper,
-                    AnklagerPresentationGuilt.WhisperVolume(i), Random.Range(80, 97) / 100f);
+                    AnklagerPresentationGuilt.WhisperVolume(intensity), Random.Range(80, 97) / 100f);
             }
 
             if (config.FearEnabled.Value)
             {
-                RaiseFear(local, AnklagerPresentationGuilt.FearLevel(i));
+                RaiseFear(local, AnklagerPresentationGuilt.FearLevel(intensity));
             }
 
             // Pulse is the decaying beat scaled by intensity, so it peaks right on each heartbeat.
-            UpdateScreen(i, j, _beat * i, config.DistortionEnabled.Value);
+            UpdateScreen(intensity, judgement, _beat * intensity, config.DistortionEnabled.Value);
         }
 
 
-        void UpdateTension(float i, float dt)
+        void UpdateTension(float intensity, float dt)
         {
-            if (AnklagerPresentationGuilt.TensionOn(i))
+            if (AnklagerPresentationGuilt.TensionOn(intensity))
             {
                 // If the tension clip is missing, StartTension leaves _tensionOn false, so it is
                 // retried every frame and the volume below is never applied.
@@ -510,7 +510,7 @@ namespace AlsaTix
                 }
 
                 _tensionVolume = AnklagerPresentationGuilt.FadeStep(_tensionVolume,
-                    AnklagerPresentationGuilt.TensionTarget(i, _judgement), 0.30f, dt);
+                    AnklagerPresentationGuilt.TensionTarget(intensity, _judgement), 0.30f, dt);
             }
             else if (_tensionOn)
             {
@@ -659,12 +659,12 @@ namespace AlsaTix
         }
 
 
-        void UpdateScreen(float i, float j, float pulse, bool distortion)
+        void UpdateScreen(float intensity, float judgement, float pulse, bool distortion)
         {
             float flash = _flash;
             // When nothing would show, the volume and images are destroyed rather than kept at
             // neutral values.
-            if (AnklagerPresentationGuilt.ScreenIdle(i, j, flash))
+            if (AnklagerPresentationGuilt.ScreenIdle(intensity, judgement, flash))
             {
                 DestroyScreen();
                 return;
@@ -680,22 +680,22 @@ namespace AlsaTix
             if (_volumeHost != null)
             {
                 _colour.postExposure.value = AnklagerPresentationGuilt
-                    .PostExposure(AnklagerPresentationGuilt.Brightness(i, pulse, j, flash));
+                    .PostExposure(AnklagerPresentationGuilt.Brightness(intensity, pulse, judgement, flash));
                 _colour.contrast.value = AnklagerPresentationGuilt
-                    .ContrastPercent(AnklagerPresentationGuilt.Contrast(i, j));
+                    .ContrastPercent(AnklagerPresentationGuilt.Contrast(intensity, judgement));
                 _colour.saturation.value = AnklagerPresentationGuilt
-                    .SaturationPercent(AnklagerPresentationGuilt.Saturation(i, j, flash));
+                    .SaturationPercent(AnklagerPresentationGuilt.Saturation(intensity, judgement, flash));
                 AnklagerPresentationGuilt.Lift(
                     AnklagerPresentationGuilt.ColourAddRed(pulse),
-                    AnklagerPresentationGuilt.ColourAddBlue(i),
-                    out float lr, out float lg, out float lb, out float ls);
-                _lift.lift.value = new Vector4(lr, lg, lb, ls);
-                _bloom.active = AnklagerPresentationGuilt.BloomOn(flash, j);
+                    AnklagerPresentationGuilt.ColourAddBlue(intensity),
+                    out float liftRed, out float liftGreen, out float liftBlue, out float liftLuma);
+                _lift.lift.value = new Vector4(liftRed, liftGreen, liftBlue, liftLuma);
+                _bloom.active = AnklagerPresentationGuilt.BloomOn(flash, judgement);
                 _bloom.intensity.value = AnklagerPresentationGuilt.BloomIntensity(
-                    AnklagerPresentationGuilt.BloomMultiply(flash, j));
-                _blur.active = AnklagerPresentationGuilt.MotionBlurOn(i, distortion);
+                    AnklagerPresentationGuilt.BloomMultiply(flash, judgement));
+                _blur.active = AnklagerPresentationGuilt.MotionBlurOn(intensity, distortion);
                 _blur.intensity.value = AnklagerPresentationGuilt
-                    .MotionBlurIntensity(AnklagerPresentationGuilt.MotionBlurAmount(i));
+                    .MotionBlurIntensity(AnklagerPresentationGuilt.MotionBlurAmount(intensity));
             }
 
             if (_screenRoot == null && !_screenFailed)
@@ -710,17 +710,17 @@ namespace AlsaTix
 
             if (_vignette != null)
             {
-                _vignette.color = new Color(1f, 1f, 1f, AnklagerPresentationGuilt.VignetteAlpha(i, _beat, j, _paralysed));
+                _vignette.color = new Color(1f, 1f, 1f, AnklagerPresentationGuilt.VignetteAlpha(intensity, _beat, judgement, _paralysed));
             }
 
-            float alpha = AnklagerPresentationGuilt.WhiteAlpha(flash, j);
+            float alpha = AnklagerPresentationGuilt.WhiteAlpha(flash, judgement);
             // Below 0.003 alpha the white image is turned off, so it is not drawn at all.
             _white.enabled = alpha > 0.003f;
             _white.color = new Color(AnklagerPresentationGuilt.WhiteColour[0],
                 AnklagerPresentationGuilt.WhiteColour[1], AnklagerPresentationGuilt.WhiteColour[2], alpha);
 
             // The warp needs its normal texture loaded and a captured game view.
-            bool warp = AnklagerPresentationGuilt.WarpOn(i, j, distortion)
+            bool warp = AnklagerPresentationGuilt.WarpOn(intensity, judgement, distortion)
                 && AnklagerWarpImage.NormalLoaded() && _gameView != null;
             if (_warp.gameObject.activeSelf != warp)
             {
@@ -729,7 +729,7 @@ namespace AlsaTix
 
             if (warp)
             {
-                _warp.Show(_gameView, AnklagerPresentationGuilt.Refraction(i, j, pulse), Time.time);
+                _warp.Show(_gameView, AnklagerPresentationGuilt.Refraction(intensity, judgement, pulse), Time.time);
             }
         }
 

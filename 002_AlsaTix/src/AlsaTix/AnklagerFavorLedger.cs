@@ -7,11 +7,11 @@ internal readonly struct AnklagerFavorChange
     internal readonly AnklagerFavorTier Old;
     internal readonly AnklagerFavorTier New;
 
-    internal AnklagerFavorChange(AnklagerActor actor, AnklagerFavorTier old, AnklagerFavorTier now)
+    internal AnklagerFavorChange(AnklagerActor actor, AnklagerFavorTier old, AnklagerFavorTier current)
     {
         Actor = actor;
         Old = old;
-        New = now;
+        New = current;
     }
 
     internal bool Rose => New > Old;
@@ -397,14 +397,14 @@ internal sealed class AnklagerFavorLedger
 
         foreach (System.Collections.Generic.KeyValuePair<AnklagerActor, Record> pair in _records)
         {
-            AnklagerFavorTier now = TierFor(pair.Value.Points);
+            AnklagerFavorTier tier = TierFor(pair.Value.Points);
 
-            if (now != pair.Value.Tier)
+            if (tier != pair.Value.Tier)
             {
-                changes.Add(new AnklagerFavorChange(pair.Key, pair.Value.Tier, now));
+                changes.Add(new AnklagerFavorChange(pair.Key, pair.Value.Tier, tier));
                 // Allowed inside the foreach: Record is a class, so only its field changes, not
                 // the dictionary.
-                pair.Value.Tier = now;
+                pair.Value.Tier = tier;
             }
         }
     }

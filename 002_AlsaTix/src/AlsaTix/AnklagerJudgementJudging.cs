@@ -14,7 +14,6 @@ internal sealed class AnklagerJudgementJudging(AnklagerAI anklager) : IAnklagerB
     private const float JudgementTollPitch = 0.92f;
     private const float JudgementGuiltOnLockedSpike = 0.95f;
     private const float JudgementGuiltSeconds = 2.5f;
-    private const float FlashSeconds = 0.2f;
 
     private readonly AnklagerAI _anklager = anklager;
     private AnklagerActor _accused;
@@ -100,7 +99,7 @@ internal sealed class AnklagerJudgementJudging(AnklagerAI anklager) : IAnklagerB
             {
                 AnklagerSeams.LocalEffects.HostSpikeGuilt(_accused, JudgementGuiltOnLockedSpike,
                     JudgementGuiltSeconds);
-                _anklager.HostFlash(AnklagerActors.Player(_accused), FlashSeconds, ring: false);
+                _anklager.HostFlash(AnklagerActors.Player(_accused), AnklagerJudgeSequence.Flash, ring: false);
             }
         }
 

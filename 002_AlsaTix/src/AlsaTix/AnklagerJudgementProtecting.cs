@@ -39,9 +39,9 @@ internal sealed class AnklagerJudgementProtecting(AnklagerAI anklager) : IAnklag
 
         float distance = Vector3.Distance(_anklager.transform.position, aim);
         // Sight is only tested during Pursue and counts as unseen in every other phase.
-        bool outsideSighted = _sequence.Phase == AnklagerProtectPhase.Pursue &&
+        bool seen = _sequence.Phase == AnklagerProtectPhase.Pursue &&
             AnklagerSeams.Watcher.CanSee(_anklager, _aggressor);
-        AnklagerProtectEvents events = _sequence.Advance(dt, distance, outsideSighted);
+        AnklagerProtectEvents events = _sequence.Advance(dt, distance, seen);
 
         // Teleport only when no outside-ship spot replaces the aim. Try Protect first, then fall
         // back to Behind with no victim only if Protect failed.
