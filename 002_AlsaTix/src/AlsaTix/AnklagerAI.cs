@@ -1117,9 +1117,8 @@ namespace AlsaTix
                     // even if the send then throws.
                     strikes.Record(actor, striker, now);
                     ulong slot = player.playerClientId;
-                    int send = amount;
                     var push = (eyes - centre).normalized * BodyPushSpeed;
-                    JudgementStrikePlayerClientRpc(slot, send, push,
+                    JudgementStrikePlayerClientRpc(slot, amount, push,
                         ObnoTec.Shared.VictimRpc.TargetOwner(player));
                 }
                 catch (Exception error)
@@ -1615,10 +1614,9 @@ namespace AlsaTix
                 {
                     return 0f;
                 }
-                AnklagerSnapshot snapshot = _snapshot.Value;
                 // Every machine computes progress from the shared server clock, so the charge
                 // needs no per-frame sync.
-                return snapshot.ChargeProgress(NetworkManager.ServerTime.Time);
+                return _snapshot.Value.ChargeProgress(NetworkManager.ServerTime.Time);
             }
         }
 
@@ -1724,8 +1722,7 @@ namespace AlsaTix
             {
                 return;
             }
-            var current = _snapshot.Value;
-            if (!next.Equals(current))
+            if (!next.Equals(_snapshot.Value))
             {
                 _snapshot.Value = next;
             }

@@ -92,10 +92,9 @@ internal sealed class AnklagerFavorDeeds
 
             // And might still be there to be saved from: a victim that has
             // since been despawned has no fight going on.
-            Fight fight = pair.Key;
             // A player victim always counts. Only non-player victims are checked against the
             // roster.
-            if (fight.Victim.IsPlayer || _roster.IsSpawned(pair.Key.Victim))
+            if (pair.Key.Victim.IsPlayer || _roster.IsSpawned(pair.Key.Victim))
             {
                 return true;
             }
