@@ -336,7 +336,7 @@ namespace AlsaTix
             Fade = Sane(Fade, 0f, 1f);
             ChargeLength = Sane(ChargeLength, 0f, MaxChargeSeconds);
 
-            State = (AnklagerState)(state < 10 ? state : 0);
+            State = (AnklagerState)(state < AnklagerStates.Count ? state : 0);
             Stage = (AnklagerStage)(stage <= 4 ? stage : 0);
             EyeMode = (AnklagerEyeMode)(eye <= 4 ? eye : 0);
             Clip = (AnklagerClip)(clip < AnklagerAssetNames.ClipCount ? clip : 0);
@@ -454,7 +454,7 @@ namespace AlsaTix
                 bless.Beam.SetPosition(0, head.position);
                 bless.Beam.SetPosition(1, recipient);
                 bless.Beam.widthMultiplier = AnklagerFavorBless.BeamWidth(progress);
-                Tint(bless.Beam, new Color(1f, 0.941176471f, 0.784313725f), alpha);
+                Tint(bless.Beam, new Color(AnklagerFavorBless.BeamRed, AnklagerFavorBless.BeamGreen, AnklagerFavorBless.BeamBlue), alpha);
                 bless.Beam.enabled = true;
 
                 if (camera == null)
@@ -473,7 +473,7 @@ namespace AlsaTix
                 bless.Glow.SetPosition(0, recipient - across);
                 bless.Glow.SetPosition(1, recipient + across);
                 bless.Glow.widthMultiplier = size;
-                Tint(bless.Glow, new Color(0.862745098f, 1f, 0.784313725f), alpha);
+                Tint(bless.Glow, new Color(AnklagerFavorBless.SpriteRed, AnklagerFavorBless.SpriteGreen, AnklagerFavorBless.SpriteBlue), alpha);
                 bless.Glow.enabled = true;
             }
         }
@@ -913,7 +913,7 @@ namespace AlsaTix
             AnklagerAI source = player != null ? Nearest(player.transform.position) : null;
             if (source != null)
             {
-                source.HostPlaySound(AnklagerSound.Bless, 0.35f, 1.12f);
+                source.HostPlaySound(AnklagerSound.Bless, AnklagerFavorBless.TierSoundVolume, AnklagerFavorBless.TierSoundPitch);
             }
         }
 
@@ -944,7 +944,7 @@ namespace AlsaTix
         /// eligible for a heal.
         /// </summary>
         bool Injured(PlayerControllerB player) =>
-            player.health < 100 || player.criticallyInjured ||
+            player.health < AnklagerFavorLedger.FullHealth || player.criticallyInjured ||
             _healthUnknown.Contains(AnklagerActors.From(player));
 
         static AnklagerAI Nearest(Vector3 position)

@@ -17,7 +17,7 @@ namespace AlsaTix
         /// One slot per state, indexed by the state's byte value. Every AnklagerState value must
         /// stay below 10, or SetBehaviour throws on the index.
         /// </summary>
-        private readonly IAnklagerBehaviour[] _behaviours = new IAnklagerBehaviour[10];
+        private readonly IAnklagerBehaviour[] _behaviours = new IAnklagerBehaviour[AnklagerStates.Count];
 
         private AnklagerBrain _brain;
         internal AnklagerBrain Brain => _brain;
@@ -374,14 +374,14 @@ namespace AlsaTix
             FavorHealthClientRpc(player.playerClientId, health, bless);
             if (!bless)
                 return;
-            HostPlaySound(AnklagerSound.Bless, 0.7f, 1f);
-            HostRaiseGlow(0.3f);
+            HostPlaySound(AnklagerSound.Bless, AnklagerFavorBless.SoundVolume, 1f);
+            HostRaiseGlow(AnklagerFavorBless.Glow);
             // Only an observing or dormant creature glances at the blessed player; every busier
             // state keeps its own LookAt.
             if (State != AnklagerState.Observing && State != AnklagerState.Dormant)
                 return;
             _favorGlance = AnklagerActors.From(player);
-            _favorGlanceUntil = NetworkManager.ServerTime.Time + 2.5;
+            _favorGlanceUntil = NetworkManager.ServerTime.Time + AnklagerFavorBless.GlanceSeconds;
             HostSetLookAt(_favorGlance);
         }
 
@@ -423,7 +423,7 @@ namespace AlsaTix
             {
                 // The client-reported health is clamped to 0..100 before it reaches the favor
                 // ledger.
-                AnklagerSeams.FavorService.HostHealed(this, player, request, Mathf.Clamp(health, 0, 100), healed);
+                AnklagerSeams.FavorService.HostHealed(this, player, request, Mathf.Clamp(health, 0, AnklagerFavorLedger.FullHealth), healed);
             }
             catch (Exception error)
             {
@@ -443,7 +443,7 @@ namespace AlsaTix
             // the host's value, clamped to 0..100.
             if (!ObnoTec.Shared.VictimRpc.IsVictimLocal(player))
             {
-                player.health = Mathf.Clamp(health, 0, 100);
+                player.health = Mathf.Clamp(health, 0, AnklagerFavorLedger.FullHealth);
             }
             if (bless)
             {
@@ -478,7 +478,7 @@ namespace AlsaTix
             {
                 return;
             }
-            if (player.health >= 100)
+            if (player.health >= AnklagerFavorLedger.FullHealth)
             {
                 hud.UpdateHealthUI(99, hurtPlayer: false);
             }
@@ -546,7 +546,7 @@ namespace AlsaTix
             _watcherLook.BeginSurvey(now);
             // The survey line comes 1.5 s after spawn, the first whisper after 8 s, and the
             // teleport clock starts now.
-            _watcherAwakensAt = now + 1.5f;
+            _watcherAwakensAt = now + AnklagerChatLines.AwakensDelaySeconds;
             _watcherNextWhisper = now + 8f;
             WatcherStartTeleportClock(now);
         }
@@ -581,8 +581,8 @@ namespace AlsaTix
             _watcherTracks = new Dictionary<AnklagerActor, WatcherTrack>();
             _watcherFighting = new HashSet<AnklagerActor>();
             _watcherGone = new List<AnklagerActor>();
-            _watcherNearby = new AnklagerWatcherNearby[8];
-            _watcherCandidates = new AnklagerWatcherCandidate[8];
+            _watcherNearby = new AnklagerWatcherNearby[WatcherFirstBufferLength];
+            _watcherCandidates = new AnklagerWatcherCandidate[WatcherFirstBufferLength];
             _watcherPath = new NavMeshPath();
             // Set before the behaviours are handed over, so everything guarded by `_watcherHost`
             // finds the collections above already built.
@@ -1082,7 +1082,7 @@ namespace AlsaTix
                 float distance = Vector3.Distance(centre, eyes);
                 // Players are considered up to 1.15 times the blast range for the flash. With a 10
                 // m range, that is 11.5 m. Creatures use the plain range.
-                if (distance > range * 1.15f)
+                if (distance > range * AnklagerJudgementRules.FlashReachShare)
                 {
                     continue;
                 }
@@ -1636,7 +1636,7 @@ namespace AlsaTix
             var update = _snapshot.Value;
             update.Clip = clip;
             // Speed is held to 0..10.
-            update.ClipSpeed = AnklagerSnapshot.Sane(speed, 0f, 10f);
+            update.ClipSpeed = AnklagerSnapshot.Sane(speed, 0f, AnklagerSnapshot.MaxClipSpeed);
             HostWrite(in update);
         }
 
@@ -1682,7 +1682,7 @@ namespace AlsaTix
             var update = _snapshot.Value;
             // Start is recorded in server time, and the length is held to 0..60 s.
             update.ChargeStart = NetworkManager.ServerTime.Time;
-            update.ChargeLength = AnklagerSnapshot.Sane(seconds, 0f, 60f);
+            update.ChargeLength = AnklagerSnapshot.Sane(seconds, 0f, AnklagerSnapshot.MaxChargeSeconds);
             HostWrite(in update);
         }
 
@@ -3266,7 +3266,7 @@ namespace AlsaTix
                     false,
                     Math.Max(damage, 0),
                     killed,
-                    100f,
+                    AnklagerWitnessService.PlayerFullHealth,
                     scene);
             }
             catch (Exception error)

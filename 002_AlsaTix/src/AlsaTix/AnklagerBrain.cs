@@ -95,7 +95,7 @@ internal sealed class AnklagerBrain
     internal AnklagerBrain(IAnklagerBehaviour[] behaviours, IAnklagerActorProbe probe)
     {
         // Behaviours are indexed by (byte)state, so the count must match the states exactly.
-        if (behaviours == null || behaviours.Length != 10)
+        if (behaviours == null || behaviours.Length != AnklagerStates.Count)
         {
             throw new System.ArgumentException(
                 "One behaviour per state is required.", nameof(behaviours));
