@@ -213,7 +213,7 @@ internal sealed class AnklagerFavorLedger
         if (_records.TryGetValue(victim, out Record record))
         {
             // Same 12 seconds as DaresToHarmCooldownSeconds.
-            record.NextOutrage = now + 12d;
+            record.NextOutrage = now + AnklagerChatLines.DaresToHarmCooldownSeconds;
         }
     }
 
@@ -358,7 +358,7 @@ internal sealed class AnklagerFavorLedger
         }
 
         // Same 45 seconds as MendsCooldownSeconds.
-        record.NextMends = now + 45d;
+        record.NextMends = now + AnklagerChatLines.MendsCooldownSeconds;
         return true;
     }
 
@@ -426,7 +426,7 @@ internal sealed class AnklagerFavorLedger
     internal bool RemindTick(double now)
     {
         // Same 300 seconds as WatchesOverIntervalSeconds.
-        return Due(ref _nextRemind, now, 300f);
+        return Due(ref _nextRemind, now, AnklagerChatLines.WatchesOverIntervalSeconds);
     }
 
     /// <summary>A player left the round or their avatar died.</summary>

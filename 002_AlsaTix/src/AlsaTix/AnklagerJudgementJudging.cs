@@ -94,7 +94,7 @@ internal sealed class AnklagerJudgementJudging(AnklagerAI anklager) : IAnklagerB
             _anklager.HostPlayClip(AnklagerClip.Stare);
             _anklager.HostSetEyeMode(AnklagerEyeMode.Charging);
             _anklager.HostPlaySound(AnklagerSound.JudgementToll, 1f, JudgementTollPitch);
-            _anklager.HostJudgementFreeze(_accused, 1f, 1f, 0f);
+            _anklager.HostJudgementFreeze(_accused, AnklagerJudgeSequence.FreezeSeconds, 1f, 0f);
             if (player)
             {
                 AnklagerSeams.LocalEffects.HostSpikeGuilt(_accused, JudgementGuiltOnLockedSpike,

@@ -26,7 +26,7 @@ internal sealed class AnklagerJudgementProtecting(AnklagerAI anklager) : IAnklag
         _anklager.HostStop();
         _anklager.HostPlayClip(AnklagerClip.Locomotion);
         // Glow never drops below 0.45, even when the aggressor's ledger stage would give less.
-        _anklager.HostRaiseGlow(Math.Max(0.45f,
+        _anklager.HostRaiseGlow(Math.Max(AnklagerProtectSequence.GlowFloor,
             AnklagerJudgementRules.StageGlow(AnklagerSeams.Ledger.Stage(_anklager, _aggressor))));
     }
 
