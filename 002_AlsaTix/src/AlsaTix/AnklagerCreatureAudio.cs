@@ -39,10 +39,10 @@ namespace AlsaTix
                 AnklagerSound sound = AnklagerPresentationSounds.Drone((AnklagerMood)i);
                 AudioSource drone = AddSource(host, AnklagerAssetNames.SoundName(sound), AnklagerPresentationSounds.Range(sound));
                 drone.loop = true;
-                drone.volume = 0.01f;
+                drone.volume = AnklagerPresentationSounds.InactiveDroneVolume;
                 _drones[i] = drone;
-                _droneFrom[i] = 0.01f;
-                _droneTo[i] = 0.01f;
+                _droneFrom[i] = AnklagerPresentationSounds.InactiveDroneVolume;
+                _droneTo[i] = AnklagerPresentationSounds.InactiveDroneVolume;
                 AudioClip clip = AnklagerAssets.Clip(sound);
                 // A missing clip leaves the drone silent but in place, so the arrays stay indexed
                 // by mood.

@@ -205,8 +205,8 @@ namespace AlsaTix
         /// <summary>The sound and the light that go with an arrival, whoever begins it.</summary>
         internal void PlayArrival()
         {
-            _audio.Play(AnklagerSound.TeleportIn, 0.8f, 0.9f);
-            AnklagerEffectsRunner.Get().ReceiveBurst(AnklagerBurst.TeleportIn, _ai.HeadGlow.position, 0.8f);
+            _audio.Play(AnklagerSound.TeleportIn, AnklagerPresentationSounds.ArrivalVolume, AnklagerPresentationSounds.ArrivalPitch);
+            AnklagerEffectsRunner.Get().ReceiveBurst(AnklagerBurst.TeleportIn, _ai.HeadGlow.position, AnklagerPresentationBursts.ArrivalScale);
         }
 
         /// <summary>The body as the state now asks for it; called once a frame, directions aside.</summary>
@@ -322,7 +322,7 @@ namespace AlsaTix
                 // Each glance replaces the last one; while looking around, three times in ten an
                 // extra calm offset is added on top.
                 _saccade = RandomCube() * AnklagerPresentationAim.Saccade(mode);
-                if (mode == AnklagerEyeMode.Suspicious && UnityEngine.Random.value < 0.3f)
+                if (mode == AnklagerEyeMode.Suspicious && UnityEngine.Random.value < AnklagerPresentationAim.CalmGlanceChance)
                 {
                     _saccade += RandomCube() * AnklagerPresentationAim.CalmGlance;
                 }
@@ -340,9 +340,9 @@ namespace AlsaTix
             }
 
             // Head and eye aim at the same point, each with its own numbers and gain for the mode.
-            _headAim.Aim(target, 32f, 18f,
+            _headAim.Aim(target, AnklagerPresentationAim.HeadMaxYaw, AnklagerPresentationAim.HeadMaxPitch,
                 AnklagerPresentationAim.HeadGain(mode), dt);
-            _eyeAim.Aim(target, 24f, 9f,
+            _eyeAim.Aim(target, AnklagerPresentationAim.EyeMaxYaw, AnklagerPresentationAim.EyeMaxPitch,
                 AnklagerPresentationAim.EyeGain(mode), dt);
         }
 

@@ -434,7 +434,7 @@ namespace AlsaTix
 
             // Targets fall to zero when no guilt message has arrived for 1.5 s, or no creature is
             // live. The shown values then smooth down instead of snapping off.
-            if (now - _lastMessage > 1.5f || AnklagerAI.Live.Count == 0)
+            if (now - _lastMessage > AnklagerPresentationGuilt.SilenceSeconds || AnklagerAI.Live.Count == 0)
             {
                 _targetIntensity = 0f;
                 _targetJudgement = 0f;
@@ -469,7 +469,7 @@ namespace AlsaTix
             {
                 // While the heartbeat is off the next beat keeps being pushed 0.5 s ahead, so the
                 // first beat comes about half a second after it switches on rather than at once.
-                _nextBeat = now + 0.5f;
+                _nextBeat = now + AnklagerPresentationGuilt.HeartbeatPostponeSeconds;
             }
 
             UpdateTension(intensity, dt);
@@ -483,9 +483,9 @@ namespace AlsaTix
                 // AnklagerSound values starting at 17. The integer Random.Range excludes its
                 // maximum, so the offset is 0, 1 or 2. Likewise the pitch is 80..96 / 100, giving
                 // 0.80 to 0.96.
-                AnklagerSound whisper = (AnklagerSound)(byte)(17 + Random.Range(0, 3));
+                AnklagerSound whisper = (AnklagerSound)(byte)((byte)AnklagerSound.Whisper1 + Random.Range(0, 3));
                 PlayPrivate(_whisperSource, whisper,
-                    AnklagerPresentationGuilt.WhisperVolume(intensity), Random.Range(80, 97) / 100f);
+                    AnklagerPresentationGuilt.WhisperVolume(intensity), Random.Range(AnklagerPresentationGuilt.WhisperPitchMin, AnklagerPresentationGuilt.WhisperPitchMax + 1) / 100f);
             }
 
             if (config.FearEnabled.Value)
@@ -510,14 +510,14 @@ namespace AlsaTix
                 }
 
                 _tensionVolume = AnklagerPresentationGuilt.FadeStep(_tensionVolume,
-                    AnklagerPresentationGuilt.TensionTarget(intensity, _judgement), 0.30f, dt);
+                    AnklagerPresentationGuilt.TensionTarget(intensity, _judgement), AnklagerPresentationGuilt.TensionRiseSeconds, dt);
             }
             else if (_tensionOn)
             {
-                _tensionVolume = AnklagerPresentationGuilt.FadeStep(_tensionVolume, 0f, 0.50f, dt);
+                _tensionVolume = AnklagerPresentationGuilt.FadeStep(_tensionVolume, 0f, AnklagerPresentationGuilt.TensionFallSeconds, dt);
                 // The loop stops only once the unscaled intensity is below 0.05. Until then it
                 // keeps fading toward zero at the 0.50 rate.
-                if (_intensity < 0.05f)
+                if (_intensity < AnklagerPresentationGuilt.TensionStopBelow)
                 {
                     _tensionOn = false;
                     _tensionSource.Stop();
@@ -542,7 +542,7 @@ namespace AlsaTix
 
             EnsureAudio();
             _tensionOn = true;
-            _tensionVolume = 0.01f;
+            _tensionVolume = AnklagerPresentationGuilt.TensionStartVolume;
             _tensionSource.clip = clip;
             _tensionSource.loop = true;
             _tensionSource.volume = _tensionVolume;
@@ -715,7 +715,7 @@ namespace AlsaTix
 
             float alpha = AnklagerPresentationGuilt.WhiteAlpha(flash, judgement);
             // Below 0.003 alpha the white image is turned off, so it is not drawn at all.
-            _white.enabled = alpha > 0.003f;
+            _white.enabled = alpha > AnklagerPresentationGuilt.WhiteFloor;
             _white.color = new Color(AnklagerPresentationGuilt.WhiteColour[0],
                 AnklagerPresentationGuilt.WhiteColour[1], AnklagerPresentationGuilt.WhiteColour[2], alpha);
 
@@ -844,7 +844,7 @@ namespace AlsaTix
                 {
                     // An overscan of 0.05 stretches the anchors to -0.05..1.05, so the vignette is
                     // 110% of the screen in each direction and its edges lie off screen.
-                    _vignette = AddLayer<UnityEngine.UI.RawImage>(root, "Vignette", 0.05f);
+                    _vignette = AddLayer<UnityEngine.UI.RawImage>(root, "Vignette", AnklagerPresentationGuilt.VignetteOverscan);
                     _vignette.texture = _vignetteTexture;
                     _vignette.color = Color.clear;
                 }
