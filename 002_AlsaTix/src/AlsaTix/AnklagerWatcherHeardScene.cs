@@ -17,7 +17,7 @@ internal sealed class AnklagerWatcherHeardScene
     {
         // Every state ordered after Suspicious is ignored, so the enum's order matters. Id 0 never
         // matches a perceived actor.
-        if (state > AnklagerState.Suspicious || (id != 0 && id == _perceivedId) || distance > 0.6f * witnessDistance)
+        if (state > AnklagerState.Suspicious || (id != 0 && id == _perceivedId) || distance > AnklagerWitnessRules.HeardDistanceShare * witnessDistance)
             return;
         _pending = true;
         _pendingId = id;

@@ -83,7 +83,7 @@ internal sealed class AnklagerWitnessLedger<TWatcher> where TWatcher : class
             // forgives the victim. Otherwise, when no attacker was given, a killer noted within 2
             // seconds takes the blame, then the last hitter within 6 seconds.
             bool struck = _world.StruckRecently(victim); if (struck) attacker = AnklagerActor.None;
-            else if (attacker.IsNone && _killers.TryGetValue(victim, out LastHit killer) && now - killer.Time <= 2d) attacker = killer.Attacker;
+            else if (attacker.IsNone && _killers.TryGetValue(victim, out LastHit killer) && now - killer.Time <= AnklagerWitnessRules.KillerSeconds) attacker = killer.Attacker;
             else if (attacker.IsNone) attacker = LastAttacker(victim, now);
             judgedAttacker = attacker;
             return Death(attacker, victim, harmless, damage, scene, now, struck, selfHarm);
@@ -159,7 +159,7 @@ internal sealed class AnklagerWitnessLedger<TWatcher> where TWatcher : class
         if (double.IsNaN(_lastTick)) { _lastTick = now; return; }
         // Below 0.25 seconds nothing moves, so short intervals add up and Decay always gets the
         // full time since its last run.
-        double elapsed = now - _lastTick; if (elapsed < 0.25) return; _lastTick = now;
+        double elapsed = now - _lastTick; if (elapsed < AnklagerWitnessRules.TickSeconds) return; _lastTick = now;
         Decay((float)elapsed, now, in settings); ConfirmHeard(now); ForgetGone(); Prune(now);
     }
 
@@ -230,7 +230,7 @@ internal sealed class AnklagerWitnessLedger<TWatcher> where TWatcher : class
                 if (pending.Offender == attacker && pending.Victim == victim)
                 { _pending[i] = new Pending(attacker, victim, pending.Damage + damage, fullHealth, scene, pending.Due); return Recordable(attacker, in settings); }
             }
-            _pending.Add(new Pending(attacker, victim, damage, fullHealth, scene, now + 0.6f));
+            _pending.Add(new Pending(attacker, victim, damage, fullHealth, scene, now + AnklagerWitnessRules.AggregationSeconds));
         }
         return recordable ? Recordable(attacker, in settings) : innocence;
     }
@@ -261,11 +261,11 @@ internal sealed class AnklagerWitnessLedger<TWatcher> where TWatcher : class
         // The offender's global record takes the full points whether or not any watcher perceives
         // the crime.
         AnklagerWitnessRecord offenderRecord = Record(_records, offender);
-        bool repeat = now - offenderRecord.LastCrime < 45d;
+        bool repeat = now - offenderRecord.LastCrime < AnklagerWitnessRules.RepeatSeconds;
         float protect = _world.ProtectMultiplier(victim);
         // Example: base 20, a repeat within 45 seconds, monster multiplier 2 and protect
         // multiplier 1.5 give 20 × 1.25 × 2 × 1.5 = 75 points.
-        float scale = (repeat ? 1.25f : 1f) * (offender.IsEnemy ? s.MonsterMultiplier : 1f) * protect;
+        float scale = (repeat ? AnklagerWitnessRules.RepeatMultiplier : 1f) * (offender.IsEnemy ? s.MonsterMultiplier : 1f) * protect;
         float points = BasePoints(kind, in s) * scale;
         offenderRecord.AddCrime(kind, points, now, AnklagerWitnessRules.SoftCap(in s));
         _wronged.Add((victim, offender));
@@ -290,7 +290,7 @@ internal sealed class AnklagerWitnessLedger<TWatcher> where TWatcher : class
         switch (AnklagerWitnessRules.Perceive(sees, sees ? 0f : _world.DistanceTo(watcher.Owner, crime.Scene), in settings))
         {
             case AnklagerWitnessSense.Seen: Learn(watcher, in crime, 1f, AnklagerPerception.Seen, now); break;
-            case AnklagerWitnessSense.Sensed: Learn(watcher, in crime, 0.6f, AnklagerPerception.Sensed, now); break;
+            case AnklagerWitnessSense.Sensed: Learn(watcher, in crime, AnklagerWitnessRules.SensedWeight, AnklagerPerception.Sensed, now); break;
             // Heard crimes add nothing yet. ConfirmHeard books them at weight 0.75 once the
             // watcher sees the offender near the scene.
             case AnklagerWitnessSense.Heard: watcher.Heard.Add(crime); break;
@@ -305,7 +305,7 @@ internal sealed class AnklagerWitnessLedger<TWatcher> where TWatcher : class
         float points = crime.Points;
         // A rebuke within 12 seconds adds 10 points before weighting. Example: 20 points, rebuked,
         // sensed gives (20 + 10) × 0.6 = 18.
-        if (watcher.RebukedAt.TryGetValue(crime.Offender, out double rebuked) && now - rebuked < 12d) points += 10f;
+        if (watcher.RebukedAt.TryGetValue(crime.Offender, out double rebuked) && now - rebuked < AnklagerWitnessRules.RebukeSeconds) points += AnklagerWitnessRules.RebukeBonus;
         record.AddCrime(crime.Kind, points * weight, now, AnklagerWitnessRules.SoftCap(in s));
         // Wrath fires only on the step into Furious. AnnounceWrath then limits it to once per 90
         // seconds per offender across all watchers.
@@ -335,7 +335,7 @@ internal sealed class AnklagerWitnessLedger<TWatcher> where TWatcher : class
         // offender has committed a crime against that victim. A change in the victim's score
         // mid-fight therefore cannot flip it. The self-defence and stopped-attacker checks above
         // still take precedence.
-        if (_innocence.TryGetValue(pair, out Innocence cached) && (now - cached.Since < 45d || _wronged.Contains(pair)))
+        if (_innocence.TryGetValue(pair, out Innocence cached) && (now - cached.Since < AnklagerWitnessRules.InnocenceSnapshotSeconds || _wronged.Contains(pair)))
             return cached.Value ? AnklagerHarmVerdict.Crime : AnklagerHarmVerdict.VictimGuilty;
         // A victim counts as innocent only while its global stage is below Angry.
         bool value = !offender.IsNone && victim != offender && GlobalStage(victim) < AnklagerStage.Angry;
@@ -350,15 +350,15 @@ internal sealed class AnklagerWitnessLedger<TWatcher> where TWatcher : class
         _aggression[(attacker, victim)] = now;
     }
     private bool AttackedFirst(AnklagerActor victim, AnklagerActor offender, double now)
-        => _aggression.TryGetValue((victim, offender), out double at) && now - at < 20d;
+        => _aggression.TryGetValue((victim, offender), out double at) && now - at < AnklagerWitnessRules.SelfDefenceSeconds;
     private bool AttackedCrew(AnklagerActor creature, double now)
     {
         foreach (KeyValuePair<(AnklagerActor Victim, AnklagerActor Attacker), double> aggression in _aggression)
-            if (aggression.Key.Victim == creature && aggression.Key.Attacker.IsPlayer && now - aggression.Value < 20d) return true;
+            if (aggression.Key.Victim == creature && aggression.Key.Attacker.IsPlayer && now - aggression.Value < AnklagerWitnessRules.SelfDefenceSeconds) return true;
         return false;
     }
     private AnklagerActor LastAttacker(AnklagerActor victim, double at)
-        => _lastHit.TryGetValue(victim, out LastHit hit) && at - hit.Time <= 6d ? hit.Attacker : AnklagerActor.None;
+        => _lastHit.TryGetValue(victim, out LastHit hit) && at - hit.Time <= AnklagerWitnessRules.LastAttackerSeconds ? hit.Attacker : AnklagerActor.None;
     private void FlushPending(double now, in AnklagerWitnessSettings settings)
     {
         int i = 0;
@@ -386,13 +386,13 @@ internal sealed class AnklagerWitnessLedger<TWatcher> where TWatcher : class
             {
                 AnklagerWitnessCrime heard = watcher.Heard[i];
                 // Rumours lapse after 40 seconds, or as soon as the offender is no longer present.
-                if (now - heard.Time > 40d || !_world.IsPresent(heard.Offender)) { watcher.Heard.RemoveAt(i); continue; }
+                if (now - heard.Time > AnklagerWitnessRules.HeardSeconds || !_world.IsPresent(heard.Offender)) { watcher.Heard.RemoveAt(i); continue; }
                 if (!_world.SeesNear(watcher.Owner, heard.Offender, heard.Scene, AnklagerWitnessRules.HeardConfirmMetres)) continue;
                 watcher.Heard.RemoveAt(i); _confirmed.Add(heard);
             }
             // Learning waits until the scan ends because Learn raises events whose handlers may
             // edit Heard. Walking _confirmed backwards books the rumours oldest first.
-            for (int i = _confirmed.Count - 1; i >= 0; i--) { AnklagerWitnessCrime heard = _confirmed[i]; Learn(watcher, in heard, 0.75f, AnklagerPerception.HeardAndConfirmed, now); }
+            for (int i = _confirmed.Count - 1; i >= 0; i--) { AnklagerWitnessCrime heard = _confirmed[i]; Learn(watcher, in heard, AnklagerWitnessRules.HeardWeight, AnklagerPerception.HeardAndConfirmed, now); }
         }
     }
     private void ForgetGone()
@@ -425,16 +425,16 @@ internal sealed class AnklagerWitnessLedger<TWatcher> where TWatcher : class
     private void Prune(double now)
     {
         _pairScratch.Clear();
-        foreach (KeyValuePair<(AnklagerActor, AnklagerActor), double> pair in _aggression) if (now - pair.Value >= 20d) _pairScratch.Add(pair.Key);
+        foreach (KeyValuePair<(AnklagerActor, AnklagerActor), double> pair in _aggression) if (now - pair.Value >= AnklagerWitnessRules.SelfDefenceSeconds) _pairScratch.Add(pair.Key);
         for (int i = 0; i < _pairScratch.Count; i++) _aggression.Remove(_pairScratch[i]);
         _pairScratch.Clear();
-        foreach (KeyValuePair<(AnklagerActor, AnklagerActor), Innocence> pair in _innocence) if (now - pair.Value.Since >= 45d && !_wronged.Contains(pair.Key)) _pairScratch.Add(pair.Key);
+        foreach (KeyValuePair<(AnklagerActor, AnklagerActor), Innocence> pair in _innocence) if (now - pair.Value.Since >= AnklagerWitnessRules.InnocenceSnapshotSeconds && !_wronged.Contains(pair.Key)) _pairScratch.Add(pair.Key);
         for (int i = 0; i < _pairScratch.Count; i++) _innocence.Remove(_pairScratch[i]);
         _actorScratch.Clear();
-        foreach (KeyValuePair<AnklagerActor, LastHit> hit in _lastHit) if (now - hit.Value.Time > 6d) _actorScratch.Add(hit.Key);
+        foreach (KeyValuePair<AnklagerActor, LastHit> hit in _lastHit) if (now - hit.Value.Time > AnklagerWitnessRules.LastAttackerSeconds) _actorScratch.Add(hit.Key);
         for (int i = 0; i < _actorScratch.Count; i++) _lastHit.Remove(_actorScratch[i]);
         _actorScratch.Clear();
-        foreach (KeyValuePair<AnklagerActor, LastHit> hit in _killers) if (now - hit.Value.Time > 2d) _actorScratch.Add(hit.Key);
+        foreach (KeyValuePair<AnklagerActor, LastHit> hit in _killers) if (now - hit.Value.Time > AnklagerWitnessRules.KillerSeconds) _actorScratch.Add(hit.Key);
         for (int i = 0; i < _actorScratch.Count; i++) _killers.Remove(_actorScratch[i]);
         _actorScratch.Clear();
         foreach (KeyValuePair<AnklagerActor, double> wrath in _nextWrath) if (now >= wrath.Value) _actorScratch.Add(wrath.Key);
@@ -442,7 +442,7 @@ internal sealed class AnklagerWitnessLedger<TWatcher> where TWatcher : class
         for (int w = 0; w < _watchers.Count; w++)
         {
             Dictionary<AnklagerActor, double> rebukes = _watchers[w].RebukedAt; _actorScratch.Clear();
-            foreach (KeyValuePair<AnklagerActor, double> rebuke in rebukes) if (now - rebuke.Value >= 12d) _actorScratch.Add(rebuke.Key);
+            foreach (KeyValuePair<AnklagerActor, double> rebuke in rebukes) if (now - rebuke.Value >= AnklagerWitnessRules.RebukeSeconds) _actorScratch.Add(rebuke.Key);
             for (int i = 0; i < _actorScratch.Count; i++) rebukes.Remove(_actorScratch[i]);
         }
     }
