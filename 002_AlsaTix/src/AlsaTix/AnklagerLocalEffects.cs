@@ -94,7 +94,7 @@ namespace AlsaTix
                 return;
             }
             // The next tick is timed from now, so a late call runs once and does not catch up.
-            _nextTick = now + 0.25f;
+            _nextTick = now + AnklagerPresentationGuilt.SendInterval;
             StartOfRound round = StartOfRound.Instance;
             PlayerControllerB[] players = round != null ? round.allPlayerScripts : null;
             if (players == null)

@@ -286,9 +286,9 @@ internal static class AnklagerPresentationGuilt
     {
         // The additions are divided by 0.15 before encoding; at full intensity the blue add of
         // 0.012 becomes 0.08, which encodes to about 0.31.
-        x = LinearToSrgb(addRed / 0.15f);
+        x = LinearToSrgb(addRed / LiftScale);
         y = 0f;
-        z = LinearToSrgb(addBlue / 0.15f);
+        z = LinearToSrgb(addBlue / LiftScale);
         // The luma uses the Rec. 709 red and blue weights.
         w = LumaRed * addRed + LumaBlue * addBlue;
     }

@@ -37,6 +37,6 @@ internal static class AnklagerWatcherWhispers
     {
         int choice = (int)(dice.Next() * 3f);
         // Capping the choice at 2 keeps a roll of exactly 1 on the three sounds from 17.
-        return (AnklagerSound)(byte)(17 + (choice > 2 ? 2 : choice));
+        return (AnklagerSound)(byte)((int)AnklagerSound.Whisper1 + (choice > 2 ? 2 : choice));
     }
 }
