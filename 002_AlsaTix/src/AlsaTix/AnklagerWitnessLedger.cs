@@ -11,11 +11,9 @@ internal sealed class AnklagerWitnessLedger<TWatcher> where TWatcher : class
     private readonly List<Watcher> _watchers = new List<Watcher>();
     private readonly Dictionary<AnklagerActor, AnklagerWitnessRecord> _records = new Dictionary<AnklagerActor, AnklagerWitnessRecord>();
     /// <summary>
-    /// NoteAggression writes these keys as (who struck, who was struck). Despite the element names,
-    /// the first element is the aggressor, and AttackedFirst and AttackedCrew read them in that
-    /// order. Entries count for 20 seconds.
+    /// Keys are (who struck, who was struck). Entries count for 20 seconds.
     /// </summary>
-    private readonly Dictionary<(AnklagerActor Victim, AnklagerActor Attacker), double> _aggression = new Dictionary<(AnklagerActor, AnklagerActor), double>();
+    private readonly Dictionary<(AnklagerActor Attacker, AnklagerActor Victim), double> _aggression = new Dictionary<(AnklagerActor, AnklagerActor), double>();
     /// <summary>
     /// Holds (victim, offender) for every committed crime. It keeps the pair's innocence verdict
     /// past 45 seconds and stops a wronged victim's counterattack from being logged as aggression.
@@ -102,10 +100,10 @@ internal sealed class AnklagerWitnessLedger<TWatcher> where TWatcher : class
     internal bool Provoke(TWatcher owner, AnklagerActor attacker, float hitPoints)
     {
         Watcher watcher = Find(owner); if (watcher is null || attacker.IsNone || hitPoints <= 0f) return false;
-        AnklagerWitnessSettings m = _world.Settings; AnklagerWitnessRecord record = Record(watcher.Known, attacker);
-        record.AddProvocation(hitPoints, AnklagerWitnessRules.SoftCap(in m));
+        AnklagerWitnessSettings settings = _world.Settings; AnklagerWitnessRecord record = Record(watcher.Known, attacker);
+        record.AddProvocation(hitPoints, AnklagerWitnessRules.SoftCap(in settings));
         // Provocations go only to this watcher's own record, never to the global one.
-        return m.JudgementOnProvoke && record.ProvokeCount >= m.ProvokeHitPoints;
+        return settings.JudgementOnProvoke && record.ProvokeCount >= settings.ProvokeHitPoints;
     }
     internal void NoteRebuke(TWatcher owner, AnklagerActor actor, double now) { Watcher watcher = Find(owner); if (watcher is not null && !actor.IsNone) watcher.RebukedAt[actor] = now; }
 
@@ -132,13 +130,13 @@ internal sealed class AnklagerWitnessLedger<TWatcher> where TWatcher : class
         bool removed = _records.Remove(actor);
         for (int i = 0; i < _watchers.Count; i++)
         {
-            Watcher w = _watchers[i]; removed |= w.Known.Remove(actor); w.RebukedAt.Remove(actor); RemoveHeard(w, actor);
+            Watcher watcher = _watchers[i]; removed |= watcher.Known.Remove(actor); watcher.RebukedAt.Remove(actor); RemoveHeard(watcher, actor);
         }
         RemovePending(actor); RemoveNamed(_killers, actor); RemoveNamed(_lastHit, actor); _nextWrath.Remove(actor);
         _pairScratch.Clear();
         // Pairs are gathered from all three tables and removed from each. A pair found twice is
         // simply removed again to no effect.
-        foreach ((AnklagerActor Victim, AnklagerActor Attacker) pair in _aggression.Keys) if (pair.Victim == actor || pair.Attacker == actor) _pairScratch.Add(pair);
+        foreach ((AnklagerActor Attacker, AnklagerActor Victim) pair in _aggression.Keys) if (pair.Victim == actor || pair.Attacker == actor) _pairScratch.Add(pair);
         foreach ((AnklagerActor Victim, AnklagerActor Attacker) pair in _innocence.Keys) if (pair.Victim == actor || pair.Attacker == actor) _pairScratch.Add(pair);
         foreach ((AnklagerActor Victim, AnklagerActor Attacker) pair in _wronged) if (pair.Victim == actor || pair.Attacker == actor) _pairScratch.Add(pair);
         for (int i = 0; i < _pairScratch.Count; i++)
@@ -168,8 +166,8 @@ internal sealed class AnklagerWitnessLedger<TWatcher> where TWatcher : class
     {
         if (!TryGetKnown(owner, actor, out AnklagerWitnessRecord record)) return AnklagerStage.Peaceful;
         float score = record.Score;
-        AnklagerWitnessSettings s = _world.Settings;
-        return AnklagerWitnessRules.StageFor(score, in s);
+        AnklagerWitnessSettings settings = _world.Settings;
+        return AnklagerWitnessRules.StageFor(score, in settings);
     }
     internal bool IsKnownGuilty(TWatcher owner, AnklagerActor actor)
     {
@@ -177,14 +175,14 @@ internal sealed class AnklagerWitnessLedger<TWatcher> where TWatcher : class
             ; if (watcher is null || !watcher.Known.TryGetValue(actor, out AnklagerWitnessRecord record)) return false;
         // Guilty means Angry or worse, or reaching the provocation threshold while
         // JudgementOnProvoke is on.
-        AnklagerWitnessSettings s = _world.Settings; return Stage(owner, actor) >= AnklagerStage.Angry || s.JudgementOnProvoke && record.ProvokeCount >= s.ProvokeHitPoints;
+        AnklagerWitnessSettings settings = _world.Settings; return Stage(owner, actor) >= AnklagerStage.Angry || settings.JudgementOnProvoke && record.ProvokeCount >= settings.ProvokeHitPoints;
     }
     internal AnklagerStage GlobalStage(AnklagerActor actor)
     {
         if (!_records.TryGetValue(actor, out AnklagerWitnessRecord record)) return AnklagerStage.Peaceful;
         float score = record.Score;
-        AnklagerWitnessSettings s = _world.Settings;
-        return AnklagerWitnessRules.StageFor(score, in s);
+        AnklagerWitnessSettings settings = _world.Settings;
+        return AnklagerWitnessRules.StageFor(score, in settings);
     }
     internal AnklagerStage KnownStage(AnklagerActor actor)
     {
@@ -256,7 +254,7 @@ internal sealed class AnklagerWitnessLedger<TWatcher> where TWatcher : class
 
     private AnklagerHarmVerdict Commit(AnklagerActor offender, AnklagerActor victim, AnklagerCrimeKind kind, AnklagerWitnessPoint scene, double now)
     {
-        AnklagerWitnessSettings s = _world.Settings; AnklagerHarmVerdict verdict = Recordable(offender, in s);
+        AnklagerWitnessSettings settings = _world.Settings; AnklagerHarmVerdict verdict = Recordable(offender, in settings);
         if (verdict != AnklagerHarmVerdict.Crime) return verdict;
         // The offender's global record takes the full points whether or not any watcher perceives
         // the crime.
@@ -265,14 +263,14 @@ internal sealed class AnklagerWitnessLedger<TWatcher> where TWatcher : class
         float protect = _world.ProtectMultiplier(victim);
         // Example: base 20, a repeat within 45 seconds, monster multiplier 2 and protect
         // multiplier 1.5 give 20 × 1.25 × 2 × 1.5 = 75 points.
-        float scale = (repeat ? AnklagerWitnessRules.RepeatMultiplier : 1f) * (offender.IsEnemy ? s.MonsterMultiplier : 1f) * protect;
-        float points = BasePoints(kind, in s) * scale;
-        offenderRecord.AddCrime(kind, points, now, AnklagerWitnessRules.SoftCap(in s));
+        float scale = (repeat ? AnklagerWitnessRules.RepeatMultiplier : 1f) * (offender.IsEnemy ? settings.MonsterMultiplier : 1f) * protect;
+        float points = BasePoints(kind, in settings) * scale;
+        offenderRecord.AddCrime(kind, points, now, AnklagerWitnessRules.SoftCap(in settings));
         _wronged.Add((victim, offender));
         // Ids stay positive: when the counter would wrap past int.MaxValue it restarts at 1.
         var crime = new AnklagerWitnessCrime(offender, victim, kind, points, repeat, protect > 1f, scene, now, _lastCrimeId = unchecked(_lastCrimeId + 1) <= 0 ? 1 : _lastCrimeId + 1);
         CrimeCommitted?.Invoke(crime);
-        for (int i = 0; i < _watchers.Count; i++) Perceive(_watchers[i], in crime, in s, now);
+        for (int i = 0; i < _watchers.Count; i++) Perceive(_watchers[i], in crime, in settings, now);
         return verdict;
     }
 
@@ -299,17 +297,17 @@ internal sealed class AnklagerWitnessLedger<TWatcher> where TWatcher : class
 
     private void Learn(Watcher watcher, in AnklagerWitnessCrime crime, float weight, AnklagerPerception perception, double now)
     {
-        AnklagerWitnessSettings s = _world.Settings;
+        AnklagerWitnessSettings settings = _world.Settings;
         AnklagerWitnessRecord record = Record(watcher.Known, crime.Offender);
-        AnklagerStage before = AnklagerWitnessRules.StageFor(record.Score, in s);
+        AnklagerStage before = AnklagerWitnessRules.StageFor(record.Score, in settings);
         float points = crime.Points;
         // A rebuke within 12 seconds adds 10 points before weighting. Example: 20 points, rebuked,
         // sensed gives (20 + 10) × 0.6 = 18.
         if (watcher.RebukedAt.TryGetValue(crime.Offender, out double rebuked) && now - rebuked < AnklagerWitnessRules.RebukeSeconds) points += AnklagerWitnessRules.RebukeBonus;
-        record.AddCrime(crime.Kind, points * weight, now, AnklagerWitnessRules.SoftCap(in s));
+        record.AddCrime(crime.Kind, points * weight, now, AnklagerWitnessRules.SoftCap(in settings));
         // Wrath fires only on the step into Furious. AnnounceWrath then limits it to once per 90
         // seconds per offender across all watchers.
-        if (before < AnklagerStage.Furious && AnklagerWitnessRules.StageFor(record.Score, in s) >= AnklagerStage.Furious) AnnounceWrath(crime.Offender, now);
+        if (before < AnklagerStage.Furious && AnklagerWitnessRules.StageFor(record.Score, in settings) >= AnklagerStage.Furious) AnnounceWrath(crime.Offender, now);
         CrimePerceived?.Invoke(watcher.Owner, crime, weight, perception);
     }
 
@@ -353,8 +351,8 @@ internal sealed class AnklagerWitnessLedger<TWatcher> where TWatcher : class
         => _aggression.TryGetValue((victim, offender), out double at) && now - at < AnklagerWitnessRules.SelfDefenceSeconds;
     private bool AttackedCrew(AnklagerActor creature, double now)
     {
-        foreach (KeyValuePair<(AnklagerActor Victim, AnklagerActor Attacker), double> aggression in _aggression)
-            if (aggression.Key.Victim == creature && aggression.Key.Attacker.IsPlayer && now - aggression.Value < AnklagerWitnessRules.SelfDefenceSeconds) return true;
+        foreach (KeyValuePair<(AnklagerActor Attacker, AnklagerActor Victim), double> aggression in _aggression)
+            if (aggression.Key.Attacker == creature && aggression.Key.Victim.IsPlayer && now - aggression.Value < AnklagerWitnessRules.SelfDefenceSeconds) return true;
         return false;
     }
     private AnklagerActor LastAttacker(AnklagerActor victim, double at)
