@@ -66,42 +66,42 @@ internal static class AnklagerPresentationGlow
     internal static float Render(float smoothed, float pulse, float fade)
         => Math.Clamp(smoothed * (1f + pulse), 0f, MaxRenderGlow) * fade;
 
-    internal static float EmissionScale(float g, float li)
-        => (0.04f + 1.7f * g) * li;
+    internal static float EmissionScale(float glow, float lightIntensity)
+        => (0.04f + 1.7f * glow) * lightIntensity;
 
     internal static readonly float[] EmissionTint = new[] { 1f, 0.93f, 0.8f };
     internal static readonly float[] HeadLightColour = new[] { 1f, 0.93333334f, 0.83137256f };
 
-    internal static bool HeadLightOn(float g, float li, bool lightsEnabled)
-        => lightsEnabled && li > 0f && g > 0.04f;
+    internal static bool HeadLightOn(float glow, float lightIntensity, bool lightsEnabled)
+        => lightsEnabled && lightIntensity > 0f && glow > 0.04f;
 
-    internal static float HeadLightBrightness(float g, float li)
-        => (0.4f + 4.5f * g) * li;
+    internal static float HeadLightBrightness(float glow, float lightIntensity)
+        => (0.4f + 4.5f * glow) * lightIntensity;
 
     /// <summary>
-    /// The light setting counts for at most 1.5 here. At g 1 and li 1 the range is 880 units, about
-    /// 16.8 m before body scale.
+    /// The light setting counts for at most 1.5 here. At glow 1 and lightIntensity 1 the range is
+    /// 880 units, about 16.8 m before body scale.
     /// </summary>
-    internal static float HeadLightRange(float g, float li, float body)
-        => AnklagerUnits.Metres((120f + 760f * g) * Math.Min(li, 1.5f)) * body;
+    internal static float HeadLightRange(float glow, float lightIntensity, float body)
+        => AnklagerUnits.Metres((120f + 760f * glow) * Math.Min(lightIntensity, 1.5f)) * body;
 
     internal static readonly float[] HaloColour = new[] { 1f, 0.9254902f, 0.8039216f };
 
-    internal static bool HaloOn(float g)
-        => g > 0.02f;
+    internal static bool HaloOn(float glow)
+        => glow > 0.02f;
 
     /// <summary>
     /// The light setting is held between 0.3 and 1.5 here, so a zero setting still sizes the halo.
     /// </summary>
-    internal static float HaloSide(float g, float li, float body)
-        => AnklagerUnits.Metres(1.6f * (24f + 90f * g) * Math.Max(Math.Min(li, 1.5f), 0.3f)) * body;
+    internal static float HaloSide(float glow, float lightIntensity, float body)
+        => AnklagerUnits.Metres(1.6f * (24f + 90f * glow) * Math.Max(Math.Min(lightIntensity, 1.5f), 0.3f)) * body;
 
     /// <summary>
-    /// At g 1 and li 1 the alpha is 110/255, about 0.43; it reaches 1 only when 110·g·li reaches
-    /// 255.
+    /// At glow 1 and lightIntensity 1 the alpha is 110/255, about 0.43; it reaches 1 only when
+    /// 110·glow·lightIntensity reaches 255.
     /// </summary>
-    internal static float HaloAlpha(float g, float li)
-        => Math.Clamp(110f * g * Math.Min(li, 1.5f), 0f, 255f) / 255f;
+    internal static float HaloAlpha(float glow, float lightIntensity)
+        => Math.Clamp(110f * glow * Math.Min(lightIntensity, 1.5f), 0f, 255f) / 255f;
 
     internal static readonly float[] CoreColour = new[] { 1f, 0.98039216f, 0.9411765f };
 

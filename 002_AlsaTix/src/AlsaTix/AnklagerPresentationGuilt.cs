@@ -154,32 +154,32 @@ internal static class AnklagerPresentationGuilt
     internal const float HeartbeatThreshold = 0.12f;
     internal const float HeartbeatPostponeSeconds = 0.5f;
 
-    internal static bool HeartbeatOn(float i, bool enabled) => enabled && i > HeartbeatThreshold;
+    internal static bool HeartbeatOn(float intensity, bool enabled) => enabled && intensity > HeartbeatThreshold;
 
     /// <summary>
     /// One beat a second at 0, down to 0.4 s between beats (150 per minute) at full intensity.
     /// </summary>
-    internal static float HeartbeatInterval(float i) => 60f / (60f + 90f * i);
+    internal static float HeartbeatInterval(float intensity) => 60f / (60f + 90f * intensity);
     /// <summary>
     /// Rounded to whole percent, so the pitch steps from 1.0 to 1.1.
     /// </summary>
-    internal static float HeartbeatPitch(float i) => (100f + LuaRound(10f * i)) / 100f;
+    internal static float HeartbeatPitch(float intensity) => (100f + LuaRound(10f * intensity)) / 100f;
     /// <summary>
-    /// 0.25 + 0.75·i: about 0.34 at the 0.12 threshold, full at 1.
+    /// 0.25 + 0.75·intensity: about 0.34 at the 0.12 threshold, full at 1.
     /// </summary>
-    internal static float HeartbeatVolume(float i) => Clamp01(SendInterval + FlashFallRate * i);
+    internal static float HeartbeatVolume(float intensity) => Clamp01(SendInterval + FlashFallRate * intensity);
 
     internal const float WhisperThreshold = 0.45f;
     internal const int WhisperPitchMin = 80;
     internal const int WhisperPitchMax = 96;
 
-    internal static bool WhisperOn(float i, bool enabled) => enabled && i > WhisperThreshold;
-    internal static float WhisperVolume(float i) => Math.Clamp(0.15f + 0.3f * i, 0f, 0.6f);
+    internal static bool WhisperOn(float intensity, bool enabled) => enabled && intensity > WhisperThreshold;
+    internal static float WhisperVolume(float intensity) => Math.Clamp(0.15f + 0.3f * intensity, 0f, 0.6f);
     /// <summary>
-    /// 9 to 20 s scaled by 1.4 − i: about 8.6 to 19 s at the 0.45 threshold, 3.6 to 8 s at full
-    /// intensity.
+    /// 9 to 20 s scaled by 1.4 − intensity: about 8.6 to 19 s at the 0.45 threshold, 3.6 to 8 s at
+    /// full intensity.
     /// </summary>
-    internal static float WhisperDelay(float random01, float i) => (9f + 11f * random01) * (1.4f - i);
+    internal static float WhisperDelay(float random01, float intensity) => (9f + 11f * random01) * (1.4f - intensity);
 
     internal const float TensionThreshold = 0.3f;
     internal const float TensionStopBelow = 0.05f;
@@ -187,11 +187,11 @@ internal static class AnklagerPresentationGuilt
     internal const float TensionRiseSeconds = 0.3f;
     internal const float TensionFallSeconds = 0.5f;
 
-    internal static bool TensionOn(float i) => i > TensionThreshold;
+    internal static bool TensionOn(float intensity) => intensity > TensionThreshold;
     /// <summary>
     /// Starts from 0 at the threshold; judgement alone adds up to 0.4.
     /// </summary>
-    internal static float TensionTarget(float i, float judgement) => Clamp01((i - TensionThreshold) * 0.9f + judgement * 0.4f);
+    internal static float TensionTarget(float intensity, float judgement) => Clamp01((intensity - TensionThreshold) * 0.9f + judgement * 0.4f);
     /// <summary>
     /// Closes dt/fadeSeconds of the gap per step, and all of it once dt reaches fadeSeconds.
     /// </summary>
@@ -199,56 +199,56 @@ internal static class AnklagerPresentationGuilt
         => current + (target - current) * Math.Min(1f, dt / fadeSeconds);
 
     // Zero at or below the heartbeat threshold.
-    internal static float FearLevel(float i) => i > HeartbeatThreshold ? Clamp01(i) : 0f;
+    internal static float FearLevel(float intensity) => intensity > HeartbeatThreshold ? Clamp01(intensity) : 0f;
 
-    internal static bool ScreenIdle(float i, float j, float flash)
-        => i < ScreenFloor && j < ScreenFloor && flash < ScreenFloor;
+    internal static bool ScreenIdle(float intensity, float judgement, float flash)
+        => intensity < ScreenFloor && judgement < ScreenFloor && flash < ScreenFloor;
 
     /// <summary>
     /// TensionStartVolume is read here as a plain 0.01 factor, as in Refraction.
     /// </summary>
     internal static float ColourAddRed(float pulse) => TensionStartVolume * pulse;
-    internal static float ColourAddBlue(float i) => 0.012f * i;
+    internal static float ColourAddBlue(float intensity) => 0.012f * intensity;
 
     /// <summary>
     /// Intensity and pulse darken; judgement squared and flash brighten. With pulse at 0 and the
     /// rest in [0,1] this spans −0.1 to 1.4.
     /// </summary>
-    internal static float Brightness(float i, float pulse, float j, float flash)
-        => -0.1f * i - 0.04f * pulse + 0.55f * j * j + 0.85f * flash;
-    internal static float Contrast(float i, float j) => 1f + 0.18f * i + SendInterval * j;
+    internal static float Brightness(float intensity, float pulse, float judgement, float flash)
+        => -0.1f * intensity - 0.04f * pulse + 0.55f * judgement * judgement + 0.85f * flash;
+    internal static float Contrast(float intensity, float judgement) => 1f + 0.18f * intensity + SendInterval * judgement;
     /// <summary>
     /// Floored at 0; a full flash alone drains it to 0.1.
     /// </summary>
-    internal static float Saturation(float i, float j, float flash)
-        => Math.Max(0f, 1f - 0.62f * i - 0.7f * j - 0.9f * flash);
+    internal static float Saturation(float intensity, float judgement, float flash)
+        => Math.Max(0f, 1f - 0.62f * intensity - 0.7f * judgement - 0.9f * flash);
 
     /// <summary>
     /// Off without the distortion setting; any judgement turns it on, intensity only above 0.25.
     /// </summary>
-    internal static bool WarpOn(float i, float j, bool distortion) => distortion && (i > SendInterval || j > 0f);
-    internal static float Refraction(float i, float j, float pulse)
-        => ScreenFloor + 0.025f * Math.Max(i - SendInterval, 0f) + 0.035f * j + TensionStartVolume * pulse;
+    internal static bool WarpOn(float intensity, float judgement, bool distortion) => distortion && (intensity > SendInterval || judgement > 0f);
+    internal static float Refraction(float intensity, float judgement, float pulse)
+        => ScreenFloor + 0.025f * Math.Max(intensity - SendInterval, 0f) + 0.035f * judgement + TensionStartVolume * pulse;
 
-    internal static bool MotionBlurOn(float i, bool distortion) => distortion && i > 0.6f;
+    internal static bool MotionBlurOn(float intensity, bool distortion) => distortion && intensity > 0.6f;
     /// <summary>
     /// Starts at 0 from intensity 0.6; at intensity 1 it is 0.48, just under the 0.5 cap.
     /// </summary>
-    internal static float MotionBlurAmount(float i) => Math.Clamp((i - 0.6f) * 1.2f, 0f, 0.5f);
+    internal static float MotionBlurAmount(float intensity) => Math.Clamp((intensity - 0.6f) * 1.2f, 0f, 0.5f);
 
     internal const float BloomDarken = 0.65f;
 
-    internal static bool BloomOn(float flash, float j) => flash > 0.02f || j > 0.5f;
-    internal static float BloomMultiply(float flash, float j) => Math.Min(1.4f * flash + 0.5f * j, 2f);
+    internal static bool BloomOn(float flash, float judgement) => flash > 0.02f || judgement > 0.5f;
+    internal static float BloomMultiply(float flash, float judgement) => Math.Min(1.4f * flash + 0.5f * judgement, 2f);
 
     internal const float VignetteOverscan = 0.05f;
 
-    internal static float VignetteAlpha(float i, float beat, float j, bool paralysed)
-        => Clamp01(0.5f * i + SendInterval * beat * i + 0.35f * j + (paralysed ? SendInterval : 0f));
+    internal static float VignetteAlpha(float intensity, float beat, float judgement, bool paralysed)
+        => Clamp01(0.5f * intensity + SendInterval * beat * intensity + 0.35f * judgement + (paralysed ? SendInterval : 0f));
     /// <summary>
     /// Judgement is cubed, so it whitens only near its top: 0.5 gives about 0.056.
     /// </summary>
-    internal static float WhiteAlpha(float flash, float j) => Clamp01(flash * 0.9f + j * j * j * 0.45f);
+    internal static float WhiteAlpha(float flash, float judgement) => Clamp01(flash * 0.9f + judgement * judgement * judgement * 0.45f);
 
     internal const float WhiteFloor = 0.003f;
     internal static readonly float[] WhiteColour = { 1f, 0.9882353f, 0.9607843f };
