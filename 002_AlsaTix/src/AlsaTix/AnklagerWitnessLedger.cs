@@ -165,9 +165,8 @@ internal sealed class AnklagerWitnessLedger<TWatcher> where TWatcher : class
     internal AnklagerStage Stage(TWatcher owner, AnklagerActor actor)
     {
         if (!TryGetKnown(owner, actor, out AnklagerWitnessRecord record)) return AnklagerStage.Peaceful;
-        float score = record.Score;
         AnklagerWitnessSettings settings = _world.Settings;
-        return AnklagerWitnessRules.StageFor(score, in settings);
+        return AnklagerWitnessRules.StageFor(record.Score, in settings);
     }
     internal bool IsKnownGuilty(TWatcher owner, AnklagerActor actor)
     {
@@ -180,9 +179,8 @@ internal sealed class AnklagerWitnessLedger<TWatcher> where TWatcher : class
     internal AnklagerStage GlobalStage(AnklagerActor actor)
     {
         if (!_records.TryGetValue(actor, out AnklagerWitnessRecord record)) return AnklagerStage.Peaceful;
-        float score = record.Score;
         AnklagerWitnessSettings settings = _world.Settings;
-        return AnklagerWitnessRules.StageFor(score, in settings);
+        return AnklagerWitnessRules.StageFor(record.Score, in settings);
     }
     internal AnklagerStage KnownStage(AnklagerActor actor)
     {

@@ -53,7 +53,7 @@ internal sealed class AnklagerWitnessService : IAnklagerLedger, IAnklagerWitness
     /// </summary>
     private static double Now => NetworkManager.Singleton != null
         ? NetworkManager.Singleton.ServerTime.Time
-        : (double)Time.timeAsDouble;
+        : Time.timeAsDouble;
 
     public float Score(AnklagerAI anklager, AnklagerActor actor) => _ledger.Score(anklager, actor);
 
