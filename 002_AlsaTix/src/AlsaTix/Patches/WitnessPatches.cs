@@ -10,21 +10,21 @@ using ObnoTec.Shared;
 namespace AlsaTix.Patches
 {
     /// <summary>
-    /// A single validated reading of "some client's player was hurt here" (§27). Reached
+    /// A single validated reading of "some client's player was hurt here". Reached
     /// from four places because a hit can arrive as any one of them: the local victim's own
     /// <c>DamagePlayer</c>, the victim's <c>KillPlayer</c> fallback, an enemy's victim RPC on
-    /// the victim's client, or the class-blind melee broadcast on every OTHER client (§27.0).
+    /// the victim's client, or the class-blind melee broadcast on every OTHER client.
     /// </summary>
     internal static class WitnessVictim
     {
         /// <summary>
         /// Whether any live Anklager is on this round. When none is, every patch below
-        /// forwards to the original and reports nothing (§27.1).
+        /// forwards to the original and reports nothing.
         /// </summary>
         internal static bool Open => AnklagerWitnessCapture.Open(AnklagerAI.Live.Count);
 
         /// <summary>
-        /// Who attacked <paramref name="player"/>, by live identity (§27.2), decided from the
+        /// Who attacked <paramref name="player"/>, by live identity, decided from the
         /// scope set by the reaching patch and the enemy the player itself names.
         /// </summary>
         internal static AnklagerActor Attacker(PlayerControllerB player)
@@ -37,14 +37,14 @@ namespace AlsaTix.Patches
 
         internal static Vector3 Centre(PlayerControllerB player)
         {
-            // The feet, not the lagged model (§1.13) — §2.6's centre rule, which both seats
-            // share so the victim's own account and the witnesses' agree (§27.3).
+            // The feet, not the lagged model: the same centre the witnesses use, so the
+            // victim's own account and theirs agree.
             return AnklagerWitnessService.Centre(AnklagerActors.From(player), player.transform.position);
         }
     }
 
     /// <summary>
-    /// The local victim's own <c>DamagePlayer</c> (§27.2). Every authority's path ends here
+    /// The local victim's own <c>DamagePlayer</c>. Every authority's path ends here
     /// with a nonzero amount against the living victim, and this prefix is the earliest point
     /// the attacker is still recorded in <c>inAnimationWithEnemy</c>.
     /// </summary>
@@ -52,7 +52,7 @@ namespace AlsaTix.Patches
     internal static class WitnessDamagePlayerPatch
     {
         /// <summary>
-        /// The hit <c>KillPlayer</c> must understand rather than re-report (§27.2). The
+        /// The hit <c>KillPlayer</c> must understand rather than re-report. The
         /// out-set is the snapshot of the previous victim and health, restored by the
         /// finalizer once this call is over.
         /// </summary>
@@ -151,7 +151,7 @@ namespace AlsaTix.Patches
     }
 
     /// <summary>
-    /// A VICTIM's death, from the <c>KillPlayer</c> fallback (§27.2). The attacker, the
+    /// A VICTIM's death, from the <c>KillPlayer</c> fallback. The attacker, the
     /// health before the fatal hit and the centre are snapshotted in the prefix, before the
     /// death takes effect.
     /// </summary>
@@ -203,8 +203,7 @@ namespace AlsaTix.Patches
         [HarmonyPostfix]
         static void KillPlayerPostfix(PlayerControllerB __instance, Death __state)
         {
-            // Only a kill that actually died is reported — against the death count that
-            // owns it (§27.2 / §2.2).
+            // Only a kill that actually died is reported.
             if (!__state.Armed || !AnklagerWitnessCapture.IsReportedDeath(false, __instance.isPlayerDead))
             {
                 return;
@@ -224,8 +223,8 @@ namespace AlsaTix.Patches
     }
 
     /// <summary>
-    /// An enemy's own attack on a player it touches (§27.0). The scope opens on the
-    /// touching enemy for the duration of the call (§27.1). The attribution decision
+    /// An enemy's own attack on a player it touches. The scope opens on the
+    /// touching enemy for the duration of the call. The attribution decision
     /// re-tests the concrete type anyway; this patch only supplies the identity for a path
     /// that carries none.
     /// </summary>
@@ -254,7 +253,7 @@ namespace AlsaTix.Patches
 
     /// <summary>
     /// The ranged and one-off attacks whose damage arrives by an enemy's own victim RPC
-    /// rather than the caller's collider (§27.0) — Jester, Nutcracker, CaveDweller,
+    /// rather than the caller's collider — Jester, Nutcracker, CaveDweller,
     /// Centipede, GiantKiwi, RadMech, RedLocust.
     /// </summary>
     [HarmonyPatch]
@@ -316,7 +315,7 @@ namespace AlsaTix.Patches
 
     /// <summary>
     /// The class-blind melee broadcast every client receives for a hit from another
-    /// client (§27.0 / G.1). It carries no attacker, so the scope names whatever
+    /// client. It carries no attacker, so the scope names whatever
     /// <see cref="VictimRpc"/> maps the hitting slot to.
     /// </summary>
     [HarmonyPatch(typeof(PlayerControllerB), nameof(PlayerControllerB.DamagePlayerFromOtherClientClientRpc))]
@@ -338,8 +337,8 @@ namespace AlsaTix.Patches
     }
 
     /// <summary>
-    /// A shotgun shot (§27.0). A gun held by an enemy is that enemy's <c>heldByEnemy</c>
-    /// (§1.8), so the scope opens on that enemy and closes over the whole shot; a gun held
+    /// A shotgun shot. A gun held by an enemy is that enemy's <c>heldByEnemy</c>,
+    /// so the scope opens on that enemy and closes over the whole shot; a gun held
     /// by a player names that player.
     /// </summary>
     [HarmonyPatch(typeof(ShotgunItem), nameof(ShotgunItem.ShootGun))]
