@@ -12,13 +12,12 @@ internal static class AnklagerChatLines
     internal const float WrathCooldownSeconds = 90f;
 
     /// <summary>
-    /// Rate of the "dares to harm" line. NoteOutrage in the ledger uses the same 12 seconds as a
-    /// literal.
+    /// Rate of the "dares to harm" line. NoteOutrage in the ledger uses it too.
     /// </summary>
     internal const float DaresToHarmCooldownSeconds = 12f;
 
     /// <summary>
-    /// TakeMendsLine in the ledger uses the same 45 seconds as a literal.
+    /// TakeMendsLine in the ledger uses it too.
     /// </summary>
     internal const float MendsCooldownSeconds = 45f;
 

@@ -212,7 +212,6 @@ internal sealed class AnklagerFavorLedger
     {
         if (_records.TryGetValue(victim, out Record record))
         {
-            // Same 12 seconds as DaresToHarmCooldownSeconds.
             record.NextOutrage = now + AnklagerChatLines.DaresToHarmCooldownSeconds;
         }
     }
@@ -357,7 +356,6 @@ internal sealed class AnklagerFavorLedger
             return false;
         }
 
-        // Same 45 seconds as MendsCooldownSeconds.
         record.NextMends = now + AnklagerChatLines.MendsCooldownSeconds;
         return true;
     }
@@ -425,7 +423,6 @@ internal sealed class AnklagerFavorLedger
     /// no more often than the interval.</summary>
     internal bool RemindTick(double now)
     {
-        // Same 300 seconds as WatchesOverIntervalSeconds.
         return Due(ref _nextRemind, now, AnklagerChatLines.WatchesOverIntervalSeconds);
     }
 
