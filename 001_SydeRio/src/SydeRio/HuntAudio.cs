@@ -55,7 +55,7 @@ internal static class HuntAudio
     /// The array lengths set how many numbered clips Load asks for.
     /// </summary>
     internal static readonly AudioClip[] Steps = new AudioClip[StepCount];
-    internal static readonly AudioClip[] Speech = new AudioClip[7];
+    internal static readonly AudioClip[] Speech = new AudioClip[HuntSpeech.LineCount];
 
     internal static AudioClip IdleLoop { get; private set; }
 

@@ -29,10 +29,10 @@ public sealed class LocustAI : EnemyAI
     /// <summary>
     /// Six TV slots; the watched mask uses bits 0..5.
     /// </summary>
-    private readonly LocustTvView[] _tvs = new LocustTvView[6];
+    private readonly LocustTvView[] _tvs = new LocustTvView[BroadcastSettings.MaxTvSlots];
     /// <summary>Cached per TV on the server: where a watcher can look, and which way that TV faces.</summary>
-    private readonly Vector3[] _tvWatchPoints = new Vector3[6];
-    private readonly Vector3[] _tvForwards = new Vector3[6];
+    private readonly Vector3[] _tvWatchPoints = new Vector3[BroadcastSettings.MaxTvSlots];
+    private readonly Vector3[] _tvForwards = new Vector3[BroadcastSettings.MaxTvSlots];
 
     private readonly ServerOwnershipGuard _ownership = new ServerOwnershipGuard();
     private readonly NetworkVariable<EmergenceSnapshot> _emergence = new NetworkVariable<EmergenceSnapshot>();
@@ -50,11 +50,11 @@ public sealed class LocustAI : EnemyAI
     /// <summary>
     /// The probe buffers hold 16 entries, like ProbeHitCapacity; a full buffer counts as blocked.
     /// </summary>
-    private readonly Collider[] _huntProbeColliders = new Collider[16];
-    private readonly RaycastHit[] _huntProbeHits = new RaycastHit[16];
-    private readonly float[] _huntProbeBottoms = new float[16];
-    private readonly float[] _huntProbeTops = new float[16];
-    private readonly Collider[] _huntProbeSpanColliders = new Collider[16];
+    private readonly Collider[] _huntProbeColliders = new Collider[ProbeHitCapacity];
+    private readonly RaycastHit[] _huntProbeHits = new RaycastHit[ProbeHitCapacity];
+    private readonly float[] _huntProbeBottoms = new float[ProbeHitCapacity];
+    private readonly float[] _huntProbeTops = new float[ProbeHitCapacity];
+    private readonly Collider[] _huntProbeSpanColliders = new Collider[ProbeHitCapacity];
 
     private const int BladeSweepSubsteps = 3;
     private const float EntryBloodSplatterScale = 0.65f;
@@ -463,7 +463,7 @@ public sealed class LocustAI : EnemyAI
         if (victim == null || victim.isPlayerDead || !victim.isPlayerControlled) return;
         Vector3 delta = victim.transform.position - transform.position;
         // 100 is 10 m squared; a victim farther away is left alive.
-        if (delta.sqrMagnitude > 100f)
+        if (delta.sqrMagnitude > LocustRagdollImpale.MaxVictimVerifyDistanceSq)
         {
             Plugin.Log.LogInfo($"[Locust] impale kill skipped slot {slot}: player too far (teleported)");
             return;
@@ -710,7 +710,7 @@ public sealed class LocustAI : EnemyAI
         {
             creatureAnimator.speed = 1f;
             PlayAnimationOfCurrentState();
-            HuntClip clip = currentBehaviourStateIndex == 1 ? HuntClip.CrouchIdle : HuntClip.Idle;
+            HuntClip clip = currentBehaviourStateIndex == (int)LocustState.Crouched ? HuntClip.CrouchIdle : HuntClip.Idle;
             creatureAnimator.CrossFadeInFixedTime(HuntGait.StateName(clip), GaitCrossFade, 0, 0f);
         }
         if (creatureVoice != null) creatureVoice.Stop();
@@ -842,7 +842,7 @@ public sealed class LocustAI : EnemyAI
     private double NextReactivationDelay()
     {
         // Without settings (for example on a client, or with no TV prefab), the delay is 35 s.
-        if (_broadcastSettings == null) return 35d;
+        if (_broadcastSettings == null) return BroadcastSettings.DefaultReactivationMinSeconds;
         return Random.Range(_broadcastSettings.ReactivationMinSeconds, _broadcastSettings.ReactivationMaxSeconds);
     }
 
@@ -1051,7 +1051,7 @@ public sealed class LocustAI : EnemyAI
         EmergenceSnapshot emergence = _emergence.Value;
         // EmergeTvIndex of byte.MaxValue means no emerge TV.
         bool leavingForBreakRoom = presented.CurrentPhase == BroadcastPhase.Ready
-                                || (emergence.CurrentStage == EmergenceStage.Climbing && presented.EmergeTvIndex != byte.MaxValue);
+                                || (emergence.CurrentStage == EmergenceStage.Climbing && presented.EmergeTvIndex != BroadcastSnapshot.NoTvIndex);
         int tvCount = Math.Min((int)presented.TvCount, _tvs.Length);
         for (int i = 0; i < tvCount; i++)
         {
@@ -1281,7 +1281,7 @@ public sealed class LocustAI : EnemyAI
         if (requireStand && standResult == StandResult.NoNavMesh)
         {
             // An unreachable stand point is refused; the ship door then falls back to a facility TV.
-            Plugin.Log.LogWarning($"Locust emergence refused: the agent cannot be placed within {ProbeSpacingRadii} m of stand point {stand}");
+            Plugin.Log.LogWarning($"Locust emergence refused: the agent cannot be placed within {EmergenceRules.StandSearchMeters} m of stand point {stand}");
             return false;
         }
         _emergenceStandPoint = stand;
@@ -1296,7 +1296,7 @@ public sealed class LocustAI : EnemyAI
         if (standResult == StandResult.Snapped)
             Plugin.Log.LogWarning($"Locust emergence: NavMesh {warpDistance:0.00} m from stand point {stand}; the body steps that far at the end");
         else if (standResult == StandResult.NoNavMesh)
-            Plugin.Log.LogWarning($"Locust emergence: no NavMesh within {ProbeSpacingRadii} m of stand point {stand}; the Locust will stand shown and inert");
+            Plugin.Log.LogWarning($"Locust emergence: no NavMesh within {EmergenceRules.StandSearchMeters} m of stand point {stand}; the Locust will stand shown and inert");
         return true;
     }
 
@@ -1312,9 +1312,9 @@ public sealed class LocustAI : EnemyAI
     private bool SampleEmergenceStand(Vector3 stand, out NavMeshHit hit)
     {
         hit = default;
-        // The search radius is ProbeSpacingRadii (1.5), the same figure the emergence log lines
+        // The search radius is EmergenceRules.StandSearchMeters (1.5), the same figure the emergence log lines
         // quote in metres.
-        return agent != null && NavMesh.SamplePosition(stand, out hit, ProbeSpacingRadii, new NavMeshQueryFilter { agentTypeID = agent.agentTypeID, areaMask = agent.areaMask });
+        return agent != null && NavMesh.SamplePosition(stand, out hit, EmergenceRules.StandSearchMeters, new NavMeshQueryFilter { agentTypeID = agent.agentTypeID, areaMask = agent.areaMask });
     }
 
     private void EmergencePresent(in EmergenceSnapshot snapshot)
@@ -1521,7 +1521,7 @@ public sealed class LocustAI : EnemyAI
         }
         else
         {
-            Plugin.Log.LogWarning($"Locust emergence: no hunt at {transform.position} (searched {ProbeSpacingRadii} m " +
+            Plugin.Log.LogWarning($"Locust emergence: no hunt at {transform.position} (searched {EmergenceRules.StandSearchMeters} m " +
                                   $"round stand point {_emergenceStandPoint}); stand {_emergenceStand}, on NavMesh {onNavMesh}; it stays shown and inert");
         }
     }
@@ -1538,7 +1538,7 @@ public sealed class LocustAI : EnemyAI
     {
         CapsuleCollider capsule = GetComponent<CapsuleCollider>();
         if (capsule != null)
-            _huntBody = new HuntBody(capsule.height * transform.lossyScale.y / 2.772f);
+            _huntBody = new HuntBody(capsule.height * transform.lossyScale.y / HuntBody.SourceStandHeight);
         // GetLayerIndex gives -1 when there is no Speak layer; every use of _huntSpeakLayer checks
         // for that.
         if (creatureAnimator != null) _huntSpeakLayer = creatureAnimator.GetLayerIndex(SpeakLayerName);
@@ -2258,9 +2258,9 @@ public sealed class LocustAI : EnemyAI
     {
         if (ship == null) { startRoot = drop = stand = Vector3.zero; yaw = 0f; return false; }
         // The offsets are in ship space, so the pose follows the ship transform wherever it sits.
-        Vector3 yardRoot = ship.TransformPoint(new Vector3(8.795f, -0.042f, -7.169f));
-        drop = ship.TransformVector(new Vector3(-1.001f, 0f, -0.057f));
-        yaw = ship.eulerAngles.y + 258.69f;
+        Vector3 yardRoot = ship.TransformPoint(new Vector3(ShipScreenGeometry.EndRootX, ShipScreenGeometry.EndRootY, ShipScreenGeometry.EndRootZ));
+        drop = ship.TransformVector(new Vector3(ShipScreenGeometry.DropX, ShipScreenGeometry.DropY, ShipScreenGeometry.DropZ));
+        yaw = ship.eulerAngles.y + ShipScreenGeometry.Yaw;
         // The start root sits one drop behind the yard point, so the root lands on the yard point
         // once the full drop has played.
         startRoot = yardRoot - drop;

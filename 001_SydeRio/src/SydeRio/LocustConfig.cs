@@ -3,6 +3,8 @@ using System.IO;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using ObnoTec.Shared;
+using SydeRio.Broadcast;
+using SydeRio.ShipDoor;
 
 namespace SydeRio
 {
@@ -77,13 +79,13 @@ namespace SydeRio
                 PowerLevel = config.Bind(SectionSpawning, "PowerLevel", 3f,
                     new ConfigDescription("Indoor enemy power budget cost for each instance of The Locust.",
                         new AcceptableValueRange<float>(0.5f, 20f)));
-                FacilityTvCount = config.Bind(SectionBroadcast, "FacilityTvCount", 3,
+                FacilityTvCount = config.Bind(SectionBroadcast, "FacilityTvCount", BroadcastSettings.DefaultFacilityTvCount,
                     new ConfigDescription(
                         "Number of facility TVs placed in distinct interior rooms per instance of The Locust. One starts on and the rest start off. Host-only.",
-                        new AcceptableValueRange<int>(1, 6)));
+                        new AcceptableValueRange<int>(1, BroadcastSettings.MaxTvSlots)));
                 // With defaults, one watched TV fills the charge in 120 / 3 = 40 seconds, per
                 // these descriptions.
-                EmergeSeconds = config.Bind(SectionBroadcast, "EmergeSeconds", 120f,
+                EmergeSeconds = config.Bind(SectionBroadcast, "EmergeSeconds", BroadcastSettings.DefaultEmergeSeconds,
                     new ConfigDescription(
                         "Seconds one active TV broadcasts before The Locust is ready to come out, while nobody watches. Additional active TVs fill charge faster. Host-only.",
                         new AcceptableValueRange<float>(10f, 1800f)));
@@ -91,22 +93,22 @@ namespace SydeRio
                     new ConfigDescription(
                         "How many times faster the charge fills while at least one living player watches an active screen. Host-only.",
                         new AcceptableValueRange<float>(1f, 10f)));
-                ReactivationMinSeconds = config.Bind(SectionBroadcast, "ReactivationMinSeconds", 35f,
+                ReactivationMinSeconds = config.Bind(SectionBroadcast, "ReactivationMinSeconds", BroadcastSettings.DefaultReactivationMinSeconds,
                     new ConfigDescription(
                         "Shortest cooldown in seconds before The Locust wakes a switched-off facility TV back on. Host-only.",
                         new AcceptableValueRange<float>(5f, 600f)));
                 // Shares the minimum's range, so a maximum below the minimum still passes the
                 // bounds check.
-                ReactivationMaxSeconds = config.Bind(SectionBroadcast, "ReactivationMaxSeconds", 65f,
+                ReactivationMaxSeconds = config.Bind(SectionBroadcast, "ReactivationMaxSeconds", BroadcastSettings.DefaultReactivationMaxSeconds,
                     new ConfigDescription(
                         "Longest cooldown in seconds before The Locust wakes a switched-off facility TV back on; a value below the minimum is swapped with it. Host-only.",
                         new AcceptableValueRange<float>(5f, 600f)));
                 // At the default rate, a full charge of 1 drains in 1 / 0.004 = 250 seconds.
-                OffChargeDecayPerSecond = config.Bind(SectionBroadcast, "OffChargeDecayPerSecond", 0.004f,
+                OffChargeDecayPerSecond = config.Bind(SectionBroadcast, "OffChargeDecayPerSecond", BroadcastSettings.DefaultOffChargeDecayPerSecond,
                     new ConfigDescription(
                         "Emergence charge lost per second (0 to 1 scale) while every facility TV is switched off. 0 pauses charge without decaying. Host-only.",
                         new AcceptableValueRange<float>(0f, 0.25f)));
-                TvAudioMaxDistance = config.Bind(SectionBroadcast, "TvAudioMaxDistance", 36f,
+                TvAudioMaxDistance = config.Bind(SectionBroadcast, "TvAudioMaxDistance", BroadcastSettings.DefaultTvAudioMaxDistance,
                     new ConfigDescription(
                         "Maximum distance in metres at which an active facility TV can be heard across rooms and corridors.",
                         new AcceptableValueRange<float>(10f, 80f)));
@@ -161,30 +163,30 @@ namespace SydeRio
                     new ConfigDescription(
                         "Seconds without a living player near any facility TV (in front of a screen, looking toward it within 20 m with a clear line of sight) before "
                         + "The Locust begins flashing the ship's monitors. 0 turns this rule off. Host-only.",
-                        new AcceptableValueRange<float>(0f, 3600f)));
+                        new AcceptableValueRange<float>(0f, ShipDoorSettings.MaxSeconds)));
                 NobodyInsideSeconds = config.Bind(SectionShipDoor, "NobodyInsideSeconds", 60f,
                     new ConfigDescription(
                         "Seconds every living player has been outside the facility (in the ship or out on the moon) before The Locust begins flashing the ship's "
                         + "monitors. 0 turns this rule off. Host-only.",
-                        new AcceptableValueRange<float>(0f, 3600f)));
-                AllTvsOffShipProbeSeconds = config.Bind(SectionShipDoor, "AllTvsOffShipProbeSeconds", 25f,
+                        new AcceptableValueRange<float>(0f, ShipDoorSettings.MaxSeconds)));
+                AllTvsOffShipProbeSeconds = config.Bind(SectionShipDoor, "AllTvsOffShipProbeSeconds", ShipDoorSettings.DefaultAllTvsOffShipProbeSeconds,
                     new ConfigDescription(
                         "Seconds all facility TVs can remain switched off while at least one living player is inside the ship before The Locust begins flashing the ship's "
                         + "monitors. 0 turns this rule off. Host-only.",
-                        new AcceptableValueRange<float>(0f, 3600f)));
-                ShipFlashingEmergeSeconds = config.Bind(SectionShipDoor, "ShipFlashingEmergeSeconds", 18f,
+                        new AcceptableValueRange<float>(0f, ShipDoorSettings.MaxSeconds)));
+                ShipFlashingEmergeSeconds = config.Bind(SectionShipDoor, "ShipFlashingEmergeSeconds", ShipDoorSettings.DefaultShipFlashingEmergeSeconds,
                     new ConfigDescription(
                         "Seconds the ship's monitor can remain powered on while flashing before The Locust takes over the monitors and crawls out. Builds slightly faster while "
                         + "a player is inside the ship. Host-only.",
-                        new AcceptableValueRange<float>(3f, 300f)));
-                ShipOffClearSeconds = config.Bind(SectionShipDoor, "ShipOffClearSeconds", 5f,
+                        new AcceptableValueRange<float>(ShipDoorSettings.MinFlashingEmergeSeconds, ShipDoorSettings.MaxFlashingEmergeSeconds)));
+                ShipOffClearSeconds = config.Bind(SectionShipDoor, "ShipOffClearSeconds", ShipDoorSettings.DefaultShipOffClearSeconds,
                     new ConfigDescription(
                         "Seconds the ship's monitor must remain powered off while flashing to stop buildup and clear the warning. Host-only.",
-                        new AcceptableValueRange<float>(1f, 60f)));
-                ShipProbeCooldownSeconds = config.Bind(SectionShipDoor, "ShipProbeCooldownSeconds", 45f,
+                        new AcceptableValueRange<float>(ShipDoorSettings.MinOffClearSeconds, ShipDoorSettings.MaxOffClearSeconds)));
+                ShipProbeCooldownSeconds = config.Bind(SectionShipDoor, "ShipProbeCooldownSeconds", ShipDoorSettings.DefaultShipProbeCooldownSeconds,
                     new ConfigDescription(
                         "Cooldown in seconds after clearing ship monitor flashing before The Locust can probe the ship again. Host-only.",
-                        new AcceptableValueRange<float>(0f, 600f)));
+                        new AcceptableValueRange<float>(0f, ShipDoorSettings.MaxProbeCooldownSeconds)));
             }
         }
 

@@ -121,7 +121,7 @@ internal sealed class LocustRagdollImpale
         bladeBase = needle.position;
         // Blade tip is 1.0668 units along the needle's local Y axis. TransformPoint applies the
         // bone's scale and rotation to that offset.
-        bladeTip = needle.TransformPoint(new Vector3(0f, 1.0668f, 0f));
+        bladeTip = needle.TransformPoint(new Vector3(0f, HuntAttackCatalog.NeedleBladeLocalLength, 0f));
         return true;
     }
 
@@ -234,7 +234,7 @@ internal sealed class LocustRagdollImpale
         _pinnedBody = null;
         _pinnedTorso = null;
         // After this deadline, TryAttachPendingPin drops the pin if the body never appeared.
-        _pinPendingDeadline = now + PostFlingSnapThresholdMeters;
+        _pinPendingDeadline = now + HuntAttackRules.MaxPendingBodyWaitSeconds;
         _awaitingFlingRpc = false;
         _awaitingFlingDeadline = 0f;
 
@@ -323,7 +323,7 @@ internal sealed class LocustRagdollImpale
             _pendingFlingReleasePos = releasePos;
             _pendingFlingVelocity = flingVelocity;
             // The queued fling expires after this deadline in TickPendingFling.
-            _pendingFlingDeadline = now + PostFlingSnapThresholdMeters;
+            _pendingFlingDeadline = now + HuntAttackRules.MaxPendingBodyWaitSeconds;
         }
     }
 
@@ -494,7 +494,7 @@ internal sealed class LocustRagdollImpale
         }
 
         // No body has spawned yet. It counts as lost only after contactElapsed exceeds 1.5.
-        return contactElapsed > PostFlingSnapThresholdMeters;
+        return contactElapsed > HuntAttackRules.MaxPendingBodyWaitSeconds;
     }
 
     internal static Rigidbody? ResolveTorso(DeadBodyInfo? body)
@@ -924,16 +924,16 @@ internal sealed class LocustRagdollImpale
             return;
         }
 
-        _socketR = _locustRoot.Find("VisualRoot/Locust_Rig/Locust/Root/SMILE/LowerTorso/MiddleTorso/UpperTorso/UpperArm.R/LowerArm.R/Needle.R/ImpaleSocket")
-            ?? PrefabPrep.FindChildRecursive(_locustRoot, "ImpaleSocket", false);
-        _socketL = _locustRoot.Find("VisualRoot/Locust_Rig/Locust/Root/SMILE/LowerTorso/MiddleTorso/UpperTorso/UpperArm.L/LowerArm.L/Needle.L/ImpaleSocket.L")
-            ?? PrefabPrep.FindChildRecursive(_locustRoot, "ImpaleSocket.L", false);
+        _socketR = _locustRoot.Find(HuntAttackCatalog.RightSocketPath)
+            ?? PrefabPrep.FindChildRecursive(_locustRoot, HuntAttackCatalog.RightSocketBoneName, false);
+        _socketL = _locustRoot.Find(HuntAttackCatalog.LeftSocketPath)
+            ?? PrefabPrep.FindChildRecursive(_locustRoot, HuntAttackCatalog.LeftSocketBoneName, false);
         _needleR = _socketR != null && _socketR.parent != null
             ? _socketR.parent
-            : PrefabPrep.FindChildRecursive(_locustRoot, "Needle.R", false);
+            : PrefabPrep.FindChildRecursive(_locustRoot, HuntAttackCatalog.RightNeedleBoneName, false);
         _needleL = _socketL != null && _socketL.parent != null
             ? _socketL.parent
-            : PrefabPrep.FindChildRecursive(_locustRoot, "Needle.L", false);
+            : PrefabPrep.FindChildRecursive(_locustRoot, HuntAttackCatalog.LeftNeedleBoneName, false);
 
         if (_needleR == null || _needleL == null || _socketR == null || _socketL == null)
         {

@@ -169,7 +169,7 @@ namespace SydeRio
 
                 if (decision.ShouldRequestGib &&
                     LocustBloodFxBridge.RequestCorpseImpactGib(entry.Slot,
-                        "Creature.ThrowImpact", hitPoint, surfaceNormal,
+                        LocustBloodFxBridge.ThrowImpactSourceKey, hitPoint, surfaceNormal,
                         impactVelocity))
                 {
                     Plugin.Log?.LogInfo(string.Format(
@@ -229,7 +229,7 @@ namespace SydeRio
 
                 if (SweepWorld(prevPos, direction, distance + SweepLookAheadMeters,
                         solidMask, out Vector3 point, out Vector3 normal) &&
-                    -Vector3.Dot(sweepVelocity, normal) >= 2f)
+                    -Vector3.Dot(sweepVelocity, normal) >= HuntImpalePhysics.MinImpactSpeedMps)
                 {
                     hitPoint = point;
                     hitNormal = normal;
@@ -255,7 +255,7 @@ namespace SydeRio
                         0.45f, 1.5f);
                     if (SweepWorld(prevPos, direction, range, solidMask,
                             out Vector3 point, out Vector3 normal) &&
-                        -Vector3.Dot(prevVel, normal) >= 2f)
+                        -Vector3.Dot(prevVel, normal) >= HuntImpalePhysics.MinImpactSpeedMps)
                     {
                         hitPoint = point;
                         hitNormal = normal;

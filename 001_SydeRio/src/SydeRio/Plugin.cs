@@ -157,7 +157,7 @@ public sealed class Plugin : BaseUnityPlugin
 
         PrefabPrep.AssignNetworkHash(prefab, "zenririx.lethalcompany.locust.Locust", Log);
 
-        ScanNodeRepair.SetMaxRange(prefab, 15);
+        ScanNodeRepair.SetMaxRange(prefab, ScanRange.Indoor);
 
         foreach (ScanNodeProperties scanNode in prefab.GetComponentsInChildren<ScanNodeProperties>(true))
         {
@@ -170,7 +170,7 @@ public sealed class Plugin : BaseUnityPlugin
         locustAi.updatePositionThreshold = 0.3f;
         locustAi.creatureAnimator = animator;
         NavMeshAgent ai = PrefabPrep.GetOrAddComponent<NavMeshAgent>(prefab);
-        ai.radius = 0.512f;
+        ai.radius = LocustDimensions.BodyRadius;
         // capsule and head are non-null here, because the missing-part check above returned
         // otherwise.
         ai.height = capsule!.height;
@@ -205,7 +205,7 @@ public sealed class Plugin : BaseUnityPlugin
                 name = names[index],
                 IsAnimTrigger = false,
                 parameterString = "Crouched",
-                boolValue = index == 1
+                boolValue = index == (int)LocustState.Crouched
             };
         }
 
