@@ -96,7 +96,7 @@ internal sealed class LocustTvView : System.IDisposable
         // root's local space, so it also holds when Screen2 is offset or rotated under the root.
         ScreenCentreLocal = liveMesh != null && liveMesh.sharedMesh != null
             ? _root.transform.InverseTransformPoint(liveScreen.TransformPoint(liveMesh.sharedMesh.bounds.center))
-            : new Vector3(0.14000002f, 2.0536f, 0.3834f);
+            : new Vector3(TvGeometry.ScreenCentreX, TvGeometry.ScreenCentreY, TvGeometry.ScreenZ);
 
         var screenRenderer = liveScreen.GetComponent<Renderer>();
         // Read the picture before the copy replaces the shared material. The copy belongs to this
@@ -117,7 +117,7 @@ internal sealed class LocustTvView : System.IDisposable
         _hasIcon = _trigger.hoverIcon != null;
 
         // A fixed 3D source at the screen, on the facility rolloff curve.
-        float maxDistance = Plugin.ModConfig != null ? Plugin.ModConfig.TvAudioMaxDistance.Value : 36f;
+        float maxDistance = Plugin.ModConfig != null ? Plugin.ModConfig.TvAudioMaxDistance.Value : BroadcastSettings.DefaultTvAudioMaxDistance;
         _sound = new ScreenAudio(_root.transform, $"Tv{tvIndex + 1}", ScreenCentreLocal,
             ScreenAudio.FacilityMinDistance, maxDistance, true);
         Plugin.Log.LogInfo($"Locust TV #{tvIndex + 1} built at {pose.Position} yaw {pose.Yaw:0.#}");
@@ -172,7 +172,7 @@ internal sealed class LocustTvView : System.IDisposable
     {
         return pose.Position
             + Quaternion.Euler(0f, pose.Yaw, 0f)
-              * new Vector3(0.14000002f, 2.0536f, 0.3834f + depthInFront);
+              * new Vector3(TvGeometry.ScreenCentreX, TvGeometry.ScreenCentreY, TvGeometry.ScreenZ + depthInFront);
     }
 
     /// <summary>

@@ -29,7 +29,7 @@ internal static class StaticNoise
     // Tuning-in static: a grey grain, every fourth row dimmed like a scanline.
     private static Texture2D[] BakeFrames()
     {
-        var frames = new Texture2D[12];
+        var frames = new Texture2D[BroadcastRules.StaticFrameCount];
         var pixels = new Color32[FrameWidth * FrameHeight];
         // A fixed seed makes every client bake the same frames. One state runs through all twelve
         // frames, so each frame differs from the others.

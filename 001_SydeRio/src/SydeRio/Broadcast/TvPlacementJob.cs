@@ -38,7 +38,7 @@ internal sealed class TvPlacementJob : IDisposable
     {
         LocustConfig config = Plugin.ModConfig;
         // Counts below 1 become 1 and counts above 6 become 6.
-        _targetCount = Mathf.Clamp(targetCount, 1, 6);
+        _targetCount = Mathf.Clamp(targetCount, 1, BroadcastSettings.MaxTvSlots);
         // A pick never prefers a tile.
         Tile preferred = fromPick ? null : FindTile(spawnPosition);
         string coords = FormattableString.Invariant(
@@ -92,22 +92,22 @@ internal sealed class TvPlacementJob : IDisposable
     /// <summary>Per-Tick budget spent inside the budgeted build, milliseconds.</summary>
     private const double FrameBudgetMs = 3.0;
     private const int AllLayers = ~0;
-    private static readonly Vector3 BodyCentre = new Vector3(0f, 1.4599999f, -0.001f);
-    private static readonly Vector3 BodySize = new Vector3(1.152f, 2.9199998f, 0.85499996f);
+    private static readonly Vector3 BodyCentre = new Vector3(TvGeometry.BodyCentreX, TvGeometry.BodyCentreY, TvGeometry.BodyCentreZ);
+    private static readonly Vector3 BodySize = new Vector3(TvGeometry.BodyWidth, TvGeometry.BodyHeight, TvGeometry.BodyDepth);
     /// <summary>
     /// These are in the body's local space: a centre at (0.14, 2.0536) and four corners 0.304 m off
     /// it, a square 0.608 m on a side.
     /// </summary>
     private static readonly Vector3[] ScreenPoints =
     {
-        new Vector3(0.14000002f, 2.0536f, 0.3834f),
-        new Vector3(-0.16399999f, 1.7496f, 0.3834f),
-        new Vector3(0.444f, 1.7496f, 0.3834f),
-        new Vector3(-0.16399999f, 2.3576f, 0.3834f),
-        new Vector3(0.444f, 2.3576f, 0.3834f),
+        new Vector3(TvGeometry.ScreenCentreX, TvGeometry.ScreenCentreY, TvGeometry.ScreenZ),
+        new Vector3(TvGeometry.ScreenLeft, TvGeometry.ScreenBottom, TvGeometry.ScreenZ),
+        new Vector3(TvGeometry.ScreenRight, TvGeometry.ScreenBottom, TvGeometry.ScreenZ),
+        new Vector3(TvGeometry.ScreenLeft, TvGeometry.ScreenTop, TvGeometry.ScreenZ),
+        new Vector3(TvGeometry.ScreenRight, TvGeometry.ScreenTop, TvGeometry.ScreenZ),
     };
     /// <summary>Free height required above the seat, metres.</summary>
-    private static readonly float RequiredHeadroom = TvPlacementRules.RequiredHeadroom(3.495f);
+    private static readonly float RequiredHeadroom = TvPlacementRules.RequiredHeadroom(LocustDimensions.CrawlOutTop);
     private const int MapHazardsMask = 1 << 21;
     /// <summary>
     /// The single slot is enough because the probes only need to know whether anything overlaps,
@@ -351,7 +351,7 @@ internal sealed class TvPlacementJob : IDisposable
             return false;
         }
         // The retry wait is 5 s, measured on the caller's clock.
-        _retryAt = now + 5.0;
+        _retryAt = now + TvPlacementRules.RetryIntervalSeconds;
         // The retry notice is logged only on the first sweep.
         if (_sweeps == 1)
         {
@@ -715,7 +715,7 @@ internal sealed class TvPlacementJob : IDisposable
     /// </summary>
     private static float FreeHeight(Vector3 position, Quaternion rotation, out Collider blocker)
     {
-        Vector3 probe = new Vector3(0.576f, (RequiredHeadroom - FloorGap) * 0.5f, 0.512f);
+        Vector3 probe = new Vector3(TvGeometry.CrawlOutHalfWidth, (RequiredHeadroom - FloorGap) * 0.5f, LocustDimensions.BodyRadius);
         Vector3 centre = rotation * new Vector3(0f, 0f, 0.8954f);
         Vector3 at = new Vector3(position.x + centre.x, position.y + FloorGap + probe.y, position.z + centre.z);
         blocker = null;

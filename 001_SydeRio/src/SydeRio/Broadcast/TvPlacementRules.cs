@@ -271,7 +271,7 @@ namespace SydeRio.Broadcast
         {
             // Step 0 keeps the setting, and a ring of 1 or less is never shrunk. Larger rings cap
             // at 1.25 on step 1 and at 1 after that, so a ring of 2 gives 2, 1.25, 1.
-            return step == 0 || ring <= 1f ? ring : Math.Min(ring, step == 1 ? RingStepMeters : 1f);
+            return step == 0 || ring <= RingFloorMeters ? ring : Math.Min(ring, step == 1 ? RingStepMeters : RingFloorMeters);
         }
 
         private static bool Expired(double startedAt, double now)
