@@ -412,7 +412,7 @@ internal static class ShipDoorTimeline
     {
         float charge = TvScreenFlipbook.SanitizeCharge(flashCharge);
         if (charge >= 0.85f) return 2;
-        return charge >= 0.5f ? (byte)1 : (byte)0;
+        return charge >= HighChargeThreshold ? (byte)1 : (byte)0;
     }
 
     internal static TvFlipbookSample MapFlipbook(MonitorStage stage, float flashCharge, double elapsedSeconds)
@@ -427,11 +427,11 @@ internal static class ShipDoorTimeline
             {
                 float charge = TvScreenFlipbook.SanitizeCharge(flashCharge);
                 // Same thresholds as FlashChargeBucket.
-                if (charge < 0.5f)
+                if (charge < HighChargeThreshold)
                     return TvScreenFlipbook.SampleLoop(TvScreenStage.BackToWall, elapsed);
                 return charge < 0.85f
-                    ? TvScreenFlipbook.SampleSubRange(TvScreenStage.HittingGlass, 0, 32, 12f, elapsed)
-                    : TvScreenFlipbook.SampleSubRange(TvScreenStage.HittingGlass, 32, 32, 12f, elapsed);
+                    ? TvScreenFlipbook.SampleSubRange(TvScreenStage.HittingGlass, TvScreenFlipbook.EarlyBreakFrameStart, TvScreenFlipbook.EarlyBreakFrameCount, TvScreenFlipbook.HittingGlassFps, elapsed)
+                    : TvScreenFlipbook.SampleSubRange(TvScreenStage.HittingGlass, TvScreenFlipbook.IntenseBreakFrameStart, TvScreenFlipbook.IntenseBreakFrameCount, TvScreenFlipbook.HittingGlassFps, elapsed);
             }
             case MonitorStage.Picture:
             {
@@ -441,7 +441,7 @@ internal static class ShipDoorTimeline
             }
             case MonitorStage.CrawlOut:
                 // The crawl-out reuses the high-charge face range.
-                return TvScreenFlipbook.SampleSubRange(TvScreenStage.HittingGlass, 32, 32, 12f, elapsed);
+                return TvScreenFlipbook.SampleSubRange(TvScreenStage.HittingGlass, TvScreenFlipbook.IntenseBreakFrameStart, TvScreenFlipbook.IntenseBreakFrameCount, TvScreenFlipbook.HittingGlassFps, elapsed);
             default:
                 return TvScreenFlipbook.SampleFrame(TvScreenStage.Static, 0);
         }

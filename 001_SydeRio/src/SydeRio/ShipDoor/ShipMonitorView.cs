@@ -127,7 +127,7 @@ namespace SydeRio.ShipDoor
             // terms, converted to local units by the largest absolute scale axis. Example: a scale
             // of 2 gives 0.002 local units. A zero scale gives no push instead of dividing by
             // zero.
-            float push = biggest > 0f ? 0.004f / biggest : 0f;
+            float push = biggest > 0f ? ShipScreenGeometry.PushMeters / biggest : 0f;
 
             // Each face gets its own copy, so per-frame texture and offset changes never touch the
             // TV prefab's shared material or each other.
@@ -165,8 +165,8 @@ namespace SydeRio.ShipDoor
             // Cell crop fits one 256x256 atlas cell to the map aspect. Legacy crop fits the live
             // picture's own size, and is identity when there is no picture.
             ShipScreenGeometry.PictureCrop(
-                256,
-                256,
+                TvScreenFlipbook.CellPixels,
+                TvScreenFlipbook.CellPixels,
                 out _cellCropScaleU,
                 out _cellCropScaleV,
                 out _cellCropOffsetU,
@@ -201,8 +201,8 @@ namespace SydeRio.ShipDoor
                 _root.transform,
                 "ShipMonitor",
                 Average(ShipScreenGeometry.MapPositions),
-                2.5f,
-                24f,
+                ScreenAudio.ShipMinDistance,
+                ScreenAudio.ShipMaxDistance,
                 false);
             AudioClip[] speech = Plugin.TvSpeech;
             // A null speech array gives no lines; a null clip counts as zero seconds.
@@ -317,7 +317,7 @@ namespace SydeRio.ShipDoor
             bool found = FindScreen(out MeshRenderer screen, out Mesh mesh);
             GameObject tv = Plugin.LocustTvPrefab;
             Transform liveScreen = tv != null
-                ? tv.transform.Find("VisualRoot/LocustTV/Screen2")
+                ? tv.transform.Find(LocustTvView.ScreenLivePath)
                 : null;
             Renderer liveRenderer = liveScreen != null
                 ? liveScreen.GetComponent<Renderer>()
@@ -385,9 +385,9 @@ namespace SydeRio.ShipDoor
                 _stage = stage;
                 _sound.StopVoice();
                 if (ShipDoorTimeline.FlashHiss(stage))
-                    _sound.PlayLoop(StaticNoise.Hiss, now, 0.45f);
+                    _sound.PlayLoop(StaticNoise.Hiss, now, FlashHissVolume);
                 else if (ShipDoorTimeline.Hiss(stage))
-                    _sound.PlayLoop(StaticNoise.Hiss, now, 0.75f);
+                    _sound.PlayLoop(StaticNoise.Hiss, now, StaticHissVolume);
                 else if (ShipDoorTimeline.Breathes(stage))
                 {
                     _sound.PlayLoop(Plugin.TvIdleLoop, now, 1f);
