@@ -310,9 +310,9 @@ public sealed class LocustAI : EnemyAI
         }
         StartOfRound round = StartOfRound.Instance;
         if (round == null || round.allPlayerScripts == null) return;
-        LocustRagdollImpale imp = EnsureHuntImpale();
+        LocustRagdollImpale impale = EnsureHuntImpale();
         HuntAttackSpec spec = _huntAttack.Attack;
-        if (!imp.TryGetBladeSegment(in spec, out Vector3 curBase, out Vector3 curTip)) return;
+        if (!impale.TryGetBladeSegment(in spec, out Vector3 curBase, out Vector3 curTip)) return;
         // The blade is swept from last frame's pose; the first frame of a window has no previous
         // pose, so it tests one sample.
         Vector3 sweepBase = _huntHasPrevBladePose ? _huntPrevBladeBase : curBase;
@@ -323,8 +323,8 @@ public sealed class LocustAI : EnemyAI
         Vector3 pos = transform.position, fwd = transform.forward;
         Vector3 bloodOrigin = pos + Vector3.up * (_huntBody.CrouchHeight * EntryBloodSplatterScale);
         int losMask = round.collidersAndRoomMask;
-        HuntVec3 ip = new HuntVec3(pos.x, pos.y, pos.z);
-        HuntVec3 iFwd = new HuntVec3(fwd.x, fwd.y, fwd.z);
+        HuntVec3 locustPos = new HuntVec3(pos.x, pos.y, pos.z);
+        HuntVec3 locustForward = new HuntVec3(fwd.x, fwd.y, fwd.z);
         int bestSlot = -1; PlayerControllerB bestPlayer = null; float bestDist = float.PositiveInfinity;
         PlayerControllerB[] players = round.allPlayerScripts;
         for (int i = 0; i < players.Length; i++)
@@ -342,14 +342,14 @@ public sealed class LocustAI : EnemyAI
             {
                 float t = (float)k / sub;
                 Vector3 segBase = Vector3.Lerp(sweepBase, curBase, t), segTip = Vector3.Lerp(sweepTip, curTip, t);
-                if (!HuntImpalePhysics.TestBladeHit(ip, iFwd, new HuntVec3(segBase.x, segBase.y, segBase.z), new HuntVec3(segTip.x, segTip.y, segTip.z), 0.24f, capA, capB, 0.32f, out HuntVec3 wallPoint, out float dist)) continue;
+                if (!HuntImpalePhysics.TestBladeHit(locustPos, locustForward, new HuntVec3(segBase.x, segBase.y, segBase.z), new HuntVec3(segTip.x, segTip.y, segTip.z), 0.24f, capA, capB, 0.32f, out HuntVec3 hitPoint, out float dist)) continue;
                 // Only a hit closer than the best so far can replace it.
                 if (dist >= bestDist) continue;
-                Vector3 wp = new Vector3(wallPoint.X, wallPoint.Y, wallPoint.Z);
+                Vector3 hitPointWorld = new Vector3(hitPoint.X, hitPoint.Y, hitPoint.Z);
                 // No hit counts through a wall: the hit point must be in sight from mid-body and
                 // from the blade base.
-                if (Physics.Linecast(bloodOrigin, wp, losMask, QueryTriggerInteraction.Ignore)) continue;
-                if (Physics.Linecast(segBase, wp, losMask, QueryTriggerInteraction.Ignore)) continue;
+                if (Physics.Linecast(bloodOrigin, hitPointWorld, losMask, QueryTriggerInteraction.Ignore)) continue;
+                if (Physics.Linecast(segBase, hitPointWorld, losMask, QueryTriggerInteraction.Ignore)) continue;
                 bestDist = dist; bestSlot = i; bestPlayer = player;
                 // The first accepted substep is enough for this player.
                 break;
@@ -373,12 +373,12 @@ public sealed class LocustAI : EnemyAI
     /// <summary>Computes the release velocity from the socket and publishes the fling to every client.</summary>
     private void HuntServerReleaseFling(int victimSlot, in HuntAttackSpec spec)
     {
-        LocustRagdollImpale imp = EnsureHuntImpale();
+        LocustRagdollImpale impale = EnsureHuntImpale();
         Vector3 tangentWorld = transform.TransformDirection(new Vector3(spec.ReleaseTangentLocalX, spec.ReleaseTangentLocalY, spec.ReleaseTangentLocalZ));
-        Vector3 socketVelocity = imp.SocketVelocity;
-        bool hasVelocity = imp.HasSocketVelocity;
+        Vector3 socketVelocity = impale.SocketVelocity;
+        bool hasVelocity = impale.HasSocketVelocity;
         HuntVec3 releaseVelocity = HuntImpalePhysics.ComputeReleaseVelocity(new HuntVec3(tangentWorld.x, tangentWorld.y, tangentWorld.z), spec.ReleaseSpeedMps, new HuntVec3(socketVelocity.x, socketVelocity.y, socketVelocity.z), hasVelocity, false);
-        Transform socket = imp.GetSocket(in spec);
+        Transform socket = impale.GetSocket(in spec);
         // With no socket, the release starts 1.5 m above the root.
         Vector3 releasePos = socket != null ? socket.position : transform.position + Vector3.up * 1.5f;
         Vector3 releaseVel = new Vector3(releaseVelocity.X, releaseVelocity.Y, releaseVelocity.Z);
@@ -456,7 +456,7 @@ public sealed class LocustAI : EnemyAI
         if (!IsSpawned) return;
         // The same kill, matched by attack and impale sequence, is handled once.
         if (_huntHasHandledKillRpc && _huntHandledKillAttackSeq == attackSeq && _huntHandledKillImpaleSeq == impaleSeq) return;
-        LocustRagdollImpale imp = EnsureHuntImpale();
+        LocustRagdollImpale impale = EnsureHuntImpale();
         // The latest snapshot is applied first, so its pin is in place before the kill.
         HuntApplyLatest();
         PlayerControllerB victim = VictimRpc.LocalVictimFromSlot(slot);
@@ -475,7 +475,7 @@ public sealed class LocustAI : EnemyAI
         // The local victim's game-over camera is held for at least 2.2 s.
         if (gnm != null && victim == gnm.localPlayerController && victim.isPlayerDead)
             victim.isInGameOverAnimation = Mathf.Max(victim.isInGameOverAnimation, VictimDeathCameraInitialSeconds);
-        imp.TickUpdate(0f, Time.time, IsServer);
+        impale.TickUpdate(0f, Time.time, IsServer);
         Plugin.Log.LogInfo($"[Locust] impale killed slot {slot} (seq {attackSeq}/{impaleSeq})");
     }
 
@@ -483,15 +483,15 @@ public sealed class LocustAI : EnemyAI
     private void HuntRagdollFlingClientRpc(short slot, byte attackSeq, byte impaleSeq, Vector3 releasePos, Vector3 flingVelocity)
     {
         if (!IsSpawned || slot < 0) return;
-        LocustRagdollImpale imp = EnsureHuntImpale();
+        LocustRagdollImpale impale = EnsureHuntImpale();
         HuntApplyLatest();
-        imp.ApplyFling(slot, attackSeq, impaleSeq, releasePos, flingVelocity, Time.time, IsServer);
+        impale.ApplyFling(slot, attackSeq, impaleSeq, releasePos, flingVelocity, Time.time, IsServer);
     }
 
     // ---- client hunt presentation ----
     private void HuntPresentImpale(in HuntSnapshot snapshot, in HuntSnapshot previous, bool first)
     {
-        LocustRagdollImpale imp = EnsureHuntImpale();
+        LocustRagdollImpale impale = EnsureHuntImpale();
         if (snapshot.ImpaleState == HuntSnapshot.ImpaleStatePinned && snapshot.ImpaledSlot >= 0)
         {
             // A pin is new on first apply, on a new impale or attack sequence, or when the
@@ -505,7 +505,7 @@ public sealed class LocustAI : EnemyAI
                 CreatureAudioSetup.TransmitOneShot(creatureSFX, HuntAudio.Kill, 1f);
                 HuntPlayEntrySplatter(in spec, snapshot.ImpaledSlot);
             }
-            imp.BeginPin(snapshot.ImpaledSlot, in spec, snapshot.CatchSeq, snapshot.ImpaleSeq, Time.time, IsServer);
+            impale.BeginPin(snapshot.ImpaledSlot, in spec, snapshot.CatchSeq, snapshot.ImpaleSeq, Time.time, IsServer);
         }
         else if (snapshot.ImpaleState == HuntSnapshot.ImpaleStateReleased)
         {
@@ -517,9 +517,9 @@ public sealed class LocustAI : EnemyAI
                 CreatureAudioSetup.TransmitOneShot(creatureSFX, HuntAudio.Kill, 1f);
                 HuntPlayEntrySplatter(in spec, snapshot.ImpaledSlot >= 0 ? snapshot.ImpaledSlot : snapshot.VictimSlot);
             }
-            imp.MarkAwaitingFlingRpc(snapshot.CatchSeq, snapshot.ImpaleSeq, Time.time);
+            impale.MarkAwaitingFlingRpc(snapshot.CatchSeq, snapshot.ImpaleSeq, Time.time);
         }
-        else if (imp.IsPinnedOrPending) imp.ReleaseGentleDrop();
+        else if (impale.IsPinnedOrPending) impale.ReleaseGentleDrop();
     }
 
     private void HuntPlayEntrySplatter(in HuntAttackSpec spec, int slot)
@@ -765,8 +765,8 @@ public sealed class LocustAI : EnemyAI
             if (_watchTimer <= 0f) { _watchTimer = WatchIntervalSeconds; _watchedMask = SampleWatchedMask(); }
         }
         // Integer Random.Range excludes the top, so the roll is 0..95.
-        int flickerRoll = Random.Range(0, 96);
-        BroadcastState next = BroadcastRules.Advance(_broadcastState, now, Time.deltaTime, _watchedMask, _broadcastSettings, flickerRoll, NextReactivationDelay());
+        int wakeRoll = Random.Range(0, 96);
+        BroadcastState next = BroadcastRules.Advance(_broadcastState, now, Time.deltaTime, _watchedMask, _broadcastSettings, wakeRoll, NextReactivationDelay());
         if (BroadcastRules.AnyTvChanged(in _broadcastState, in next)) LogBroadcastChange(in _broadcastState, in next, null);
         // A ready broadcast wins over the ship door: pending flashing is cleared before the
         // hand-over.
@@ -1565,14 +1565,14 @@ public sealed class LocustAI : EnemyAI
     private void HuntLateUpdate()
     {
         if (!IsSpawned) return;
-        LocustRagdollImpale imp = EnsureHuntImpale();
-        imp.TickLateUpdate(IsServer);
+        LocustRagdollImpale impale = EnsureHuntImpale();
+        impale.TickLateUpdate(IsServer);
         // Socket velocity is sampled on every machine after animation has posed the rig, so the
         // fling and the splatter use this frame's pose.
         if (_huntApplied.State == (byte)LocustState.Catch)
         {
             HuntAttackSpec spec = HuntAttackCatalog.GetOrFallback((HuntAttackKind)_huntApplied.AttackKind, _huntApplied.Crouched);
-            imp.SampleSocketVelocity(in spec, Time.deltaTime);
+            impale.SampleSocketVelocity(in spec, Time.deltaTime);
         }
         // The blade test runs only on the server, in Catch, with an active attack. Outside the hit
         // window, the previous blade pose is dropped, so the next window starts a fresh sweep.

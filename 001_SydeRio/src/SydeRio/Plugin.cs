@@ -169,16 +169,16 @@ public sealed class Plugin : BaseUnityPlugin
         LocustAI locustAi = PrefabPrep.GetOrAddComponent<LocustAI>(prefab);
         locustAi.updatePositionThreshold = 0.3f;
         locustAi.creatureAnimator = animator;
-        NavMeshAgent ai = PrefabPrep.GetOrAddComponent<NavMeshAgent>(prefab);
-        ai.radius = LocustDimensions.BodyRadius;
+        NavMeshAgent agent = PrefabPrep.GetOrAddComponent<NavMeshAgent>(prefab);
+        agent.radius = LocustDimensions.BodyRadius;
         // capsule and head are non-null here, because the missing-part check above returned
         // otherwise.
-        ai.height = capsule!.height;
-        ai.baseOffset = 0f;
+        agent.height = capsule!.height;
+        agent.baseOffset = 0f;
         // Zero speed leaves the agent standing until something sets a speed.
-        ai.speed = 0f;
-        ai.obstacleAvoidanceType = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
-        locustAi.agent = ai;
+        agent.speed = 0f;
+        agent.obstacleAvoidanceType = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
+        locustAi.agent = agent;
         // The SFX sits at the body's centre; the voice follows the head bone.
         locustAi.creatureSFX = PrefabPrep.GetOrCreateAudioSource(prefab.transform, "CreatureSFX", capsule.center);
         locustAi.creatureVoice = PrefabPrep.GetOrCreateAudioSource(head!, "CreatureVoice", Vector3.zero);
