@@ -72,7 +72,7 @@ internal sealed class LocustTvView : System.IDisposable
     /// <summary>
     /// Starts null so the first Tick always writes the hover tip.
     /// </summary>
-    private string _key;
+    private string _hoverLabel;
     private LocustTvView(byte tvIndex, TvPose pose, System.Action<byte> switchOff)
     {
         TvIndex = tvIndex;
@@ -187,11 +187,11 @@ internal sealed class LocustTvView : System.IDisposable
         _sound.Route();
         if (Plugin.ModConfig != null) _sound.SetMaxDistance(Plugin.ModConfig.TvAudioMaxDistance.Value);
 
-        var captionAction = ObnoTec.Shared.LocalActionLabel.Of(InteractAction);
-        if (captionAction != _key)
+        var actionLabel = ObnoTec.Shared.LocalActionLabel.Of(InteractAction);
+        if (actionLabel != _hoverLabel)
         {
-            _key = captionAction;
-            _trigger.hoverTip = "Switch off : [" + captionAction + "]";
+            _hoverLabel = actionLabel;
+            _trigger.hoverTip = "Switch off : [" + actionLabel + "]";
         }
 
         TvPhase phase = slot.CurrentPhase;

@@ -10,41 +10,41 @@ internal static class PickAccounting
     /// <summary>
     /// Strictly below the maximum: a maxCount of zero or less never allows an assignment.
     /// </summary>
-    internal static bool CanAssign(in PickLedger limit, int maxCount)
-        => limit.NumberSpawned < maxCount;
+    internal static bool CanAssign(in PickLedger ledger, int maxCount)
+        => ledger.NumberSpawned < maxCount;
 
     /// <summary>Books a vanilla assignment: power, diversity, count and vent state.</summary>
-    internal static PickLedger VanillaAssign(PickLedger limit,
+    internal static PickLedger VanillaAssign(PickLedger ledger,
         float powerLevel, int diversityPowerLevel, bool catchingUp)
     {
-        limit.Power += powerLevel;
-        limit.PowerNoDeaths += powerLevel;
-        limit.VentOccupied = true;
+        ledger.Power += powerLevel;
+        ledger.PowerNoDeaths += powerLevel;
+        ledger.VentOccupied = true;
         // An assignment made while catching up leaves the vent unsynced.
-        limit.VentSynced = !catchingUp;
+        ledger.VentSynced = !catchingUp;
         // Diversity counts only this enemy's first spawn. This must run before
         // HasSpawnedAtLeastOne is set below.
-        if (!limit.HasSpawnedAtLeastOne) limit.Diversity += diversityPowerLevel;
-        limit.NumberSpawned++;
-        limit.HasSpawnedAtLeastOne = true;
+        if (!ledger.HasSpawnedAtLeastOne) ledger.Diversity += diversityPowerLevel;
+        ledger.NumberSpawned++;
+        ledger.HasSpawnedAtLeastOne = true;
 
-        return limit;
+        return ledger;
     }
 
     /// <summary>A vanilla vent spawn frees the vent and changes nothing else.</summary>
-    internal static PickLedger VanillaVentSpawn(PickLedger limit)
+    internal static PickLedger VanillaVentSpawn(PickLedger ledger)
     {
-        limit.VentOccupied = false;
-        return limit;
+        ledger.VentOccupied = false;
+        return ledger;
     }
 
     /// <summary>An intercepted spawn frees the vent and clears its sync.</summary>
-    internal static PickLedger Intercept(PickLedger limit)
+    internal static PickLedger Intercept(PickLedger ledger)
     {
         // Unlike VanillaVentSpawn, this also clears VentSynced.
-        limit.VentOccupied = false;
-        limit.VentSynced = false;
-        return limit;
+        ledger.VentOccupied = false;
+        ledger.VentSynced = false;
+        return ledger;
     }
 
     /// <summary>

@@ -45,9 +45,9 @@ internal static class StaticNoise
                     state = Next(state);
                     // The mask keeps the grain between 24 and 239; dimmed rows fall between 12 and
                     // 119.
-                    byte v = (byte)(24 + (state & 215));
-                    if (dim) v /= 2;
-                    pixels[i++] = new Color32(v, v, v, 255);
+                    byte grey = (byte)(24 + (state & 215));
+                    if (dim) grey /= 2;
+                    pixels[i++] = new Color32(grey, grey, grey, 255);
                 }
             }
             var frame = new Texture2D(FrameWidth, FrameHeight, TextureFormat.RGBA32, false)
