@@ -922,7 +922,7 @@ public sealed class LocustAI : EnemyAI
     {
         if (snapshot.CurrentPhase == BroadcastPhase.Unplaced) return;
         // Published counts above the six view slots are ignored.
-        int tvCount = Math.Min((int)snapshot.TvCount, _tvs.Length);
+        int tvCount = Math.Min(snapshot.TvCount, _tvs.Length);
         for (int i = 0; i < tvCount; i++)
         {
             TvSlotSnapshot slot = snapshot.GetSlot(i);
@@ -1052,7 +1052,7 @@ public sealed class LocustAI : EnemyAI
         // EmergeTvIndex of byte.MaxValue means no emerge TV.
         bool leavingForBreakRoom = presented.CurrentPhase == BroadcastPhase.Ready
                                 || (emergence.CurrentStage == EmergenceStage.Climbing && presented.EmergeTvIndex != BroadcastSnapshot.NoTvIndex);
-        int tvCount = Math.Min((int)presented.TvCount, _tvs.Length);
+        int tvCount = Math.Min(presented.TvCount, _tvs.Length);
         for (int i = 0; i < tvCount; i++)
         {
             LocustTvView view = _tvs[i];
