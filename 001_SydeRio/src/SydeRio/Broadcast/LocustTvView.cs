@@ -111,8 +111,7 @@ internal sealed class LocustTvView : System.IDisposable
         _appliedOffsetX = 0f;
         _appliedOffsetY = 0f;
 
-        var captured = tvIndex;
-        _trigger = AddSwitchOffTrigger(_root, () => switchOff(captured));
+        _trigger = AddSwitchOffTrigger(_root, () => switchOff(tvIndex));
         // With no icon the trigger is never made interactable, so the TV cannot be switched off.
         _hasIcon = _trigger.hoverIcon != null;
 

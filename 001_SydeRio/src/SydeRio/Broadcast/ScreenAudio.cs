@@ -148,8 +148,7 @@ internal sealed class ScreenAudio
         source.spatialBlend = 1f;
         source.spread = 0f;
         // The same quarter-of-range cap on min as in SetMaxDistance.
-        float nextMin = Mathf.Min(minDistance, maxDistance * 0.25f);
-        source.minDistance = nextMin;
+        source.minDistance = Mathf.Min(minDistance, maxDistance * 0.25f);
         source.maxDistance = maxDistance;
 
         if (useFacilityRolloff)
