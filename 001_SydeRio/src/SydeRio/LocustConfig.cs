@@ -69,7 +69,7 @@ namespace SydeRio
                 SpawnWeightMultiplier = config.Bind(SectionSpawning, "SpawnWeightMultiplier", 1f,
                     new ConfigDescription(
                         "Multiplier applied to The Locust's contextual moon/interior spawn policy. 0 disables natural spawns.",
-                        new AcceptableValueRange<float>(0f, 5f)));
+                        new AcceptableValueRange<float>(0f, SpawnWeightTable.MaximumMultiplier)));
                 // Empty by default, meaning no overrides apply.
                 MoonWeightOverrides = config.Bind(SectionSpawning, "MoonWeightOverrides", string.Empty,
                     "Optional comma-separated base moon weights, e.g. Experimentation:8,Offense:15 or namespace:moon=12. Use 0 to disable a moon; unlisted moons keep authored defaults.");

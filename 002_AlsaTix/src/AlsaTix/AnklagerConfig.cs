@@ -232,7 +232,7 @@ internal sealed class AnklagerConfig
             "The Anklager's lines appear in the chat for everyone. Host-only.");
         SpawnWeightMultiplier = config.Bind(SectionSpawning, nameof(SpawnWeightMultiplier), 1f,
             new ConfigDescription("Multiplier applied to the Anklager's contextual moon/interior spawn policy. 0 disables natural spawns.",
-                new AcceptableValueRange<float>(0.0f, 5f)));
+                new AcceptableValueRange<float>(0.0f, SpawnWeightTable.MaximumMultiplier)));
         MoonWeightOverrides = config.Bind(SectionSpawning, nameof(MoonWeightOverrides), string.Empty,
             "Optional comma-separated base moon weights, e.g. Experimentation:8,Offense:15 or namespace:moon=12. Use 0 to disable a moon; unlisted moons keep authored defaults.");
         MaxCount = config.Bind(SectionSpawning, nameof(MaxCount), 1,

@@ -144,7 +144,7 @@ namespace AlsaTix
 
             // Every machine passes the same constant name here.
             ObnoTec.Shared.PrefabPrep.AssignNetworkHash(prefab, "zenririx.lethalcompany.anklager.Anklager", Log);
-            ObnoTec.Shared.ScanNodeRepair.SetMaxRange(prefab, 15);
+            ObnoTec.Shared.ScanNodeRepair.SetMaxRange(prefab, ObnoTec.Shared.ScanRange.Indoor);
             ObnoTec.Shared.RadarDot.AddTo(prefab, Log);
 
             AnklagerAI instance = ObnoTec.Shared.PrefabPrep.GetOrAddComponent<AnklagerAI>(prefab);
