@@ -195,9 +195,9 @@ public sealed class BoiledOneAI : EnemyAI, IBoiledOneHaunt
         if (logic == null) return false;
 
         var round = StartOfRound.Instance;
-        var players = FillPlayers(round);
+        var playerCount = FillPlayers(round);
         // The players count is the number of slots FillPlayers filled this call.
-        if (!logic.TryBeginKill(NetworkManager.ServerTime.Time, _players!, players, ReadSettings(), trigger)) return false;
+        if (!logic.TryBeginKill(NetworkManager.ServerTime.Time, _players!, playerCount, ReadSettings(), trigger)) return false;
         var slot = logic.State.TargetSlot;
 
         Plugin.Log.LogInfo($"[BoiledOne] Kill begins on player {slot} ({trigger}).");
@@ -213,8 +213,8 @@ public sealed class BoiledOneAI : EnemyAI, IBoiledOneHaunt
         if (logic == null) return;
 
         var round = StartOfRound.Instance;
-        var players = FillPlayers(round);
-        if (logic.EndKill(NetworkManager.ServerTime.Time, _players!, players, ReadSettings(), _random))
+        var playerCount = FillPlayers(round);
+        if (logic.EndKill(NetworkManager.ServerTime.Time, _players!, playerCount, ReadSettings(), _random))
             Commit();
     }
 
@@ -303,12 +303,12 @@ public sealed class BoiledOneAI : EnemyAI, IBoiledOneHaunt
         var round = StartOfRound.Instance;
         if (!IsServer || !IsSpawned || _logic == null || round == null) return;
 
-        var players = FillPlayers(round);
+        var playerCount = FillPlayers(round);
         var settings = ReadSettings();
         var now = NetworkManager.ServerTime.Time;
 
         // The state machine advances every frame on the host, not on the DoAIInterval cadence.
-        _logic.Tick(now, _players!, players, settings, _random);
+        _logic.Tick(now, _players!, playerCount, settings, _random);
 
         var target = VictimRpc.FromSlot(_logic.State.TargetSlot);
         if (target != null)
@@ -348,8 +348,8 @@ public sealed class BoiledOneAI : EnemyAI, IBoiledOneHaunt
         {
             _players = new BoiledOneHauntPlayer[current.Length];
         }
-        var native = Math.Min(current.Length, _players.Length);
-        for (var i = 0; i < native; i++)
+        var filledCount = Math.Min(current.Length, _players.Length);
+        for (var i = 0; i < filledCount; i++)
         {
             var player = current[i];
             // A slot counts as alive only with a controlled, living player. An empty slot is
@@ -358,7 +358,7 @@ public sealed class BoiledOneAI : EnemyAI, IBoiledOneHaunt
             _players[i].InShip = player != null && player.isInHangarShipRoom;
             _players[i].HauntedByOther = IsHauntedByOther(i);
         }
-        return native;
+        return filledCount;
     }
 
     // True when another Boiled One instance still has this player locked:
@@ -544,9 +544,9 @@ public sealed class BoiledOneAI : EnemyAI, IBoiledOneHaunt
 
         // This is the body's own eye. It falls back to the root plus the eye height measured in
         // Start.
-        var targetPosition = eye != null ? eye.position : transform.position + Vector3.up * _eyeHeight;
+        var bodyEyePosition = eye != null ? eye.position : transform.position + Vector3.up * _eyeHeight;
 
-        var toward = targetPosition - viewFrom;
+        var toward = bodyEyePosition - viewFrom;
         if (!BoiledOneHauntPlacement.IsLookingDirectlyAt(
                 eyeForward.x, eyeForward.y, eyeForward.z,
                 toward.x, toward.y, toward.z,
@@ -557,7 +557,7 @@ public sealed class BoiledOneAI : EnemyAI, IBoiledOneHaunt
 
         // Linecast returns true when something blocks the line, so a clear line means the victim
         // can see the body.
-        return !Physics.Linecast(viewFrom, targetPosition, round.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
+        return !Physics.Linecast(viewFrom, bodyEyePosition, round.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
     }
 
     // NavMesh sampling at a fan of angles and distances around the target.
@@ -585,12 +585,12 @@ public sealed class BoiledOneAI : EnemyAI, IBoiledOneHaunt
 
         // Angles form the outer loop. Every distance at the first angle is tried before the next
         // angle, so array order sets the preference.
-        for (var ai = 0; ai < angles.Length; ai++)
+        for (var angleIndex = 0; angleIndex < angles.Length; angleIndex++)
         {
-            var angle = angles[ai];
-            for (var di = 0; di < distances.Length; di++)
+            var angle = angles[angleIndex];
+            for (var distanceIndex = 0; distanceIndex < distances.Length; distanceIndex++)
             {
-                if (!BoiledOneHauntPlacement.NightmareCandidateOffset(viewX, viewZ, distances[di], angle, out var offsetX, out var offsetZ)) continue;
+                if (!BoiledOneHauntPlacement.NightmareCandidateOffset(viewX, viewZ, distances[distanceIndex], angle, out var offsetX, out var offsetZ)) continue;
                 if (!NavMesh.SamplePosition(
                         targetPosition + new Vector3(offsetX, 0f, offsetZ),
                         out var hit,

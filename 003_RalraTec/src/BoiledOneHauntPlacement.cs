@@ -44,12 +44,12 @@ namespace RalraTec
             double normalizedX = viewX / length;
             double normalizedZ = viewZ / length;
             double angle = angleDegrees * Math.PI / 180.0;
-            double sine = Math.Cos(angle);
-            double cosine = Math.Sin(angle);
+            double cosine = Math.Cos(angle);
+            double sine = Math.Sin(angle);
             // This rotates the normalized view direction. For example, view (0, 1), angle 90 and
             // distance 2 give an offset of (2, 0). The same view with angle -90 gives (-2, 0).
-            double rotatedX = normalizedX * sine + normalizedZ * cosine;
-            double rotatedZ = normalizedZ * sine - normalizedX * cosine;
+            double rotatedX = normalizedX * cosine + normalizedZ * sine;
+            double rotatedZ = normalizedZ * cosine - normalizedX * sine;
             offsetX = (float)(rotatedX * distance);
             offsetZ = (float)(rotatedZ * distance);
             return true;

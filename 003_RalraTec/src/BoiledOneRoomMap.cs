@@ -109,10 +109,10 @@ internal static class BoiledOneRoomMap
         // unlifted point is used only when the lifted one is in no tile.
         if (!HasDungeon)
             return -1;
-        int roomed = BoiledOneRoomMapRules.TileOf(ToPoint(position + Vector3.up * 0.25f),
+        int liftedTile = BoiledOneRoomMapRules.TileOf(ToPoint(position + Vector3.up * 0.25f),
             TileBoxes, _hasStartRoomBounds, _startRoomBounds, _startRoomTileIndex);
-        return roomed >= 0
-            ? roomed
+        return liftedTile >= 0
+            ? liftedTile
             : BoiledOneRoomMapRules.TileOf(ToPoint(position), TileBoxes, _hasStartRoomBounds,
                 _startRoomBounds, _startRoomTileIndex);
     }
@@ -408,26 +408,26 @@ internal static class BoiledOneRoomMap
             ScratchMappedDoors[i] = mapped;
         }
 
-        foreach (TerminalAccessibleObject object_ in Object.FindObjectsByType<TerminalAccessibleObject>(
+        foreach (TerminalAccessibleObject bigDoor in Object.FindObjectsByType<TerminalAccessibleObject>(
             FindObjectsSortMode.None))
         {
             // Enumerate only real big-door objects and retain only their actuator row.
-            if (object_ == null || !object_.isBigDoor || !object_.TryGetComponent(out AnimatedObjectTrigger _)
-                || ScratchDoorObjects.Contains(object_.gameObject))
+            if (bigDoor == null || !bigDoor.isBigDoor || !bigDoor.TryGetComponent(out AnimatedObjectTrigger _)
+                || ScratchDoorObjects.Contains(bigDoor.gameObject))
                 continue;
             Doors.Add(new CachedDoor
             {
-                Behaviour = object_,
+                Behaviour = bigDoor,
                 Regular = null,
                 Kind = BoiledOneDoorKind.Big,
                 TwinIndex = -1
             });
-            Vector3 p = object_.transform.position;
+            Vector3 p = bigDoor.transform.position;
             ScratchMappedDoors.Add(new BoiledOneMappedDoor
             {
                 Position = ToPoint(p),
-                ParentTileIndex = IndexOf(object_.GetComponentInParent<Tile>()),
-                Networked = object_.IsSpawned,
+                ParentTileIndex = IndexOf(bigDoor.GetComponentInParent<Tile>()),
+                Networked = bigDoor.IsSpawned,
                 CanBeLocked = true,
                 InShip = haveShip && ship.Contains(p),
                 ExcludedName = false

@@ -110,12 +110,12 @@ namespace RalraTec
             // In the Killing phase colour loss is forced to full, and the ship and vanish checks
             // are skipped. While haunting it scales with distance and is zero in the ship or while
             // the vanish hides the stalker.
-            bool hunting = _haunt.Phase == BoiledOnePhase.Killing;
+            bool killing = _haunt.Phase == BoiledOnePhase.Killing;
             float targetStrength =
                 Plugin.ModConfig.ColourLoss.Value
                 && _haunt.IsPresent
-                && (hunting || (!_haunt.TargetInShip && !local.isInHangarShipRoom && !IsVanishHidingCurrentPlacement()))
-                    ? hunting
+                && (killing || (!_haunt.TargetInShip && !local.isInHangarShipRoom && !IsVanishHidingCurrentPlacement()))
+                    ? killing
                         ? 1f
                         : BoiledOneScreenCurves.ColourLossStrength(
                             Vector3.Distance(local.transform.position, transform.position))
@@ -578,11 +578,11 @@ namespace RalraTec
             Color red = new Color(1f, 0.32f, 0.25f);
 
             _nightmareLightHost = new GameObject("BoiledOneNightmareLight");
-            Light spot = _nightmareLightHost.AddComponent<Light>();
-            spot.type = LightType.Point;
-            spot.range = 4.2f;
-            spot.color = red;
-            spot.shadows = LightShadows.None;
+            Light pointLight = _nightmareLightHost.AddComponent<Light>();
+            pointLight.type = LightType.Point;
+            pointLight.range = 4.2f;
+            pointLight.color = red;
+            pointLight.shadows = LightShadows.None;
 
             _nightmareLightData = _nightmareLightHost.AddComponent<HDAdditionalLightData>();
             // HDRP reads range, colour and intensity from the additional light data, so they are
@@ -1292,13 +1292,13 @@ namespace RalraTec
                     // A negative frame index means no face on this frame.
                     if (faceAlpha > 0f && frame >= 0 && _faceFlickerImage != null)
                     {
-                        Texture2D refreshingFrame = BoiledOneScreenAssets.FaceFlickerFrames[frame];
-                        if (refreshingFrame != null)
+                        Texture2D faceFrame = BoiledOneScreenAssets.FaceFlickerFrames[frame];
+                        if (faceFrame != null)
                         {
                             if (frame != _shownFaceFrame)
                             {
                                 _shownFaceFrame = frame;
-                                _faceFlickerImage.texture = refreshingFrame;
+                                _faceFlickerImage.texture = faceFrame;
                             }
 
                             _faceFlickerImage.color = new Color(1f, 0.85f, 0.85f, faceAlpha);

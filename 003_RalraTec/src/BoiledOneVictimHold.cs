@@ -263,13 +263,13 @@ internal sealed class BoiledOneVictimHold : MonoBehaviour
         _clockStarted = true;
         var manager = GameNetworkManager.Instance;
         // True only while the haunt is killing this same local player.
-        bool phaseWillEnd = _haunt.Phase == BoiledOnePhase.Killing
+        bool stillKilling = _haunt.Phase == BoiledOnePhase.Killing
             && _haunt.IsLocalTarget
             && ReferenceEquals(_haunt.Target, player);
         bool victimControlsLocally = player.isPlayerControlled && player.IsOwner
             && manager != null && player == manager.localPlayerController;
         var step = BoiledOneKillTimeline.VictimStep(
-            _seconds, _killed, phaseWillEnd, player.isPlayerDead, victimControlsLocally,
+            _seconds, _killed, stillKilling, player.isPlayerDead, victimControlsLocally,
             player.isInHangarShipRoom);
         if (step == BoiledOneVictimStep.Abort)
         {
