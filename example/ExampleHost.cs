@@ -583,9 +583,9 @@ namespace ObnoTec.Example
             InteractTrigger doorTrigger = doorObject.AddComponent<InteractTrigger>();
             doorTrigger.hoverIcon = HandIcon();
             doorTrigger.hoverTip = "Use door : [LMB]";
-            AnimatedObjectTrigger picture = doorObject.AddComponent<AnimatedObjectTrigger>();
-            picture.triggerAnimator = doorObject.AddComponent<Animator>();
-            picture.animationString = "OpenDoor";
+            AnimatedObjectTrigger animatedTrigger = doorObject.AddComponent<AnimatedObjectTrigger>();
+            animatedTrigger.triggerAnimator = doorObject.AddComponent<Animator>();
+            animatedTrigger.animationString = "OpenDoor";
             Door = doorObject.AddComponent<DoorLock>();
             Door.doorTrigger = doorTrigger;
             Door.canBeLocked = true;

@@ -9,14 +9,14 @@ namespace RalraTec
     /// Bars one door from opening while the Boiled One holds the player in a room.
     ///
     /// A component that rides on the door's own GameObject next to its
-    /// <c>AnimatedObjectTrigger</c>. <see cref="BlocksPicture"/> lets a hook on the trigger refuse
+    /// <c>AnimatedObjectTrigger</c>. <see cref="BlocksTriggerWrite"/> lets a hook on the trigger refuse
     /// any open state written while the door is held; only this component's own writes pass.
     /// </summary>
     internal sealed class BoiledOneDoorHold : MonoBehaviour
     {
         private readonly BoiledOneDoorHoldState _state = new BoiledOneDoorHoldState();
         private DoorLock _door;
-        private AnimatedObjectTrigger _picture;
+        private AnimatedObjectTrigger _animatedTrigger;
         private bool _writing;
 
         /// <summary>
@@ -43,14 +43,14 @@ namespace RalraTec
                     return null;
                 }
             }
-            if (!door.TryGetComponent(out AnimatedObjectTrigger picture))
+            if (!door.TryGetComponent(out AnimatedObjectTrigger animatedTrigger))
             {
                 return null;
             }
             BoiledOneDoorHold hold = door.gameObject.AddComponent<BoiledOneDoorHold>();
             // Null for big terminal doors; the lock-specific branches below depend on that.
             hold._door = doorLock;
-            hold._picture = picture;
+            hold._animatedTrigger = animatedTrigger;
             // Created disabled so Update does not force the door shut before the first Acquire.
             hold.enabled = false;
             return hold;
@@ -61,18 +61,18 @@ namespace RalraTec
             return door.TryGetComponent(out BoiledOneDoorHold hold) && hold._state.Held;
         }
 
-        internal static bool BlocksPicture(AnimatedObjectTrigger picture, bool setTo)
+        internal static bool BlocksTriggerWrite(AnimatedObjectTrigger animatedTrigger, bool setTo)
         {
             // Writes made by this component set _writing, so they pass the hook instead of being
             // recorded as the state to restore.
-            return picture.TryGetComponent(out BoiledOneDoorHold hold) && !hold._writing &&
+            return animatedTrigger.TryGetComponent(out BoiledOneDoorHold hold) && !hold._writing &&
                 hold._state.Intercept(setTo);
         }
 
         internal void Acquire()
         {
             // Only the first holder applies the effects; further acquires only add to the count.
-            if (!_state.Acquire(_picture.boolValue))
+            if (!_state.Acquire(_animatedTrigger.boolValue))
             {
                 return;
             }
@@ -103,7 +103,7 @@ namespace RalraTec
                 return;
             }
             // Doors without a lock get back the open state last asked for while held.
-            if (_picture.boolValue != _state.ShownOpenAtRelease)
+            if (_animatedTrigger.boolValue != _state.ShownOpenAtRelease)
             {
                 Write(_state.ShownOpenAtRelease);
             }
@@ -119,7 +119,7 @@ namespace RalraTec
         {
             // Skips the write when the door is already shut, so the per-frame call does nothing in
             // the steady state.
-            if (!_picture.boolValue)
+            if (!_animatedTrigger.boolValue)
             {
                 return;
             }
@@ -137,7 +137,7 @@ namespace RalraTec
             _writing = true;
             try
             {
-                _picture.SetBoolOnClientOnly(open);
+                _animatedTrigger.SetBoolOnClientOnly(open);
             }
             finally
             {

@@ -206,13 +206,13 @@ namespace ObnoTec.Tests.RalraTec
             // At the default 25 s interval the execution comes 22.5 s after the nightmare, after the 12 s hold.
             using var scene = new BoiledOneScene(_host, stageInterval: 25f);
             DoorLock door = _host.Host.Door;
-            AnimatedObjectTrigger picture = door.GetComponent<AnimatedObjectTrigger>();
+            AnimatedObjectTrigger animatedTrigger = door.GetComponent<AnimatedObjectTrigger>();
             Assert.True(scene.RunUntil(() => BoiledOneDoorHold.IsHeld(door), 80f));
             float heldAt = Time.time;
 
             Assert.False(door.doorTrigger.interactable);
-            picture.SetBoolOnClientOnly(true);
-            Assert.False(picture.boolValue);
+            animatedTrigger.SetBoolOnClientOnly(true);
+            Assert.False(animatedTrigger.boolValue);
 
             Assert.True(scene.RunUntil(() => !BoiledOneDoorHold.IsHeld(door), 13f));
             Assert.InRange(Time.time - heldAt, 11.5f, 12.5f);

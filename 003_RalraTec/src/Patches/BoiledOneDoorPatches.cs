@@ -19,6 +19,6 @@ namespace RalraTec.Patches
         [HarmonyPatch(typeof(AnimatedObjectTrigger), "SetBoolOnClientOnly")]
         [HarmonyPrefix]
         private static bool SetBoolOnClientOnlyPrefix(AnimatedObjectTrigger __instance, bool setTo) =>
-            !BoiledOneDoorHold.BlocksPicture(__instance, setTo);
+            !BoiledOneDoorHold.BlocksTriggerWrite(__instance, setTo);
     }
 }
