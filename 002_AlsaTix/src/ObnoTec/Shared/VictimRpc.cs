@@ -85,7 +85,7 @@ internal static class VictimRpc
     // Delivery to the victim's NetworkObject owner.
     internal static ClientRpcParams TargetOwner(PlayerControllerB victim)
     {
-        SingleTarget[0] = ((NetworkBehaviour)victim).OwnerClientId;
+        SingleTarget[0] = victim.OwnerClientId;
         return new ClientRpcParams { Send = new ClientRpcSendParams { TargetClientIds = SingleTarget } };
     }
 
@@ -105,5 +105,5 @@ internal static class VictimRpc
     /// True only when the sender owns the player's NetworkObject. A null player never matches.
     /// </summary>
     internal static bool SenderOwnsSlot(ulong senderClientId, PlayerControllerB player) =>
-        player != null && ((NetworkBehaviour)player).OwnerClientId == senderClientId;
+        player != null && player.OwnerClientId == senderClientId;
 }
