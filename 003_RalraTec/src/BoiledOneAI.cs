@@ -194,8 +194,7 @@ public sealed class BoiledOneAI : EnemyAI, IBoiledOneHaunt
         var logic = _logic;
         if (logic == null) return false;
 
-        var round = StartOfRound.Instance;
-        var playerCount = FillPlayers(round);
+        var playerCount = FillPlayers(StartOfRound.Instance);
         // The players count is the number of slots FillPlayers filled this call.
         if (!logic.TryBeginKill(NetworkManager.ServerTime.Time, _players!, playerCount, ReadSettings(), trigger)) return false;
         var slot = logic.State.TargetSlot;
@@ -212,8 +211,7 @@ public sealed class BoiledOneAI : EnemyAI, IBoiledOneHaunt
         var logic = _logic;
         if (logic == null) return;
 
-        var round = StartOfRound.Instance;
-        var playerCount = FillPlayers(round);
+        var playerCount = FillPlayers(StartOfRound.Instance);
         if (logic.EndKill(NetworkManager.ServerTime.Time, _players!, playerCount, ReadSettings(), _random))
             Commit();
     }

@@ -545,11 +545,9 @@ namespace RalraTec
                 new Keyframe(1f, redSat, 0f, 0f),
             };
 
-            const float domainZero = 0f;
-            const float range = 1f;
             // Both callers pass 0.5 for every key, the same as this zero value, so a new curve
             // starts flat.
-            return new TextureCurve(keys, 0.5f, true, new Vector2(domainZero, range));
+            return new TextureCurve(keys, 0.5f, true, new Vector2(0f, 1f));
         }
 
         private static void UpdateSelectiveRedHueCurve(TextureCurve curve, float redSat, float shoulderSat,
