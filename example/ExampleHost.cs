@@ -131,8 +131,7 @@ namespace ObnoTec.Example
         {
             StandInLoop.FrameTime = _options.FrameTime;
 
-            var networkObject = new GameObject("NetworkManager");
-            Network = networkObject.AddComponent<NetworkManager>();
+            Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
             Network.StartHost();
 
             var systems = new GameObject("Systems");
