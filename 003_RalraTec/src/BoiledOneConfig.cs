@@ -81,7 +81,7 @@ namespace RalraTec
                 // Clamped by BepInEx to 0..5; per the description, 0 turns off natural spawns.
                 SpawnWeightMultiplier = config.Bind(SectionSpawning, "SpawnWeightMultiplier", 1.0f,
                     new ConfigDescription("Multiplier applied to the Boiled One's contextual moon/interior spawn policy. 0 disables natural spawns.",
-                        new AcceptableValueRange<float>(0f, 5f)));
+                        new AcceptableValueRange<float>(0f, SpawnWeightTable.MaximumMultiplier)));
                 MoonWeightOverrides = config.Bind(SectionSpawning, "MoonWeightOverrides", string.Empty,
                     "Optional comma-separated base moon weights, e.g. Experimentation:8,Offense:15 or namespace:moon=12. Use 0 to disable a moon; unlisted moons keep authored defaults.");
                 // BepInEx clamps values outside 1..4 into the range, so a hand-edited 0 still

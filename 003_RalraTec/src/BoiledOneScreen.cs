@@ -897,7 +897,7 @@ namespace RalraTec
                 // Ends a running vanish blink and drops the mesh latch, so the stalker is visible
                 // again under the flash.
                 EndVanishBlink(false);
-                StartNightmareVision(UnityEngine.Random.Range(0, ColourLossHueSteps));
+                StartNightmareVision(UnityEngine.Random.Range(0, BoiledOneScreenCurves.FaceFrameCount));
                 // A scream over the flash.
                 PlayLine(_screamSource, BoiledOneScreenAssets.Screams, 0.8f);
             }
@@ -1055,7 +1055,7 @@ namespace RalraTec
             // A pitch of 1.35 plays the clip 35% faster and higher. The volume is only a starting
             // value, since UpdateVanishAudio replaces it with the envelope.
             _vanishSource.pitch = 1.35f;
-            _vanishSource.volume = 0.42f;
+            _vanishSource.volume = BoiledOneScreenCurves.VanishAudioStartLevel;
             _vanishSource.Play();
         }
 
@@ -1213,7 +1213,7 @@ namespace RalraTec
             {
                 float elapsed = Time.time - _dimStart;
                 // The dim lasts 0.5 s and then simply stops; its layer is hidden below.
-                if (elapsed >= 0.5f)
+                if (elapsed >= BoiledOneScreenCurves.DimSeconds)
                 {
                     _dimRunning = false;
                 }
@@ -1246,7 +1246,7 @@ namespace RalraTec
                 if (proximityGhostAlpha > 0f && _proximityGhostImage != null)
                 {
                     // The ghost frame advances 18 times a second with Time.time.
-                    int frame = (int)(Time.time * 18f) % ColourLossHueSteps;
+                    int frame = (int)(Time.time * 18f) % BoiledOneScreenAssets.SilhouetteFrameCount;
                     Texture2D ghostFrame = BoiledOneScreenAssets.StaticSilhouetteFrames[frame];
                     if (ghostFrame != null)
                     {

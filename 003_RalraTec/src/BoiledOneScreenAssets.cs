@@ -17,7 +17,7 @@ namespace RalraTec
         internal const string HornName = "horn";
         internal const int WhisperLineCount = 3;
         internal const int ScreamCount = 3;
-        /// <summary>BoiledOneScreen steps the ghost through 20 frames (its ColourLossHueSteps).</summary>
+        /// <summary>BoiledOneScreen steps the ghost through 20 frames.</summary>
         internal const int SilhouetteFrameCount = 20;
         internal const int FaceFrameCount = BoiledOneScreenCurves.FaceFrameCount;
         internal const int VanishFrameCount = 12;

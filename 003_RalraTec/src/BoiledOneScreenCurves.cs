@@ -38,7 +38,7 @@ namespace RalraTec
         internal const float StrobeBlackAlpha = 0.9f;
         internal const float NightmareFaceAlpha = 0.85f;
         internal const float NightmareLightDimFactor = 0.35f;
-        /// <summary>BoiledOneScreen picks a face offset in 0..19 (its ColourLossHueSteps).</summary>
+        /// <summary>BoiledOneScreen picks a face offset in 0..19.</summary>
         internal const int FaceFrameCount = 20;
 
         // The reckoning flash telegraphs the execution beat and is gone when the kill is tried.
