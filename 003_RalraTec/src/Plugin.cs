@@ -192,7 +192,7 @@ namespace RalraTec
             }
 
             AssignNetworkHash(prefab, "zenririx.lethalcompany.boiledone.BoiledOne", Log);
-            ScanNodeRepair.SetMaxRange(prefab, 15);
+            ScanNodeRepair.SetMaxRange(prefab, ScanRange.Indoor);
 
             BoiledOneAI ai = GetOrAddComponent<BoiledOneAI>(prefab);
             GetOrAddComponent<BoiledOneDoors>(prefab);
