@@ -3,12 +3,12 @@ using Dawn;
 namespace ObnoTec.Shared
 {
     /// <summary>
-    /// Namespaced anomaly tags (spec §2.8 point 6). Each entry is declared exactly once.
+    /// Namespaced anomaly tags. Each entry is declared exactly once.
     /// </summary>
     internal static class AnomalyTags
     {
         /// <summary>
-        /// The ZENRIRIX Monsters suite namespace (§74(iv)).
+        /// The ZENRIRIX Monsters suite namespace.
         /// </summary>
         internal const string Namespace = "zenririx_monsters";
 

@@ -40,7 +40,7 @@ namespace ObnoTec.Shared
                 source.outputAudioMixerGroup = group;
             }
 
-            // §6.2: Doppler is off by default on spatial creature cues. Label/particle motion
+            // Doppler is off by default on spatial creature cues. Label/particle motion
             // must not retune live clips; the AudioSource Doppler multiplier remains 0.
             source.dopplerLevel = 0f;
 
