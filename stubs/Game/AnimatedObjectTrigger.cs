@@ -1,4 +1,4 @@
-// Stand-in for the game's AnimatedObjectTrigger (Assembly-CSharp): a two-state animated object (door picture) with its animator bool.
+// Stand-in for the game's AnimatedObjectTrigger (Assembly-CSharp): a two-state animated object (a door) with its animator bool.
 using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
 using Unity.Netcode;

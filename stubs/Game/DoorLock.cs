@@ -30,11 +30,11 @@ public class DoorLock : NetworkBehaviour
 
     public void OpenOrCloseDoor(PlayerControllerB playerWhoTriggered)
     {
-        AnimatedObjectTrigger picture = gameObject.GetComponent<AnimatedObjectTrigger>();
-        if (picture != null)
+        AnimatedObjectTrigger animatedTrigger = gameObject.GetComponent<AnimatedObjectTrigger>();
+        if (animatedTrigger != null)
         {
-            picture.TriggerAnimation(playerWhoTriggered);
-            SetDoorAsOpen(picture.boolValue);
+            animatedTrigger.TriggerAnimation(playerWhoTriggered);
+            SetDoorAsOpen(animatedTrigger.boolValue);
         }
         else
         {
@@ -66,15 +66,15 @@ public class DoorLock : NetworkBehaviour
     [ServerRpc(RequireOwnership = false)]
     public void OpenDoorAsEnemyServerRpc()
     {
-        AnimatedObjectTrigger picture = gameObject.GetComponent<AnimatedObjectTrigger>();
-        if (picture != null)
+        AnimatedObjectTrigger animatedTrigger = gameObject.GetComponent<AnimatedObjectTrigger>();
+        if (animatedTrigger != null)
         {
-            picture.SetBoolOnClientOnly(true);
+            animatedTrigger.SetBoolOnClientOnly(true);
         }
         SetDoorAsOpen(true);
     }
 
-    // A haunting flips the door's picture without anyone touching it.
+    // A haunting flips the door's animated trigger without anyone touching it.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void TryDoorHaunt()
     {
@@ -82,11 +82,11 @@ public class DoorLock : NetworkBehaviour
         {
             return;
         }
-        AnimatedObjectTrigger picture = gameObject.GetComponent<AnimatedObjectTrigger>();
-        if (picture != null)
+        AnimatedObjectTrigger animatedTrigger = gameObject.GetComponent<AnimatedObjectTrigger>();
+        if (animatedTrigger != null)
         {
-            picture.SetBoolOnClientOnly(!picture.boolValue);
-            SetDoorAsOpen(picture.boolValue);
+            animatedTrigger.SetBoolOnClientOnly(!animatedTrigger.boolValue);
+            SetDoorAsOpen(animatedTrigger.boolValue);
         }
     }
 }
